@@ -1,0 +1,7 @@
+namespace Shared.Service.Interfaces
+{
+    public interface IJsonRpcServiceOnConnectionFactory
+    {
+        object CreateService();
+    }
+}

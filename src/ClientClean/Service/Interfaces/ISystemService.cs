@@ -1,0 +1,9 @@
+using System;
+
+namespace Shared.Service.Interfaces
+{
+    public interface ISystemService: IDisposable
+    {
+        void StartService(bool blocking = false);
+    }
+}

@@ -1,0 +1,7 @@
+namespace Shared.Utility.Version
+{
+    public interface IAppVersionFetcher
+    {
+        ApplicationVersion Version();
+    }
+}

@@ -1,0 +1,9 @@
+namespace Shared.Vpn
+{
+    public enum VpnSiteStatus
+    {
+        Down, 
+        Connected,
+        Up
+    }
+}

@@ -1,0 +1,4 @@
+namespace Shared.Client.Logic.Components.DeviceNetwork
+{
+    public delegate void IpAddressChange();
+}

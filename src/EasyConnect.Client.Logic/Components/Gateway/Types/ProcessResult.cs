@@ -1,0 +1,10 @@
+namespace Shared.Client.Logic.Components.Gateway.Types
+{
+    public enum ProcessResult
+    {
+        Continue,
+        Failed,
+        Success,
+        Aborted
+    }
+}

@@ -1,0 +1,12 @@
+namespace Shared.Client.Logic.Components.Ui
+{
+    public enum ConnectionStatus
+    {
+        Idle,
+        Connecting,
+        PartiallyConnected,
+        NoneConnected,
+        Connected,
+        Disconnecting
+    }
+}

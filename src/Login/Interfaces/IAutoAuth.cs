@@ -1,0 +1,7 @@
+namespace Shared.Client.Logic.IdentityProviders.Interfaces
+{
+    public interface IAutoAuth
+    {
+        bool AutoAuth { get; }
+    }
+}

@@ -1,0 +1,5 @@
+namespace Shared.Client.Logic.Components.ControlChannel.Contracts;
+
+public class DisplayMessageContract : RemedyContract
+{
+}

@@ -1,0 +1,4 @@
+namespace Shared.Client.Logic.Provider.Interfaces
+{
+    public delegate void CaCertificateInfoUpdated();
+}

@@ -1,0 +1,9 @@
+namespace Shared.Client.Logic.Components.Session
+{
+    public enum SessionState
+    {
+        Idle,
+        Suspended,
+        Active
+    }
+}

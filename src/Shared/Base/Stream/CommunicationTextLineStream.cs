@@ -1,0 +1,108 @@
+using System;
+using System.Text;
+using System.Threading;
+using System.Threading.Tasks;
+using Microsoft;
+using Shared.Base.Stream.Interfaces;
+using Shared.Debug;
+using ComparisonHelpers = Shared.Helpers.ComparisonHelpers;
+
+namespace Shared.Base.Stream;
+public class CommunicationTextLineStream : System.IO.Stream, IDisposableObservable {
+  private readonly ITextMessageCommunication _textCommunication;
+  private readonly string _debugName;
+
+  public CommunicationTextLineStream(ITextMessageCommunication textCommunication, string debugName = "stream") {
+    _textCommunication = textCommunication;
+    _debugName = debugName;
+  }
+
+  public override bool CanRead { get; } = true;
+  public override bool CanWrite { get; } = true;
+  public override bool CanSeek { get; } = false;
+  public override void Close() {
+    IsDisposed = true;
+    _textCommunication.Dispose();
+    base.Close();
+  }
+
+  public override void Flush() {}
+
+  private byte[] _readBuffer = new byte[0];
+  public override int Read(byte[] buffer, int offset, int count) {
+    var encoding = new UTF8Encoding();
+    string message;
+    if (_readBuffer.Length == 0) {
+      message = _textCommunication.ReadMessage() + '\n';
+    } else {
+      message = encoding.GetString(_readBuffer);
+    }
+
+    return TransformMessage(buffer, count, message, encoding);
+  }
+
+  public override async Task<int> ReadAsync(byte[] buffer, int offset, int count, CancellationToken cancellationToken) {
+    var encoding = new UTF8Encoding();
+    string message;
+    if (_readBuffer.Length == 0) {
+      message = await _textCommunication.ReadMessageAsync() + '\n';
+    } else {
+      message = encoding.GetString(_readBuffer);
+    }
+
+    return TransformMessage(buffer, count, message, encoding);
+  }
+
+  private int TransformMessage(byte[] buffer, int count, string message, UTF8Encoding encoding) {
+    Log.Trace($"{_debugName} received '{message}'");
+    var bufferLength = buffer.Length;
+    if (encoding.GetMaxByteCount(message.Length) <= bufferLength || encoding.GetByteCount(message) <= bufferLength) {
+      _readBuffer = new byte[0];
+      return encoding.GetBytes(message, 0, message.Length, buffer, 0);
+    }
+
+    var msgBuffer = encoding.GetBytes(message);
+    Array.Copy(msgBuffer, buffer, count);
+    var countLeft = msgBuffer.Length - count;
+    var leftBuffer = new byte[countLeft];
+    Array.Copy(msgBuffer, count, leftBuffer, 0, countLeft);
+    _readBuffer = leftBuffer;
+    Array.Copy(msgBuffer, buffer, count);
+    return count;
+  }
+
+
+  public override void Write(byte[] buffer, int offset, int count) {
+    var message = Encoding.UTF8.GetString(buffer, offset, count);
+
+    Log.Trace($"{_debugName} writing '{message}'");
+    _textCommunication.SendMessage(message);
+  }
+
+  public override async Task WriteAsync(byte[] buffer, int offset, int count, CancellationToken cancellationToken) {
+    var message = Encoding.UTF8.GetString(buffer, offset, count);
+
+    Log.Trace($"{_debugName} writing '{message}'");
+    await _textCommunication.SendMessageAsync(message);
+  }
+
+  public override long Length => throw ThrowDisposedOr(new NotSupportedException());
+  public override long Position {
+    get => throw ThrowDisposedOr(new NotSupportedException());
+    set => throw ThrowDisposedOr(new NotSupportedException());
+  }
+  public override long Seek(long offset, System.IO.SeekOrigin origin) {
+    throw ThrowDisposedOr(new NotSupportedException());
+  }
+
+  public override void SetLength(long value) {
+    throw ThrowDisposedOr(new NotSupportedException());
+  }
+
+  public bool IsDisposed { get; private set;  }
+
+  private Exception ThrowDisposedOr(Exception ex) {
+    Verify.NotDisposed(this);
+    throw ex;
+  }
+}

@@ -1,0 +1,21 @@
+using Shared.Client.App.Connection.LiveApps.Empower.Incoming.Contracts;
+using Shared.Client.App.Connection.LiveApps.Empower.JsonRpc;
+using Shared.Client.Logic.Components.Ui;
+using Shared.Client.Logic.Components.Ui.Interfaces;
+using Shared.Client.Logic.Components.Ui.ProviderActions;
+
+namespace Shared.Client.App.Connection.LiveApps.Empower.Incoming.ContractLogic;
+
+using Contracts = Shared.Client.App.Connection.LiveApps.Empower.Incoming.Contracts;
+
+public class AppTriggeredContractLogic : EmpowerContractLogic<AppTriggeredContract>
+{
+    public AppTriggeredContractLogic(AppTriggeredContract contract) : base(contract) { }
+
+    protected override EmpowerJsonRpcResult Process(AppTriggeredContract contract, ILoginAction loginAction,
+        StatusProvider statusProvider, IActionCenterSession actionCenter)
+    {
+        actionCenter.AppTriggered(contract.Id!);
+        return EmpowerJsonRpcReturnCodes.GeneralSuccess;
+    }
+}

@@ -1,0 +1,20 @@
+using Shared.Client.Resources;
+
+namespace Shared.Client.Logic.Components.Controller
+{
+    public static class ControllerOtp
+    {
+        public static string GetOtpErrorMessage(bool isPush, bool isFIDO2, bool isGlobal)
+        {
+            var failMessage = DisplayMessages.InvalidOtp;
+            if (!isGlobal)
+            {
+                failMessage = DisplayMessages.InternalError;
+            } else if (isPush || isFIDO2)
+            {
+                failMessage = DisplayMessages.AdditionalAuthenticationFailed;
+            }
+            return failMessage;
+        }
+    }
+}

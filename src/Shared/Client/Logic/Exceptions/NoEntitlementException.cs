@@ -1,0 +1,9 @@
+using System;
+
+namespace Shared.Client.Logic.Exceptions
+{
+    public class NoEntitlementException : Exception
+    {
+        public NoEntitlementException() { }
+    }
+}

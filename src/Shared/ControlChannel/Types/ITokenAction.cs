@@ -1,0 +1,9 @@
+using System;
+
+namespace Shared.Client.Logic.Components.ControlChannel.Interfaces
+{
+    public interface ITokenAction : IControlChannelAction
+    {
+        String TokenId { get; }
+    }
+}

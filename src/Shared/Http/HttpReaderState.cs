@@ -1,0 +1,9 @@
+namespace Shared.Http
+{
+    public enum HttpReaderState
+    {
+        WaitingForHeader,
+        WaitingForPayload,
+        WaitingForChunkedSize
+    }
+}

@@ -1,0 +1,14 @@
+namespace Shared.Debug
+{
+    /// <summary>
+    ///     The operations systems supported.
+    /// </summary>
+    public enum OperatingSystem
+    {
+        Osx,
+
+        Windows,
+
+        Linux
+    }
+}

@@ -1,0 +1,8 @@
+namespace Shared.Proxy
+{
+    public interface IProxyAutoConfig
+    {
+        void SetOsProxyConfig(OsProxyConfig config);
+        OsProxyConfig GetOsProxyConfig();
+    }
+}

@@ -1,0 +1,4 @@
+namespace Shared.Proxy
+{
+    public delegate void OnProxyControlChannelErrorReceivedDelegate(string siteId);
+}

@@ -1,0 +1,4 @@
+namespace Shared.Proxy
+{
+    public delegate void OnProxyControlChannelMessageReceivedDelegate(string siteId, object message);
+}

@@ -1,0 +1,4 @@
+namespace Shared.Proxy
+{
+    public delegate void OnUpdatePacDelegate(string pac, OsProxyConfig config);
+}

@@ -1,0 +1,8 @@
+namespace Shared.Client.Tokens
+{
+    public enum ConnectionHandshake
+    {
+        Tls,
+        Dtls
+    }
+}

@@ -1,0 +1,8 @@
+namespace Shared.Client.Tokens
+{
+    public enum SecureCertificatePurpose
+    {
+        Certificate,
+        SmartCardReader
+    }
+}

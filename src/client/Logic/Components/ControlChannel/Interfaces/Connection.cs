@@ -1,0 +1,6 @@
+namespace Shared.Client.Logic.Components.ControlChannel.Interfaces;
+
+public enum Connection {
+  Disconnected,
+  Connected
+}

@@ -1,0 +1,3 @@
+namespace Shared.Client.Logic.Components.ControlChannel.Interfaces;
+
+public delegate void ControlChannelClosedDelegate();

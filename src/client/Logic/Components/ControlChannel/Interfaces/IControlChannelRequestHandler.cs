@@ -1,0 +1,6 @@
+namespace Shared.Client.Logic.Components.ControlChannel;
+
+public interface IControlChannelRequestHandler {
+  bool GetResult();
+  bool ResultCollected();
+}

@@ -1,0 +1,6 @@
+namespace Shared.Client.Logic;
+
+public enum LogicStatus {
+  Working,
+  Idle
+}

@@ -1,0 +1,5 @@
+namespace Shared.Client.App.Connection.LiveApps.Empower.Incoming.Contracts;
+
+public class LoginContract
+{
+}

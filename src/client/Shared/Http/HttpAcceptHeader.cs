@@ -1,0 +1,6 @@
+namespace Shared.Http;
+
+public class HttpAcceptHeader
+{
+    public string Accept { get; set; }
+}

@@ -1,0 +1,45 @@
+using System;
+using System.Collections.Generic;
+using System.Threading.Tasks;
+using Shared.Base.Stream.Interfaces;
+using Shared.Debug;
+using Shared.Http.Server.Interfaces;
+
+namespace Shared.Http.Server;
+
+public class HttpServer : IDisposable
+{
+	public HttpServer(ICommunicationServer server, IHttpExecutor executor)
+	{
+		_server = server;
+		_executor = executor;
+		server.OnConnectionOpen += Server_OnConnectionOpen;
+	}
+
+	private void Server_OnConnectionOpen(ICommunication connection)
+	{
+		Task.Run(() => {
+			using var connection2 = new HttpServerConnection(connection, _executor);
+			Log.Info("A new HTTP connection has been made to the client.");
+			_connections.Add(connection2);
+			connection2.Process();
+		});
+	}
+
+	public void Start()
+	{
+		_server.Start();
+	}
+
+	public void Dispose()
+	{
+		_server?.Dispose();
+		foreach (var httpServerConnection in _connections) {
+			httpServerConnection.Dispose();
+		}
+	}
+
+	private readonly IHttpExecutor _executor;
+	private readonly ICommunicationServer _server;
+	private readonly List<HttpServerConnection> _connections = new();
+}

@@ -1,0 +1,11 @@
+using Shared.Client.App.Connection.LiveApps.Empower.Incoming.Contracts;
+using Shared.Client.Logic.Components.Ui.ProviderActions;
+
+namespace Shared.Client.App.Connection.LiveApps.Empower.Incoming.ContractLogic;
+
+public class RespondRenewCertificateContractLogic : EmpowerDefaultUserActionContractLogic
+{
+    public RespondRenewCertificateContractLogic(RespondGenericContract contract) : base(contract)
+    {
+    }
+}
