@@ -5,7 +5,6 @@ using System.Threading.Tasks;
 using Microsoft;
 using Shared.Base.Stream.Interfaces;
 using Shared.Debug;
-using ComparisonHelpers = Shared.Helpers.ComparisonHelpers;
 
 namespace Shared.Base.Stream;
 public class CommunicationTextLineStream : System.IO.Stream, IDisposableObservable {

@@ -16,6 +16,7 @@ public class WebsocketConnection : ITextMessageCommunication, IDisposable
     protected readonly ICommunication Stream;
     private WebsocketConnectionLogicUpdater? _updater;
     private MemoryStream _memoryStream = new();
+    private readonly List<byte> _textOctets = new();
     private bool _running = true;
 
     private const float WebsocketReceiveTimeout = 15.0f;
@@ -122,15 +123,6 @@ public class WebsocketConnection : ITextMessageCommunication, IDisposable
         return true;
     }
 
-    private static string OctetsToText(WebsocketFrame frame)
-    {
-        var unmasked = UnmaskTextIfNeeded(frame);
-        var text = Encoding.UTF8.GetString(unmasked, 0, unmasked.Length);
-
-        return text;
-    }
-
-
     private string? ReturnTextIfComplete()
     {
         while (true)
@@ -141,7 +133,14 @@ public class WebsocketConnection : ITextMessageCommunication, IDisposable
 
             var payload = ReadPayload(frame);
             frame.Payload = new WebsocketPayload(payload);
-            if (frame.Opcode == WebsocketOpcode.Text) return OctetsToText(frame);
+            if (frame.Opcode is WebsocketOpcode.Text or WebsocketOpcode.Continuation)
+            {
+                _textOctets.AddRange(UnmaskTextIfNeeded(frame));
+                if (!frame.IsFin) continue;
+                var text = Encoding.UTF8.GetString(_textOctets.ToArray());
+                _textOctets.Clear();
+                return text;
+            }
             HandleNonTextOpcode(frame);
         }
     }

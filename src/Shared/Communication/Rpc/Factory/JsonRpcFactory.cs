@@ -1,0 +1,19 @@
+using Shared.Base.Stream;
+using Shared.Base.Stream.Interfaces;
+using StreamJsonRpc;
+
+namespace Shared.Communication.Rpc.Factory;
+
+public static class JsonRpcFactory
+{
+    public static JsonRpc CreateJsonRpc(ITextMessageCommunication communication, string name, object target)
+    {
+        var stream = communication.AsStream(name);
+        var messageHandler = new NewLineDelimitedMessageHandlerWrapper(stream, stream, new SystemTextJsonFormatter());
+        return new JsonRpc(messageHandler, target)
+        {
+            ExceptionOptions = ExceptionSettings.UntrustedData,
+            TraceSource = LogTraceSourceCreator.CreateDefaultTraceSource(name)
+        };
+    }
+}

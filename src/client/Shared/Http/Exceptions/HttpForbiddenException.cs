@@ -1,0 +1,8 @@
+namespace Shared.Http.Exceptions;
+
+public class HttpForbiddenException : HttpException
+{
+    public HttpForbiddenException(string message, string body) : base(403, message, body)
+    {
+    }
+}

@@ -1,0 +1,8 @@
+namespace Shared.Http.Exceptions;
+
+public class HttpSeeOtherException : HttpException
+{
+    public HttpSeeOtherException(string message, string body, string location) : base(303, message, body)
+    {
+    }
+}
