@@ -20,10 +20,10 @@ namespace Shared.FIDO2
         private const string Dllname = "shimfido2";
         
         [DllImport(Dllname)]
-        public static extern string shim_fido2_register(string request, out Fido2Error errorCode);
+        public static extern string shim_fido2_register(string request, out Fido2ErrorCode errorCode);
 
         [DllImport(Dllname)]
-        public static extern string shim_fido2_authenticate(string request, out Fido2Error errorCode);
+        public static extern string shim_fido2_authenticate(string request, out Fido2ErrorCode errorCode);
        
         [DllImport(Dllname)]
         public static extern void shim_fido2_set_log_callback(
