@@ -26,7 +26,7 @@ namespace Shared.Client.Logic.Provider.Interfaces
 
         bool RefreshClaimsToken(string tokenId);
 
-        bool UpdateTokenId(String tokenId, Int32 timeLeft);
+        bool UpdateTokenId(String tokenId, Int32 timeLeft = 0);
 
         void CleanUp();
 

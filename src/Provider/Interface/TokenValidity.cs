@@ -2,6 +2,7 @@ namespace Shared.Client.Logic.Provider.Interfaces
 {
     public enum TokenValidity
     {
+        NotValid,
         Valid,
         Expiring,
         Expired,

@@ -5,7 +5,6 @@ using System.Linq;
 using Shared.Client.App.Connection.LiveApps.Empower.Outgoing.Contracts;
 using Shared.Client.Logic.Components.Profiles;
 using Shared.Client.Logic.Components.Session;
-using Shared.Client.Logic.IdentityProviders;
 using Shared.Debug;
 using Shared.Extensions;
 
@@ -175,11 +174,6 @@ namespace Shared.Client.Logic
         {
             sessionLogic = SessionLogics.Find(otherProfileLogic => otherProfileLogic.Profile.Equals(profile));
             return sessionLogic is not null;
-        }
-
-        public void UpdateIdentityProvider(IdentityProvider provider)
-        {
-            SelectedProfile?.UpdateIdentityProvider(provider);
         }
 
         public void SynchronizeProfilesMetadata(List<Profile> profiles)

@@ -1,5 +1,3 @@
-using Shared.Client.ClientConfiguration.Controls;
-
 namespace Shared.Client.App;
 
 public class ControllerDefinedClientSettings {

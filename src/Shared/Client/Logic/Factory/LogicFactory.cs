@@ -49,7 +49,7 @@ namespace Shared.Client.Logic.Factory
             
             var sessionCollection = new SessionCollection();
 
-            var setup = new Components.Setup.Setup(settingsManager, secureStorage, sessionCollection);
+            var setup = new Components.Setup.Setup(settingsManager, secureStorage);
             DeviceClaimsHandler = _appConfig.CreateDeviceClaimsHandler(setup, _appConfig, clientType);
             OverrideSrcIpProvider = new OverrideSrcIpProvider();
             var tokenProvider = new TokenProvider();

@@ -5,13 +5,13 @@ namespace Shared.Client.Logic.Components.Gateway.Types;
 public class DisconnectedGateway
 {
     [JsonPropertyName("id")]
-    public readonly string ConfigId;
+    public string ConfigId { get; }
 
     [JsonPropertyName("site-id")]
-    public readonly string SiteId;
+    public string SiteId { get; }
 
     [JsonPropertyName("gw-id")]
-    public readonly string GatewayId;
+    public string GatewayId { get; }
 
     public DisconnectedGateway(string siteId, string gatewayId)
     {

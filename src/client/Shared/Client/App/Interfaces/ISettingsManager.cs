@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Text.Json.Serialization;
 using Shared.Client.App.Connection.LiveApps.Empower.Outgoing.Contracts;
+
 namespace Shared.Client.App.Interfaces;
 
 public interface ISettingsManager {

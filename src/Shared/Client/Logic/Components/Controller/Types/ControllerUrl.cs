@@ -1,4 +1,5 @@
 using System;
+using System.Text.Json.Serialization;
 using JetBrains.Annotations;
 using Shared.Client.Spa;
 using Shared.Extensions;
@@ -7,6 +8,7 @@ namespace Shared.Client.Logic.Components.Controller.Types;
 
 public class ControllerUrl
 {
+    [JsonInclude]
     public readonly Uri Url;
 
     public SpaConfig? Spa { get; set; }

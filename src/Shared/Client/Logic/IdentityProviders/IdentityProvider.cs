@@ -1,0 +1,7 @@
+namespace Shared.Client.Logic.IdentityProviders
+{
+    public class IdentityProvider
+    {
+        public string Name { get; init; }
+    }
+}
