@@ -26,7 +26,7 @@ namespace Shared.Client.Logic.Components.Ui
 
     public interface IAction
     {
-        event Action OnStateUpdated;
+        event System.Action OnStateUpdated;
 
         event OnUserInputDelegate OnUserInput;
 

@@ -4,8 +4,8 @@ namespace Shared.Client.Logic.Components.Ui
     {
         public static bool IsConnected(this ConnectionStatus connectionStatus)
         {
-            return connectionStatus is ConnectionStatus.Connected or ConnectionStatus.Diagnostic
-                or ConnectionStatus.Blocked;
+            return connectionStatus is ConnectionStatus.Connected or ConnectionStatus.PartiallyConnected
+                or ConnectionStatus.NoneConnected;
         }
 
         public static bool IsLoggedIn(this ConnectionStatus connectionStatus)

@@ -26,7 +26,7 @@ namespace Shared.Client.Logic.Components.Ui
 
         private void HandleStateChanged(ActionState state)
         {
-            if (state is ActionState.Cancelled or ActionState.Finished)
+            if (state is ActionState.Cancelled or ActionState.Done)
             {
                 Processing = false;
             }
