@@ -1,5 +1,6 @@
 using Shared.Base.Types;
 using Shared.Client.Logic.Components.Controller.Contracts.Error;
+using Shared.Client.Logic.Components.Controller.Contracts;
 using Shared.Client.Logic.Components.Controller.Types;
 using Shared.Client.Logic.Components.Ui;
 using Shared.Client.Logic.Components.Ui.ProviderActions;

@@ -1,6 +1,4 @@
-using Shared.Client.Logic.Components.Controller.Contracts;
-
-namespace Shared.Client.Tokens
+namespace Shared.Client.Logic.Components.Controller.Contracts
 {
     public class PostAuthenticationResponse
     {
