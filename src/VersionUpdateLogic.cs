@@ -2,7 +2,6 @@ using Shared.Client.App.Interfaces;
 using Shared.Client.Logic.Components.AutoUpdate.Types;
 using Shared.Client.Logic.Components.Ui.Types;
 using Shared.Debug;
-using Shared.Exceptions.Updater;
 using System;
 using System.IO;
 

@@ -48,3 +48,20 @@ namespace Shared.FIDO2
         Success = 4
     };
 }
+
+namespace Shared.FIDO2
+{
+    public class Fido2Result
+    {
+        public Fido2ErrorCode ErrorCode { get; }
+        public string Response { get; }
+
+        public bool IsSuccess => ErrorCode == Fido2ErrorCode.NoError && !string.IsNullOrEmpty(Response);
+
+        public Fido2Result(Fido2ErrorCode errorCode, string response)
+        {
+            ErrorCode = errorCode;
+            Response = response;
+        }
+    }
+}

@@ -47,6 +47,7 @@ namespace Shared.Client.Logic.Components.Ui
         }
 
         private ISessionLogic CurrentSessionLogic => _sessionCollection.CurrentSessionLogic;
+        public IEnumerable<App.Connection.LiveApps.Empower.Outgoing.Contracts.ProfileMetaDataContract> ProfileContracts => _sessionCollection.PrioritizedProfileContracts;
 
         public IActionCenter ActionCenter => CurrentSessionLogic?.ActionCenter;
 
@@ -212,7 +213,7 @@ namespace Shared.Client.Logic.Components.Ui
         
         public void ClearProfiles()
         {
-            foreach (var profile in _sessionCollection.Profiles)
+            foreach (var profile in AppSettings.Setup.Profiles.ToList())
             {
                 SetupLogic.RemoveProfileAsync(profile);
             }
@@ -321,7 +322,7 @@ namespace Shared.Client.Logic.Components.Ui
             _settingsManager.PinCaching = settings.PinCaching;
             _settingsManager.NoIntroMessage = settings.NoIntroMessage;
             if (!settings.PinCaching) {
-                (_sessionCollection.SelectedProfile?.IdentityProvider as CertificateProvider)?.SecureCertificate.RemoveCertificatePin();
+                (AppSettings.Setup.SelectedProfile?.IdentityProvider as CertificateProvider)?.SecureCertificate.RemoveCertificatePin();
             }
 
             SendCurrentState();

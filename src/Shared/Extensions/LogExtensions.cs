@@ -1,4 +1,5 @@
 using System.Runtime.CompilerServices;
+using Shared.Debug;
 
 namespace Shared.Extensions;
 
@@ -19,5 +20,10 @@ public static class LogExtensions
         return exception.InnerException == null
             ? exception.Message
             : $"{exception.Message} ({exception.InnerException.GetMessage()})";
+    }
+
+    public static LogLevel? ToLogLevel(this string level)
+    {
+        return Enum.TryParse<LogLevel>(level, true, out var logLevel) ? logLevel : null;
     }
 }

@@ -11,6 +11,7 @@ using Shared.Client.Logic.Components.Ui;
 using Shared.Client.Logic.Components.Ui.Types;
 using Shared.Debug;
 using Shared.Service.Exceptions;
+using ProviderActions = Shared.Client.Logic.Components.Ui.ProviderActions;
 
 namespace Shared.Service
 {

@@ -6,7 +6,7 @@ namespace Shared.Client.Logic.Components.Sites.Types
 {
     public class SiteStatus
     {
-        [JsonPropertyName("gw-id")]
+        [JsonPropertyName("gatewayId")]
         public string? GatewayId { get; set; }
 
         [JsonPropertyName("host")]
@@ -18,7 +18,7 @@ namespace Shared.Client.Logic.Components.Sites.Types
         [JsonPropertyName("status")]
         public string Status { get; set; } = "disconnected";
 
-        [JsonPropertyName("error")]
+        [JsonPropertyName("vpnErrorCode")]
         public VpnErrorCode VpnErrorCode { get; set; }
 
         [JsonIgnore]

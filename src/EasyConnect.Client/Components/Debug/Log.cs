@@ -27,6 +27,14 @@ namespace Shared.Debug
 
         public static bool IsDebugEnabled => Level <= LogLevel.Debug;
 
+        public static List<string> LogFiles
+        {
+            get
+            {
+                lock (Targets) return Targets.OfType<FileLogTarget>().Select(target => target.Path).ToList();
+            }
+        }
+
         public static void AddTarget(ILogTarget target)
         {
             lock (Targets) Targets.Add(target);

@@ -4,7 +4,6 @@ using System.Linq;
 using System.Net;
 using System.Net.NetworkInformation;
 using Shared.Base.Types;
-using Shared.Base.Utility;
 using Shared.Client.App.Interfaces;
 using Shared.Client.DeviceClaims.Interfaces;
 using Shared.Client.Logic.Components.Controller.Contracts;
@@ -37,7 +36,7 @@ namespace Shared.Client.DeviceClaims
 
         public static bool IsServiceType(this ClientType clientType)
         {
-            return clientType == ClientType.Daemon || clientType == ClientType.Service || clientType == ClientType.Launchdaemon;
+            return clientType == ClientType.Headless;
         }
 
         public static ComparableDictionary GetSystemClaims(this ISystemInformationProvider systemInformationProvider, ClientType clientType)
@@ -75,7 +74,7 @@ namespace Shared.Client.DeviceClaims
             }
             
             returnClaims.Add(NameMultiUser, systemInformationProvider.IsMultiUser());
-            ComparableList clientIps = clientType == ClientType.Debian || clientType == ClientType.RedHat
+            ComparableList clientIps = clientType == ClientType.Web
                 ? new ComparableList()
                 : GetClientIps();
             returnClaims.Add(NameClientIps, clientIps);

@@ -8,7 +8,6 @@ using Shared.Client.App.Configuration;
 using Shared.Client.App.Interfaces;
 using Shared.Client.DeviceClaims.Interfaces;
 using Shared.Client.Logic.Components.Controller.Contracts;
-using Shared.Client.Logic.Components.Setup.Interfaces;
 using Shared.Client.Logic.Provider.Interfaces;
 using Shared.Client.Spa;
 using Shared.Client.Tokens;

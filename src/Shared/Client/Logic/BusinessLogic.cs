@@ -99,6 +99,11 @@ public class BusinessLogic : IStateLogic, IDisposable
         {
             _statusProvider.SendCurrentState();
         }
+
+        if (internalState is ProfileState)
+        {
+            _sessionCollectionLogic.SynchronizeSessions(_statusProvider.AppSettings.Setup);
+        }
     }
 
     public void DiscardState(IInternalState internalState)

@@ -50,12 +50,6 @@ namespace Shared.Client.Logic
 
         public readonly List<ISessionLogic> SessionLogics = new();
 
-        public List<Profile> Profiles => SessionLogics.Select(logic => logic.Profile)
-            .Concat(_queuedSessionSelections.Values.Select(x => x.Item1)) // Possible new profile to be selected
-            .Concat(_queuedSessionAdditions.Values.Select(x => x.Item1)) // Possible new profile to be added
-            .Distinct()
-            .ToList();
-
         public IEnumerable<ProfileMetaDataContract> PrioritizedProfileContracts => PrioritizedSessionLogics
             .Select(profileLogic =>
                 {
@@ -75,8 +69,6 @@ namespace Shared.Client.Logic
         private readonly ConcurrentDictionary<string, (Profile, DateTimeOffset)> _queuedSessionSelections = new();
         private readonly ConcurrentDictionary<string, (Profile, DateTimeOffset)> _queuedSessionAdditions = new();
         private readonly ConcurrentQueue<ISessionLogic> _queuedSessionRemovals = new();
-
-        public Profile? SelectedProfile => CurrentSessionLogic?.Profile;
 
         private static SessionState GetSessionState(ISessionLogic sessionLogic)
         {
@@ -210,7 +202,7 @@ namespace Shared.Client.Logic
                     _queuedSessionRemovals.Enqueue(sessionLogic);
                     _queuedSessionAdditions[profile.ExtractedId] = (profile, DateTimeOffset.UtcNow);
 
-                    if (CurrentSessionLogic!.Profile.Equals(profile)) _queuedSessionSelections[profile.ExtractedId] = (profile, DateTimeOffset.UtcNow);
+                    if (CurrentSessionLogic?.Profile.Equals(profile) == true) _queuedSessionSelections[profile.ExtractedId] = (profile, DateTimeOffset.UtcNow);
                     continue;
                 }
 

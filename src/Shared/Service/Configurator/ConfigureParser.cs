@@ -6,7 +6,6 @@ using System.Security.Cryptography;
 using Shared.Client.App.Interfaces;
 using Shared.Client.Logic.Components.Profiles;
 using Shared.Client.Logic.Components.Setup;
-using Shared.Client.Logic.Provider.Contracts;
 using Shared.Client.Tokens;
 using Shared.Client.Url;
 using Shared.Debug;

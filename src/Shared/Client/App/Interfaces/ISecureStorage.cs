@@ -29,6 +29,7 @@ public interface ISecureStorage {
     string? FetchClientCertificate(string distinguishedName);
 
     void RemoveClientCertificate(string distinguishedName);
+    List<SecureCertificate> FetchAuthenticationCertificates() => throw new NotImplementedException();
     List<string> FetchProfileIds();
     void StoreProfile(string id, string data);
     string LoadProfile(string id);

@@ -1,12 +1,10 @@
 using System;
 using Shared.Client.App.Configuration;
-using Shared.Client.App.Connection.Types;
 using Shared.Client.DeviceClaims;
 using Shared.Client.Logic.Components.AutoUpdate;
 using Shared.Client.Logic.Components.Ui;
 using Shared.Client.Logic.Components.Setup;
 using Shared.Client.Logic.Components.Session;
-using Shared.Client.Logic.Components.Session.Contracts;
 using Shared.Client.Logic.Components.VpnDriver.Interfaces;
 using Shared.Client.Logic.Provider;
 using Shared.Client.Logic.Components.ClientIdle;

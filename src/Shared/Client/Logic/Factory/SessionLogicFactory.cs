@@ -7,7 +7,7 @@ using Shared.Client.Logic.Components.Controller;
 using Shared.Client.Logic.Components.Profiles;
 using Shared.Client.Logic.Components.Login.Handler.Factory;
 using Shared.Client.Logic.Components.Session;
-using Shared.Client.Logic.Components.Session.Contracts;
+using Shared.Client.App;
 using Shared.Client.Logic.Components.AutoUpdate;
 using Shared.Client.Logic.Components.Setup;
 using Shared.Client.Logic.Components.VpnDriver.Interfaces;

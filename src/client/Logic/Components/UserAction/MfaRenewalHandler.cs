@@ -40,7 +40,7 @@ public class MfaRenewalHandler : OtpRemedyHandler
         }
         _needNewCredentials = renewalMfaConsumable.NeedNewCredentials;
         _logoutOnInitializeFailed = renewalMfaConsumable.LogoutOnInitializeFailed;
-        var remedy = new OtpAction("mfa-renewal", renewalMfaConsumable.Message, new RemedyProperties(), null)
+        var remedy = new OtpAction("mfa-renewal", renewalMfaConsumable.Message, new RemedyProperties(null, Guid.Empty), null)
         {
             ShowFullscreen = true,
             Prioritized = true

@@ -72,7 +72,7 @@ public partial class OtpRemedyHandler
     {
         try
         {
-            var otpInfo = new OtpRequestInformation(action.RemedyProperties, Fido2Handler.Result, null, action.Timeout, isPush: false, isFido2: true, action.SendPassword);
+            var otpInfo = new OtpRequestInformation(action.RemedyProperties, Fido2Handler.Result, null, action.Timeout, push: false, fido2: true, action.SendPassword);
             ValidateOtp(otpInfo, action, Fido2Handler.IsCanceled);
             ShowSuccessfulFeedback(action);
         }

@@ -67,7 +67,7 @@ public partial class OtpRemedyHandler : UserActionLifeCycleHandler
 
     private void HandleOtpResult(OtpAction action)
     {
-        var otpInfo = new OtpRequestInformation(action.RemedyProperties, action.Otp, action.RadiusState, action.Timeout, isPush: false, isFido2: false, false);
+        var otpInfo = new OtpRequestInformation(action.RemedyProperties, action.Otp, action.RadiusState, action.Timeout, push: false, fido2: false, false);
         try
         {
             ValidateOtp(otpInfo, action, () => false);
@@ -156,7 +156,7 @@ public partial class OtpRemedyHandler : UserActionLifeCycleHandler
             {
                 try
                 {
-                    var otpInfo = new OtpRequestInformation(action.RemedyProperties, "push", null, action.Timeout, isPush: true, isFido2: false, action.SendPassword);
+                    var otpInfo = new OtpRequestInformation(action.RemedyProperties, "push", null, action.Timeout, push: true, fido2: false, action.SendPassword);
                     ValidateOtp(otpInfo, action, () => pushTask.Canceled);
                 }
                 finally

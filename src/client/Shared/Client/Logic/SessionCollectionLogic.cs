@@ -3,6 +3,7 @@ using Shared.Base.Types;
 using Shared.Client.Logic.Components.ClientIdle;
 using Shared.Client.Logic.Components.Profiles;
 using Shared.Client.Logic.Components.Session;
+using Shared.Client.Logic.Components.Setup;
 using Shared.Client.Logic.Components.Ui;
 using Shared.Client.Logic.Components.Ui.Types;
 using Shared.Client.Logic.Factory;
@@ -19,7 +20,7 @@ namespace Shared.Client.Logic
         
         private CancellationTokenSource? _profileSelectionCts;
 
-        public event Action? OnSendCurrentState;
+        public event System.Action? OnSendCurrentState;
         public event Action<string>? OnProfileSelected;
 
         private List<ISessionLogic> SessionLogics => _sessionCollection.SessionLogics;
@@ -187,6 +188,18 @@ namespace Shared.Client.Logic
             OnSendCurrentState?.Invoke();
         }
 
+        public void SynchronizeSessions(Setup setup)
+        {
+            SessionLogics.Where(logic => !setup.Profiles.Contains(logic.Profile)).ToList()
+                .ForEach(logic => _sessionCollection.QueueSessionRemoval(logic.Profile));
+            _sessionCollection.SynchronizeSessions(setup.Profiles);
+
+            if (setup.SelectedProfile != null && !setup.SelectedProfile.Equals(CurrentSessionLogic?.Profile))
+            {
+                _sessionCollection.QueueSessionSelection(setup.SelectedProfile);
+            }
+        }
+
         public void Suspend()
         {
             CurrentSessionLogic?.Suspend(false);
@@ -197,7 +210,7 @@ namespace Shared.Client.Logic
             CurrentSessionLogic?.Resume();
         }
 
-        public void Logout(bool removeCredentials, ErrorMessage? errorMessage)
+        public void Logout(bool removeCredentials, ErrorMessage? errorMessage = null)
         {
             CurrentSessionLogic?.Logout(removeCredentials, errorMessage);
         }
@@ -214,7 +227,7 @@ namespace Shared.Client.Logic
 
         public void RemoveProfileConfigurationUserAction()
         {
-            CurrentSessionLogic!.AbortPendingUserActions(typeof(ProviderActions.ProfileConfigurationUpdateAction));
+            CurrentSessionLogic!.AbortPendingUserActions(typeof(Components.Ui.ProviderActions.ProfileConfigurationUpdateAction));
         }
 
         public void Dispose()

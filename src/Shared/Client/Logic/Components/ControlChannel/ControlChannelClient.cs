@@ -7,7 +7,6 @@ using Shared.Client.Logic.Components.ControlChannel.Types;
 using Shared.Client.Tokens;
 using Shared.Client.Tokens.Contracts;
 using Shared.Communication;
-using Shared.Communication.Protos.Legacy;
 using Shared.Debug;
 using Shared.Extensions;
 using StreamJsonRpc;

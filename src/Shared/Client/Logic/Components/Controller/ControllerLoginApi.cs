@@ -178,7 +178,7 @@ namespace Shared.Client.Logic.Components.Controller
             }
             catch (HttpException h)
             {
-                if (h.StatusCode < HttpStatusCode.InternalServerError)
+                if (h.StatusCode < (int)HttpStatusCode.InternalServerError)
                 {
                     Log.Error($"Request to controller '{_controllerUrl}' during provider name retrieval has been rejected with {h.StatusCode}.");
                     throw new ErrorMessageException(DisplayMessages.NotAController);
@@ -212,7 +212,7 @@ namespace Shared.Client.Logic.Components.Controller
             }
             catch (HttpException e)
             {
-                if (e.StatusCode < HttpStatusCode.InternalServerError)
+                if (e.StatusCode < (int)HttpStatusCode.InternalServerError)
                 {
                     Log.Error($"Request to controller '{_controllerUrl}' during provider name retrieval has been rejected with {e.StatusCode}.");
                     throw new ErrorMessageException(DisplayMessages.NotAController);

@@ -1,6 +1,7 @@
 using System;
 using System.Text.Json;
 using System.Text.Json.Serialization;
+using Shared.Client.App.Connection.LiveApps.Empower.Outgoing.Contracts;
 using Shared.Client.Logic.Components.Controller.Types;
 using Shared.Client.Logic.IdentityProviders;
 using Shared.Utility.Json;
@@ -58,6 +59,18 @@ public class Profile
     public void UpdateIdentityProvider(IdentityProvider identityProvider)
     {
         IdentityProvider = identityProvider;
+    }
+
+    public ProfileMetaDataContract CreateOutgoingContract()
+    {
+        return new ProfileMetaDataContract
+        {
+            Id = ExtractedId,
+            Name = Grouping?.GroupName ?? Name,
+            Server = ControllerUrl.Url.Host,
+            Idp = IdentityProvider.Name,
+            ConfiguredByAdmin = !string.IsNullOrEmpty(ConfiguringCollective)
+        };
     }
 
     public string ToLogString()

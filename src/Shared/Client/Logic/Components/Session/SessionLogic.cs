@@ -122,7 +122,7 @@ public class SessionLogic : IStateLogic, ISessionLogic
 	}
 
 	private ConfiguringCollectiveIdentifier ConfiguringCollectiveIdentifier =>
-		new(_certificateProvider.CaCertificate.GetSha256ThumbprintLower(), _loginData.ControllerUrl.Url.Host);
+		new() { CaFingerprint = _certificateProvider.CaCertificate.GetSha256ThumbprintLower(), UrlHost = _loginData.ControllerUrl.Url.Host };
 
 	public LogicStatus Status
 	{
@@ -365,13 +365,15 @@ public class SessionLogic : IStateLogic, ISessionLogic
 
 	private void UpdateAvailableSites()
 	{
-		var sites = _sitesLogic.GetSites();
-		sites?.ForEach(site =>
+		var sites = _sitesLogic.GetSites().ConvertAll(site =>
 		{
 			var token = _tokenProvider.GetEntitlementToken(site.Name);
-			site.ShortName = token?.SiteInfo.ShortName;
-			site.Description = token?.SiteInfo.Description;
-			site.EntitlementCount = token?.SiteEntitlements.Entitlements.Count ?? 0;
+			return site with
+			{
+				ShortName = token?.SiteInfo.ShortName,
+				Description = token?.SiteInfo.Description,
+				EntitlementCount = token?.SiteEntitlements.Entitlements.Count ?? 0
+			};
 		});
 		SessionDetailsHandler.UpdateSites(sites);
 	}
@@ -525,12 +527,12 @@ public class SessionLogic : IStateLogic, ISessionLogic
 				_secureStorage.RemoveCredentials(_settingsManager.Profile);
 			}
 
-			if (_clientSettings.SamlAutoSignIn != Toggle.Default)
+			if (_clientSettings.SamlAutoSignIn != Toggle.Show)
 			{
 				_statusProvider.SetAutoSaml(_clientSettings.SamlAutoSignIn == Toggle.Enabled);
 			}
 
-			if (_clientSettings.AutoStart != Toggle.Default)
+			if (_clientSettings.AutoStart != Toggle.Show)
 			{
 				_statusProvider.SetAutoStart(_clientSettings.AutoStart == Toggle.Enabled);
 			}
@@ -645,7 +647,7 @@ public class SessionLogic : IStateLogic, ISessionLogic
 			ClearLoginSettings();
 			_platformTools.ClearCookies();
 			_statusProvider.AppSettings.Setup.ClearRememberMe();
-			(Profile.IdentityProvider as CertificateProvider)?.SecureCertificate.RemoveCertificatePin();
+			(Profile.IdentityProvider as IdentityProviders.CertificateProvider)?.SecureCertificate.RemoveCertificatePin();
 		}
 
 		Logout();
@@ -667,7 +669,7 @@ public class SessionLogic : IStateLogic, ISessionLogic
 		{
 			case LoggingInState:
 				_loginLogic = _loginLogicFactory.Create(_loginData, _shouldAutoLogin,
-					isSso: _clientType == ClientType.Sso);
+					keepActionData: _clientType == ClientType.Sso);
 				break;
 			case LoggedInState:
 				{

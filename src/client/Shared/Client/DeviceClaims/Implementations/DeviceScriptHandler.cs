@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
@@ -11,7 +12,6 @@ using Shared.Client.DeviceClaims.Interfaces;
 using Shared.Client.Logic.Components.Controller.Contracts;
 using Shared.Debug;
 using Shared.Utility;
-using Shared.Utility.Extension;
 
 namespace Shared.Client.DeviceClaims.Implementations;
 
@@ -21,6 +21,7 @@ public class DeviceScriptHandler : IDeviceScriptHandler
     private readonly Dictionary<string, ScriptExtensionHandler> _extensionHandlers;
 
     private readonly List<FileStream> _lockedFiles = new();
+    private readonly ConcurrentDictionary<string, string> _expectedChecksums = new();
 
     public DeviceScriptHandler(ISettingsManager settingsManager,
         List<ScriptExtensionHandler> extensionHandlers = null)
@@ -61,6 +62,7 @@ public class DeviceScriptHandler : IDeviceScriptHandler
                 fs.Close();
             }
 
+            _expectedChecksums[scriptChecksum.Name] = scriptChecksum.ChecksumSha256;
             results.Add(scriptChecksum.Name, newFilePath);
         }
 
@@ -89,6 +91,12 @@ public class DeviceScriptHandler : IDeviceScriptHandler
                         if (!TryGetScriptPath(item.Filename, out var scriptPath))
                         {
                             Log.Warn($"Device script '{item.Name}' has an invalid file name '{item.Filename}'. Skipping it.");
+                            continue;
+                        }
+                        if (!_expectedChecksums.TryGetValue(item.Name, out var checksum) || !MatchesChecksum(item.File, checksum))
+                        {
+                            Log.Warn($"Device script '{item.Name}' does not match its checksum. Skipping it.");
+                            File.Delete(scriptPath);
                             continue;
                         }
                         Log.Info($"Saving device script '{item.Name}' to '{scriptPath}'.");
@@ -129,6 +137,15 @@ public class DeviceScriptHandler : IDeviceScriptHandler
 
     protected virtual void SetFilePermissions(string filePath)
     {
+        if (!System.OperatingSystem.IsWindows())
+        {
+            File.SetUnixFileMode(filePath, File.GetUnixFileMode(filePath) | UnixFileMode.UserExecute);
+        }
+    }
+
+    private static bool MatchesChecksum(byte[] content, string checksum)
+    {
+        return string.Equals(Convert.ToHexString(SHA256.HashData(content ?? [])), checksum, StringComparison.OrdinalIgnoreCase);
     }
 
     private bool TryGetScriptPath(string filename, out string scriptPath)

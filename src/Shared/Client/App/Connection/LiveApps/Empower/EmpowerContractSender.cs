@@ -8,7 +8,7 @@ using StreamJsonRpc;
 using Microsoft.VisualStudio.Threading;
 namespace Shared.Client.App.Connection.LiveApps.Empower;
 
-public class EmpowerContractSender(JsonRpc jsonRpc) {
+public class EmpowerContractSender(StreamJsonRpc.JsonRpc jsonRpc) {
     public void SendSetModel(SetModelContract contract) {
         SendContract("setModel", contract);
     }

@@ -14,12 +14,12 @@ public class EmpowerLiveApp : IDisposable {
     private readonly EmpowerIncomingContractLogic _incomingContractLogic;
     private readonly EmpowerOutgoingContractLogic _outgoingContractLogic;
 
-    private readonly JsonRpc _jsonRpc;
+    private readonly StreamJsonRpc.JsonRpc _jsonRpc;
 
     public bool IsMainConnection { get; }
     private object JsonRpcService { get; }
 
-    public event Action OnDisconnect;
+    public event System.Action OnDisconnect;
 
     public EmpowerLiveApp(ITextMessageCommunication communication, StatusProvider statusProvider, bool isMainConnection, bool isWeb) {
         Guid id = Guid.NewGuid();

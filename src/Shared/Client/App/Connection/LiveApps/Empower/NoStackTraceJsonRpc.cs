@@ -5,7 +5,7 @@ using StreamJsonRpc.Protocol;
 namespace Shared.Client.App.Connection.LiveApps.Empower;
 
 public class NoStackTraceJsonRpc(IJsonRpcMessageHandler messageHandler, object target)
-    : JsonRpc(messageHandler, target) {
+    : StreamJsonRpc.JsonRpc(messageHandler, target) {
     protected override JsonRpcError.ErrorDetail CreateErrorDetails(JsonRpcRequest request, Exception exception) {
         var errorDetail = base.CreateErrorDetails(request, exception);
         errorDetail.Data = null;

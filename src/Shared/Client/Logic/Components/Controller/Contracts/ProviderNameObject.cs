@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using System.Text.Json.Serialization;
 
 namespace Shared.Client.Logic.Components.Controller.Contracts
@@ -12,5 +13,11 @@ namespace Shared.Client.Logic.Components.Controller.Contracts
 
         [JsonPropertyName("type")]
         public string Type { get; set; }
+
+        [JsonPropertyName("redirectUrl")]
+        public string RedirectUrl { get; set; }
+
+        [JsonPropertyName("certificatePriorities")]
+        public List<CertificatePrioritiesContract> CertificatePriorities { get; set; }
     }
 }

@@ -8,7 +8,6 @@ using System.Threading.Tasks;
 using Microsoft.VisualStudio.Threading;
 using Shared.Client.Logic.Components.AutoUpdate.Types;
 using Shared.Debug;
-using Shared.Exceptions.Updater;
 using Shared.Utility.Version;
 
 namespace Shared.Client.Logic.Components.AutoUpdate

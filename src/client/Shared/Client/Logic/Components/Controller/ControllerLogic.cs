@@ -1,6 +1,5 @@
 using Shared.Base.Types;
 using Shared.Client.Logic.Components.Controller.Contracts.Error;
-using Shared.Client.Logic.Components.Controller.Contracts;
 using Shared.Client.Logic.Components.Controller.Types;
 using Shared.Client.Logic.Components.Ui;
 using Shared.Client.Logic.Components.Ui.ProviderActions;
@@ -64,7 +63,7 @@ namespace Shared.Client.Logic.Components.Controller
             _tokenProvider = tokenProvider;
             _tokenProvider.ClaimsTokenValidity = TokenValidity.Valid;
             _tokenProvider.EntitlementTokensValidity = TokenValidity.Valid;
-            _controllerRetryTimer = new RetryTimerIncreasing(minimumTimeout: 1, maximumTimeout: 60,
+            _controllerRetryTimer = new RetryTimerIncreasing(timeout: 1, threshold: 60,
                 RetryTimer.Behavior.Inactive);
             _updateDeviceClaimsRetryTimer = new RetryTimer(timeout: updateDeviceClaimsFrequencySeconds,
                 RetryTimer.Behavior.Inactive);

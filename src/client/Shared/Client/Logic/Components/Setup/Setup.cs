@@ -1,9 +1,12 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using Shared.Client.App.Connection.LiveApps.Empower.Outgoing.Contracts;
 using Shared.Client.App.Interfaces;
+using Shared.Client.Logic.Components.Controller.Contracts;
 using Shared.Client.Logic.Components.Profiles;
 using Shared.Client.Logic.IdentityProviders;
+using Shared.Client.Logic.IdentityProviders.Interfaces;
 using Shared.Debug;
 using Shared.Extensions;
 using Shared.Utility.Json;
@@ -26,6 +29,8 @@ public class Setup
     public string? ErrorMessage { get; set; }
 
     public bool AreScriptsDisabled => _settingsManager.AreScriptsDisabled;
+
+    public bool UserApproval => _settingsManager.HasUserApproval;
 
     public Setup(ISettingsManager settingsManager, ISecureStorage secureStorage)
     {
@@ -61,6 +66,25 @@ public class Setup
         Log.Info($"Stored {profile.ToLogString()}.");
     }
 
+    public void SynchronizeProfile(Profile profile)
+    {
+        Profiles.RemoveAll(existing => existing.ExtractedId == profile.ExtractedId);
+        Profiles.Add(profile);
+    }
+
+    public void ReloadProfilesForWeb()
+    {
+        Loading = true;
+        SelectedProfile = null;
+        Profiles = FetchAllProfiles();
+    }
+
+    public void AcceptUserApproval()
+    {
+        _settingsManager.HasUserApproval = true;
+        Log.Info("User approval accepted.");
+    }
+
     public void SetProfile(string profileId)
     {
         SetProfile(Profiles.Find(profile => profile.ExtractedId == profileId));
@@ -90,6 +114,42 @@ public class Setup
 
         SelectedProfile.UpdateIdentityProvider(provider);
         _secureStorage.StoreProfile(SelectedProfile.ExtractedId, SelectedProfile.ToJson());
+    }
+
+    public void ClearRememberMe()
+    {
+        if (SelectedProfile?.IdentityProvider is IRememberMe { RememberMe: true } rememberMe)
+        {
+            rememberMe.RememberMe = false;
+            UpdateIdentityProvider(SelectedProfile.IdentityProvider);
+        }
+    }
+
+    public void StoreProfileConfiguration(ConfiguringCollectiveIdentifier configuringCollectiveIdentifier, List<ProfileContract> profiles)
+    {
+        _secureStorage.StoreProfileConfiguration(configuringCollectiveIdentifier.ToJson(), profiles.ToJson());
+    }
+
+    public List<(ConfiguringCollectiveIdentifier, List<ProfileContract>)> GetAndDeleteProfileConfigurations()
+    {
+        return _secureStorage.GetAndDeleteProfileConfigurations()
+            .Select(configuration => (configuration.configuringCollectiveIdentifier.ToObject<ConfiguringCollectiveIdentifier>()!,
+                configuration.data.ToObject<List<ProfileContract>>() ?? new List<ProfileContract>()))
+            .ToList();
+    }
+
+    public void DeleteProfileConfigurations() => GetAndDeleteProfileConfigurations();
+
+    public void RemoveConfiguringCollectiveForCaFingerprint(string caFingerprint)
+    {
+        foreach (var profile in FetchAllProfiles().Where(profile => string.Equals(profile.ConfiguringCollective, caFingerprint, StringComparison.InvariantCultureIgnoreCase)))
+        {
+            profile.ConfiguringCollective = null;
+            _secureStorage.StoreProfile(profile.ExtractedId, profile.ToJson());
+        }
+
+        Profiles.Where(profile => string.Equals(profile.ConfiguringCollective, caFingerprint, StringComparison.InvariantCultureIgnoreCase)).ToList()
+            .ForEach(profile => profile.ConfiguringCollective = null);
     }
 
     public void MigrateProfilesCaFingerprints(string currentCaFingerprint, string newCaFingerprint)

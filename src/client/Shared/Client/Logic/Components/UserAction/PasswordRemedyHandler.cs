@@ -1,4 +1,3 @@
-using Shared.Client.Logic.ApiManager;
 using Shared.Client.Logic.Components.ControlChannel.Types;
 using Shared.Client.Logic.Components.Ui.ProviderActions;
 using Shared.Client.Logic.Components.Ui.Types;

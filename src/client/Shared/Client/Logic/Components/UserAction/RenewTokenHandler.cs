@@ -1,6 +1,5 @@
 using System;
 using System.Security;
-using Shared.Client.Logic.ApiManager;
 using Shared.Client.Logic.Components.Controller.Types;
 using Shared.Client.Logic.Components.Ui.ProviderActions;
 using Shared.Client.Logic.Components.Ui.Types;
@@ -83,7 +82,7 @@ public class RenewTokenHandler : UserActionLifeCycleHandler
         _providerHandler!.RenewToken(delegate
         {
             _providerHandler?.CleanUp();
-            Logic.RequestNewInput(_renewUserAction!, markForDeactivation: true);
+            Logic.RequestNewInput(_renewUserAction!, processing: true);
             _done.Invoke();
         });
 

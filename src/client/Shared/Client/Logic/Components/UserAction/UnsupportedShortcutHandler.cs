@@ -1,4 +1,3 @@
-using Shared.Client.Logic.Components.EvsaTixService;
 using Shared.Client.Logic.Components.ControlChannel.Types;
 using Shared.Client.Logic.Components.Controller.Types;
 using Shared.Client.Logic.Components.Ui.ProviderActions;

@@ -1,8 +1,6 @@
 using System;
 using System.Threading.Tasks;
-using Shared.Client.Logic.Components.Gateway.Contracts;
 using Shared.Client.Logic.Components.Gateway.Types;
-using Shared.Client.Logic.Components.Sites.Contracts;
 using Shared.Client.Logic.Components.Sites.Types;
 using Shared.Client.Logic.Components.VpnDriver.Contracts;
 using Shared.Client.Logic.Components.VpnDriver.Interfaces;
@@ -16,7 +14,7 @@ using CommunicationStatus = Shared.Client.Logic.Components.VpnDriver.VpnDriverCo
 namespace Shared.Client.Logic.Components.VpnDriver
 {
     using Options = System.Text.Json.JsonSerializerOptions;
-    using Serializer = Json.Serializer;
+    using Serializer = Utility.Json.Serializer;
     using System.Collections.Generic;
     using System.IO;
     using Base.Exceptions;

@@ -12,7 +12,7 @@ using System.Threading.Tasks;
 
 namespace Shared.Client.Logic.Components.VpnDriver
 {
-    using Serializer = Json.Serializer;
+    using Serializer = Utility.Json.Serializer;
 
     public class VpnDriverControlChannel : ITextMessageCommunication, IDisposable
     {

@@ -249,7 +249,7 @@ namespace Shared.Client.App.Connection.LiveApps.Empower
             Log.Info("Quit request received from UI.");
             OnlyAllowMainConnection();
             NotAllowedOnWeb();
-            _incomingContractLogic.Logout(closeUi: true);
+            _incomingContractLogic.Logout(shutdown: true);
         }
 
         public object respondMotd(string id)

@@ -1,7 +1,4 @@
-using Shared.Client.Logic.Components.EvsaTixService.Types;
 using Shared.Client.Logic.Components.Controller.Types;
-using Shared.Client.Logic.Components.Routes;
-using Shared.Client.Logic.Components.Routes.Types;
 using Shared.Client.Logic.Components.Ui.ProviderActions;
 using Shared.Client.Logic.Components.Ui.Types;
 using Shared.Client.Logic.Components.UserAction.Interfaces;
@@ -9,7 +6,6 @@ using Shared.Client.Logic.Components.UserAction.Types;
 using Shared.Client.Logic.IdentityProviders;
 using Shared.Client.Logic.IdentityProviders.Handler;
 using Shared.Client.Tokens;
-using Shared.Remedy;
 using Shared.Debug;
 using Shared.Client.Resources;
 using Shared.Client.Logic.Exceptions;

@@ -99,8 +99,7 @@ public class ConnectOidcLoginHandler : ConnectLoginHandler<ExternalLoginAction>
         {
             if (!_provider.HasTokens)
             {
-                var providerDetails = FetchProviderDetails();
-                _provider.UpdateDetails(providerDetails);
+                FetchProviderDetails();
             }
         }
         catch (IOErrorMessageException e)

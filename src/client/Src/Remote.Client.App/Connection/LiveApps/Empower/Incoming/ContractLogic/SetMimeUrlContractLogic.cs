@@ -17,7 +17,7 @@ public class SetMimeUrlContractLogic : EmpowerContractLogic<UrlContract>
     {
         try
         {
-            var profile = statusProvider.SetupLogic.CreateNewProfileAsync(contract.Url, contract.AutoLogin).GetAwaiter().GetResult();
+            var profile = statusProvider.SetupLogic.CreateNewProfileAsync(contract.Url, contract.AutoLogin).GetResult();
 
             return EmpowerJsonRpcResult.CreateResult(profile.CreateOutgoingContract());
         }

@@ -145,7 +145,7 @@ public class EmpowerOutgoingContractLogic : IDisposable
             PinCaching = model.AppSettings.PinCaching,
             ClientType = model.AppSettings.ClientType.ToString(),
             IsMultiUser = model.AppSettings.IsMultiUser,
-            Profiles = model.AppSettings.Setup.ProfileContracts.Select(profile => new ProfileMetaDataContract
+            Profiles = model.ProfileContracts.Select(profile => new ProfileMetaDataContract
             {
                 Id = profile.Id,
                 Name = profile.Name,

@@ -13,6 +13,7 @@ public class ModelData(StatusProvider statusProvider)
     public ControllerDefinedClientSettings ClientSettings => statusProvider.ClientSettings;
     public string HelpUrl => statusProvider.HelpUrl;
     public bool ProfileSelectionOngoing => statusProvider.ProfileSelectionOngoing;
+    public IEnumerable<Outgoing.Contracts.ProfileMetaDataContract> ProfileContracts => statusProvider.ProfileContracts;
 
     public ModelViewType View = ModelViewType.Setup;
     public Outgoing.Contracts.SessionDetailsContract SessionDetails = new();

@@ -1,4 +1,6 @@
-namespace Shared.Client.Logic.Components.Controller.Contracts
+using Shared.Client.Logic.Components.Controller.Contracts;
+
+namespace Shared.Client.Logic.Components.Controller.Types
 {
     public class PostAuthenticationResponse
     {

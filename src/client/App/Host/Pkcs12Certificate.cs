@@ -1,0 +1,53 @@
+using System.Security;
+using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
+using Shared.Client.Tokens;
+
+namespace Shared.Client.App;
+
+public class Pkcs12Certificate : ISignableSecureCertificate
+{
+    private readonly byte[] _pkcs12;
+    private readonly string _password;
+
+    private Pkcs12Certificate(byte[] pkcs12, string password)
+    {
+        _pkcs12 = pkcs12;
+        _password = password;
+    }
+
+    public static SecureCertificate Create(byte[] pkcs12, string password = null)
+    {
+        var signer = new Pkcs12Certificate(pkcs12, password);
+        using var certificate = signer.Load();
+        return new SecureCertificate(signer)
+        {
+            Name = certificate.GetNameInfo(X509NameType.SimpleName, false),
+            Id = certificate.Thumbprint,
+            Issuer = certificate.Issuer,
+            ValidFrom = certificate.NotBefore,
+            ValidTo = certificate.NotAfter
+        };
+    }
+
+    public SmartCardProperties GetSmartCardProperties(SecureCertificate certificate) => default;
+
+    public byte[] SignSecureCertificateData(SecureCertificate certificate, byte[] data, out bool requiresPin)
+    {
+        requiresPin = false;
+        using var stored = Load();
+        using var key = stored.GetRSAPrivateKey()!;
+        return key.SignData(data, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
+    }
+
+    public byte[] SignSecureCertificateDataUsingPin(SecureCertificate certificate, byte[] data, SecureString pin) =>
+        SignSecureCertificateData(certificate, data, out _);
+
+    public byte[] FetchSecureCertificateDer(SecureCertificate certificate)
+    {
+        using var stored = Load();
+        return stored.RawData;
+    }
+
+    private X509Certificate2 Load() => X509CertificateLoader.LoadPkcs12(_pkcs12, _password);
+}

@@ -1,0 +1,26 @@
+// Stand-in for the SDP controller: the users, identity providers and sites of controller.json.
+using Shared.Client.Logic.Components.Controller.Contracts;
+
+namespace Stubs.Controller;
+
+public record ControllerData(List<IdentityProviderData> IdentityProviders, List<UserData> Users, List<SiteData> Sites,
+    int TokenLifetimeMinutes, List<DeviceScriptData> DeviceScripts)
+{
+    public List<DeviceScriptData> DeviceScripts { get; init; } = DeviceScripts ?? new List<DeviceScriptData>();
+}
+
+public record IdentityProviderData(Guid Id, string Name, string Type)
+{
+    public ProviderNameObject ToContract() => new() { Id = Id, Name = Name, Type = Type };
+}
+
+public record UserData(string Username, string Password, string Provider, List<string> Sites, string Otp, string OtpSecret);
+
+public record GatewayData(string Name, string Host);
+
+public record SiteData(Guid Id, string Name, string ShortName, List<GatewayData> Gateways, List<string> Routes, string Ipv4);
+
+public record DeviceScriptData(string Name, string Filename, string Content)
+{
+    public byte[] Bytes() => System.Text.Encoding.UTF8.GetBytes(Content);
+}
