@@ -139,15 +139,8 @@ public class Gateway
             }
         }
 
-        DateTimeOffset? expires = null;
-        if (Member(payload, "exp") is { ValueKind: JsonValueKind.Number } exp)
-        {
-            expires = DateTimeOffset.FromUnixTimeSeconds(exp.GetInt64());
-        }
-        else if (Member(payload, "expires") is { ValueKind: JsonValueKind.String } text && DateTimeOffset.TryParse(text.GetString(), out var parsed))
-        {
-            expires = parsed;
-        }
+        DateTimeOffset? expires = Member(payload, "exp") is { ValueKind: JsonValueKind.String } text &&
+                                  DateTimeOffset.TryParse(text.GetString(), out var parsed) ? parsed : null;
 
         if (expires == null) throw new TokenException(invalid, "Token has no expiry");
         if (expires < DateTimeOffset.UtcNow) throw new TokenException(expired, $"Token expired at {expires:O}");

@@ -72,17 +72,31 @@ public class CommunicationTextLineStream : System.IO.Stream, IDisposableObservab
 
 
   public override void Write(byte[] buffer, int offset, int count) {
-    var message = Encoding.UTF8.GetString(buffer, offset, count);
+    var message = TakeLine(buffer, offset, count);
+    if (message == null) return;
 
     Log.Trace($"{_debugName} writing '{message}'");
     _textCommunication.SendMessage(message);
   }
 
   public override async Task WriteAsync(byte[] buffer, int offset, int count, CancellationToken cancellationToken) {
-    var message = Encoding.UTF8.GetString(buffer, offset, count);
+    var message = TakeLine(buffer, offset, count);
+    if (message == null) return;
 
     Log.Trace($"{_debugName} writing '{message}'");
     await _textCommunication.SendMessageAsync(message);
+  }
+
+  private readonly System.IO.MemoryStream _writeBuffer = new();
+
+  private string TakeLine(byte[] buffer, int offset, int count) {
+    lock (_writeBuffer) {
+      _writeBuffer.Write(buffer, offset, count);
+      if (count == 0 || buffer[offset + count - 1] != '\n') return null;
+      var line = Encoding.UTF8.GetString(_writeBuffer.GetBuffer(), 0, (int)_writeBuffer.Length);
+      _writeBuffer.SetLength(0);
+      return line;
+    }
   }
 
   public override long Length => throw ThrowDisposedOr(new NotSupportedException());
