@@ -6,10 +6,11 @@ public sealed class StandIn : IDisposable
 {
     private readonly Process _process;
 
-    public StandIn(string program, string arguments, string readyText)
+    public StandIn(string program, string arguments, string readyText, Action<string> prepare = null)
     {
         Port = TestPorts.Free();
         DataFolder = Directory.CreateTempSubdirectory("sdp-standin-").FullName;
+        prepare?.Invoke(DataFolder);
         var ready = new TaskCompletionSource<string>();
         _process = Process.Start(new ProcessStartInfo("dotnet",
             $"{Path.Combine(AppContext.BaseDirectory, program)} --port {Port} --data {DataFolder} {arguments}")
@@ -47,4 +48,26 @@ public sealed class ControllerStandIn : IDisposable
     public string ProfileLink => Process.ReadyLine[(Process.ReadyLine.IndexOf("sdp://", StringComparison.Ordinal))..];
 
     public void Dispose() => Process.Dispose();
+}
+
+public sealed class StandIns : IDisposable
+{
+    public ControllerStandIn Controller { get; } = new();
+
+    public StandIn Vpnd { get; } = new("Vpnd.dll", "", "stand-in listening");
+
+    public StandIn StartClient(string mode, out int port)
+    {
+        var clientPort = TestPorts.Free();
+        port = clientPort;
+        return new StandIn("SdpClient.dll", mode, "Started listening", dataFolder => File.WriteAllText(
+            Path.Combine(dataFolder, "settings.json"),
+            $"{{\"VpndPort\": {Vpnd.Port}, \"ServicePort\": {clientPort}, \"UiPort\": {clientPort}}}"));
+    }
+
+    public void Dispose()
+    {
+        Controller.Dispose();
+        Vpnd.Dispose();
+    }
 }
