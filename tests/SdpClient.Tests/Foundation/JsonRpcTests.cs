@@ -11,6 +11,9 @@ public class JsonRpcTests
     {
         [JsonRpcMethod("add-numbers")]
         public int Add(int a, int b) => a + b;
+
+        [JsonRpcMethod("echo")]
+        public string Echo(string text) => text;
     }
 
     [Fact]
@@ -29,5 +32,28 @@ public class JsonRpcTests
         using var rpc = JsonRpcFactory.CreateJsonRpc(new TextLineStreamToMessageCommunication(TestPorts.Connect(port, "rpc-client2")), "client", new object());
         rpc.StartListening();
         Assert.Equal(42, rpc.InvokeAsync<int>("add-numbers", 40, 2).Result);
+    }
+
+    [Fact]
+    public void EachMessageTravelsInItsOwnWebsocketFrame()
+    {
+        var port = TestPorts.Free();
+        using var listener = new TcpSocketListener(port, "rpc-ws-test");
+        listener.OnConnectionOpen += communication =>
+        {
+            var server = new Shared.Websocket.Server.WebsocketServerConnection(communication, "rpc");
+            server.Start();
+            JsonRpcFactory.CreateJsonRpc(server, "server", new Calculator()).StartListening();
+        };
+        listener.Start();
+
+        using var client = new Shared.Websocket.WebsocketClientConnection(TestPorts.Connect(port, "rpc-ws-client"), "rpc");
+        client.ConnectWebsocket(new Uri($"ws://127.0.0.1:{port}/"));
+        var text = new string('x', 10000);
+        client.SendMessage($"{{\"jsonrpc\":\"2.0\",\"id\":1,\"method\":\"echo\",\"params\":[\"{text}\"]}}");
+        client.SendMessage("{\"jsonrpc\":\"2.0\",\"id\":2,\"method\":\"add-numbers\",\"params\":[1,2]}");
+
+        Assert.Equal(text, System.Text.Json.JsonDocument.Parse(client.ReadMessage()!).RootElement.GetProperty("result").GetString());
+        Assert.Equal(3, System.Text.Json.JsonDocument.Parse(client.ReadMessage()!).RootElement.GetProperty("result").GetInt32());
     }
 }

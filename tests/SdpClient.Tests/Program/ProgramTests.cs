@@ -49,6 +49,7 @@ public class ProgramTests : IClassFixture<StandIns>
         Assert.Equal("Connected", status.GetProperty("status").GetString());
         Assert.Equal(new[] { "Site A", "Site B" },
             status.GetProperty("siteDetails").EnumerateArray().Select(site => site.GetProperty("name").GetString()).OrderBy(name => name));
+        Assert.True(Call(connection, "remove-config", "{}").GetProperty("result").GetProperty("success").GetBoolean());
     }
 
     [Fact]

@@ -72,30 +72,29 @@ public class CommunicationTextLineStream : System.IO.Stream, IDisposableObservab
 
 
   public override void Write(byte[] buffer, int offset, int count) {
-    var message = TakeLine(buffer, offset, count);
-    if (message == null) return;
-
-    Log.Trace($"{_debugName} writing '{message}'");
-    _textCommunication.SendMessage(message);
+    foreach (var message in TakeLines(buffer, offset, count)) {
+      Log.Trace($"{_debugName} writing '{message}'");
+      _textCommunication.SendMessage(message);
+    }
   }
 
   public override async Task WriteAsync(byte[] buffer, int offset, int count, CancellationToken cancellationToken) {
-    var message = TakeLine(buffer, offset, count);
-    if (message == null) return;
-
-    Log.Trace($"{_debugName} writing '{message}'");
-    await _textCommunication.SendMessageAsync(message);
+    foreach (var message in TakeLines(buffer, offset, count)) {
+      Log.Trace($"{_debugName} writing '{message}'");
+      await _textCommunication.SendMessageAsync(message);
+    }
   }
 
   private readonly System.IO.MemoryStream _writeBuffer = new();
 
-  private string TakeLine(byte[] buffer, int offset, int count) {
+  private List<string> TakeLines(byte[] buffer, int offset, int count) {
     lock (_writeBuffer) {
       _writeBuffer.Write(buffer, offset, count);
-      if (count == 0 || buffer[offset + count - 1] != '\n') return null;
-      var line = Encoding.UTF8.GetString(_writeBuffer.GetBuffer(), 0, (int)_writeBuffer.Length);
+      var data = _writeBuffer.ToArray();
+      var end = Array.LastIndexOf(data, (byte)'\n') + 1;
       _writeBuffer.SetLength(0);
-      return line;
+      _writeBuffer.Write(data, end, data.Length - end);
+      return Encoding.UTF8.GetString(data, 0, end).Split('\n', StringSplitOptions.RemoveEmptyEntries).Select(line => line + '\n').ToList();
     }
   }
 

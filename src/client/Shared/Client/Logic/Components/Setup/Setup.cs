@@ -99,7 +99,7 @@ public class Setup
     public void RemoveProfile(Profile profile)
     {
         _secureStorage.RemoveProfile(profile.ExtractedId);
-        Profiles.Remove(profile);
+        Profiles = Profiles.Where(existing => !existing.Equals(profile)).ToList();
         if (profile.Equals(SelectedProfile))
         {
             SetProfile(Profiles.FirstOrDefault());
