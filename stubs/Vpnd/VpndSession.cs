@@ -196,7 +196,9 @@ public class VpndSession
                 return;
             }
 
-            var site = words.Length > 1 ? Find(words[1]) : null;
+            var siteEnd = Enumerable.Range(2, Math.Max(words.Length - 1, 0)).Reverse()
+                .FirstOrDefault(end => Find(string.Join(' ', words[1..end])) != null);
+            var site = siteEnd > 0 ? Find(string.Join(' ', words[1..siteEnd])) : null;
             if (site == null)
             {
                 Log.Warn($"unknown command or site: '{line}'");
@@ -211,7 +213,7 @@ public class VpndSession
             }
 
             var before = site.State;
-            var message = site.Command(words[0], words[2..], ref _nextId);
+            var message = site.Command(words[0], words[siteEnd..], ref _nextId);
             if (message == null)
             {
                 Log.Warn($"bad command: '{line}' (see README.md)");

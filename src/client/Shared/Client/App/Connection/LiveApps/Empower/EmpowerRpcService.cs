@@ -436,7 +436,7 @@ namespace Shared.Client.App.Connection.LiveApps.Empower
                 return;
             
             Log.Warn($"Web Client attempted an API that is not allowed.");
-            throw new RemoteInvocationException("Not allowed", -10, null);
+            throw new LocalRpcException("Not allowed") { ErrorCode = -10 };
         }
         
         private void OnlyAllowMainConnection()
@@ -444,7 +444,7 @@ namespace Shared.Client.App.Connection.LiveApps.Empower
             if (!_isMainConnection && !_isWeb)
             {
                 Log.Warn("API requires main connection");
-                throw new RemoteInvocationException("API can only be called from main connection", -10, null);
+                throw new LocalRpcException("API can only be called from main connection") { ErrorCode = -10 };
             }
         }
     }

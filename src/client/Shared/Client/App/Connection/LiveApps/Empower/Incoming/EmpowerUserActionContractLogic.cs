@@ -36,7 +36,10 @@ public abstract class EmpowerUserActionContractLogic<TContract, TActionType> : E
         jsonRpcResult = EmpowerJsonRpcReturnCodes.GeneralSuccess;
         validatedAction = default;
         
-        EmpowerDefaultUserActionContractLogic.ValidateUserActionBase(id, statusProvider, out var action, out jsonRpcResult);
+        if (!EmpowerDefaultUserActionContractLogic.ValidateUserActionBase(id, statusProvider, out var action, out jsonRpcResult))
+        {
+            return false;
+        }
 
         if (action is not TActionType typedAction)
         {
