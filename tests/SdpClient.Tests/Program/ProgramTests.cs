@@ -75,22 +75,93 @@ public class ProgramTests : IClassFixture<StandIns>
         public void SetModel(JsonElement model) => Models.Add(model);
     }
 
+    private sealed class UiConnection : IDisposable
+    {
+        private readonly WebsocketClientConnection _websocket;
+        private readonly JsonRpc _rpc;
+        private readonly Ui _ui = new();
+
+        public UiConnection(int port)
+        {
+            _websocket = new WebsocketClientConnection(TestPorts.Connect(port, "ui-test"), "ui");
+            _websocket.ConnectWebsocket(new Uri($"ws://127.0.0.1:{port}/"));
+            _rpc = JsonRpcFactory.CreateJsonRpc(_websocket, "ui", _ui);
+            _rpc.StartListening();
+        }
+
+        public JsonElement Call(string method, object parameters = null) =>
+            _rpc.InvokeWithParameterObjectAsync<JsonElement>(method, parameters ?? new { }).WaitAsync(TimeSpan.FromSeconds(60)).GetAwaiter().GetResult();
+
+        public int ErrorCode(string method, object parameters) =>
+            Assert.Throws<RemoteInvocationException>(() => Call(method, parameters)).ErrorCode;
+
+        public JsonElement Next(Func<JsonElement, bool> wanted)
+        {
+            var deadline = DateTime.UtcNow.AddSeconds(60);
+            while (DateTime.UtcNow < deadline)
+            {
+                if (_ui.Models.TryTake(out var model, TimeSpan.FromSeconds(1)) && wanted(model)) return model;
+            }
+            throw new TimeoutException("no such setModel");
+        }
+
+        public JsonElement NextView(string view) => Next(model => model.GetProperty("view").GetString() == view);
+
+        public void Dispose()
+        {
+            _rpc.Dispose();
+            _websocket.Dispose();
+        }
+    }
+
+    private static IEnumerable<JsonElement> ReasonActions(JsonElement model) =>
+        model.GetProperty("viewData").TryGetProperty("userActions", out var actions)
+            ? actions.EnumerateArray().Where(action => action.GetProperty("type").GetString() == "reason")
+            : [];
+
     [Fact]
-    public void UiDrivenClientReachesTheConnectedView()
+    public void UiDrivenClientConnectsAnswersARemedyKeepsASettingAndLogsOut()
     {
         using var client = _standIns.StartClient("", out var port);
-        using var websocket = new WebsocketClientConnection(TestPorts.Connect(port, "ui-test"), "ui");
-        websocket.ConnectWebsocket(new Uri($"ws://127.0.0.1:{port}/"));
-        var ui = new Ui();
-        using var rpc = JsonRpcFactory.CreateJsonRpc(websocket, "ui", ui);
-        rpc.StartListening();
+        using var ui = new UiConnection(port);
 
-        rpc.InvokeWithParameterObjectAsync("ready", new { autoLogin = false }).Wait();
-        rpc.InvokeWithParameterObjectAsync<object>("setMimeUrl", new { url = _standIns.Controller.ProfileLink, autoLogin = false }).Wait();
-        WaitFor(() => ui.Models.Take(), model => model.GetProperty("view").GetString() == "login");
-        rpc.InvokeWithParameterObjectAsync<object>("loginCredentials", new { username = "alice", password = "alice-password" }).Wait();
+        ui.Call("ready", new { autoLogin = false });
+        ui.Call("setMimeUrl", new { url = _standIns.Controller.ProfileLink, autoLogin = false });
+        ui.NextView("login");
+        ui.Call("loginCredentials", new { username = "alice", password = "alice-password" });
+        var connected = ui.NextView("connected");
+        Assert.Equal(new[] { "Site A", "Site B" }, connected.GetProperty("viewData").GetProperty("sites").EnumerateArray()
+            .Where(site => site.GetProperty("connected").GetBoolean()).Select(site => site.GetProperty("name").GetString()).Order());
+        Assert.Equal(new[] { "Site A", "Site B" }, ui.Call("getEntitlements").EnumerateArray()
+            .Select(entitlement => entitlement.GetProperty("site").GetString()).Order());
 
-        var connected = WaitFor(() => ui.Models.Take(), model => model.GetProperty("view").GetString() == "connected");
-        Assert.Equal("connected", connected.GetProperty("view").GetString());
+        _standIns.Vpnd.Send("reason Site A because Why do you need Site A?");
+        var reason = ReasonActions(ui.Next(model => ReasonActions(model).Any())).Single();
+        Assert.Equal("Why do you need Site A?", reason.GetProperty("message").GetString());
+        Assert.True(ui.Call("respondReason", new { id = reason.GetProperty("id").GetString(), reason = "maintenance" }).GetBoolean());
+        ui.Next(model => ReasonActions(model).Any(action => action.GetProperty("success").GetBoolean()));
+
+        ui.Call("setKeepCredentials", new { enabled = true });
+        using (var settings = JsonDocument.Parse(File.ReadAllText(Path.Combine(client.DataFolder, "settings.json"))))
+        {
+            Assert.True(settings.RootElement.GetProperty("KeepCredentials").GetBoolean());
+        }
+
+        ui.Call("logout");
+        ui.NextView("login");
+    }
+
+    [Fact]
+    public void UiCallsAreRefusedOffTheMainConnectionWithoutAPendingLoginAndForAnUnknownAction()
+    {
+        using var client = _standIns.StartClient("", out var port);
+        using var main = new UiConnection(port);
+        main.Call("ready", new { autoLogin = false });
+        using var second = new UiConnection(port);
+
+        var credentials = new { username = "alice", password = "alice-password" };
+        Assert.Equal(-10, second.ErrorCode("loginCredentials", credentials));
+        Assert.Equal(-2, main.ErrorCode("loginCredentials", credentials));
+        Assert.Equal(-3, main.ErrorCode("respondReason", new { id = "no-such-action", reason = "maintenance" }));
     }
 }
