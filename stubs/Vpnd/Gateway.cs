@@ -104,7 +104,8 @@ public class Gateway
         ClaimsTokenId = claimsId;
         EntitlementTokenId = entitlementId;
         State = "up";
-        Log.Info($"[{SiteName}] {(update ? "tokens updated" : "logged in")}: claims '{claimsId}', entitlement '{entitlementId}', version {Member(p, "version")?.ToString() ?? "-"}");
+        Log.Info($"[{SiteName}] {(update ? "tokens updated" : "logged in")}: claims '{claimsId}', entitlement '{entitlementId}', version {Member(p, "version")?.ToString() ?? "-"}" +
+                 (string.IsNullOrEmpty(untrusted) ? "" : $", device claims {Encoding.UTF8.GetString(Convert.FromBase64String(untrusted))}"));
         return true;
     }
 
@@ -226,7 +227,12 @@ public class Gateway
                 p = new JsonObject { ["reason"] = Rest(0) };
                 break;
             case "app-update" when args.Length >= 3:
-                var app = new JsonObject { ["displayName"] = Rest(2), ["status"] = args[1], ["appData"] = new JsonObject { ["name"] = Rest(2) } };
+                var app = new JsonObject { ["displayName"] = Rest(2), ["status"] = args[1], ["appData"] = new JsonObject { ["name"] = Rest(2), ["url"] = $"https://{args[2].ToLowerInvariant()}.{SiteName.Replace(' ', '-').ToLowerInvariant()}.example/" } };
+                if (args[1].Equals("remedy", StringComparison.OrdinalIgnoreCase))
+                {
+                    var remedy = new JsonObject { ["actionIdentifier"] = Guid.NewGuid().ToString(), ["message"] = $"Why do you need {Rest(2)}?", ["claimSuffix"] = args[0] };
+                    app["remedies"] = new JsonArray(new JsonObject { ["method"] = "Reason", ["active"] = true, ["params"] = remedy });
+                }
                 p = new JsonObject { ["apps"] = new JsonObject { [args[0]] = app } };
                 break;
             case "send-logs" when args.Length >= 1:

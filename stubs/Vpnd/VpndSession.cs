@@ -81,7 +81,7 @@ public class VpndSession
                 _sites.TryGetValue(name, out var old);
                 deployed[name] = old != null && old.GatewayId == gatewayId ? old : new Gateway
                 {
-                    SiteName = name, SiteId = Text(site, "siteId", "id") ?? name, GatewayId = gatewayId,
+                    SiteName = name, SiteId = Text(site, "siteId", "id", "short-name") ?? name, GatewayId = gatewayId,
                     Host = Text(gateway, "address", "host", "hostname")
                 };
             }

@@ -5,6 +5,7 @@ namespace SdpClient.Tests;
 public sealed class StandIn : IDisposable
 {
     private readonly Process _process;
+    private readonly List<string> _output = new();
 
     public StandIn(string program, string arguments, string readyText, Action<string> prepare = null)
     {
@@ -17,7 +18,12 @@ public sealed class StandIn : IDisposable
         {
             RedirectStandardOutput = true, RedirectStandardError = true, RedirectStandardInput = true
         })!;
-        DataReceivedEventHandler onLine = (_, e) => { if (e.Data?.Contains(readyText) == true) ready.TrySetResult(e.Data); };
+        DataReceivedEventHandler onLine = (_, e) =>
+        {
+            if (e.Data == null) return;
+            lock (_output) _output.Add(e.Data);
+            if (e.Data.Contains(readyText)) ready.TrySetResult(e.Data);
+        };
         _process.OutputDataReceived += onLine;
         _process.ErrorDataReceived += onLine;
         _process.BeginOutputReadLine();
@@ -32,7 +38,26 @@ public sealed class StandIn : IDisposable
 
     public string ReadyLine { get; }
 
+    public int OutputMark { get { lock (_output) return _output.Count; } }
+
     public void Send(string line) => _process.StandardInput.WriteLine(line);
+
+    /// <summary>Waits for an output line (after <paramref name="since"/>) that contains all the texts.</summary>
+    public string WaitForOutput(int since, params string[] texts)
+    {
+        var deadline = DateTime.UtcNow.AddSeconds(60);
+        do
+        {
+            lock (_output)
+            {
+                var line = _output.Skip(since).FirstOrDefault(l => texts.All(l.Contains));
+                if (line != null) return line;
+            }
+            Thread.Sleep(200);
+        } while (DateTime.UtcNow < deadline);
+        Assert.Fail($"no output line with '{string.Join("', '", texts)}'");
+        return null;
+    }
 
     public void Dispose()
     {

@@ -3,7 +3,7 @@ using Shared.Client.Logic.Components.Controller.Contracts;
 
 namespace Shared.Client.Tokens
 {
-    public class AuthenticationData
+    public record AuthenticationData
     {
         public ClaimsToken ClaimsToken { get; init; }
         public string? OnBoardingCookie { get; init; }

@@ -10,6 +10,7 @@ public class TokenProvider : ITokenProvider
 {
     private AuthenticationData _authenticationData;
     private AuthorizationData _authorizationData;
+    private ClaimsToken _claimsToken;
 
     public event ClaimsTokenUpdated? OnClaimsTokenUpdated;
 
@@ -29,7 +30,18 @@ public class TokenProvider : ITokenProvider
         }
     }
 
-    public ClaimsToken ClaimsToken { get; set; }
+    public ClaimsToken ClaimsToken
+    {
+        get => _claimsToken;
+        set
+        {
+            _claimsToken = value;
+            if (value != null && _authenticationData != null && value != _authenticationData.ClaimsToken)
+            {
+                AuthenticationData = _authenticationData with { ClaimsToken = value };
+            }
+        }
+    }
 
     public AuthorizationData AuthorizationData
     {
@@ -38,7 +50,7 @@ public class TokenProvider : ITokenProvider
         {
             _authorizationData = value;
             EntitlementTokensValidity = value == null ? TokenValidity.NotValid : TokenValidity.Valid;
-            OnEntitlementTokensUpdated?.Invoke(value);
+            if (value != null) OnEntitlementTokensUpdated?.Invoke(value);
         }
     }
 

@@ -63,6 +63,12 @@ namespace Shared.Client.Logic.Components.Controller
                 _updateDeviceClaimsRetryTimer.RestartTimer(currentTime);
                 _controllerApi.StartScheduledDeviceClaimUpdate();
             }
+
+            if (_tokenProvider.SendLogs is var (_, id, hostname, logsPath))
+            {
+                _tokenProvider.SendLogs = null;
+                _controllerApi.UploadLogs(id, hostname, logsPath);
+            }
         }
 
         private void CheckTokenValidity()

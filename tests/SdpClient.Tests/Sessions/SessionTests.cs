@@ -1,0 +1,47 @@
+using SdpClient.Tests.Program;
+
+namespace SdpClient.Tests.Sessions;
+
+public class SessionTests : IClassFixture<StandIns>
+{
+    private readonly StandIns _standIns;
+
+    public SessionTests(StandIns standIns)
+    {
+        _standIns = standIns;
+    }
+
+    private static string ClaimsId(string gatewayLine) => gatewayLine.Split("claims '")[1].Split('\'')[0];
+
+    [Theory]
+    [InlineData("token-renewal-notification site-a - 30")]
+    [InlineData("token-revocation site-a - 0 revoked by the administrator")]
+    public void GatewayTokenNoticeLeadsToNewTokensTheGatewayAccepts(string notice)
+    {
+        var vpnd = _standIns.Vpnd;
+        var mark = vpnd.OutputMark;
+        using var ui = new UiClient(_standIns);
+        ui.Login(_standIns.Controller.ProfileLink, "alice", "alice-password");
+        var loggedIn = vpnd.WaitForOutput(mark, "[Site A] logged in");
+
+        mark = vpnd.OutputMark;
+        vpnd.Send(notice);
+
+        var updated = vpnd.WaitForOutput(mark, "[Site A] tokens updated");
+        Assert.NotEqual(ClaimsId(loggedIn), ClaimsId(updated));
+    }
+
+    [Fact]
+    public void DroppedGatewayConnectionLogsInAgain()
+    {
+        var vpnd = _standIns.Vpnd;
+        using var ui = new UiClient(_standIns);
+        ui.Login(_standIns.Controller.ProfileLink, "alice", "alice-password");
+        vpnd.WaitForOutput(0, "[Site B] logged in");
+
+        var mark = vpnd.OutputMark;
+        vpnd.Send("drop site-b");
+
+        vpnd.WaitForOutput(mark, "[Site B] logged in");
+    }
+}
