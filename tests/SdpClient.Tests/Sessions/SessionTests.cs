@@ -35,11 +35,12 @@ public class SessionTests : IClassFixture<StandIns>
     public void DroppedGatewayConnectionLogsInAgain()
     {
         var vpnd = _standIns.Vpnd;
+        var mark = vpnd.OutputMark;
         using var ui = new UiClient(_standIns);
         ui.Login(_standIns.Controller.ProfileLink, "alice", "alice-password");
-        vpnd.WaitForOutput(0, "[Site B] logged in");
+        vpnd.WaitForOutput(mark, "[Site B] logged in");
 
-        var mark = vpnd.OutputMark;
+        mark = vpnd.OutputMark;
         vpnd.Send("drop site-b");
 
         vpnd.WaitForOutput(mark, "[Site B] logged in");
