@@ -26,11 +26,7 @@ public sealed class UiClient : IDisposable
     public string DataFolder => _process.DataFolder;
 
     [JsonRpcMethod("setModel", UseSingleObjectParameterDeserialization = true)]
-    public void SetModel(JsonElement model)
-    {
-        _models.Add(model);
-        if (Environment.GetEnvironmentVariable("SDP_TEST_DUMP") is { } dump) File.AppendAllText(dump, model.GetRawText() + "\n");
-    }
+    public void SetModel(JsonElement model) => _models.Add(model);
 
     public JsonElement Call(string method, object parameters) =>
         _rpc.InvokeWithParameterObjectAsync<JsonElement>(method, parameters).Result;
