@@ -4,9 +4,10 @@ using Shared.Client.Logic.Components.Controller.Contracts;
 namespace Stubs.Controller;
 
 public record ControllerData(List<IdentityProviderData> IdentityProviders, List<UserData> Users, List<SiteData> Sites,
-    int TokenLifetimeMinutes, List<DeviceScriptData> DeviceScripts)
+    int TokenLifetimeMinutes, List<DeviceScriptData> DeviceScripts, List<OnDemandClaimContract> OnDemandClaims)
 {
     public List<DeviceScriptData> DeviceScripts { get; init; } = DeviceScripts ?? new List<DeviceScriptData>();
+    public List<OnDemandClaimContract> OnDemandClaims { get; init; } = OnDemandClaims ?? new List<OnDemandClaimContract>();
 }
 
 public record IdentityProviderData(Guid Id, string Name, string Type)

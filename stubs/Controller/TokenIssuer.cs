@@ -49,6 +49,7 @@ public class TokenIssuer
         {
             ClaimsToken = ClaimsToken(user),
             OnBoardingCookie = cookie,
+            OnDemandClaims = _data.OnDemandClaims,
             DeviceScripts = _data.DeviceScripts.Select(script => new DeviceScriptChecksumContract
             {
                 Name = script.Name, Filename = script.Filename, ChecksumSha256 = Convert.ToHexStringLower(SHA256.HashData(script.Bytes()))

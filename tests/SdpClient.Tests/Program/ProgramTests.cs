@@ -124,6 +124,7 @@ public class ProgramTests : IClassFixture<StandIns>
     {
         using var client = _standIns.StartClient("", out var port);
         using var ui = new UiConnection(port);
+        var controllerOutput = _standIns.Controller.Process.OutputMark;
 
         ui.Call("ready", new { autoLogin = false });
         ui.Call("setMimeUrl", new { url = _standIns.Controller.ProfileLink, autoLogin = false });
@@ -134,6 +135,7 @@ public class ProgramTests : IClassFixture<StandIns>
             .Where(site => site.GetProperty("connected").GetBoolean()).Select(site => site.GetProperty("name").GetString()).Order());
         Assert.Equal(new[] { "Site A", "Site B" }, ui.Call("getEntitlements").EnumerateArray()
             .Select(entitlement => entitlement.GetProperty("site").GetString()).Order());
+        _standIns.Controller.Process.WaitForOutput(controllerOutput, "Device claims of alice", "\"compliance\":\"compliant\"");
 
         _standIns.Vpnd.Send("reason Site A because Why do you need Site A?");
         var reason = ReasonActions(ui.Next(model => ReasonActions(model).Any())).Single();

@@ -33,7 +33,7 @@ public class JsonSettingsManager : ISettingsManager
     [JsonPropertyName("TimeoutSettings")]
     public TimeoutSettings TimeoutSettings { get; init; } = new()
     {
-        ConnectionTimeout = 10, LogicTimeout = 100, ConnectingStatusTimeout = 30, RunScriptTimeout = 30
+        ConnectionTimeout = 10, LogicTimeout = 100, ConnectingStatusTimeout = 30, RunScriptTimeout = 30000
     };
 
     [JsonPropertyName("ScriptsPath")] public string? ScriptsPath { get; set; }
