@@ -1,4 +1,5 @@
 // Stand-in for the SDP controller: checks what a user signs in with, and the one-time passwords (TOTP).
+using System.Collections.Concurrent;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using Shared.Client.Logic.Components.Controller.Contracts;
@@ -7,6 +8,8 @@ namespace Stubs.Controller;
 
 public static class Authentication
 {
+    private static readonly ConcurrentDictionary<string, string> RadiusStates = new();
+
     public static UserData Authenticate(ControllerData data, AuthenticationRequestContract request, ControllerCertificates certificates,
         TokenIssuer tokens)
     {
@@ -42,20 +45,27 @@ public static class Authentication
 
     public static OtpSeedContract Seed(UserData user)
     {
+        var state = user.Otp == "radius" ? Convert.ToHexString(RandomNumberGenerator.GetBytes(8)) : null;
+        if (state != null) RadiusStates[state] = user.Username;
         return new OtpSeedContract
         {
             Type = user.Otp,
-            Secret = user.OtpSecret,
-            OtpAuthUrl = $"otpauth://totp/SDP:{user.Username}?secret={user.OtpSecret}",
+            Secret = user.Otp == "secret" ? user.OtpSecret : null,
+            OtpAuthUrl = user.Otp == "secret" ? $"otpauth://totp/SDP:{user.Username}?secret={user.OtpSecret}" : null,
             InputType = "numeric",
-            Timeout = 30
+            Timeout = 30,
+            Message = state == null ? null : $"RADIUS challenge {state}: enter the code of your token.",
+            State = state,
+            Challenge = user.Otp == "fido2" ? Convert.ToBase64String(RandomNumberGenerator.GetBytes(32)) : null,
+            Registration = user.Otp == "fido2"
         };
     }
 
-    public static bool CheckOtp(UserData user, string otp)
+    public static bool CheckOtp(UserData user, string otp, string state)
     {
         if (user.Otp == "push") return otp == "push";
-        if (user.Otp != "secret" || otp == null) return false;
+        if (user.Otp == "radius" && !(state != null && RadiusStates.TryRemove(state, out var owner) && owner == user.Username)) return false;
+        if (user.Otp is not ("secret" or "radius") || otp == null) return false;
 
         var step = DateTimeOffset.UtcNow.ToUnixTimeSeconds() / 30;
         return Enumerable.Range(-1, 3).Any(offset => Totp(user.OtpSecret, step + offset) == otp);

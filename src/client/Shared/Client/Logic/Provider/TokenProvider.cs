@@ -38,7 +38,7 @@ public class TokenProvider : ITokenProvider
         {
             _authorizationData = value;
             EntitlementTokensValidity = value == null ? TokenValidity.NotValid : TokenValidity.Valid;
-            OnEntitlementTokensUpdated?.Invoke(value);
+            if (value != null) OnEntitlementTokensUpdated?.Invoke(value);
         }
     }
 

@@ -1,0 +1,208 @@
+using System.Collections.Concurrent;
+using System.Text.Json;
+using System.Text.Json.Nodes;
+using Shared.Communication.Rpc.Factory;
+using Shared.Websocket;
+using StreamJsonRpc;
+using Shared.Client.Resources;
+using Stubs.Controller;
+
+namespace SdpClient.Tests.Program;
+
+public class LoginTests : IClassFixture<StandIns>
+{
+    private readonly StandIns _standIns;
+
+    public LoginTests(StandIns standIns)
+    {
+        _standIns = standIns;
+    }
+
+    public sealed class UiClient : IDisposable
+    {
+        private readonly StandIn _process;
+        private readonly WebsocketClientConnection _websocket;
+        private readonly BlockingCollection<JsonElement> _models = new();
+        private readonly BlockingCollection<string> _links = new();
+        private readonly JsonRpc _rpc;
+
+        public UiClient(StandIns standIns, string profileLink = null, string identityProvider = null, Action<string> prepare = null)
+        {
+            _process = standIns.StartClient("", out var port);
+            prepare?.Invoke(_process.DataFolder);
+            _websocket = new WebsocketClientConnection(TestPorts.Connect(port, "ui-test"), "ui");
+            _websocket.ConnectWebsocket(new Uri($"ws://127.0.0.1:{port}/"));
+            _rpc = JsonRpcFactory.CreateJsonRpc(_websocket, "ui", this);
+            _rpc.StartListening();
+            Call("ready", new { autoLogin = false });
+            Call("setMimeUrl", new { url = identityProvider == null ? standIns.Controller.ProfileLink : Link(standIns, identityProvider), autoLogin = false });
+        }
+
+        public string DataFolder => _process.DataFolder;
+
+        [JsonRpcMethod("setModel", UseSingleObjectParameterDeserialization = true)]
+        public void SetModel(JsonElement model) => _models.Add(model);
+
+        [JsonRpcMethod("samlLink", UseSingleObjectParameterDeserialization = true)]
+        public void SamlLink(JsonElement link) => _links.Add(link.GetProperty("url").GetString());
+
+        [JsonRpcMethod("webLink", UseSingleObjectParameterDeserialization = true)]
+        public void WebLink(JsonElement link) => _links.Add(link.GetProperty("url").GetString());
+
+        public JsonElement Call(string method, object parameters)
+        {
+            var result = _rpc.InvokeWithParameterObjectAsync<JsonElement>(method, parameters).Result;
+            File.AppendAllText("/tmp/login-probe.txt", $"{method} -> {result}\n");
+            return result;
+        }
+
+        public JsonElement WaitFor(Func<JsonElement, bool> done)
+        {
+            var deadline = DateTime.UtcNow.AddSeconds(60);
+            while (_models.TryTake(out var model, deadline - DateTime.UtcNow))
+            {
+                File.AppendAllText("/tmp/login-probe.txt", model + "\n");
+                if (done(model)) return model;
+            }
+            throw new TimeoutException("The client did not reach the expected model.");
+        }
+
+        public JsonElement WaitForView(string view) => WaitFor(model => model.GetProperty("view").GetString() == view);
+
+        public string NextLink() => _links.TryTake(out var link, TimeSpan.FromSeconds(60)) ? Probe(link) : throw new TimeoutException("No sign-in link.");
+        private static string Probe(string s) { File.AppendAllText("/tmp/login-probe.txt", "LINK " + s + "\n"); return s; }
+
+        public void Dispose()
+        {
+            _rpc.Dispose();
+            _websocket.Dispose();
+            _process.Dispose();
+        }
+
+        private static string Link(StandIns standIns, string identityProvider)
+        {
+            var link = standIns.Controller.ProfileLink;
+            var payload = link[(link.LastIndexOf('/') + 1)..].Replace('-', '+').Replace('_', '/');
+            var json = JsonNode.Parse(Convert.FromBase64String(payload.PadRight(payload.Length + (4 - payload.Length % 4) % 4, '=')))!;
+            return ProfileLink.Create(new Uri(link.Replace("sdp://", "https://")).Authority, json["profileName"]!.GetValue<string>(),
+                json["caFingerprint"]!.GetValue<string>(), identityProvider);
+        }
+    }
+
+    private static IEnumerable<JsonElement> Certificates(JsonElement model) =>
+        model.GetProperty("viewData").TryGetProperty("loginView", out var login) && login.TryGetProperty("certificateLogin", out var certificates)
+            ? certificates.GetProperty("certificates").EnumerateArray()
+            : Enumerable.Empty<JsonElement>();
+
+    [Fact]
+    public void CertificateUserLogsInWithTheCertificateFromTheDataFolder()
+    {
+        using var client = new UiClient(_standIns, identityProvider: "certificate", prepare: dataFolder =>
+        {
+            Directory.CreateDirectory(Path.Combine(dataFolder, "certificates"));
+            File.Copy(Path.Combine(_standIns.Controller.Process.DataFolder, "carol.p12"), Path.Combine(dataFolder, "certificates", "carol.p12"));
+        });
+        var certificate = client.WaitFor(model => Certificates(model).Any()).GetProperty("viewData").GetProperty("loginView")
+            .GetProperty("certificateLogin").GetProperty("certificates")[0];
+        Assert.Equal("carol", certificate.GetProperty("name").GetString());
+        client.Call("loginCertificate", new { thumbprint = certificate.GetProperty("thumbprint").GetString() });
+        client.WaitForView("connected");
+    }
+
+    private static string Code(string secret) => Authentication.Totp(secret, DateTimeOffset.UtcNow.ToUnixTimeSeconds() / 30);
+
+    private static bool Shows(JsonElement model, string text) => model.ToString().Contains(text);
+
+    private static void SignIn(string link, string username, string password)
+    {
+        using var http = new System.Net.Http.HttpClient(new System.Net.Http.HttpClientHandler { AllowAutoRedirect = false, ServerCertificateCustomValidationCallback = (_, _, _, _) => true });
+        var signIn = http.GetAsync($"{link}&username={username}&password={password}").Result;
+        Assert.NotNull(signIn.Headers.Location);
+        Assert.True(http.GetAsync(signIn.Headers.Location).Result.IsSuccessStatusCode);
+    }
+
+    [Theory]
+    [InlineData("saml", "dave")]
+    [InlineData("oidc", "erin")]
+    public void ExternalUserSignsInThroughTheLinkTheClientSends(string identityProvider, string username)
+    {
+        using var client = new UiClient(_standIns, identityProvider: identityProvider);
+        client.WaitForView("login");
+        client.Call("loginSaml", new { });
+        SignIn(client.NextLink(), username, $"{username}-password");
+        client.WaitForView("connected");
+    }
+
+    [Fact]
+    public void OnBoardingWithTheAuthenticatorCodeRefusesAWrongCode()
+    {
+        using var client = new UiClient(_standIns);
+        client.WaitForView("login");
+        client.Call("loginCredentials", new { username = "bob", password = "bob-password" });
+        client.WaitFor(model => Shows(model, "JBSWY3DPEHPK3PXP"));
+        client.Call("loginMfaCode", new { pin = "000000" });
+        client.WaitFor(model => Shows(model, "Wrong one-time password."));
+        client.Call("loginMfaCode", new { pin = Code("JBSWY3DPEHPK3PXP") });
+        client.WaitForView("connected");
+    }
+
+    [Fact]
+    public void OnBoardingWithPushConnectsOnceTheControllerAnswers()
+    {
+        using var client = new UiClient(_standIns);
+        client.WaitForView("login");
+        client.Call("loginCredentials", new { username = "frank", password = "frank-password" });
+        client.WaitForView("connected");
+    }
+
+    [Fact]
+    public void RadiusChallengeIsRenewedAfterAWrongCodeAndAcceptsTheNextOne()
+    {
+        using var client = new UiClient(_standIns);
+        client.WaitForView("login");
+        client.Call("loginCredentials", new { username = "henry", password = "henry-password" });
+        client.WaitFor(model => Shows(model, "RADIUS challenge"));
+        client.Call("loginMfaCode", new { pin = "000000" });
+        client.WaitFor(model => Shows(model, DisplayMessages.RadiusReEnter));
+        client.Call("loginMfaCode", new { pin = Code("KRUGKIDROVUWG2ZAMJZG653O") });
+        client.WaitForView("connected");
+    }
+
+    [Fact]
+    public void OnBoardingWithFido2ReportsThatNoSecurityKeyCanBeUsed()
+    {
+        using var client = new UiClient(_standIns);
+        client.WaitForView("login");
+        client.Call("loginCredentials", new { username = "grace", password = "grace-password" });
+        client.WaitFor(model => Shows(model, "\"view\":\"login\"") && Shows(model, "otpMessage\":\"Enter"));
+        client.Call("loginMfaFido2", new { });
+        client.WaitFor(model => Shows(model, DisplayMessages.FIDO2InternalError));
+    }
+
+    [Fact]
+    public void WrongPasswordIsReportedOnTheLoginView()
+    {
+        using var client = new UiClient(_standIns);
+        client.WaitForView("login");
+        client.Call("loginCredentials", new { username = "alice", password = "wrong" });
+        Assert.Equal("login", client.WaitFor(model => Shows(model, new AuthenticationDisplayMessages().AuthenticationFailed)).GetProperty("view").GetString());
+    }
+
+    [Fact]
+    public void CancelledOnBoardingReturnsToTheCredentials()
+    {
+        using var client = new UiClient(_standIns);
+        client.WaitForView("login");
+        client.Call("loginCredentials", new { username = "bob", password = "bob-password" });
+        client.WaitFor(model => Shows(model, "JBSWY3DPEHPK3PXP"));
+        client.Call("cancelLogin", new { });
+        client.WaitFor(model => model.GetProperty("viewData").GetProperty("loginView").GetProperty("type").GetString() == "credentials");
+    }
+
+    [Fact]
+    public void ProfileLinkNamingAnUnknownIdentityProviderIsRefused()
+    {
+        using var client = new UiClient(_standIns, identityProvider: "nonexistent");
+        client.WaitFor(model => Shows(model, DisplayMessages.InvalidIdentityProvider));
+    }
+}
