@@ -20,14 +20,16 @@ public class LoginTests : IClassFixture<StandIns>
 
     public sealed class UiClient : IDisposable
     {
+        private readonly StandIns _standIns;
         private readonly StandIn _process;
         private readonly WebsocketClientConnection _websocket;
         private readonly BlockingCollection<JsonElement> _models = new();
         private readonly BlockingCollection<string> _links = new();
         private readonly JsonRpc _rpc;
 
-        public UiClient(StandIns standIns, string profileLink = null, string identityProvider = null, Action<string> prepare = null)
+        public UiClient(StandIns standIns, string identityProvider = "local", Action<string> prepare = null)
         {
+            _standIns = standIns;
             _process = standIns.StartClient("", out var port);
             prepare?.Invoke(_process.DataFolder);
             _websocket = new WebsocketClientConnection(TestPorts.Connect(port, "ui-test"), "ui");
@@ -35,10 +37,10 @@ public class LoginTests : IClassFixture<StandIns>
             _rpc = JsonRpcFactory.CreateJsonRpc(_websocket, "ui", this);
             _rpc.StartListening();
             Call("ready", new { autoLogin = false });
-            Call("setMimeUrl", new { url = identityProvider == null ? standIns.Controller.ProfileLink : Link(standIns, identityProvider), autoLogin = false });
+            if (identityProvider != null) SetProfile(identityProvider);
         }
 
-        public string DataFolder => _process.DataFolder;
+        public JsonElement SetProfile(string identityProvider) => Call("setMimeUrl", new { url = Link(_standIns, identityProvider), autoLogin = false });
 
         [JsonRpcMethod("setModel", UseSingleObjectParameterDeserialization = true)]
         public void SetModel(JsonElement model) => _models.Add(model);
@@ -49,19 +51,13 @@ public class LoginTests : IClassFixture<StandIns>
         [JsonRpcMethod("webLink", UseSingleObjectParameterDeserialization = true)]
         public void WebLink(JsonElement link) => _links.Add(link.GetProperty("url").GetString());
 
-        public JsonElement Call(string method, object parameters)
-        {
-            var result = _rpc.InvokeWithParameterObjectAsync<JsonElement>(method, parameters).Result;
-            File.AppendAllText("/tmp/login-probe.txt", $"{method} -> {result}\n");
-            return result;
-        }
+        public JsonElement Call(string method, object parameters) => _rpc.InvokeWithParameterObjectAsync<JsonElement>(method, parameters).Result;
 
         public JsonElement WaitFor(Func<JsonElement, bool> done)
         {
             var deadline = DateTime.UtcNow.AddSeconds(60);
             while (_models.TryTake(out var model, deadline - DateTime.UtcNow))
             {
-                File.AppendAllText("/tmp/login-probe.txt", model + "\n");
                 if (done(model)) return model;
             }
             throw new TimeoutException("The client did not reach the expected model.");
@@ -69,8 +65,7 @@ public class LoginTests : IClassFixture<StandIns>
 
         public JsonElement WaitForView(string view) => WaitFor(model => model.GetProperty("view").GetString() == view);
 
-        public string NextLink() => _links.TryTake(out var link, TimeSpan.FromSeconds(60)) ? Probe(link) : throw new TimeoutException("No sign-in link.");
-        private static string Probe(string s) { File.AppendAllText("/tmp/login-probe.txt", "LINK " + s + "\n"); return s; }
+        public string NextLink() => _links.TryTake(out var link, TimeSpan.FromSeconds(60)) ? link : throw new TimeoutException("No sign-in link.");
 
         public void Dispose()
         {
@@ -141,7 +136,7 @@ public class LoginTests : IClassFixture<StandIns>
         client.Call("loginCredentials", new { username = "bob", password = "bob-password" });
         client.WaitFor(model => Shows(model, "JBSWY3DPEHPK3PXP"));
         client.Call("loginMfaCode", new { pin = "000000" });
-        client.WaitFor(model => Shows(model, "Wrong one-time password."));
+        client.WaitFor(model => Shows(model, DisplayMessages.InvalidOtp));
         client.Call("loginMfaCode", new { pin = Code("JBSWY3DPEHPK3PXP") });
         client.WaitForView("connected");
     }
@@ -174,7 +169,7 @@ public class LoginTests : IClassFixture<StandIns>
         using var client = new UiClient(_standIns);
         client.WaitForView("login");
         client.Call("loginCredentials", new { username = "grace", password = "grace-password" });
-        client.WaitFor(model => Shows(model, "\"view\":\"login\"") && Shows(model, "otpMessage\":\"Enter"));
+        client.WaitFor(model => Shows(model, "mfaFido2"));
         client.Call("loginMfaFido2", new { });
         client.WaitFor(model => Shows(model, DisplayMessages.FIDO2InternalError));
     }
@@ -202,7 +197,8 @@ public class LoginTests : IClassFixture<StandIns>
     [Fact]
     public void ProfileLinkNamingAnUnknownIdentityProviderIsRefused()
     {
-        using var client = new UiClient(_standIns, identityProvider: "nonexistent");
-        client.WaitFor(model => Shows(model, DisplayMessages.InvalidIdentityProvider));
+        using var client = new UiClient(_standIns, identityProvider: null);
+        var refused = Assert.ThrowsAny<Exception>(() => client.SetProfile("nonexistent"));
+        Assert.Equal(DisplayMessages.InvalidIdentityProvider, refused.GetBaseException().Message);
     }
 }

@@ -97,7 +97,14 @@ namespace Shared.Client.Logic.Components.Controller
 
         public ProviderNameObject GetProviderByName(string name)
         {
-            return _fetcher.Fetch<ProviderNameObject, object>(IdentityProviderByNamePath + Uri.EscapeDataString(name), null, null);
+            try
+            {
+                return _fetcher.Fetch<ProviderNameObject, object>(IdentityProviderByNamePath + Uri.EscapeDataString(name), null, null);
+            }
+            catch (Shared.Http.Exceptions.HttpNotFoundException)
+            {
+                return null;
+            }
         }
 
         public ProviderNameObject GetIdentityProviderByName(string name) => GetProviderByName(name);

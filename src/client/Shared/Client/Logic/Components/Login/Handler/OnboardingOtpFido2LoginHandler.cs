@@ -80,6 +80,7 @@ namespace Shared.Client.Logic.Components.Login.Handler
 
                 case Fido2Status.Error:
                     _backToLoginError = new ErrorMessage(_fido2Handler.Error);
+                    RequireProcessing();
                     break;
 
                 case Fido2Status.Success:
