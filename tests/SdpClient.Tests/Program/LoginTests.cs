@@ -1,4 +1,7 @@
 using System.Collections.Concurrent;
+using System.Security.Cryptography;
+using System.Formats.Asn1;
+using System.Security.Cryptography.X509Certificates;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using Shared.Communication.Rpc.Factory;
@@ -89,18 +92,76 @@ public class LoginTests : IClassFixture<StandIns>
             ? certificates.GetProperty("certificates").EnumerateArray()
             : Enumerable.Empty<JsonElement>();
 
-    [Fact]
-    public void CertificateUserLogsInWithTheCertificateFromTheDataFolder()
+    private static byte[] PinProtected(byte[] pkcs12, string pin)
+    {
+        using var certificate = X509CertificateLoader.LoadPkcs12(pkcs12, null, X509KeyStorageFlags.Exportable);
+        using var key = certificate.GetRSAPrivateKey()!;
+        var contents = new AsnWriter(AsnEncodingRules.DER);
+        using (contents.PushSequence())
+        {
+            Bag(contents, "1.2.840.113549.1.12.10.1.3", value =>
+            {
+                using var bag = value.PushSequence();
+                value.WriteObjectIdentifier("1.2.840.113549.1.9.22.1");
+                using var explicitValue = value.PushSequence(new Asn1Tag(TagClass.ContextSpecific, 0));
+                value.WriteOctetString(certificate.RawData);
+            });
+            Bag(contents, "1.2.840.113549.1.12.10.1.2", value => value.WriteEncodedValue(key.ExportEncryptedPkcs8PrivateKey(pin,
+                new PbeParameters(PbeEncryptionAlgorithm.Aes256Cbc, HashAlgorithmName.SHA256, 2048))));
+        }
+        var pfx = new AsnWriter(AsnEncodingRules.DER);
+        using (pfx.PushSequence())
+        {
+            pfx.WriteInteger(3);
+            Data(pfx, Data(new AsnWriter(AsnEncodingRules.DER), contents.Encode(), wrapInSequence: true).Encode());
+        }
+        return pfx.Encode();
+    }
+
+    private static AsnWriter Data(AsnWriter writer, byte[] content, bool wrapInSequence = false)
+    {
+        using (wrapInSequence ? writer.PushSequence() : default(AsnWriter.Scope?))
+        using (writer.PushSequence())
+        {
+            writer.WriteObjectIdentifier("1.2.840.113549.1.7.1");
+            using var explicitContent = writer.PushSequence(new Asn1Tag(TagClass.ContextSpecific, 0));
+            writer.WriteOctetString(content);
+        }
+        return writer;
+    }
+
+    private static void Bag(AsnWriter writer, string type, Action<AsnWriter> value)
+    {
+        using var bag = writer.PushSequence();
+        writer.WriteObjectIdentifier(type);
+        using (writer.PushSequence(new Asn1Tag(TagClass.ContextSpecific, 0))) value(writer);
+        using var attributes = writer.PushSetOf();
+        using var attribute = writer.PushSequence();
+        writer.WriteObjectIdentifier("1.2.840.113549.1.9.21");
+        using var values = writer.PushSetOf();
+        writer.WriteOctetString(new byte[] { 1 });
+    }
+
+    [Theory]
+    [InlineData(null)]
+    [InlineData("1234")]
+    public void CertificateUserLogsInWithTheCertificateFromTheDataFolder(string pin)
     {
         using var client = new UiClient(_standIns, identityProvider: "certificate", prepare: dataFolder =>
         {
+            var pkcs12 = File.ReadAllBytes(Path.Combine(_standIns.Controller.Process.DataFolder, "carol.p12"));
             Directory.CreateDirectory(Path.Combine(dataFolder, "certificates"));
-            File.Copy(Path.Combine(_standIns.Controller.Process.DataFolder, "carol.p12"), Path.Combine(dataFolder, "certificates", "carol.p12"));
+            File.WriteAllBytes(Path.Combine(dataFolder, "certificates", "carol.p12"), pin == null ? pkcs12 : PinProtected(pkcs12, pin));
         });
         var certificate = client.WaitFor(model => Certificates(model).Any()).GetProperty("viewData").GetProperty("loginView")
             .GetProperty("certificateLogin").GetProperty("certificates")[0];
         Assert.Equal("carol", certificate.GetProperty("name").GetString());
         client.Call("loginCertificate", new { thumbprint = certificate.GetProperty("thumbprint").GetString() });
+        if (pin != null)
+        {
+            client.WaitFor(model => Shows(model, "\"requirePin\":true"));
+            client.Call("loginCertificatePin", new { pin });
+        }
         client.WaitForView("connected");
     }
 

@@ -19,7 +19,7 @@ public class Pkcs12Certificate : ISignableSecureCertificate
     public static SecureCertificate Create(byte[] pkcs12, string password = null)
     {
         var signer = new Pkcs12Certificate(pkcs12, password);
-        using var certificate = signer.Load();
+        using var certificate = signer.LoadPublic();
         return new SecureCertificate(signer)
         {
             Name = certificate.GetNameInfo(X509NameType.SimpleName, false),
@@ -30,24 +30,43 @@ public class Pkcs12Certificate : ISignableSecureCertificate
         };
     }
 
-    public SmartCardProperties GetSmartCardProperties(SecureCertificate certificate) => default;
+    public SmartCardProperties GetSmartCardProperties(SecureCertificate certificate)
+    {
+        try
+        {
+            using var stored = Load();
+            return default;
+        }
+        catch (CryptographicException)
+        {
+            return new SmartCardProperties { PinRequired = true };
+        }
+    }
 
     public byte[] SignSecureCertificateData(SecureCertificate certificate, byte[] data, out bool requiresPin)
     {
         requiresPin = false;
-        using var stored = Load();
+        return Sign(_password, data);
+    }
+
+    public byte[] SignSecureCertificateDataUsingPin(SecureCertificate certificate, byte[] data, SecureString pin) =>
+        Sign(new System.Net.NetworkCredential("", pin).Password, data);
+
+    private byte[] Sign(string password, byte[] data)
+    {
+        using var stored = X509CertificateLoader.LoadPkcs12(_pkcs12, password);
         using var key = stored.GetRSAPrivateKey()!;
         return key.SignData(data, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
     }
 
-    public byte[] SignSecureCertificateDataUsingPin(SecureCertificate certificate, byte[] data, SecureString pin) =>
-        SignSecureCertificateData(certificate, data, out _);
-
     public byte[] FetchSecureCertificateDer(SecureCertificate certificate)
     {
-        using var stored = Load();
+        using var stored = LoadPublic();
         return stored.RawData;
     }
 
     private X509Certificate2 Load() => X509CertificateLoader.LoadPkcs12(_pkcs12, _password);
+
+    private X509Certificate2 LoadPublic() =>
+        X509CertificateLoader.LoadPkcs12(_pkcs12, _password, loaderLimits: new Pkcs12LoaderLimits { IgnorePrivateKeys = true });
 }
