@@ -18,7 +18,8 @@ public record UserData(string Username, string Password, string Provider, List<s
 
 public record GatewayData(string Name, string Host);
 
-public record SiteData(Guid Id, string Name, string ShortName, List<GatewayData> Gateways, List<string> Routes, string Ipv4);
+public record SiteData(Guid Id, string Name, string ShortName, List<GatewayData> Gateways, List<string> Routes, string Ipv4,
+    string ProxyAutoConfig);
 
 public record DeviceScriptData(string Name, string Filename, string Content)
 {

@@ -21,6 +21,9 @@ public class TokenIssuer
         _data = data;
     }
 
+    /// <summary>Plain-HTTP base of the downloads (PAC scripts), known once the controller listens.</summary>
+    public string DownloadsUrl { get; set; }
+
     private DateTime Expiry => DateTime.UtcNow.AddMinutes(_data.TokenLifetimeMinutes);
 
     public static string DistinguishedName(UserData user) => $"CN={user.Provider},CN={user.Username},OU=stand-in";
@@ -81,8 +84,10 @@ public class TokenIssuer
 
     public AuthorizationResponseContract Authorization(UserData user)
     {
+        var pacSite = _data.Sites.FirstOrDefault(site => user.Sites.Contains(site.ShortName) && site.ProxyAutoConfig != null);
         return new AuthorizationResponseContract
         {
+            ProxyAutoConfig = pacSite == null ? null : new ProxyAutoConfigContract { Url = $"{DownloadsUrl}/{pacSite.ShortName}/proxy.pac" },
             Sites = _data.Sites.Where(site => user.Sites.Contains(site.ShortName)).Select(site => new SiteInfoContract
             {
                 SiteName = site.Name,

@@ -7,7 +7,12 @@
  * It keeps the gateways, routes, DNS settings and PAC script it is given,
  * and while sdp_proxy_run runs it serves the current PAC script over
  * HTTP/1.0 on the PAC listen host and the first free port of the PAC port
- * range. It does not proxy traffic and does not read the tunnels.
+ * range. It does not proxy traffic. It reads each gateway's tunnel (a
+ * libshim handle, read with shim_read): control packets
+ * [250, subtype, lenHi, lenLo, payload] go whole to the gateway's control
+ * callback, IPv4 packets are dropped, and a tunnel that closes (or sends
+ * anything else) is reported once to the close callback, unless the
+ * gateway was removed first.
  * Gateway ids are 1, 2, 3, ... (the caller uses -1 for "none").
  * Log levels are Shared.Debug.LogLevel: Dump 0, Trace 1, Debug 2, Info 3,
  * Warn 4, Error 5, Fatal 6; a line goes out when its level >= the level set.
@@ -25,6 +30,11 @@
 #include <sys/time.h>
 #include <netinet/in.h>
 #include <unistd.h>
+
+#define CTRL_TYPE 250
+
+/* from libshim (stubs/native/shim.c), which this library is linked with */
+int shim_read(uint32_t handle, unsigned char *buf, int len, int timeout);
 
 enum { LOG_DEBUG = 2, LOG_INFO = 3, LOG_WARN = 4, LOG_ERROR = 5 };
 
@@ -44,6 +54,8 @@ struct gateway {
     void *ctrl_param;
     close_callback close;
     void *close_param;
+    struct sdp_proxy *proxy;
+    int removed, reading; /* guarded by proxy->lock; the reader frees a removed gateway */
     struct gateway *next;
 };
 
@@ -167,6 +179,77 @@ static void free_gateway(struct gateway *g)
     free(g);
 }
 
+/* with the lock held, for an unlinked gateway: 1 if the caller frees it now */
+static int remove_gateway(struct gateway *g)
+{
+    g->removed = 1;
+    return !g->reading;
+}
+
+/* reads exactly len bytes; -1 when the tunnel closes or the gateway is removed */
+static int read_full(struct gateway *g, unsigned char *buf, int len)
+{
+    int got = 0, n, removed;
+
+    while (got < len) {
+        n = shim_read(g->tunnel, buf + got, len - got, 1);
+        pthread_mutex_lock(&g->proxy->lock);
+        removed = g->removed;
+        pthread_mutex_unlock(&g->proxy->lock);
+        if (n < 0 || removed)
+            return -1;
+        got += n;
+    }
+    return 0;
+}
+
+static void *tunnel_reader(void *arg)
+{
+    struct gateway *g = arg;
+    struct sdp_proxy *p = g->proxy;
+    unsigned char head[4], *buf;
+    int len, removed;
+
+    while (read_full(g, head, sizeof head) == 0) {
+        if (head[0] == CTRL_TYPE)
+            len = head[2] << 8 | head[3];
+        else if (head[0] >> 4 == 4 && (head[2] << 8 | head[3]) >= 20)
+            len = (head[2] << 8 | head[3]) - 4;
+        else {
+            plog(p, LOG_WARN, "gateway %lld: unknown packet type %u, closing", (long long)g->id, head[0]);
+            break;
+        }
+        buf = malloc(4 + (size_t)len);
+        if (!buf)
+            break;
+        memcpy(buf, head, sizeof head);
+        if (read_full(g, buf + 4, len) < 0) {
+            free(buf);
+            break;
+        }
+        if (head[0] == CTRL_TYPE && g->ctrl)
+            g->ctrl(g->id, buf, 4 + len, g->ctrl_param);
+        else if (head[0] != CTRL_TYPE)
+            plog(p, LOG_DEBUG, "gateway %lld: IPv4 packet of %d bytes dropped", (long long)g->id, 4 + len);
+        free(buf);
+    }
+    pthread_mutex_lock(&p->lock);
+    removed = g->removed;
+    pthread_mutex_unlock(&p->lock);
+    if (!removed) {
+        plog(p, LOG_INFO, "gateway %lld '%s': tunnel closed", (long long)g->id, g->name);
+        if (g->close)
+            g->close(g->id, g->close_param);
+    }
+    pthread_mutex_lock(&p->lock);
+    g->reading = 0;
+    removed = g->removed;
+    pthread_mutex_unlock(&p->lock);
+    if (removed)
+        free_gateway(g);
+    return NULL;
+}
+
 struct sdp_proxy *sdp_proxy_new(void)
 {
     struct sdp_proxy *p = calloc(1, sizeof *p);
@@ -244,6 +327,8 @@ int64_t sdp_proxy_add_gateway(struct sdp_proxy *p, const char *name, const char 
                               close_callback close_cb, void *close_param)
 {
     struct gateway *g = calloc(1, sizeof *g);
+    pthread_t reader;
+    int64_t id;
 
     if (!g) {
         perror_cb(p, "out of memory adding gateway '%s'", name ? name : "");
@@ -257,19 +342,25 @@ int64_t sdp_proxy_add_gateway(struct sdp_proxy *p, const char *name, const char 
     g->ctrl_param = ctrl_param;
     g->close = close_cb;
     g->close_param = close_param;
+    g->proxy = p;
     pthread_mutex_lock(&p->lock);
     g->id = p->next_gw++;
     g->next = p->gateways;
     p->gateways = g;
+    g->reading = tunnel != 0 && pthread_create(&reader, NULL, tunnel_reader, g) == 0;
+    if (g->reading)
+        pthread_detach(reader);
+    id = g->id;
     pthread_mutex_unlock(&p->lock);
-    plog(p, LOG_INFO, "gateway %lld '%s' ipv4 '%s' ipv6 '%s' tunnel %u", (long long)g->id, g->name,
-         g->ipv4, g->ipv6, tunnel);
-    return g->id;
+    plog(p, LOG_INFO, "gateway %lld '%s' ipv4 '%s' ipv6 '%s' tunnel %u", (long long)id, name ? name : "",
+         ipv4 ? ipv4 : "", ipv6 ? ipv6 : "", tunnel);
+    return id;
 }
 
 void sdp_proxy_del_gateway(struct sdp_proxy *p, int64_t id)
 {
     struct gateway *g, **pp;
+    int free_now = 0;
 
     pthread_mutex_lock(&p->lock);
     for (pp = &p->gateways; (g = *pp); pp = &g->next)
@@ -277,12 +368,15 @@ void sdp_proxy_del_gateway(struct sdp_proxy *p, int64_t id)
             *pp = g->next;
             break;
         }
-    if (g)
+    if (g) {
         free_routes(&p->routes, id);
+        free_now = remove_gateway(g);
+    }
     pthread_mutex_unlock(&p->lock);
     if (g) {
-        plog(p, LOG_INFO, "gateway %lld '%s' removed", (long long)id, g->name);
-        free_gateway(g);
+        plog(p, LOG_INFO, "gateway %lld removed", (long long)id);
+        if (free_now)
+            free_gateway(g);
     }
 }
 
@@ -415,7 +509,8 @@ void sdp_proxy_reset(struct sdp_proxy *p)
     pthread_mutex_lock(&p->lock);
     while ((g = p->gateways)) {
         p->gateways = g->next;
-        free_gateway(g);
+        if (remove_gateway(g))
+            free_gateway(g);
     }
     free_routes(&p->routes, -1);
     free_items(&p->dns_servers);

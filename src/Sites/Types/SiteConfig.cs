@@ -15,6 +15,12 @@ namespace Shared.Client.Logic.Components.Sites.Types
         [JsonPropertyName("ca")]
         public string CaCert { get; }
 
+        [JsonPropertyName("proxy-auto-config-url")]
+        public string? ProxyAutoConfigUrl { get; init; }
+
+        [JsonPropertyName("proxy-auto-config-persist")]
+        public bool ProxyAutoConfigPersist { get; init; }
+
         public SiteConfig(List<Site> sites, string clientCertificateP12, string caCert)
         {
             Sites = sites;

@@ -34,6 +34,8 @@ namespace Shared.Vpn
                         };
                     }).ToList(),
                 }).ToList(),
+                ProxyAutoConfigUrl = siteConfig.ProxyAutoConfigUrl,
+                ProxyAutoConfigUrlPersist = siteConfig.ProxyAutoConfigPersist,
             };
         }
 

@@ -18,6 +18,9 @@ namespace Shared.Vpn
         [JsonPropertyName("ProxyAutoConfigUrl")]
         public string? ProxyAutoConfigUrl { get; set; }
 
+        [JsonPropertyName("ProxyAutoConfigUrlPersist")]
+        public bool ProxyAutoConfigUrlPersist { get; set; }
+
         public override bool Equals(object? obj)
         {
             return obj is VpnDeployment other && this.ToJson() == other.ToJson();

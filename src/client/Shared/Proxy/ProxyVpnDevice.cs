@@ -1,7 +1,6 @@
 using System.Runtime.InteropServices;
 using System.Text.Json.Nodes;
 using System.Text.RegularExpressions;
-using Shared.Client.Logic.Components.Settings;
 using Shared.Client.Logic.Components.Sites;
 using Shared.Client.Logic.Components.Sites.Types;
 using Shared.Client.Logic.Components.VpnDriver.Contracts;
@@ -241,7 +240,7 @@ public class ProxyVpnDevice : IVpnDevice
         return true;
     }
 
-    public void SetSiteStatus(string site, string gatewayId, string gatewayHost, string gatewayIp, VpnSiteStatus status, VpnErrorCode vpnErrorCode)
+    public void SetSiteStatus(string site, string gatewayId, string gatewayHost, string gatewayIp, VpnSiteStatus status, VpnErrorCode vpnErrorCode = VpnErrorCode.None)
     {
         if (_vpnDeployment == null)
         {
@@ -389,7 +388,7 @@ public class ProxyVpnDevice : IVpnDevice
                             SdpProxyWrapper.sdp_proxy_del_gateway(_proxyPtr, vpnProxySite.ProxySiteId);
                             Thread.Sleep(500);
                             vpnProxySite.Logout();
-                            vpnProxySite.CloseTunnel(sendMessage: true);
+                            vpnProxySite.CloseTunnel(sendStatus: true);
                         }
                     }
                 }
@@ -634,7 +633,7 @@ public class ProxyVpnDevice : IVpnDevice
             SdpProxyWrapper.sdp_proxy_del_gateway(_proxyPtr, site.ProxySiteId);
             Thread.Sleep(500);
             site.ProxySiteId = -1;
-            site.CloseTunnel(sendMessage: true);
+            site.CloseTunnel(sendStatus: true);
             Log.Info($"Reconnecting to Site: '{site.Name}'");
         }
 

@@ -27,6 +27,7 @@ public class VpnProxySite
     private const int TLS_RECORD_SIZE = 0x4000;
     private const int MAX_FRAGMENT_DATA_LEN = 65529;
     private const int MAX_PACKET_SIZE = 65539;
+    private const int WRITE_TIMEOUT_SECONDS = 30;
 
     // Control subtypes - tunnel.c
     private const byte VpnTypeCtrl = 250;
@@ -357,7 +358,7 @@ public class VpnProxySite
             case VpnSubTypePing:
                 Log.Debug(_debugName.CreateCallerLog("PING"));
                 packet[1] = VpnSubTypePong;
-                SslWrapper.shim_write(_tunnel, packet, len);
+                SslWrapper.shim_write(_tunnel, packet, len, WRITE_TIMEOUT_SECONDS);
                 Log.Debug(_debugName.CreateCallerLog("Sent PONG back"));
                 break;
             case VpnSubTypePong:
@@ -514,10 +515,10 @@ public class VpnProxySite
                 UpdateDynamicRoutes(routes, packet[1]== VpnSubTypeExcludedRoutes);
                 break;
             case VpnSubTypeFragment:
-                if (plen > (CTRL_MSG_HDR_SIZE + CTRL_FRAGMENT_HDR_SIZE + 1))
+                if (plen > CTRL_FRAGMENT_HDR_SIZE)
                 {
                     var totalLen = GetUInt32(packet, CTRL_MSG_HDR_SIZE + 2);
-                    var packetLen = (uint)(plen - CTRL_MSG_HDR_SIZE - CTRL_FRAGMENT_HDR_SIZE);
+                    var packetLen = (uint)(plen - CTRL_FRAGMENT_HDR_SIZE);
                     var remainingLen = (ulong)totalLen + packetLen;
                     if (fragmentPacketPos == 0)
                     {
@@ -577,8 +578,8 @@ public class VpnProxySite
                 {
                     if (plen == 9)
                     {
-                        _currentVpnGateway.AppsTotal = GetUInt32(packet, CTRL_MSG_HDR_SIZE + CTRL_COMPRESSION_HDR_SIZE);
-                        _currentVpnGateway.AppsUnhealthy = GetUInt32(packet, CTRL_MSG_HDR_SIZE + CTRL_COMPRESSION_HDR_SIZE + 4);
+                        _currentVpnGateway.AppsTotal = (int)GetUInt32(packet, CTRL_MSG_HDR_SIZE + CTRL_COMPRESSION_HDR_SIZE);
+                        _currentVpnGateway.AppsUnhealthy = (int)GetUInt32(packet, CTRL_MSG_HDR_SIZE + CTRL_COMPRESSION_HDR_SIZE + 4);
                         _currentVpnGateway.AppsHealthTime = DateTime.Now;
                         Log.Info(_debugName.CreateCallerLog($"[{_currentVpnGateway.Id}] Got AppHealth {_currentVpnGateway.AppsUnhealthy}/{_currentVpnGateway.AppsTotal}"));
                         if (!CheckAppHealth())
@@ -734,7 +735,7 @@ public class VpnProxySite
                 buf2[2] = (byte)((plen + 6) / 256);
                 buf2[3] = (byte)((plen + 6) % 256);
                 buf2[4] = VpnSubTypeJsonRpc;
-                buf2[5] = ZlibCompression;
+                buf2[5] = buf[4];
 
                 var len2 = jsonLen - pos - plen;
                 buf2[6] = (byte)((len2 >> 24) & 0xff);
@@ -743,7 +744,7 @@ public class VpnProxySite
                 buf2[9] = (byte)(len2 & 0xff);
 
                 Array.Copy(buf, 5 + pos, buf2, 10, plen);
-                var n = SslWrapper.shim_write(_tunnel, buf2, 10 + plen);
+                var n = SslWrapper.shim_write(_tunnel, buf2, 10 + plen, WRITE_TIMEOUT_SECONDS);
                 if (n != (10 + plen))
                 {
                     ret = false;
@@ -757,7 +758,7 @@ public class VpnProxySite
         {
             buf[2] = (byte)(jsonLen / 256);
             buf[3] = (byte)(jsonLen % 256);
-            ret = SslWrapper.shim_write(_tunnel, buf, CTRL_MSG_HDR_SIZE + jsonLen) ==
+            ret = SslWrapper.shim_write(_tunnel, buf, CTRL_MSG_HDR_SIZE + jsonLen, WRITE_TIMEOUT_SECONDS) ==
                   (CTRL_MSG_HDR_SIZE + jsonLen);
         }
         return ret;

@@ -80,7 +80,10 @@ public class SiteStatusProvider : ISiteStatusProvider
         }
 
         var sites = authorizationData.Tokens.Select(token => SiteParser.CreateSite(token, CreateSpa(token))).ToList();
-        SiteConfig = new SiteConfig(sites, vpnCertificate, _certificateProvider.CaCertificate);
+        SiteConfig = new SiteConfig(sites, vpnCertificate, _certificateProvider.CaCertificate)
+        {
+            ProxyAutoConfigUrl = authorizationData.ProxyAutoConfigUrl, ProxyAutoConfigPersist = authorizationData.ProxyAutoConfigPersist
+        };
         Log.Info($"Site config updated. {SiteConfig}");
         OnSiteConfigUpdated?.Invoke(SiteConfig);
     }

@@ -1,4 +1,0 @@
-namespace Shared.Proxy
-{
-    public delegate void OnProxyControlChannelMessageReceivedDelegate(string siteId, object message);
-}
