@@ -47,7 +47,7 @@ public class Tunnels
                 while (true)
                 {
                     var client = await listener.AcceptTcpClientAsync();
-                    _ = Task.Run(() => Serve(client, site));
+                    _ = Task.Run(() => ServeAsync(client, site));
                 }
             });
         }
@@ -65,7 +65,7 @@ public class Tunnels
         return X509CertificateLoader.LoadPkcs12(certificate.CopyWithPrivateKey(key).Export(X509ContentType.Pkcs12), null);
     }
 
-    private async Task Serve(TcpClient client, JsonElement site)
+    private async Task ServeAsync(TcpClient client, JsonElement site)
     {
         var gateway = new Gateway
         {

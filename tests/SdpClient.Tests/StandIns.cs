@@ -5,6 +5,7 @@ namespace SdpClient.Tests;
 public sealed class StandIn : IDisposable
 {
     private readonly Process _process;
+    private readonly List<string> _lines = new();
 
     public StandIn(string program, string arguments, string readyText, Action<string> prepare = null)
     {
@@ -17,7 +18,12 @@ public sealed class StandIn : IDisposable
         {
             RedirectStandardOutput = true, RedirectStandardError = true, RedirectStandardInput = true
         })!;
-        DataReceivedEventHandler onLine = (_, e) => { if (e.Data?.Contains(readyText) == true) ready.TrySetResult(e.Data); };
+        DataReceivedEventHandler onLine = (_, e) =>
+        {
+            if (e.Data == null) return;
+            lock (_lines) _lines.Add(e.Data);
+            if (e.Data.Contains(readyText)) ready.TrySetResult(e.Data);
+        };
         _process.OutputDataReceived += onLine;
         _process.ErrorDataReceived += onLine;
         _process.BeginOutputReadLine();
@@ -34,6 +40,20 @@ public sealed class StandIn : IDisposable
 
     public void Send(string line) => _process.StandardInput.WriteLine(line);
 
+    public int CountLines(string text)
+    {
+        lock (_lines) return _lines.Count(line => line.Contains(text));
+    }
+
+    public static StandIn Client(string mode, int vpndPort, out int port)
+    {
+        var clientPort = TestPorts.Free();
+        port = clientPort;
+        return new StandIn("SdpClient.dll", mode, "Started listening", dataFolder => File.WriteAllText(
+            Path.Combine(dataFolder, "settings.json"),
+            $"{{\"VpndPort\": {vpndPort}, \"ServicePort\": {clientPort}, \"UiPort\": {clientPort}}}"));
+    }
+
     public void Dispose()
     {
         _process.Kill(true);
@@ -43,7 +63,12 @@ public sealed class StandIn : IDisposable
 
 public sealed class ControllerStandIn : IDisposable
 {
-    public StandIn Process { get; } = new("Controller.dll", "", "Profile link: ");
+    public ControllerStandIn(string arguments = "")
+    {
+        Process = new StandIn("Controller.dll", arguments, "Profile link: ");
+    }
+
+    public StandIn Process { get; }
 
     public string ProfileLink => Process.ReadyLine[(Process.ReadyLine.IndexOf("sdp://", StringComparison.Ordinal))..];
 
@@ -56,18 +81,34 @@ public sealed class StandIns : IDisposable
 
     public StandIn Vpnd { get; } = new("Vpnd.dll", "", "stand-in listening");
 
-    public StandIn StartClient(string mode, out int port)
-    {
-        var clientPort = TestPorts.Free();
-        port = clientPort;
-        return new StandIn("SdpClient.dll", mode, "Started listening", dataFolder => File.WriteAllText(
-            Path.Combine(dataFolder, "settings.json"),
-            $"{{\"VpndPort\": {Vpnd.Port}, \"ServicePort\": {clientPort}, \"UiPort\": {clientPort}}}"));
-    }
+    public StandIn StartClient(string mode, out int port) => StandIn.Client(mode, Vpnd.Port, out port);
 
     public void Dispose()
     {
         Controller.Dispose();
         Vpnd.Dispose();
+    }
+}
+
+/// <summary>The controller with its gateways on free ports, and the gateway stand-in accepting their tunnels.</summary>
+public sealed class ProxyStandIns : IDisposable
+{
+    public ProxyStandIns()
+    {
+        var config = Path.Combine(Directory.CreateTempSubdirectory("sdp-proxy-").FullName, "controller.json");
+        File.WriteAllText(config, File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "controller.json"))
+            .Replace("127.0.0.1:5611", $"127.0.0.1:{TestPorts.Free()}").Replace("127.0.0.1:5612", $"127.0.0.1:{TestPorts.Free()}"));
+        Controller = new ControllerStandIn($"--config {config}");
+        Gateways = new StandIn("Vpnd.dll", $"--tunnels {Controller.Process.DataFolder}", "stand-in listening");
+    }
+
+    public ControllerStandIn Controller { get; }
+
+    public StandIn Gateways { get; }
+
+    public void Dispose()
+    {
+        Controller.Dispose();
+        Gateways.Dispose();
     }
 }
