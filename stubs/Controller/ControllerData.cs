@@ -19,7 +19,7 @@ public record UserData(string Username, string Password, string Provider, List<s
 public record GatewayData(string Name, string Host);
 
 public record SiteData(Guid Id, string Name, string ShortName, List<GatewayData> Gateways, List<string> Routes, string Ipv4,
-    string ProxyAutoConfig);
+    string ProxyAutoConfig, bool ClientUpdate);
 
 public record DeviceScriptData(string Name, string Filename, string Content)
 {

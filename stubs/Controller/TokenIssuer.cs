@@ -21,8 +21,11 @@ public class TokenIssuer
         _data = data;
     }
 
-    /// <summary>Plain-HTTP base of the downloads (PAC scripts), known once the controller listens.</summary>
+    /// <summary>Plain-HTTP base of the downloads (PAC scripts, client installer), known once the controller listens.</summary>
     public string DownloadsUrl { get; set; }
+
+    /// <summary>File name of the client installer the controller writes in its data folder and serves.</summary>
+    public const string Installer = "sdp-client-installer.sh";
 
     private DateTime Expiry => DateTime.UtcNow.AddMinutes(_data.TokenLifetimeMinutes);
 
@@ -88,6 +91,7 @@ public class TokenIssuer
         return new AuthorizationResponseContract
         {
             ProxyAutoConfig = pacSite == null ? null : new ProxyAutoConfigContract { Url = $"{DownloadsUrl}/{pacSite.ShortName}/proxy.pac" },
+            ClientUpdateUrl = _data.Sites.Any(site => user.Sites.Contains(site.ShortName) && site.ClientUpdate) ? $"{DownloadsUrl}/{Installer}" : null,
             Sites = _data.Sites.Where(site => user.Sites.Contains(site.ShortName)).Select(site => new SiteInfoContract
             {
                 SiteName = site.Name,

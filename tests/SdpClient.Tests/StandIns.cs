@@ -63,7 +63,11 @@ public sealed class StandIn : IDisposable
 
 public sealed class ControllerStandIn : IDisposable
 {
-    public ControllerStandIn(string arguments = "")
+    public ControllerStandIn() : this("")
+    {
+    }
+
+    public ControllerStandIn(string arguments)
     {
         Process = new StandIn("Controller.dll", arguments, "Profile link: ");
     }

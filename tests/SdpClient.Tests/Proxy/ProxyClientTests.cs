@@ -30,18 +30,26 @@ public class ProxyClientTests : IClassFixture<ProxyStandIns>
         return false;
     }
 
-    private void LogInAndWaitForConnected(int port)
+    private void LogInAndWaitForConnected(int port, Action<StreamJsonRpc.JsonRpc, Func<string, bool>> then = null)
     {
         using var websocket = new WebsocketClientConnection(TestPorts.Connect(port, "ui-test"), "ui");
         websocket.ConnectWebsocket(new Uri($"ws://127.0.0.1:{port}/"));
         var ui = new ProgramUi();
         using var rpc = JsonRpcFactory.CreateJsonRpc(websocket, "ui", ui);
         rpc.StartListening();
+        var seen = new List<string>();
+        bool Shows(string text)
+        {
+            while (ui.Models.TryTake(out var model)) seen.Add(model.GetRawText());
+            return seen.Any(model => model.Contains(text));
+        }
+
         rpc.InvokeWithParameterObjectAsync("ready", new { autoLogin = false }).Wait();
         rpc.InvokeWithParameterObjectAsync<object>("setMimeUrl", new { url = _standIns.Controller.ProfileLink, autoLogin = false }).Wait();
-        Assert.True(WaitUntil(() => ui.Models.TryTake(out var model, 1000) && model.GetProperty("view").GetString() == "login"));
+        Assert.True(WaitUntil(() => Shows("\"view\":\"login\"")));
         rpc.InvokeWithParameterObjectAsync<object>("loginCredentials", new { username = "alice", password = "alice-password" }).Wait();
-        Assert.True(WaitUntil(() => ui.Models.TryTake(out var model, 1000) && model.GetProperty("view").GetString() == "connected"));
+        Assert.True(WaitUntil(() => Shows("\"view\":\"connected\"")));
+        then?.Invoke(rpc, Shows);
     }
 
     private static string ServedPacScript()
@@ -88,6 +96,22 @@ public class ProxyClientTests : IClassFixture<ProxyStandIns>
 
         Assert.True(WaitUntil(() => _standIns.Gateways.CountLines("[Site A] logged in") > logins));
         Assert.True(_standIns.Gateways.CountLines("[Site A] tunnel opened") >= 2);
+    }
+
+    [Fact]
+    public void ProxyClientDownloadsTheUpdateOffersItAndStartsItWhenTheUserAgrees()
+    {
+        using var client = StandIn.Client("proxy", 0, out var port);
+        var installer = Path.Combine(client.DataFolder, "update", "sdp-client-installer.sh");
+
+        LogInAndWaitForConnected(port, (rpc, shows) =>
+        {
+            Assert.True(WaitUntil(() => shows("clientNewUpdate")));
+            Assert.True(File.Exists(installer));
+            rpc.InvokeWithParameterObjectAsync<object>("respondClientUpdate", new { id = "new-client-update" }).Wait();
+        });
+
+        Assert.True(WaitUntil(() => File.Exists(installer + ".started")));
     }
 
     private static (VpnProxySite Site, List<string> Messages) SiteWithControlChannel()
