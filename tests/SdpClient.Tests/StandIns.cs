@@ -67,7 +67,7 @@ public sealed class ControllerStandIn : IDisposable
     {
     }
 
-    public ControllerStandIn(string arguments)
+    internal ControllerStandIn(string arguments)
     {
         Process = new StandIn("Controller.dll", arguments, "Profile link: ");
     }
