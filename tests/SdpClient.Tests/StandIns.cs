@@ -59,6 +59,20 @@ public sealed class StandIn : IDisposable
         return null;
     }
 
+    public int CountLines(string text)
+    {
+        lock (_output) return _output.Count(line => line.Contains(text));
+    }
+
+    public static StandIn Client(string mode, int vpndPort, out int port)
+    {
+        var clientPort = TestPorts.Free();
+        port = clientPort;
+        return new StandIn("SdpClient.dll", mode, "Started listening", dataFolder => File.WriteAllText(
+            Path.Combine(dataFolder, "settings.json"),
+            $"{{\"VpndPort\": {vpndPort}, \"ServicePort\": {clientPort}, \"UiPort\": {clientPort}}}"));
+    }
+
     public void Dispose()
     {
         _process.Kill(true);
@@ -68,7 +82,16 @@ public sealed class StandIn : IDisposable
 
 public sealed class ControllerStandIn : IDisposable
 {
-    public StandIn Process { get; } = new("Controller.dll", "", "Profile link: ");
+    public ControllerStandIn() : this("")
+    {
+    }
+
+    internal ControllerStandIn(string arguments)
+    {
+        Process = new StandIn("Controller.dll", arguments, "Profile link: ");
+    }
+
+    public StandIn Process { get; }
 
     public string ProfileLink => Process.ReadyLine[(Process.ReadyLine.IndexOf("sdp://", StringComparison.Ordinal))..];
 
@@ -81,18 +104,34 @@ public sealed class StandIns : IDisposable
 
     public StandIn Vpnd { get; } = new("Vpnd.dll", "", "stand-in listening");
 
-    public StandIn StartClient(string mode, out int port)
-    {
-        var clientPort = TestPorts.Free();
-        port = clientPort;
-        return new StandIn("SdpClient.dll", mode, "Started listening", dataFolder => File.WriteAllText(
-            Path.Combine(dataFolder, "settings.json"),
-            $"{{\"VpndPort\": {Vpnd.Port}, \"ServicePort\": {clientPort}, \"UiPort\": {clientPort}}}"));
-    }
+    public StandIn StartClient(string mode, out int port) => StandIn.Client(mode, Vpnd.Port, out port);
 
     public void Dispose()
     {
         Controller.Dispose();
         Vpnd.Dispose();
+    }
+}
+
+/// <summary>The controller with its gateways on free ports, and the gateway stand-in accepting their tunnels.</summary>
+public sealed class ProxyStandIns : IDisposable
+{
+    public ProxyStandIns()
+    {
+        var config = Path.Combine(Directory.CreateTempSubdirectory("sdp-proxy-").FullName, "controller.json");
+        File.WriteAllText(config, File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "controller.json"))
+            .Replace("127.0.0.1:5611", $"127.0.0.1:{TestPorts.Free()}").Replace("127.0.0.1:5612", $"127.0.0.1:{TestPorts.Free()}"));
+        Controller = new ControllerStandIn($"--config {config}");
+        Gateways = new StandIn("Vpnd.dll", $"--tunnels {Controller.Process.DataFolder}", "stand-in listening");
+    }
+
+    public ControllerStandIn Controller { get; }
+
+    public StandIn Gateways { get; }
+
+    public void Dispose()
+    {
+        Controller.Dispose();
+        Gateways.Dispose();
     }
 }
