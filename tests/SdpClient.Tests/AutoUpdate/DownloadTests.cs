@@ -1,0 +1,78 @@
+using System.Collections.Concurrent;
+using System.Net;
+using System.Text;
+using SdpClient.Tests.Domain;
+using Shared.Client.Logic.Components.AutoUpdate;
+using Shared.Client.Logic.Components.AutoUpdate.Types;
+
+namespace SdpClient.Tests.AutoUpdate;
+
+public sealed class DownloadTests : IDisposable
+{
+    private readonly HttpListener _server = new();
+    private readonly string _folder = Path.Combine(Path.GetTempPath(), $"sdp-update-{Guid.NewGuid()}");
+    private readonly BlockingCollection<UpdateClientState> _states = new();
+    private readonly InstallerVersionUpdateLogic _logic;
+    private int _downloads;
+    private string _etag = "\"v1\"";
+    private readonly string _url;
+
+    public DownloadTests()
+    {
+        var port = TestPorts.Free();
+        _url = $"http://127.0.0.1:{port}/installer.sh";
+        _server.Prefixes.Add($"http://127.0.0.1:{port}/");
+        _server.Start();
+        _ = Task.Run(Serve);
+        _logic = new InstallerVersionUpdateLogic(new InMemorySettingsManager(), Path.Combine(_folder, "downloads"));
+        _logic.UpdateStateChanged += result => { if (result.State != UpdateClientState.Downloading) _states.Add(result.State); };
+    }
+
+    private async Task Serve()
+    {
+        while (_server.IsListening)
+        {
+            var context = await _server.GetContextAsync();
+            context.Response.Headers["ETag"] = _etag;
+            if (context.Request.HttpMethod == "GET")
+            {
+                Interlocked.Increment(ref _downloads);
+                if (_etag != "\"v1\"")
+                {
+                    context.Response.StatusCode = 500;
+                }
+                else
+                {
+                    await context.Response.OutputStream.WriteAsync(Encoding.ASCII.GetBytes("#!/bin/sh\n"));
+                }
+            }
+            context.Response.Close();
+        }
+    }
+
+    private UpdateClientState Update()
+    {
+        _logic.TriggerVersionUpdate(_url, false);
+        Assert.True(_states.TryTake(out var state, TimeSpan.FromSeconds(30)));
+        return state;
+    }
+
+    [Fact]
+    public void UnchangedETagSkipsTheDownloadAndAFailedDownloadKeepsThePreviousInstaller()
+    {
+        Assert.Equal(UpdateClientState.Complete, Update());
+        Assert.Equal(UpdateClientState.Complete, Update());
+        Assert.Equal(1, _downloads);
+
+        _etag = "\"v2\"";
+        Assert.Equal(UpdateClientState.Error, Update());
+        Assert.Equal(2, _downloads);
+        Assert.Equal("#!/bin/sh\n", File.ReadAllText(Path.Combine(_folder, "downloads", "installer.sh")));
+    }
+
+    public void Dispose()
+    {
+        _server.Stop();
+        if (Directory.Exists(_folder)) Directory.Delete(_folder, true);
+    }
+}
