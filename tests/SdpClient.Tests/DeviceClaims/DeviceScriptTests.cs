@@ -3,7 +3,6 @@ using System.Text;
 using SdpClient.Tests.Domain;
 using Shared.Client.App;
 using Shared.Client.App.Configuration;
-using Shared.Client.App.Interfaces;
 using Shared.Client.DeviceClaims;
 using Shared.Client.DeviceClaims.Implementations;
 using Shared.Client.Logic.Components.Controller.Contracts;
@@ -13,20 +12,6 @@ namespace SdpClient.Tests.DeviceClaims;
 
 public class DeviceScriptTests
 {
-    private class ScriptSettings(string scriptsPath) : ISettingsManager
-    {
-        public TimeoutSettings TimeoutSettings { get; } = new() { RunScriptTimeout = 10000 };
-        public string? ScriptsPath => scriptsPath;
-        public bool AutoStart { get; set; }
-        public bool AutoSaml { get; set; }
-        public bool HasPendingVersionUpdate { get; set; }
-        public bool HasUserApproval { get; set; }
-        public string? Profile { get; set; }
-        public Uri? ControllerUrl { get; set; }
-        public IReadOnlyList<string>? ProfilesControlledByAdminCollectives { get; set; }
-        public void Wipe() { }
-    }
-
     [Fact]
     public void DownloadedScriptRunsOnlyWhenItsChecksumMatchesAndItsOutputBecomesTheClaim()
     {
@@ -35,7 +20,7 @@ public class DeviceScriptTests
         {
             var script = Encoding.UTF8.GetBytes("#!/bin/sh\necho compliant\n");
             var checksum = Convert.ToHexStringLower(SHA256.HashData(script));
-            var settings = new ScriptSettings(scriptsPath);
+            var settings = new InMemorySettingsManager { ScriptsPath = scriptsPath, TimeoutSettings = new() { RunScriptTimeout = 10000 } };
             var appConfig = new AppConfiguration(settings, new InMemorySecureStorage())
             {
                 DeviceScriptHandler = new DeviceScriptHandler(settings)

@@ -6,8 +6,8 @@ namespace SdpClient.Tests.Domain;
 
 public class InMemorySettingsManager : ISettingsManager
 {
-    public TimeoutSettings TimeoutSettings { get; } = new();
-    public string? ScriptsPath => null;
+    public TimeoutSettings TimeoutSettings { get; init; } = new();
+    public string? ScriptsPath { get; init; }
     public bool AutoStart { get; set; }
     public bool AutoSaml { get; set; }
     public bool HasPendingVersionUpdate { get; set; }
