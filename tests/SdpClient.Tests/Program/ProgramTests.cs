@@ -50,6 +50,14 @@ public class ProgramTests : IClassFixture<StandIns>
         Assert.Equal(new[] { "Site A", "Site B" },
             status.GetProperty("siteDetails").EnumerateArray().Select(site => site.GetProperty("name").GetString()).OrderBy(name => name));
         Assert.True(Call(connection, "remove-config", "{}").GetProperty("result").GetProperty("success").GetBoolean());
+
+        var certificateLink = File.ReadAllText(Path.Combine(_standIns.Controller.Process.DataFolder, "profile-link-certificate.txt")).Trim();
+        var carol = Path.Combine(_standIns.Controller.Process.DataFolder, "carol.p12");
+        Assert.True(Call(connection, "send-config", $"{{\"profileLink\":\"{certificateLink}\",\"authenticationCertificatePath\":\"{carol}\"}}")
+            .GetProperty("result").GetProperty("success").GetBoolean());
+        status = WaitFor(() => Call(connection, "get-status", "{\"showDetails\":true}").GetProperty("result"),
+            result => result.GetProperty("status").GetString() == "Connected" && result.GetProperty("siteDetails").GetArrayLength() == 1);
+        Assert.Equal("Site A", status.GetProperty("siteDetails").EnumerateArray().Single().GetProperty("name").GetString());
     }
 
     [Fact]

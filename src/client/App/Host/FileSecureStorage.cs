@@ -1,6 +1,8 @@
+using System.Security.Cryptography;
 using System.Text.Json;
 using Shared.Client.App.Interfaces;
 using Shared.Client.Tokens;
+using Shared.Debug;
 using Stratus.WebClient.Shared;
 
 namespace Shared.Client.App;
@@ -13,6 +15,7 @@ public class FileSecureStorage : ISecureStorage
     private const string CaPrefix = "ca/";
     private const string NextCaPrefix = "next-ca/";
     private const string ClientCertificatePrefix = "client-certificate/";
+    private const string AuthenticationCertificatePrefix = ClientCertificatePrefix + "authentication/";
     private const string ProfilePrefix = "profile/";
     private const string ProfileConfigurationPrefix = "profile-configuration/";
 
@@ -27,7 +30,7 @@ public class FileSecureStorage : ISecureStorage
         if (!File.Exists(keyPath))
         {
             File.WriteAllText(keyPath, Convert.ToBase64String(Cryptography.Crypto.Generate256BitsOfRandomEntropy()));
-            if (!OperatingSystem.IsWindows()) File.SetUnixFileMode(keyPath, UnixFileMode.UserRead | UnixFileMode.UserWrite);
+            if (!System.OperatingSystem.IsWindows()) File.SetUnixFileMode(keyPath, UnixFileMode.UserRead | UnixFileMode.UserWrite);
         }
 
         _keys = new List<string> { File.ReadAllText(keyPath) };
@@ -82,9 +85,28 @@ public class FileSecureStorage : ISecureStorage
     public List<SecureCertificate> FetchAuthenticationCertificates()
     {
         var folder = Path.Combine(Path.GetDirectoryName(_path)!, "certificates");
-        return Directory.Exists(folder)
-            ? Directory.GetFiles(folder, "*.p12").Select(path => Pkcs12Certificate.Create(File.ReadAllBytes(path))).ToList()
+        var certificates = Directory.Exists(folder)
+            ? Directory.GetFiles(folder, "*.p12").Select(path => ReadCertificate(path, File.ReadAllBytes(path))).ToList()
             : new List<SecureCertificate>();
+        lock (_values)
+        {
+            certificates.AddRange(_values.Where(entry => entry.Key.StartsWith(AuthenticationCertificatePrefix))
+                .Select(entry => ReadCertificate(entry.Key, Convert.FromBase64String(entry.Value))));
+        }
+        return certificates.Where(certificate => certificate != null).ToList();
+    }
+
+    private static SecureCertificate ReadCertificate(string source, byte[] pkcs12)
+    {
+        try
+        {
+            return Pkcs12Certificate.Create(pkcs12);
+        }
+        catch (CryptographicException e)
+        {
+            Log.Warn($"Skipping authentication certificate {source}: {e.Message}");
+            return null;
+        }
     }
 
     public List<string> FetchProfileIds()

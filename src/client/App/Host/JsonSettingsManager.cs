@@ -40,6 +40,7 @@ public class JsonSettingsManager : ISettingsManager
     [JsonPropertyName("VpndPort")] public int VpndPort { get; init; } = 5600;
     [JsonPropertyName("ServicePort")] public int ServicePort { get; init; } = 5700;
     [JsonPropertyName("UiPort")] public int UiPort { get; init; } = 5800;
+    [JsonIgnore] public bool IsService { get; set; }
 
     [JsonPropertyName("AutoStart")] public bool AutoStart { get => _autoStart; set => Set(ref _autoStart, value); }
     [JsonPropertyName("AutoSaml")] public bool AutoSaml { get => _autoSaml; set => Set(ref _autoSaml, value); }

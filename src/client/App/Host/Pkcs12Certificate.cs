@@ -1,3 +1,4 @@
+using System.Collections.Concurrent;
 using System.Security;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
@@ -7,6 +8,8 @@ namespace Shared.Client.App;
 
 public class Pkcs12Certificate : ISignableSecureCertificate
 {
+    private static readonly ConcurrentDictionary<string, SecureString> Pins = new();
+
     private readonly byte[] _pkcs12;
     private readonly string _password;
 
@@ -64,6 +67,12 @@ public class Pkcs12Certificate : ISignableSecureCertificate
         using var stored = LoadPublic();
         return stored.RawData;
     }
+
+    public SecureString FetchCertificatePin(string thumbprint) => Pins.GetValueOrDefault(thumbprint)?.Copy();
+
+    public void StoreCertificatePin(string thumbprint, SecureString pin) => Pins[thumbprint] = pin.Copy();
+
+    public void RemoveCertificatePin(string thumbprint) => Pins.TryRemove(thumbprint, out _);
 
     private X509Certificate2 Load() => X509CertificateLoader.LoadPkcs12(_pkcs12, _password);
 
