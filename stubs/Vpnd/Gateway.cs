@@ -20,6 +20,7 @@ public class Gateway
 
     public string SiteName { get; init; }
     public string SiteId { get; init; }
+    public string ShortName { get; init; }
     public string GatewayId { get; init; }
     public string Host { get; init; }
     public string State = "connected"; // disconnected | connected | up (SiteState names)

@@ -70,6 +70,7 @@ public class Tunnels
         var gateway = new Gateway
         {
             SiteName = site.GetProperty("siteName").GetString(), SiteId = site.GetProperty("siteId").GetString(),
+            ShortName = site.GetProperty("shortName").GetString(),
             GatewayId = site.GetProperty("gateway").GetString(), Host = site.GetProperty("host").GetString()
         };
         using var stream = new SslStream(client.GetStream());
@@ -132,9 +133,9 @@ public class Tunnels
     {
         var words = line.Split(' ', StringSplitOptions.RemoveEmptyEntries);
         if (words.Length < 2) return false;
-        (Gateway Gateway, SslStream Stream) entry;
-        lock (_open) entry = _open.LastOrDefault(t => t.Gateway.SiteName == words[1] || t.Gateway.SiteId == words[1]);
-        if (entry.Gateway == null) return false;
+        var siteEnd = Enumerable.Range(2, words.Length - 1).Reverse().FirstOrDefault(end => Find(string.Join(' ', words[1..end])).Gateway != null);
+        if (siteEnd == 0) return false;
+        var entry = Find(string.Join(' ', words[1..siteEnd]));
         if (words[0] == "drop")
         {
             Log.Info($"[{entry.Gateway.SiteName}] closing the tunnel");
@@ -143,10 +144,15 @@ public class Tunnels
         }
 
         JsonObject message;
-        lock (entry.Gateway) message = entry.Gateway.Command(words[0], words[2..], ref _nextId);
+        lock (entry.Gateway) message = entry.Gateway.Command(words[0], words[siteEnd..], ref _nextId);
         if (message == null) Log.Warn($"bad command: '{line}' (see README.md)");
         else Send(entry.Stream, message);
         return true;
+    }
+
+    private (Gateway Gateway, SslStream Stream) Find(string site)
+    {
+        lock (_open) return _open.LastOrDefault(t => t.Gateway.SiteName == site || t.Gateway.SiteId == site || t.Gateway.ShortName == site);
     }
 
     private static byte[] RoutesPayload(JsonElement routes)

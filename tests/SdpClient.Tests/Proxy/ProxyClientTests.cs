@@ -76,12 +76,23 @@ public class ProxyClientTests : IClassFixture<ProxyStandIns>
         var loginsBefore = _standIns.Gateways.CountLines("[Site A] logged in");
         using var client = StandIn.Client("proxy", 0, out var port);
 
-        LogInAndWaitForConnected(port);
+        LogInAndWaitForConnected(port, (rpc, _) =>
+        {
+            Assert.True(WaitUntil(() => _standIns.Gateways.CountLines("[Site A] logged in") > loginsBefore));
+            Assert.True(_standIns.Gateways.CountLines("[Site A] PONG") > 0);
+            Assert.True(WaitUntil(() => ServedPacScript() != null));
+            Assert.Contains("PROXY 127.0.0.1:3128", ServedPacScript());
 
-        Assert.True(WaitUntil(() => _standIns.Gateways.CountLines("[Site A] logged in") > loginsBefore));
-        Assert.True(_standIns.Gateways.CountLines("[Site A] PONG") > 0);
-        Assert.True(WaitUntil(() => ServedPacScript() != null));
-        Assert.Contains("PROXY 127.0.0.1:3128", ServedPacScript());
+            rpc.InvokeAsync<object>("logout").Wait();
+            Assert.True(WaitUntil(() => ServedPacScript() == null));
+            Assert.True(WaitUntil(() => rpc.InvokeWithParameterObjectAsync<object>("loginCredentials",
+                new { username = "alice", password = "alice-password" }).ContinueWith(login => login.IsCompletedSuccessfully).Result));
+            Assert.True(WaitUntil(() => ServedPacScript() != null));
+        });
+
+        using var http = new System.Net.Http.HttpClient { Timeout = TimeSpan.FromSeconds(2) };
+        Assert.Contains("PROXY 127.0.0.1:3128", http.GetStringAsync("http://localhost:3198/proxy.pac").Result);
+        Assert.ThrowsAny<Exception>(() => http.GetStringAsync("http://localhost:3199/proxy.pac").Result);
     }
 
     [Fact]

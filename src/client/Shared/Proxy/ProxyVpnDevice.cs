@@ -416,6 +416,8 @@ public class ProxyVpnDevice : IVpnDevice
             {
                 Log.Info("Restoring OS Proxy Settings.");
                 _proxyAutoConfig.SetOsProxyConfig(_currentOsProxyConfig);
+                SdpProxyWrapper.sdp_proxy_set_current_pac_script(_proxyPtr, _currentPacScript);
+                _enforcePacScript = string.Empty;
             }
         }
 
