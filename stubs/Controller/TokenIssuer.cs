@@ -56,6 +56,8 @@ public class TokenIssuer
             ClaimsToken = ClaimsToken(user),
             OnBoardingCookie = cookie,
             OnDemandClaims = _data.OnDemandClaims,
+            InactivityTimeoutMinutes = user.InactivityTimeoutMinutes,
+            NetworkInactivityTimeoutEnabled = user.NetworkInactivityTimeoutEnabled,
             DeviceScripts = _data.DeviceScripts.Select(script => new DeviceScriptChecksumContract
             {
                 Name = script.Name, Filename = script.Filename, ChecksumSha256 = Convert.ToHexStringLower(SHA256.HashData(script.Bytes()))
@@ -92,6 +94,7 @@ public class TokenIssuer
         return new AuthorizationResponseContract
         {
             ProxyAutoConfig = pacSite == null ? null : new ProxyAutoConfigContract { Url = $"{DownloadsUrl}/{pacSite.ShortName}/proxy.pac" },
+            TrustedNetworkCheck = user.TrustedNetworkDnsSuffix == null ? null : new TrustedNetworkCheckContract { DnsSuffix = user.TrustedNetworkDnsSuffix },
             ClientUpdateUrl = _data.Sites.Any(site => user.Sites.Contains(site.ShortName) && site.ClientUpdate) ? $"{DownloadsUrl}/{Installer}" : null,
             Sites = _data.Sites.Where(site => user.Sites.Contains(site.ShortName)).Select(site => new SiteInfoContract
             {

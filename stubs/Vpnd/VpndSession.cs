@@ -30,6 +30,8 @@ public class VpndSession
     private readonly Dictionary<string, Gateway> _sites = new();
     private string _configId = "staticid", _ip4, _ip6;
     private int _nextId;
+    private DateTime _lastTraffic = DateTime.UtcNow;
+    private Timer _idleReports;
     public JsonRpc Rpc { get; set; }
 
     [JsonRpcMethod("hello")]
@@ -91,6 +93,8 @@ public class VpndSession
             foreach (var (name, gateway) in deployed) _sites[name] = gateway;
             _ip4 = sites.Value.EnumerateArray().Select(s => Text(s, "allocatedIpv4", "ip4")).FirstOrDefault(ip => ip != null);
             _ip6 = sites.Value.EnumerateArray().Select(s => Text(s, "allocatedIpv6", "ip6")).FirstOrDefault(ip => ip != null);
+            _lastTraffic = DateTime.UtcNow;
+            _idleReports ??= new Timer(_ => ReportNetworkIdle(), null, TimeSpan.FromSeconds(10), TimeSpan.FromSeconds(10));
             SendStatus();
         }
 
@@ -152,6 +156,7 @@ public class VpndSession
         Log.Debug($"send-to '{siteId}': {message?.GetRawText()}");
         lock (_lock)
         {
+            _lastTraffic = DateTime.UtcNow;
             var site = Find(siteId);
             if (site == null || site.State == "disconnected" || message == null)
             {
@@ -229,6 +234,18 @@ public class VpndSession
     {
         Log.Debug($"send-to client '{site.SiteName}': {message.ToJsonString()}");
         _ = Rpc.NotifyWithParameterObjectAsync("send-to", new SendToRecord(_configId, site.SiteName, message));
+    }
+
+    /// <summary>Tells the client how long the network to the deployed sites (here: the control channel) has been idle.</summary>
+    private void ReportNetworkIdle()
+    {
+        lock (_lock)
+        {
+            if (_sites.Count == 0 || Rpc.IsDisposed) return;
+            var secondsIdle = (uint)(DateTime.UtcNow - _lastTraffic).TotalSeconds;
+            Log.Debug($"network-idle-status {secondsIdle}");
+            _ = Rpc.NotifyAsync("network-idle-status", secondsIdle);
+        }
     }
 
     private void SendStatus()

@@ -19,6 +19,8 @@ public class JsonSettingsManager : ISettingsManager
     private Uri? _controllerUrl;
     private IReadOnlyList<string>? _profilesControlledByAdminCollectives;
     private string? _preferredAuthenticationCertificateName;
+    private bool _noIntroMessage;
+    private List<string>? _defaultProfiles;
 
     public static JsonSettingsManager Load(string dataFolder)
     {
@@ -49,6 +51,8 @@ public class JsonSettingsManager : ISettingsManager
     [JsonPropertyName("KeepCredentials")] public bool KeepCredentials { get => _keepCredentials; set => Set(ref _keepCredentials, value); }
     [JsonPropertyName("PinCaching")] public bool PinCaching { get => _pinCaching; set => Set(ref _pinCaching, value); }
     [JsonPropertyName("ControllerUrl")] public Uri? ControllerUrl { get => _controllerUrl; set => Set(ref _controllerUrl, value); }
+    [JsonPropertyName("NoIntroMessage")] public bool NoIntroMessage { get => _noIntroMessage; set => Set(ref _noIntroMessage, value); }
+    [JsonPropertyName("DefaultProfiles")] public List<string>? DefaultProfiles { get => _defaultProfiles; set => Set(ref _defaultProfiles, value); }
 
     [JsonPropertyName("ProfilesControlledByAdminCollectives")]
     public IReadOnlyList<string>? ProfilesControlledByAdminCollectives

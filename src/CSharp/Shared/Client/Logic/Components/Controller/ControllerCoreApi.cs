@@ -266,7 +266,9 @@ namespace Shared.Client.Logic.Components.Controller
                 OnBoardingCookie = response.OnBoardingCookie,
                 PasswordWarning = response.PasswordWarning,
                 OnDemandClaims = response.OnDemandClaims ?? new List<OnDemandClaimContract>(),
-                DeviceScriptChecksums = response.DeviceScripts ?? new List<DeviceScriptChecksumContract>()
+                DeviceScriptChecksums = response.DeviceScripts ?? new List<DeviceScriptChecksumContract>(),
+                InactivityTimeoutMinutes = response.InactivityTimeoutMinutes,
+                NetworkInactivityTimeoutEnabled = response.NetworkInactivityTimeoutEnabled
             };
         }
 

@@ -18,5 +18,11 @@ namespace Shared.Client.Logic.Components.Controller.Contracts
 
         [JsonPropertyName("deviceScripts")]
         public List<DeviceScriptChecksumContract> DeviceScripts { get; set; }
+
+        [JsonPropertyName("inactivityTimeoutMinutes")]
+        public int InactivityTimeoutMinutes { get; set; }
+
+        [JsonPropertyName("networkInactivityTimeoutEnabled")]
+        public bool NetworkInactivityTimeoutEnabled { get; set; }
     }
 }
