@@ -45,4 +45,14 @@ public class SessionTests : IClassFixture<StandIns>
 
         vpnd.WaitForOutput(mark, "[Site B] logged in");
     }
+
+    [Fact]
+    public void UserWithOneMinuteInactivityTimeoutIsSignedOutWhenTheNetworkIsIdle()
+    {
+        using var ui = new UiClient(_standIns);
+        ui.Login(_standIns.Controller.ProfileLink, "ivan", "ivan-password");
+
+        ui.WaitForModel(model => UiClient.View(model) == "login", 120);
+        Assert.Contains("after network traffic (to collective) being inactive", ui.Log());
+    }
 }
