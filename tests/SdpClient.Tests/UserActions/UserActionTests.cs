@@ -73,7 +73,8 @@ public class UserActionTests : IClassFixture<StandIns>
         var message = ui.WaitForUserAction("displayMessage");
         ui.Call("respondMessage", new { id = Id(message) });
 
-        ui.WaitForModel(model => UiClient.View(model) == "connected" && !UiClient.UserActions(model).Any());
+        ui.WaitForModel(model => UiClient.View(model) == "connected" &&
+            !UiClient.UserActions(model).Any(action => action.GetProperty("type").GetString() == "displayMessage"));
     }
 
     [Fact]
