@@ -15,7 +15,8 @@ public record IdentityProviderData(Guid Id, string Name, string Type)
     public ProviderNameObject ToContract() => new() { Id = Id, Name = Name, Type = Type };
 }
 
-public record UserData(string Username, string Password, string Provider, List<string> Sites, string Otp, string OtpSecret);
+public record UserData(string Username, string Password, string Provider, List<string> Sites, string Otp, string OtpSecret,
+    string MessageOfTheDay, PasswordWarningContract PasswordWarning, ProfileSettingsContract ProfileSettings);
 
 public record GatewayData(string Name, string Host);
 

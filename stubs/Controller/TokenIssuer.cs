@@ -36,7 +36,8 @@ public class TokenIssuer
         var expires = Expiry;
         var token = Jwt(new { alg = "HS256" }, JsonSerializer.SerializeToUtf8Bytes(new
         {
-            jti = Guid.NewGuid().ToString(), dn = DistinguishedName(user), exp = expires.ToString("o"), claimSuffix
+            jti = Guid.NewGuid().ToString(), dn = DistinguishedName(user), exp = expires.ToString("o"), claimSuffix,
+            providerId = _data.IdentityProviders.First(provider => provider.Name == user.Provider).Id
         }));
         _claimsTokens[token] = (user, expires);
         return token;
@@ -55,6 +56,7 @@ public class TokenIssuer
         {
             ClaimsToken = ClaimsToken(user),
             OnBoardingCookie = cookie,
+            PasswordWarning = user.PasswordWarning,
             OnDemandClaims = _data.OnDemandClaims,
             DeviceScripts = _data.DeviceScripts.Select(script => new DeviceScriptChecksumContract
             {
@@ -91,6 +93,8 @@ public class TokenIssuer
         var pacSite = _data.Sites.FirstOrDefault(site => user.Sites.Contains(site.ShortName) && site.ProxyAutoConfig != null);
         return new AuthorizationResponseContract
         {
+            MessageOfTheDay = user.MessageOfTheDay,
+            ProfileSettings = user.ProfileSettings,
             ProxyAutoConfig = pacSite == null ? null : new ProxyAutoConfigContract { Url = $"{DownloadsUrl}/{pacSite.ShortName}/proxy.pac" },
             ClientUpdateUrl = _data.Sites.Any(site => user.Sites.Contains(site.ShortName) && site.ClientUpdate) ? $"{DownloadsUrl}/{Installer}" : null,
             Sites = _data.Sites.Where(site => user.Sites.Contains(site.ShortName)).Select(site => new SiteInfoContract

@@ -24,6 +24,7 @@ public class Gateway
     public string Host { get; init; }
     public string State = "connected"; // disconnected | connected | up (SiteState names)
     public string ClaimsTokenId, EntitlementTokenId;
+    public string ProviderId; // identity provider the site's user signed in with (from the claims token)
 
     private sealed class TokenException(int code, string message) : Exception(message)
     {
@@ -85,6 +86,7 @@ public class Gateway
         if (!string.IsNullOrEmpty(claims))
         {
             claimsId = CheckToken(claims, false, ClaimsTokenInvalid, ClaimsTokenExpired, ClaimsTokenRevoked);
+            ProviderId = Member(DecodeJwtPayload(claims, false), "providerId")?.GetString() ?? ProviderId;
         }
 
         if (!string.IsNullOrEmpty(entitlement))
@@ -209,7 +211,7 @@ public class Gateway
                 var actions = new JsonArray();
                 foreach (var type in args[0].Split(','))
                 {
-                    var action = Remedy(Guid.NewGuid().ToString(), "remedy", Rest(1));
+                    var action = Remedy(ProviderId ?? Guid.Empty.ToString(), "remedy", Rest(1));
                     action["type"] = type;
                     actions.Add(action);
                 }

@@ -213,7 +213,7 @@ namespace Shared.Client.Logic.Components.Ui
         
         public void ClearProfiles()
         {
-            foreach (var profile in AppSettings.Setup.Profiles.ToList())
+            foreach (var profile in _sessionCollection.Profiles)
             {
                 SetupLogic.RemoveProfileAsync(profile);
             }
@@ -322,7 +322,7 @@ namespace Shared.Client.Logic.Components.Ui
             _settingsManager.PinCaching = settings.PinCaching;
             _settingsManager.NoIntroMessage = settings.NoIntroMessage;
             if (!settings.PinCaching) {
-                (AppSettings.Setup.SelectedProfile?.IdentityProvider as CertificateProvider)?.SecureCertificate.RemoveCertificatePin();
+                (_sessionCollection.SelectedProfile?.IdentityProvider as CertificateProvider)?.SecureCertificate.RemoveCertificatePin();
             }
 
             SendCurrentState();

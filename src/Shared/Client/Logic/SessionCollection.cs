@@ -5,6 +5,7 @@ using System.Linq;
 using Shared.Client.App.Connection.LiveApps.Empower.Outgoing.Contracts;
 using Shared.Client.Logic.Components.Profiles;
 using Shared.Client.Logic.Components.Session;
+using Shared.Client.Logic.IdentityProviders;
 using Shared.Debug;
 using Shared.Extensions;
 
@@ -50,6 +51,12 @@ namespace Shared.Client.Logic
 
         public readonly List<ISessionLogic> SessionLogics = new();
 
+        public List<Profile> Profiles => SessionLogics.Select(logic => logic.Profile)
+            .Concat(_queuedSessionSelections.Values.Select(x => x.Item1)) // Possible new profile to be selected
+            .Concat(_queuedSessionAdditions.Values.Select(x => x.Item1)) // Possible new profile to be added
+            .Distinct()
+            .ToList();
+
         public IEnumerable<ProfileMetaDataContract> PrioritizedProfileContracts => PrioritizedSessionLogics
             .Select(profileLogic =>
                 {
@@ -69,6 +76,8 @@ namespace Shared.Client.Logic
         private readonly ConcurrentDictionary<string, (Profile, DateTimeOffset)> _queuedSessionSelections = new();
         private readonly ConcurrentDictionary<string, (Profile, DateTimeOffset)> _queuedSessionAdditions = new();
         private readonly ConcurrentQueue<ISessionLogic> _queuedSessionRemovals = new();
+
+        public Profile? SelectedProfile => CurrentSessionLogic?.Profile;
 
         private static SessionState GetSessionState(ISessionLogic sessionLogic)
         {
@@ -166,6 +175,11 @@ namespace Shared.Client.Logic
         {
             sessionLogic = SessionLogics.Find(otherProfileLogic => otherProfileLogic.Profile.Equals(profile));
             return sessionLogic is not null;
+        }
+
+        public void UpdateIdentityProvider(IdentityProvider provider)
+        {
+            SelectedProfile?.UpdateIdentityProvider(provider);
         }
 
         public void SynchronizeProfilesMetadata(List<Profile> profiles)
