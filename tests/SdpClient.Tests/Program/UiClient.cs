@@ -31,14 +31,14 @@ public sealed class UiClient : IDisposable
     public JsonElement Call(string method, object parameters) =>
         _rpc.InvokeWithParameterObjectAsync<JsonElement>(method, parameters).Result;
 
-    /// <summary>Logs in from the setup view and waits for the connected view.</summary>
-    public JsonElement Login(string profileLink, string username, string password)
+    /// <summary>Logs in from the setup view and waits for the connected view (one that also meets <paramref name="connected"/>).</summary>
+    public JsonElement Login(string profileLink, string username, string password, Func<JsonElement, bool> connected = null)
     {
         _rpc.InvokeWithParameterObjectAsync("ready", new { autoLogin = false }).Wait();
         Call("setMimeUrl", new { url = profileLink, autoLogin = false });
         WaitForModel(model => View(model) == "login");
         Call("loginCredentials", new { username, password });
-        return WaitForModel(model => View(model) == "connected");
+        return WaitForModel(model => View(model) == "connected" && (connected == null || connected(model)));
     }
 
     public JsonElement WaitForModel(Func<JsonElement, bool> done, int seconds = 60)

@@ -102,4 +102,70 @@ public class UserActionTests : IClassFixture<StandIns>
             Thread.Sleep(500);
         Assert.Single(Directory.GetFiles(logs, "support-host-*.zip"));
     }
+
+    private static JsonElement Action(JsonElement model, string type) => UiClient.UserActions(model).FirstOrDefault(action => action.GetProperty("type").GetString() == type);
+
+    private static bool Shows(JsonElement model, string type) => Action(model, type).ValueKind == JsonValueKind.Object;
+
+    [Fact]
+    public void MessageOfTheDayIsShownAndDismissedBesideThePasswordWarning()
+    {
+        using var ui = new UiClient(_standIns);
+        var model = ui.Login(_standIns.Controller.ProfileLink, "ivan", "ivan-password", m => Shows(m, "messageOfTheDay") && Shows(m, "passwordExpiration"));
+        Assert.Equal("Maintenance of Site A on Sunday from 02:00 to 04:00.", Action(model, "messageOfTheDay").GetProperty("message").GetString());
+        Assert.Equal("Your password expires on 1 January 2030: change it in the portal.", Action(model, "passwordExpiration").GetProperty("message").GetString());
+
+        ui.Call("respondMotd", new { id = Id(Action(model, "messageOfTheDay")) });
+
+        ui.WaitForModel(m => UiClient.View(m) == "connected" && !Shows(m, "messageOfTheDay") && Shows(m, "passwordExpiration"));
+    }
+
+    [Fact]
+    public void PushedProfileConfigurationIsAppliedAndTheControllersProfilesCanNoLongerBeAdded()
+    {
+        using var ui = new UiClient(_standIns);
+        var model = ui.Login(_standIns.Controller.ProfileLink, "judy", "judy-password", m => Shows(m, "profileConfigurationUpdate"));
+
+        ui.Call("respondProfileConfigurationUpdate", new { id = Id(Action(model, "profileConfigurationUpdate")) });
+
+        var profiles = ui.WaitForModel(m => m.GetProperty("appSettings").GetProperty("profiles") is var list && list.GetArrayLength() == 2 &&
+                                            list.EnumerateArray().All(profile => profile.GetProperty("configuredByAdmin").GetBoolean()))
+            .GetProperty("appSettings").GetProperty("profiles").EnumerateArray();
+        Assert.Equal(new[] { "certificate", "local" }, profiles.Select(profile => profile.GetProperty("idp").GetString()).OrderBy(idp => idp));
+        var refused = Assert.Throws<AggregateException>(() => ui.Call("setMimeUrl", new { url = _standIns.Controller.ProfileLink, autoLogin = false }));
+        Assert.Equal("The profiles are controlled by your administrator.", refused.InnerException!.Message);
+    }
+
+    [Fact]
+    public void SetProfileSwitchesTheLoginToTheOtherControllerAndBack()
+    {
+        using var other = new ControllerStandIn("--host localhost");
+        using var ui = new UiClient(_standIns);
+        var first = $"127.0.0.1:{_standIns.Controller.Process.Port}-local";
+        var second = $"localhost:{other.Process.Port}-local";
+        ui.Login(_standIns.Controller.ProfileLink, "alice", "alice-password");
+        ui.Call("setMimeUrl", new { url = other.ProfileLink, autoLogin = false });
+        ui.WaitForModel(m => UiClient.View(m) == "login" && Selected(m) == second);
+        LoginAt(ui, other.Process, second);
+
+        foreach (var (profile, controller) in new[] { (first, _standIns.Controller.Process), (second, other.Process) })
+        {
+            ui.Call("setProfile", new { profile });
+            ui.WaitForModel(m => UiClient.View(m) == "connected" && m.GetProperty("appSettings").GetProperty("profiles").EnumerateArray()
+                .Any(p => p.GetProperty("id").GetString() == profile && p.GetProperty("state").GetString() == "Active"));
+            ui.Call("logout", new { });
+            ui.WaitForModel(m => UiClient.View(m) == "login");
+            LoginAt(ui, controller, profile);
+        }
+    }
+
+    private static void LoginAt(UiClient ui, StandIn controller, string profile)
+    {
+        var mark = controller.OutputMark;
+        ui.Call("loginCredentials", new { username = "alice", password = "alice-password" });
+        ui.WaitForModel(m => UiClient.View(m) == "connected" && Selected(m) == profile);
+        controller.WaitForOutput(mark, "Device claims of alice");
+    }
+
+    private static string Selected(JsonElement model) => model.GetProperty("appSettings").GetProperty("selectedProfile").GetString();
 }
