@@ -111,7 +111,7 @@ public class UserActionTests : IClassFixture<StandIns>
     public void MessageOfTheDayIsShownAndDismissedBesideThePasswordWarning()
     {
         using var ui = new UiClient(_standIns);
-        var model = ui.Login(_standIns.Controller.ProfileLink, "ivan", "ivan-password", m => Shows(m, "messageOfTheDay") && Shows(m, "passwordExpiration"));
+        var model = ui.Login(_standIns.Controller.ProfileLink, "kate", "kate-password", m => Shows(m, "messageOfTheDay") && Shows(m, "passwordExpiration"));
         Assert.Equal("Maintenance of Site A on Sunday from 02:00 to 04:00.", Action(model, "messageOfTheDay").GetProperty("message").GetString());
         Assert.Equal("Your password expires on 1 January 2030: change it in the portal.", Action(model, "passwordExpiration").GetProperty("message").GetString());
 
@@ -124,7 +124,7 @@ public class UserActionTests : IClassFixture<StandIns>
     public void PushedProfileConfigurationIsAppliedAndTheControllersProfilesCanNoLongerBeAdded()
     {
         using var ui = new UiClient(_standIns);
-        var model = ui.Login(_standIns.Controller.ProfileLink, "judy", "judy-password", m => Shows(m, "profileConfigurationUpdate"));
+        var model = ui.Login(_standIns.Controller.ProfileLink, "liam", "liam-password", m => Shows(m, "profileConfigurationUpdate"));
 
         ui.Call("respondProfileConfigurationUpdate", new { id = Id(Action(model, "profileConfigurationUpdate")) });
 
