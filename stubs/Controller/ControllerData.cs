@@ -16,7 +16,8 @@ public record IdentityProviderData(Guid Id, string Name, string Type)
 }
 
 public record UserData(string Username, string Password, string Provider, List<string> Sites, string Otp, string OtpSecret,
-    int InactivityTimeoutMinutes, bool NetworkInactivityTimeoutEnabled, string TrustedNetworkDnsSuffix);
+    int InactivityTimeoutMinutes, bool NetworkInactivityTimeoutEnabled, string TrustedNetworkDnsSuffix,
+    string MessageOfTheDay, PasswordWarningContract PasswordWarning, ProfileSettingsContract ProfileSettings);
 
 public record GatewayData(string Name, string Host);
 
