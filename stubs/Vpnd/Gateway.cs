@@ -190,6 +190,10 @@ public class Gateway
         return null;
     }
 
+    /// <summary>Where the site of a stdin command `command site... args` ends: the most words after the command that name a known site (0: none).</summary>
+    public static int SiteEnd(string[] words, Func<string, bool> known) =>
+        Enumerable.Range(2, Math.Max(words.Length - 1, 0)).Reverse().FirstOrDefault(end => known(string.Join(' ', words[1..end])));
+
     /// <summary>Builds a gateway -> client JSON-RPC message from a stdin command (arguments after the site).</summary>
     public JsonObject Command(string command, string[] args, ref int nextId)
     {

@@ -133,7 +133,7 @@ public class Tunnels
     {
         var words = line.Split(' ', StringSplitOptions.RemoveEmptyEntries);
         if (words.Length < 2) return false;
-        var siteEnd = Enumerable.Range(2, words.Length - 1).Reverse().FirstOrDefault(end => Find(string.Join(' ', words[1..end])).Gateway != null);
+        var siteEnd = Gateway.SiteEnd(words, site => Find(site).Gateway != null);
         if (siteEnd == 0) return false;
         var entry = Find(string.Join(' ', words[1..siteEnd]));
         if (words[0] == "drop")

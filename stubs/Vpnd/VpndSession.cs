@@ -201,8 +201,7 @@ public class VpndSession
                 return;
             }
 
-            var siteEnd = Enumerable.Range(2, Math.Max(words.Length - 1, 0)).Reverse()
-                .FirstOrDefault(end => Find(string.Join(' ', words[1..end])) != null);
+            var siteEnd = Gateway.SiteEnd(words, site => Find(site) != null);
             var site = siteEnd > 0 ? Find(string.Join(' ', words[1..siteEnd])) : null;
             if (site == null)
             {
