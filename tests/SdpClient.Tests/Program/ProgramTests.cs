@@ -50,6 +50,8 @@ public class ProgramTests : IClassFixture<StandIns>
         Assert.Equal(new[] { "Site A", "Site B" },
             status.GetProperty("siteDetails").EnumerateArray().Select(site => site.GetProperty("name").GetString()).OrderBy(name => name));
         Assert.True(Call(connection, "remove-config", "{}").GetProperty("result").GetProperty("success").GetBoolean());
+        Assert.Equal("Waiting for configuration", WaitFor(() => Call(connection, "get-status", "{}").GetProperty("result").GetProperty("status").GetString(),
+            result => result == "Waiting for configuration"));
 
         var certificateLink = File.ReadAllText(Path.Combine(_standIns.Controller.Process.DataFolder, "profile-link-certificate.txt")).Trim();
         var carol = Path.Combine(_standIns.Controller.Process.DataFolder, "carol.p12");

@@ -73,6 +73,12 @@ public class BusinessLogic : IStateLogic, IDisposable
     public void ProcessSetup(Time currentTime)
     {
         var isValid = _setupLogic.Process(currentTime);
+        if (!isValid && !_statusProvider.AppSettings.Setup.Created)
+        {
+            _sessionCollectionLogic.SynchronizeSessions(_statusProvider.AppSettings.Setup);
+            _sessionCollectionLogic.Process(currentTime);
+        }
+
         if (!isValid || !_keepRunning)
         {
             return;
