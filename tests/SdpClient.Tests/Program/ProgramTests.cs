@@ -1,4 +1,5 @@
 using System.Collections.Concurrent;
+using System.Security.Cryptography.X509Certificates;
 using System.Text.Json;
 using Shared.Base.Stream;
 using Shared.Communication.Rpc.Factory;
@@ -55,6 +56,9 @@ public class ProgramTests : IClassFixture<StandIns>
 
         var certificateLink = File.ReadAllText(Path.Combine(_standIns.Controller.Process.DataFolder, "profile-link-certificate.txt")).Trim();
         var carol = Path.Combine(_standIns.Controller.Process.DataFolder, "carol.p12");
+        using var foreignCarol = TestCertificates.CreateCa("carol");
+        Directory.CreateDirectory(Path.Combine(client.DataFolder, "certificates"));
+        File.WriteAllBytes(Path.Combine(client.DataFolder, "certificates", "carol.p12"), foreignCarol.Export(X509ContentType.Pkcs12));
         Assert.True(Call(connection, "send-config", $"{{\"profileLink\":\"{certificateLink}\",\"authenticationCertificatePath\":\"{carol}\"}}")
             .GetProperty("result").GetProperty("success").GetBoolean());
         status = WaitFor(() => Call(connection, "get-status", "{\"showDetails\":true}").GetProperty("result"),

@@ -85,13 +85,15 @@ public class FileSecureStorage : ISecureStorage
     public List<SecureCertificate> FetchAuthenticationCertificates()
     {
         var folder = Path.Combine(Path.GetDirectoryName(_path)!, "certificates");
-        var certificates = Directory.Exists(folder)
-            ? Directory.GetFiles(folder, "*.p12").Select(path => ReadCertificate(path, File.ReadAllBytes(path))).ToList()
-            : new List<SecureCertificate>();
+        List<SecureCertificate> certificates;
         lock (_values)
         {
-            certificates.AddRange(_values.Where(entry => entry.Key.StartsWith(AuthenticationCertificatePrefix))
-                .Select(entry => ReadCertificate(entry.Key, Convert.FromBase64String(entry.Value))));
+            certificates = _values.Where(entry => entry.Key.StartsWith(AuthenticationCertificatePrefix))
+                .Select(entry => ReadCertificate(entry.Key, Convert.FromBase64String(entry.Value))).ToList();
+        }
+        if (Directory.Exists(folder))
+        {
+            certificates.AddRange(Directory.GetFiles(folder, "*.p12").Select(path => ReadCertificate(path, File.ReadAllBytes(path))));
         }
         return certificates.Where(certificate => certificate != null).ToList();
     }
