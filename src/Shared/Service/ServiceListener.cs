@@ -28,8 +28,9 @@ namespace Shared.Service
 
         public void Start()
         {
-            _communicationServer = _communicationServerFactory.Create(_workingDirectory, true);
+            _communicationServer = _communicationServerFactory.Create(_workingDirectory, false);
             _communicationServer.OnConnectionOpen += OnConnectionOpen;
+            _communicationServer.Start();
         }
 
         private void OnConnectionOpen(ICommunication communication)
