@@ -40,6 +40,7 @@ public class ProgramTests : IClassFixture<StandIns>
     {
         using var client = _standIns.StartClient("headless", out var port);
         var connection = new TextLineStreamToMessageCommunication(TestPorts.Connect(port, "headless-test"));
+        Assert.Equal("Waiting for configuration", Call(connection, "get-status", "{}").GetProperty("result").GetProperty("status").GetString());
 
         var configured = Call(connection, "send-config",
             $"{{\"profileLink\":\"{_standIns.Controller.ProfileLink}\",\"username\":\"alice\",\"password\":\"alice-password\"}}");
@@ -50,6 +51,9 @@ public class ProgramTests : IClassFixture<StandIns>
         Assert.Equal("Connected", status.GetProperty("status").GetString());
         Assert.Equal(new[] { "Site A", "Site B" },
             status.GetProperty("siteDetails").EnumerateArray().Select(site => site.GetProperty("name").GetString()).OrderBy(name => name));
+        Assert.True(Call(connection, "logout", "{}").TryGetProperty("result", out _));
+        Assert.Equal("Connected", WaitFor(() => Call(connection, "get-status", "{}").GetProperty("result").GetProperty("status").GetString(),
+            result => result == "Connected"));
         Assert.True(Call(connection, "remove-config", "{}").GetProperty("result").GetProperty("success").GetBoolean());
         Assert.Equal("Waiting for configuration", WaitFor(() => Call(connection, "get-status", "{}").GetProperty("result").GetProperty("status").GetString(),
             result => result == "Waiting for configuration"));

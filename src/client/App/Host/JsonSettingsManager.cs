@@ -58,7 +58,7 @@ public class JsonSettingsManager : ISettingsManager
     [JsonPropertyName("ProfilesControlledByAdminCollectives")]
     public IReadOnlyList<string>? ProfilesControlledByAdminCollectives
     {
-        get => _profilesControlledByAdminCollectives;
+        get => _profilesControlledByAdminCollectives ?? [];
         set => Set(ref _profilesControlledByAdminCollectives, value);
     }
 

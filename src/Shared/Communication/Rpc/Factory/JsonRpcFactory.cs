@@ -10,10 +10,12 @@ public static class JsonRpcFactory
     {
         var stream = communication.AsStream(name);
         var messageHandler = new NewLineDelimitedMessageHandlerWrapper(stream, stream, new SystemTextJsonFormatter());
-        return new JsonRpc(messageHandler, target)
+        var rpc = new JsonRpc(messageHandler)
         {
             ExceptionOptions = ExceptionSettings.UntrustedData,
             TraceSource = LogTraceSourceCreator.CreateDefaultTraceSource(name)
         };
+        rpc.AddLocalRpcTarget(target, new JsonRpcTargetOptions { AllowNonPublicInvocation = true });
+        return rpc;
     }
 }
