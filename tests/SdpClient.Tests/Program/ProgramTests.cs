@@ -23,6 +23,9 @@ public class ProgramTests : IClassFixture<StandIns>
         return JsonDocument.Parse(connection.ReadMessage()).RootElement;
     }
 
+    private static string Status(TextLineStreamToMessageCommunication connection) =>
+        Call(connection, "get-status", "{}").GetProperty("result").GetProperty("status").GetString();
+
     private static T WaitFor<T>(Func<T> poll, Func<T, bool> done)
     {
         var deadline = DateTime.UtcNow.AddSeconds(60);
@@ -40,7 +43,7 @@ public class ProgramTests : IClassFixture<StandIns>
     {
         using var client = _standIns.StartClient("headless", out var port);
         var connection = new TextLineStreamToMessageCommunication(TestPorts.Connect(port, "headless-test"));
-        Assert.Equal("Waiting for configuration", Call(connection, "get-status", "{}").GetProperty("result").GetProperty("status").GetString());
+        Assert.Equal("Waiting for configuration", Status(connection));
 
         var configured = Call(connection, "send-config",
             $"{{\"profileLink\":\"{_standIns.Controller.ProfileLink}\",\"username\":\"alice\",\"password\":\"alice-password\"}}");
@@ -52,11 +55,9 @@ public class ProgramTests : IClassFixture<StandIns>
         Assert.Equal(new[] { "Site A", "Site B" },
             status.GetProperty("siteDetails").EnumerateArray().Select(site => site.GetProperty("name").GetString()).OrderBy(name => name));
         Assert.True(Call(connection, "logout", "{}").TryGetProperty("result", out _));
-        Assert.Equal("Connected", WaitFor(() => Call(connection, "get-status", "{}").GetProperty("result").GetProperty("status").GetString(),
-            result => result == "Connected"));
+        Assert.Equal("Connected", WaitFor(() => Status(connection), result => result == "Connected"));
         Assert.True(Call(connection, "remove-config", "{}").GetProperty("result").GetProperty("success").GetBoolean());
-        Assert.Equal("Waiting for configuration", WaitFor(() => Call(connection, "get-status", "{}").GetProperty("result").GetProperty("status").GetString(),
-            result => result == "Waiting for configuration"));
+        Assert.Equal("Waiting for configuration", WaitFor(() => Status(connection), result => result == "Waiting for configuration"));
 
         var certificateLink = File.ReadAllText(Path.Combine(_standIns.Controller.Process.DataFolder, "profile-link-certificate.txt")).Trim();
         var carol = Path.Combine(_standIns.Controller.Process.DataFolder, "carol.p12");
