@@ -52,9 +52,13 @@ public sealed class DownloadTests : IDisposable
 
     private UpdateClientState Update()
     {
-        _logic.TriggerVersionUpdate(_url, false);
-        Assert.True(_states.TryTake(out var state, TimeSpan.FromSeconds(30)));
-        return state;
+        // FileDownloader drops a trigger until the previous download's task has ended, just after its state is raised.
+        for (var attempt = 0; attempt < 30; attempt++)
+        {
+            _logic.TriggerVersionUpdate(_url, false);
+            if (_states.TryTake(out var state, TimeSpan.FromSeconds(1))) return state;
+        }
+        throw new TimeoutException("No update state was raised.");
     }
 
     [Fact]
