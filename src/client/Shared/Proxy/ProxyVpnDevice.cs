@@ -28,6 +28,7 @@ public class ProxyVpnDevice : IVpnDevice
     private VpnDeployment? _vpnDeployment;
     private bool _redeploying;
     private bool _keepConnecting = true;
+    private int _connectingSites;
 
     private string? _jsonDeployment;
     private string? _p12;
@@ -502,7 +503,7 @@ public class ProxyVpnDevice : IVpnDevice
             }
 
             Thread.Sleep(500);
-        } while (noSites);
+        } while (noSites && _connectingSites > 0);
 
         var setupDnsRewriter = false;
         var for_servers = new List<string>();
@@ -639,7 +640,12 @@ public class ProxyVpnDevice : IVpnDevice
             Log.Info($"Reconnecting to Site: '{site.Name}'");
         }
 
-        var t = new Thread(() => ConnectSite(site)) { IsBackground = true, };
+        Interlocked.Increment(ref _connectingSites);
+        var t = new Thread(() =>
+        {
+            ConnectSite(site);
+            Interlocked.Decrement(ref _connectingSites);
+        }) { IsBackground = true, };
         t.Start();
         Thread.Sleep(50);
     }
