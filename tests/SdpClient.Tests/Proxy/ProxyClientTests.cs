@@ -125,9 +125,25 @@ public class ProxyClientTests : IClassFixture<ProxyStandIns>
         Assert.True(WaitUntil(() => File.Exists(installer + ".started")));
     }
 
+    private static ProxyVpnDevice Device() => new(null, "127.0.0.1", (ushort)TestPorts.Free(), (ushort)TestPorts.Free(), 1);
+
+    [Fact]
+    public void ADeploymentWithoutSitesReturnsAndAMessageToAnUnconnectedSiteIsAnError()
+    {
+        var device = Device();
+        var errors = new List<string>();
+        device.OnControlChannelErrorReceived += errors.Add;
+
+        Assert.True(Task.Run(() => device.Deploy("{\"Sites\":[]}", "", "")).Wait(TimeSpan.FromSeconds(10)));
+        Assert.False(device.IsRedeploying);
+
+        device.SendToServer(new() { SiteId = "Site A", Message = System.Text.Json.JsonDocument.Parse(Message) });
+        Assert.Equal(new[] { "Site A" }, errors);
+    }
+
     private static (VpnProxySite Site, List<string> Messages) SiteWithControlChannel()
     {
-        var device = new ProxyVpnDevice(null, "127.0.0.1", (ushort)TestPorts.Free(), (ushort)TestPorts.Free(), 1);
+        var device = Device();
         var messages = new List<string>();
         device.OnControlChannelMessageReceived += (_, message) => messages.Add(message!.ToJsonString());
         var site = new VpnProxySite(new VpnSite { Name = "Site A", Routes = new(), ExcludedRoutes = new(), Gateways = new() }, device);

@@ -308,11 +308,13 @@ public class ProxyVpnDevice : IVpnDevice
     {
         var msg = Regex.Replace(Serializer.ToJson(contract), "\"(claimsToken|entitlementToken|untrustedClaimsToken)\"[^\"]*\"[^\"]*\"", "\"$1\":\"*\"");
         var success = false;
-        lock (_vpnDeployment!.Sites)
+        lock (_vpnProxySites)
         {
-            var site = _vpnProxySites[contract.SiteId];
-            Log.Debug($"SendToServer / {site.Name} : {msg}");
-            success = site.SendTo(Serializer.ToJson(contract.Message));
+            if (_vpnProxySites.TryGetValue(contract.SiteId, out var site))
+            {
+                Log.Debug($"SendToServer / {site.Name} : {msg}");
+                success = site.SendTo(Serializer.ToJson(contract.Message));
+            }
         }
         if (!success)
         {
