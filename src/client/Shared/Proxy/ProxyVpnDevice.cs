@@ -783,7 +783,7 @@ public class ProxyVpnDevice : IVpnDevice
         _proxyRunning = true;
         if (_proxyPtr != IntPtr.Zero && SdpProxyWrapper.sdp_proxy_run(_proxyPtr) != 0)
         {
-            throw new ApplicationException("SdpProxy Aborted!");
+            Log.Error(_debugName.CreateCallerLog("SdpProxy Aborted!"));
         }
         _proxyRunning = false;
     }
