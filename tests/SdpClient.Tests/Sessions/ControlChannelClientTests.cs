@@ -2,6 +2,9 @@ using Nerdbank.Streams;
 using Shared.Base.Exceptions;
 using Shared.Client.Logic.Components.ControlChannel;
 using Shared.Client.Logic.Components.ControlChannel.Types;
+using Shared.Client.Logic.Components.VpnDriver;
+using Shared.Client.Logic.Components.VpnDriver.Contracts;
+using Shared.Client.Logic.Components.VpnDriver.Interfaces;
 using StreamJsonRpc;
 
 namespace SdpClient.Tests.Sessions;
@@ -38,5 +41,30 @@ public class ControlChannelClientTests
         while (!request.ResultCollected() && DateTime.UtcNow < deadline) Thread.Sleep(20);
 
         Assert.IsType(expected, Record.Exception(() => request.GetResult()));
+    }
+
+    private class Vpnd : IVpnDriverControlChannelCommunication
+    {
+        public bool Connected => true;
+        public event ConnectionChangedDelegate OnConnectionChanged;
+        public event ControlChannelMessageReceivedDelegate OnControlChannelMessageReceived;
+        public event ControlChannelErrorReceivedDelegate OnControlChannelErrorReceived;
+        public void SendControlChannelMessage(VpnDriverControlChannelMessageContract contract) { }
+        public void Receive(string siteId, string message) => OnControlChannelMessageReceived?.Invoke(siteId, System.Text.Json.Nodes.JsonNode.Parse(message));
+    }
+
+    [Fact]
+    public void ReadMessageWaitsForTheNextMessageOfItsSite()
+    {
+        var vpnd = new Vpnd();
+        using var channel = new VpnDriverControlChannel(vpnd, "Site A");
+        var read = Task.Run(channel.ReadMessage);
+        Thread.Sleep(200);
+
+        vpnd.Receive("Site B", "{\"site\":\"B\"}");
+        vpnd.Receive("Site A", "{\"site\":\"A\"}");
+
+        Assert.True(read.Wait(TimeSpan.FromSeconds(5)));
+        Assert.Equal("{\"site\":\"A\"}", read.Result);
     }
 }

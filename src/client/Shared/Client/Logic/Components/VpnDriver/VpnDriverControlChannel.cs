@@ -72,7 +72,7 @@ namespace Shared.Client.Logic.Components.VpnDriver
             try
             {
                 ValueTask<string> t = _incomingMessages.Reader.ReadAsync(_cancellationTokenSource.Token);
-                return t.Result;
+                return t.AsTask().GetAwaiter().GetResult();
             }
             catch (OperationCanceledException)
             {
