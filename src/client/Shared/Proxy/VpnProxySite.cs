@@ -660,7 +660,7 @@ public class VpnProxySite
         }
         foreach (var r in routes)
         {
-            if (!dynamicRoutes.Exists(x => x.Equals(r)) && !Routes.Exists(x => x.Equals(r)))
+            if (!dynamicRoutes.Exists(x => x.Equals(r)) && !(excluded ? ExcludedRoutes : Routes).Exists(x => x.Equals(r)))
             {
                 Log.Debug(_debugName.CreateCallerLog($"Route '{r}' was added, updating in SdpProxy"));
                 if (excluded)
