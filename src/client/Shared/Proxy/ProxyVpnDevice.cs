@@ -538,9 +538,17 @@ public class ProxyVpnDevice : IVpnDevice
                         ++it;
                     }
 
-                    domain = ds.Substring(sp + 1);
-                    server = ds.Substring(SERVER_SIZE, sp - SERVER_SIZE);
-                    for_domains.Add(ds);
+                    if (sp == -1)
+                    {
+                        domain = string.Empty;
+                        Log.Warn("Invalid DNS Search Domain: " + ds);
+                    }
+                    else
+                    {
+                        domain = ds.Substring(sp + 1);
+                        server = ds.Substring(SERVER_SIZE, sp - SERVER_SIZE);
+                        for_domains.Add(ds);
+                    }
                 }
                 else
                 {
