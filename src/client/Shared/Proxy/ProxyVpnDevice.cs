@@ -377,7 +377,7 @@ public class ProxyVpnDevice : IVpnDevice
 
             _keepConnecting = false;
 
-            lock (oldDeployment?.Sites)
+            lock (_vpnProxySites)
             {
                 Log.Debug("Sites Logout");
                 foreach (var site in oldDeployment?.Sites ?? new List<VpnSite>())
@@ -395,6 +395,8 @@ public class ProxyVpnDevice : IVpnDevice
                         }
                     }
                 }
+
+                _vpnProxySites.Clear();
             }
 
             // Mark all sites down and reset their status
@@ -402,7 +404,6 @@ public class ProxyVpnDevice : IVpnDevice
             lock (_sites)
             {
                 _sites.Statuses.Clear();
-                _vpnProxySites.Clear();
             }
 
             if (oldDeployment.ProxyAutoConfigUrlPersist && !string.IsNullOrEmpty(oldDeployment.ProxyAutoConfigUrl))
@@ -470,10 +471,13 @@ public class ProxyVpnDevice : IVpnDevice
 
         _keepConnecting = true;
 
-        if (_vpnProxySites.Count > 0)
+        lock (_vpnProxySites)
         {
-            SdpProxyWrapper.sdp_proxy_reset(_proxyPtr);
-            _vpnProxySites.Clear();
+            if (_vpnProxySites.Count > 0)
+            {
+                SdpProxyWrapper.sdp_proxy_reset(_proxyPtr);
+                _vpnProxySites.Clear();
+            }
         }
 
         foreach (var site in _vpnDeployment.Sites)
