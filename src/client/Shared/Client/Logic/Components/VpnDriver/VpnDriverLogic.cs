@@ -146,9 +146,9 @@ namespace Shared.Client.Logic.Components.VpnDriver
                 }
             }
 
-            if (_updatedSites != null)
+            lock (_siteStatusProvider)
             {
-                lock (_siteStatusProvider)
+                if (_updatedSites != null)
                 {
                     Log.Debug(_debugName.CreateCallerLog("Applying site updates from the driver."));
                     _siteStatusProvider.Sites = _updatedSites;
@@ -248,9 +248,9 @@ namespace Shared.Client.Logic.Components.VpnDriver
 
             if (connected == false)
             {
-                _updatedSites = null;
                 lock (_siteStatusProvider)
                 {
+                    _updatedSites = null;
                     _siteStatusProvider.SetAllSitesDisconnected();
                 }
             }
