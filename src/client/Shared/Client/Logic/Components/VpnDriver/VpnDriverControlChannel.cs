@@ -136,6 +136,9 @@ namespace Shared.Client.Logic.Components.VpnDriver
         {
             try
             {
+                _vpnDriverCommunication.OnControlChannelMessageReceived -= FilterIncomingMessage;
+                _vpnDriverCommunication.OnControlChannelErrorReceived -= Disconnect;
+                _vpnDriverCommunication.OnConnectionChanged -= ConnectionChanged;
                 _cancellationTokenSource.Cancel();
                 _incomingMessages.Writer.Complete();
             }
