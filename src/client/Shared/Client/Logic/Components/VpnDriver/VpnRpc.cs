@@ -109,7 +109,7 @@ public class VpnRpc
         lock (_threadLock)
         {
             using var tokenSource = Communication.CommunicationHelper.GetTimeoutTokenSource(null);
-            return _rpc.InvokeWithParameterObjectAsync<T>(method, parameters, tokenSource.Token).Result;
+            return _rpc == null ? default : _rpc.InvokeWithParameterObjectAsync<T>(method, parameters, tokenSource.Token).Result;
         }
     }
 }
