@@ -16,7 +16,7 @@ public class HttpResponseReader
 
 	public HttpResponse FeedData(byte[] data)
 	{
-		if (_state == HttpReaderState.WaitingForHeader) {
+		if (_state == HttpReaderState.WaitingForHeader && _bufferStream.Length == 0) {
 			data = SkipToStart(data);
 		}
 
@@ -34,6 +34,11 @@ public class HttpResponseReader
 		}
 
 		return null;
+	}
+
+	public byte[] GetRemainingData()
+	{
+		return _bufferStream.ToArray();
 	}
 
 	private static byte[] SkipToStart(byte[] data)

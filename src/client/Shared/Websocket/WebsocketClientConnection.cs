@@ -36,7 +36,7 @@ public class WebsocketClientConnection : WebsocketConnection
         var reader = new HttpResponseReader();
         var response = reader.FeedData(handshakeResponse);
 
-        if (response == null) throw new IOException("Incomplete response");
+        while (response == null) response = reader.FeedData(Stream.Read(0));
         if (!response.Code.IsSuccess)
             throw response.Code.ToException(new Shared.Http.HttpResponseMessage(response.CodeText), response.Headers,
                 response.Body);
@@ -51,6 +51,7 @@ public class WebsocketClientConnection : WebsocketConnection
         if (acceptHeader != encodedSha1) throw new IOException("Websocket handshake error");
         Log.Debug("Handshake successful!");
 
+        AddReceivedData(reader.GetRemainingData());
         StartLogic();
     }
 }

@@ -254,6 +254,11 @@ public class WebsocketConnection : ITextMessageCommunication, IDisposable
         Stream.Dispose();
     }
 
+    protected void AddReceivedData(byte[] data)
+    {
+        _memoryStream.Write(data, 0, data.Length);
+    }
+
     protected void StartLogic()
     {
         _timeSinceLastPacketReceive = DateTime.UtcNow;
