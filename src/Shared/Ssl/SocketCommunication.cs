@@ -65,10 +65,11 @@ namespace Shared.Ssl
             var connectCompleted = connectAsyncResult.AsyncWaitHandle.WaitOne(_timeout);
             try 
             {
-                _socket.EndConnect(connectAsyncResult);
+                if (connectCompleted) _socket.EndConnect(connectAsyncResult);
             } 
             catch (SocketException e) {
                 Log.Debug($"Connect [{_debugName}] Exception: " + e.Message);
+                throw new IOException("Connection failed.", e);
             }
             
             if (!connectCompleted)

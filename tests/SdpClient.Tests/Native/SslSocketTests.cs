@@ -61,6 +61,20 @@ public class SslSocketTests
     }
 
     [Fact]
+    public void PlainConnectFailsWhenRefusedOrNotAnsweredInTime()
+    {
+        Assert.Throws<IOException>(() => TestPorts.Connect(TestPorts.Free(), "refused"));
+
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start(0);
+        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
+        using var queued = TestPorts.Connect(port, "queued");
+        using var unanswered = new SocketCommunication(new Uri($"tcp://127.0.0.1:{port}"), 1, "unanswered");
+        Assert.True(Task.Run(() => Assert.Throws<IOException>(() => unanswered.Connect())).Wait(5000));
+        listener.Stop();
+    }
+
+    [Fact]
     public void PackAndUnpackRoundTripWithZlib()
     {
         var input = Encoding.ASCII.GetBytes(string.Concat(Enumerable.Repeat("compressible text ", 50)));
