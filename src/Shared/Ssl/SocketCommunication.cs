@@ -69,6 +69,7 @@ namespace Shared.Ssl
             } 
             catch (SocketException e) {
                 Log.Debug($"Connect [{_debugName}] Exception: " + e.Message);
+                Dispose();
                 throw new IOException("Connection failed.", e);
             }
             
