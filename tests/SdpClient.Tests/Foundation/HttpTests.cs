@@ -45,8 +45,11 @@ public class HttpTests
         Assert.Equal("no such path", error.Body);
     }
 
-    [Fact]
-    public void ChunkedResponseBodyIsJoined()
+    [Theory]
+    [InlineData("Transfer-Encoding: chunked\r\n\r\n5\r\nHello\r\n7\r\n, world\r\n0\r\n\r\n")]
+    [InlineData("transfer-encoding: chunked\r\n\r\n5\r\nHello\r\n7\r\n, world\r\n0\r\n\r\n")]
+    [InlineData("content-length: 12\r\n\r\nHello, world")]
+    public void ChunkedOrSizedResponseBodyIsReadWhateverItsHeaderCase(string headersAndBody)
     {
         var listener = new TcpListener(IPAddress.Loopback, 0);
         listener.Start();
@@ -58,7 +61,7 @@ public class HttpTests
             var buffer = new byte[4096];
             var request = "";
             while (!request.Contains("\r\n\r\n")) request += Encoding.ASCII.GetString(buffer, 0, stream.Read(buffer));
-            var response = "HTTP/1.1 200 OK\r\nTransfer-Encoding: chunked\r\n\r\n5\r\nHello\r\n7\r\n, world\r\n0\r\n\r\n";
+            var response = "HTTP/1.1 200 OK\r\n" + headersAndBody;
             stream.Write(Encoding.ASCII.GetBytes(response));
             Thread.Sleep(200);
         });

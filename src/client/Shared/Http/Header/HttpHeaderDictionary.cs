@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using Shared.Debug;
 
@@ -11,7 +12,7 @@ public class HttpHeaderDictionary
 
 	public HttpHeaderDictionary(HttpHeaderDictionary dictionary)
 	{
-		_headers = new Dictionary<string, string>(dictionary._headers);
+		_headers = new Dictionary<string, string>(dictionary._headers, StringComparer.OrdinalIgnoreCase);
 	}
 
 	public Dictionary<string, string> Headers => _headers;
@@ -61,5 +62,5 @@ public class HttpHeaderDictionary
 		return value;
 	}
 
-	private Dictionary<string, string> _headers = new();
+	private Dictionary<string, string> _headers = new(StringComparer.OrdinalIgnoreCase);
 }
