@@ -232,7 +232,7 @@ public class HttpResponseReader
 
 		_lastResponse = VerifyHeader(headerString);
 
-		if (_lastResponse.Version != "HTTP/1.1") {
+		if (_lastResponse.Version != "HTTP/1.1" && _lastResponse.Version != "HTTP/1.0") {
 			return null;
 		}
 
