@@ -21,8 +21,13 @@ public class HttpServer : IDisposable
 		Task.Run(() => {
 			using var connection2 = new HttpServerConnection(connection, _executor);
 			Log.Info("A new HTTP connection has been made to the client.");
-			_connections.Add(connection2);
+			lock (_connections) {
+				_connections.Add(connection2);
+			}
 			connection2.Process();
+			lock (_connections) {
+				_connections.Remove(connection2);
+			}
 		});
 	}
 
@@ -34,8 +39,10 @@ public class HttpServer : IDisposable
 	public void Dispose()
 	{
 		_server?.Dispose();
-		foreach (var httpServerConnection in _connections) {
-			httpServerConnection.Dispose();
+		lock (_connections) {
+			foreach (var httpServerConnection in _connections) {
+				httpServerConnection.Dispose();
+			}
 		}
 	}
 
