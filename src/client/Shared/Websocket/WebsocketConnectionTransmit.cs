@@ -59,7 +59,7 @@ public static class WebsocketConnectionTransmit
         var length = octets.Length;
         var offset = 0;
 
-        while (length > 0)
+        do
         {
             var segmentSize = Math.Min(length, 65536);
             length -= segmentSize;
@@ -75,7 +75,7 @@ public static class WebsocketConnectionTransmit
             var data = WebsocketFrameSerializer.SerializeFrame(frame);
 
             await stream.SendAsync(data);
-        }
+        } while (length > 0);
     }
 
     public static void SendWebsocketData(ICommunication stream, bool isBinary, byte[] octets, bool masked)
@@ -85,7 +85,7 @@ public static class WebsocketConnectionTransmit
         var length = octets.Length;
         var offset = 0;
 
-        while (length > 0)
+        do
         {
             var segmentSize = Math.Min(length, 65536);
             length -= segmentSize;
@@ -99,7 +99,7 @@ public static class WebsocketConnectionTransmit
             opcode = WebsocketOpcode.Continuation;
 
             SendWebsocketFrame(stream, frame);
-        }
+        } while (length > 0);
     }
 
 
