@@ -41,7 +41,7 @@ public class WebsocketConnection : ITextMessageCommunication, IDisposable
     {
         Log.Trace("Received ping message");
 
-        WebsocketConnectionTransmit.SendPongMessage(Stream, frame.Payload, _useMasking);
+        WebsocketConnectionTransmit.SendPongMessage(Stream, new WebsocketPayload(UnmaskTextIfNeeded(frame)), _useMasking);
     }
 
     private static void HandlePong()
@@ -53,7 +53,7 @@ public class WebsocketConnection : ITextMessageCommunication, IDisposable
     {
         ushort closeReason = 0;
         if (frame.PayloadLength >= 2)
-            closeReason = frame.Payload.Data.ToUInt16(ByteOrder.BigEndian);
+            closeReason = UnmaskTextIfNeeded(frame).ToUInt16(ByteOrder.BigEndian);
 
         Log.Trace($"Received close message:{closeReason}");
 
