@@ -216,8 +216,7 @@ public class HttpResponseReader
 	private HttpResponse CheckHeader()
 	{
 		var arr = _bufferStream.ToArray();
-		var str = Encoding.UTF8.GetString(arr, 0, arr.Length);
-		var indexOf = str.IndexOf("\r\n\r\n", StringComparison.Ordinal);
+		var indexOf = arr.AsSpan().IndexOf("\r\n\r\n"u8);
 
 		if (indexOf == -1) {
 			return null;

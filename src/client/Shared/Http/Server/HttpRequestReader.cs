@@ -136,8 +136,7 @@ public class HttpRequestReader
 	{
 		var arr = new byte[_bufferPosition];
 		Array.Copy(_buffer, arr, _bufferPosition);
-		var str = Encoding.UTF8.GetString(arr, 0, arr.Length);
-		var indexOf = str.IndexOf("\r\n\r\n", StringComparison.Ordinal);
+		var indexOf = arr.AsSpan().IndexOf("\r\n\r\n"u8);
 
 		if (indexOf == -1) {
 			return null;
