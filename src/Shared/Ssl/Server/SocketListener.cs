@@ -77,6 +77,7 @@ namespace Shared.Ssl.Server
             try
             {
                 Log.Debug(_name.CreateCallerLog("Prepare listening."));
+                _listenerSocket?.Dispose();
                 _listenerSocket = CreateListenerSocket();
                 _listenerSocket.Listen(Int32.MaxValue);
                 Log.Info( _name.CreateCallerLog($"Started listening on '{_listenerSocket.LocalEndPoint}'."));
