@@ -16,7 +16,7 @@ public class HttpResponseReader
 
 	public HttpResponse FeedData(byte[] data)
 	{
-		if (_state == HttpReaderState.WaitingForHeader) {
+		if (_state == HttpReaderState.WaitingForHeader && _bufferStream.Length == 0) {
 			data = SkipToStart(data);
 		}
 
@@ -34,6 +34,11 @@ public class HttpResponseReader
 		}
 
 		return null;
+	}
+
+	public byte[] GetRemainingData()
+	{
+		return _bufferStream.ToArray();
 	}
 
 	private static byte[] SkipToStart(byte[] data)
@@ -211,8 +216,7 @@ public class HttpResponseReader
 	private HttpResponse CheckHeader()
 	{
 		var arr = _bufferStream.ToArray();
-		var str = Encoding.UTF8.GetString(arr, 0, arr.Length);
-		var indexOf = str.IndexOf("\r\n\r\n", StringComparison.Ordinal);
+		var indexOf = arr.AsSpan().IndexOf("\r\n\r\n"u8);
 
 		if (indexOf == -1) {
 			return null;
@@ -227,7 +231,7 @@ public class HttpResponseReader
 
 		_lastResponse = VerifyHeader(headerString);
 
-		if (_lastResponse.Version != "HTTP/1.1") {
+		if (_lastResponse.Version != "HTTP/1.1" && _lastResponse.Version != "HTTP/1.0") {
 			return null;
 		}
 
