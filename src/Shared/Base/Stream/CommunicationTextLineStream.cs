@@ -30,43 +30,41 @@ public class CommunicationTextLineStream : System.IO.Stream, IDisposableObservab
   private byte[] _readBuffer = new byte[0];
   public override int Read(byte[] buffer, int offset, int count) {
     var encoding = new UTF8Encoding();
-    string message;
+    byte[] message;
     if (_readBuffer.Length == 0) {
-      message = _textCommunication.ReadMessage() + '\n';
+      message = encoding.GetBytes(_textCommunication.ReadMessage() + '\n');
     } else {
-      message = encoding.GetString(_readBuffer);
+      message = _readBuffer;
     }
 
-    return TransformMessage(buffer, count, message, encoding);
+    return TransformMessage(buffer, offset, count, message, encoding);
   }
 
   public override async Task<int> ReadAsync(byte[] buffer, int offset, int count, CancellationToken cancellationToken) {
     var encoding = new UTF8Encoding();
-    string message;
+    byte[] message;
     if (_readBuffer.Length == 0) {
-      message = await _textCommunication.ReadMessageAsync() + '\n';
+      message = encoding.GetBytes(await _textCommunication.ReadMessageAsync() + '\n');
     } else {
-      message = encoding.GetString(_readBuffer);
+      message = _readBuffer;
     }
 
-    return TransformMessage(buffer, count, message, encoding);
+    return TransformMessage(buffer, offset, count, message, encoding);
   }
 
-  private int TransformMessage(byte[] buffer, int count, string message, UTF8Encoding encoding) {
-    Log.Trace($"{_debugName} received '{message}'");
-    var bufferLength = buffer.Length;
-    if (encoding.GetMaxByteCount(message.Length) <= bufferLength || encoding.GetByteCount(message) <= bufferLength) {
+  private int TransformMessage(byte[] buffer, int offset, int count, byte[] msgBuffer, UTF8Encoding encoding) {
+    Log.Trace($"{_debugName} received '{encoding.GetString(msgBuffer)}'");
+    if (msgBuffer.Length <= count) {
       _readBuffer = new byte[0];
-      return encoding.GetBytes(message, 0, message.Length, buffer, 0);
+      Array.Copy(msgBuffer, 0, buffer, offset, msgBuffer.Length);
+      return msgBuffer.Length;
     }
 
-    var msgBuffer = encoding.GetBytes(message);
-    Array.Copy(msgBuffer, buffer, count);
+    Array.Copy(msgBuffer, 0, buffer, offset, count);
     var countLeft = msgBuffer.Length - count;
     var leftBuffer = new byte[countLeft];
     Array.Copy(msgBuffer, count, leftBuffer, 0, countLeft);
     _readBuffer = leftBuffer;
-    Array.Copy(msgBuffer, buffer, count);
     return count;
   }
 
