@@ -1,4 +1,6 @@
+using System.Text;
 using Shared.Base.Stream;
+using Shared.Base.Stream.Interfaces;
 using Shared.Communication.Rpc.Factory;
 using Shared.Ssl.Server;
 using StreamJsonRpc;
@@ -55,5 +57,45 @@ public class JsonRpcTests
 
         Assert.Equal(text, System.Text.Json.JsonDocument.Parse(client.ReadMessage()!).RootElement.GetProperty("result").GetString());
         Assert.Equal(3, System.Text.Json.JsonDocument.Parse(client.ReadMessage()!).RootElement.GetProperty("result").GetInt32());
+    }
+
+    private class Chunks(params byte[][] chunks) : ICommunication, ITextMessageCommunication
+    {
+        private readonly Queue<byte[]> _chunks = new(chunks);
+        public void Send(byte[] data) { }
+        public Task SendAsync(byte[] data) => Task.CompletedTask;
+        public byte[] Read(int extraTimeout = 0) => _chunks.Dequeue();
+        public Task<byte[]> ReadAsync() => Task.FromResult(_chunks.Dequeue());
+        public void Connect(string ipAddress = null) { }
+        public void SendMessage(string message) { }
+        public Task SendMessageAsync(string message) => Task.CompletedTask;
+        public string ReadMessage() => Encoding.UTF8.GetString(_chunks.Dequeue());
+        public Task<string> ReadMessageAsync() => Task.FromResult(ReadMessage());
+        public void Dispose() { }
+    }
+
+    private static string ReadLine(System.IO.Stream stream, byte[] buffer, int offset)
+    {
+        var read = new List<byte>();
+        while (!read.Contains((byte)'\n'))
+        {
+            var count = stream.Read(buffer, offset, 3);
+            Assert.InRange(count, 1, 3);
+            read.AddRange(buffer.Skip(offset).Take(count));
+        }
+        Assert.All(buffer.Take(offset).Concat(buffer.Skip(offset + 3)), octet => Assert.Equal(0, octet));
+        return Encoding.UTF8.GetString(read.ToArray());
+    }
+
+    [Fact]
+    public void MultiByteCharactersSplitAcrossReadsArriveWhole()
+    {
+        var text = Encoding.UTF8.GetBytes("grüße €");
+        Assert.Equal("grüße €\n", ReadLine(new Chunks(text).AsStream(), new byte[3], 0));
+        Assert.Equal("grüße €\n", ReadLine(new Chunks(text).AsStream(), new byte[20], 10));
+
+        var line = Encoding.UTF8.GetBytes("grüße\n");
+        Assert.Equal("grüße", new TextLineStreamToMessageCommunication(new Chunks(line[..3], line[3..])).ReadMessage());
+        Assert.Equal("grüße", new TextLineStreamToMessageCommunication(new Chunks(line[..3], line[3..])).ReadMessageAsync().Result);
     }
 }

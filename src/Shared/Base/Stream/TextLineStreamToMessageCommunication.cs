@@ -7,6 +7,7 @@ namespace Shared.Base.Stream;
 
 public class TextLineStreamToMessageCommunication : ITextMessageCommunication {
   private string _textBuffer = string.Empty;
+  private readonly Decoder _decoder = Encoding.UTF8.GetDecoder();
   private readonly ICommunication _communication;
 
   public TextLineStreamToMessageCommunication(ICommunication communication) {
@@ -26,7 +27,8 @@ public class TextLineStreamToMessageCommunication : ITextMessageCommunication {
   public string ReadMessage() {
     while (_textBuffer.IndexOf('\n') == -1) {
       var data = _communication.Read();
-      _textBuffer += Encoding.UTF8.GetString(data, 0, data.Length);
+      var chars = new char[_decoder.GetCharCount(data, 0, data.Length)];
+      _textBuffer += new string(chars, 0, _decoder.GetChars(data, 0, data.Length, chars, 0));
     }
 
     return CommandFromBuffer();
@@ -35,7 +37,8 @@ public class TextLineStreamToMessageCommunication : ITextMessageCommunication {
   public async Task<string> ReadMessageAsync() {
     while (_textBuffer.IndexOf('\n') == -1) {
       var data = await _communication.ReadAsync();
-      _textBuffer += Encoding.UTF8.GetString(data, 0, data.Length);
+      var chars = new char[_decoder.GetCharCount(data, 0, data.Length)];
+      _textBuffer += new string(chars, 0, _decoder.GetChars(data, 0, data.Length, chars, 0));
     }
 
     return CommandFromBuffer();
