@@ -56,7 +56,7 @@ namespace Shared.Client.Tokens
             }
 
             var header = tokenParts[0];
-            var header64 = Convert.FromBase64String(header);
+            var header64 = Convert.FromBase64String(header.PadRight(header.Length + (4 - header.Length % 4) % 4, '='));
             return JsonSerializer.Deserialize<JwtHeaderContract>(header64, _stringEnumOptions);
         }
 
