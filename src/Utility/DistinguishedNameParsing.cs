@@ -28,7 +28,7 @@ public static class DistinguishedNameParsing
                 case '=':
                 {
                     var keyLen = pos - keyStart - 1;
-                    key = input.Substring(keyStart, keyLen);
+                    key = input.Substring(keyStart, keyLen).Trim();
                     keyStart = pos;
                     break;
                 }

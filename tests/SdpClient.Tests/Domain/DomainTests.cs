@@ -102,6 +102,13 @@ public class DomainTests
     }
 
     [Fact]
+    public void UnpaddedHeaderAndSpacedDistinguishedNameGiveTheUsername()
+    {
+        var token = TokenParser.ParseClaimsToken(Jwt("{\"alg\":\"none\"}", "{\"jti\":\"c-2\",\"dn\":\"CN=local, CN=alice, OU=users\",\"exp\":\"2030-01-01T00:00:00Z\"}", false));
+        Assert.Equal("alice", token.Info.Username);
+    }
+
+    [Fact]
     public void MalformedTokensAreRejected()
     {
         Assert.Throws<FormatException>(() => TokenParser.ParseClaimsToken("only.two"));
