@@ -88,6 +88,7 @@ public class DomainTests
         Assert.Equal(("gw1", "gw1.example.com", 444, "dtls"), (gateway.Id, gateway.Hostname, gateway.Port, gateway.Protocol));
         Assert.Equal(["10.1.0.0/16"], deployment.Sites[0].Routes);
         Assert.Equal(deployment, deployment.ToJson().ToObject<VpnDeployment>());
+        Assert.Equal("allow", Serializer.ToArray<EntitlementAction>(token.SiteEntitlements.Entitlements[0].Actions.ToJson())![0].Action);
     }
 
     [Theory]

@@ -33,16 +33,16 @@ public static class Serializer
 
     public static object? ToObjectFromType(string jsonString, Type type)
     {
-        return JsonSerializer.Deserialize(jsonString, type);
+        return JsonSerializer.Deserialize(jsonString, type, DefaultSettings);
     }
 
     public static T? ToTypeFromObject<T>(JsonNode container)
     {
-        return JsonSerializer.Deserialize<T>(container);
+        return JsonSerializer.Deserialize<T>(container, DefaultSettings);
     }
 
     public static List<T>? ToArray<T>(string jsonString)
     {
-        return JsonSerializer.Deserialize<List<T>>(jsonString);
+        return JsonSerializer.Deserialize<List<T>>(jsonString, DefaultSettings);
     }
 }
