@@ -109,6 +109,19 @@ public class DomainTests
         Assert.Equal("alice", token.Info.Username);
     }
 
+    [Theory]
+    [InlineData(DateTimeKind.Utc, "\"2030-01-02T03:04:05.678Z\"")]
+    [InlineData(DateTimeKind.Unspecified, "\"2030-01-02T03:04:05.678\"")]
+    [InlineData(DateTimeKind.Local, null)]
+    public void DatesRoundTripWithMilliseconds(DateTimeKind kind, string? json)
+    {
+        var options = new System.Text.Json.JsonSerializerOptions { Converters = { new NoFractionDateTimeConverter() } };
+        var date = new DateTime(2030, 1, 2, 3, 4, 5, 678, kind);
+        var written = System.Text.Json.JsonSerializer.Serialize(date.AddTicks(1234), options);
+        Assert.Equal(json ?? written, written);
+        Assert.Equal(date, System.Text.Json.JsonSerializer.Deserialize<DateTime>(written, options));
+    }
+
     [Fact]
     public void MalformedTokensAreRejected()
     {
