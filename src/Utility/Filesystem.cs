@@ -13,13 +13,14 @@ public static class Filesystem
         {
             var attributes = File.GetAttributes(path);
             isLink = (attributes & FileAttributes.ReparsePoint) == FileAttributes.ReparsePoint;
-            if (!isLink & checkParent)
-            {
-                isLink = IsLink(new FileInfo(path).Directory.FullName); // note: no checkParent here
-            }
         }
         catch (IOException) /* do-nothing */
         {
+        }
+
+        if (!isLink & checkParent)
+        {
+            isLink = IsLink(new FileInfo(path).Directory.FullName); // note: no checkParent here
         }
 
         return isLink;
