@@ -218,7 +218,7 @@ public static class Filesystem
 
         foreach (var subDirInfo in dirInfo.GetDirectories())
         {
-            error = error && RemoveFolder(subDirInfo.FullName, false); // Remove files and subdirectories first
+            error = RemoveFilesInFolder(subDirInfo, false) && error; // Remove files and subdirectories first
             try
             {
                 subDirInfo.Delete(); // Just delete the folder itself
