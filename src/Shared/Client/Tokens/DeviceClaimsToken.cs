@@ -76,7 +76,7 @@ namespace Shared.Client.Tokens
 
         public override int GetHashCode()
         {
-            return Plain?.GetHashCode() ?? 0;
+            return Plain?.Count ?? 0;
         }
     }
 }
