@@ -15,6 +15,6 @@ public class ComparableDictionary : Dictionary<string, object> {
   protected bool Equals(ComparableDictionary other) => ((IDictionary<string, object>)other).ContentEquals(this);
 
   public override int GetHashCode() {
-    return base.GetHashCode();
+    return Count;
   }
 }

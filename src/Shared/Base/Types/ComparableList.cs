@@ -18,6 +18,6 @@ public class ComparableList : List<string> {
   protected bool Equals(ComparableList other) => ((IEnumerable<string>)other).ContentEquals(this);
 
   public override int GetHashCode() {
-    return base.GetHashCode();
+    return Count;
   }
 }
