@@ -13,13 +13,14 @@ public static class Filesystem
         {
             var attributes = File.GetAttributes(path);
             isLink = (attributes & FileAttributes.ReparsePoint) == FileAttributes.ReparsePoint;
-            if (!isLink & checkParent)
-            {
-                isLink = IsLink(new FileInfo(path).Directory.FullName); // note: no checkParent here
-            }
         }
         catch (IOException) /* do-nothing */
         {
+        }
+
+        if (!isLink & checkParent)
+        {
+            isLink = IsLink(new FileInfo(path).Directory.FullName); // note: no checkParent here
         }
 
         return isLink;
@@ -217,7 +218,7 @@ public static class Filesystem
 
         foreach (var subDirInfo in dirInfo.GetDirectories())
         {
-            error = error && RemoveFolder(subDirInfo.FullName, false); // Remove files and subdirectories first
+            error = RemoveFilesInFolder(subDirInfo, false) && error; // Remove files and subdirectories first
             try
             {
                 subDirInfo.Delete(); // Just delete the folder itself

@@ -88,6 +88,7 @@ public class DomainTests
         Assert.Equal(("gw1", "gw1.example.com", 444, "dtls"), (gateway.Id, gateway.Hostname, gateway.Port, gateway.Protocol));
         Assert.Equal(["10.1.0.0/16"], deployment.Sites[0].Routes);
         Assert.Equal(deployment, deployment.ToJson().ToObject<VpnDeployment>());
+        Assert.Equal("allow", Serializer.ToArray<EntitlementAction>(token.SiteEntitlements.Entitlements[0].Actions.ToJson())![0].Action);
     }
 
     [Theory]
@@ -99,6 +100,26 @@ public class DomainTests
         var link = Link("x", new { caFingerprint = fingerprint, identityProviderName = "local" });
         link = prefix + link[(link.LastIndexOf('/') + 1)..];
         Assert.Throws<UrlException>(() => UrlFormatter.ValidateControllerUrl(link, null, out _));
+    }
+
+    [Fact]
+    public void UnpaddedHeaderAndSpacedDistinguishedNameGiveTheUsername()
+    {
+        var token = TokenParser.ParseClaimsToken(Jwt("{\"alg\":\"none\"}", "{\"jti\":\"c-2\",\"dn\":\"CN=local, CN=alice, OU=users\",\"exp\":\"2030-01-01T00:00:00Z\"}", false));
+        Assert.Equal("alice", token.Info.Username);
+    }
+
+    [Theory]
+    [InlineData(DateTimeKind.Utc, "\"2030-01-02T03:04:05.678Z\"")]
+    [InlineData(DateTimeKind.Unspecified, "\"2030-01-02T03:04:05.678\"")]
+    [InlineData(DateTimeKind.Local, null)]
+    public void DatesRoundTripWithMilliseconds(DateTimeKind kind, string? json)
+    {
+        var options = new System.Text.Json.JsonSerializerOptions { Converters = { new NoFractionDateTimeConverter() } };
+        var date = new DateTime(2030, 1, 2, 3, 4, 5, 678, kind);
+        var written = System.Text.Json.JsonSerializer.Serialize(date.AddTicks(1234), options);
+        Assert.Equal(json ?? written, written);
+        Assert.Equal(date, System.Text.Json.JsonSerializer.Deserialize<DateTime>(written, options));
     }
 
     [Fact]
