@@ -1,6 +1,7 @@
 using Shared.Client.Logic.Components.Ui;
 using Shared.Client.Logic.Components.Ui.Interfaces;
 using Shared.Client.Logic.Components.Ui.ProviderActions;
+using Shared.Client.Logic.Components.UserAction.Types;
 
 namespace SdpClient.Tests.Ui;
 
@@ -31,5 +32,13 @@ public class ActionCenterTests
         Assert.Null(center.GetUserActionFromId("second"));
         Assert.Equal(ActionState.Done, first.State);
         Assert.False(first.Processing);
+    }
+
+    [Fact]
+    public void EnteredRemedyPasswordIsNotPrinted()
+    {
+        var action = new EnterPasswordCredentialsAction("id", "Sign in again", new RemedyProperties("remedy", Guid.Empty, "Site A"), null) { Password = "alice-password" };
+
+        Assert.DoesNotContain("alice-password", action.ToString());
     }
 }

@@ -16,7 +16,7 @@ namespace Shared.Client.Logic.Components.Ui.ProviderActions
         {
             return $"{nameof(RemedyProperties)}: {RemedyProperties}, " + 
                    $"{nameof(Message)}: {Message}, " + 
-                   $"{nameof(Password)}: {Password}";
+                   $"{nameof(Password)}: ***";
         }
 
         public override string Type => "enterPasswordCredentials";
