@@ -76,10 +76,10 @@ public class LiveAppHandler(EmpowerLiveAppFactory empowerLiveAppFactory, bool qu
 
         lock (_connections) {
             _mainConnectionAvailable = true;
+            if(quitOnConnectionLost)
+                DelayedShutdown();
         }
         
-        if(quitOnConnectionLost)
-            DelayedShutdown();
         liveApp.Dispose();
     }
 
