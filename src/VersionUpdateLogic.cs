@@ -54,6 +54,7 @@ namespace Shared.Client.Logic.Components.AutoUpdate
                     // Intentionally no-op, a missing directory is fine
                 }
 
+                UpdateStateChanged?.Invoke(new UpdateClientResult(UpdateClientState.Error));
                 return;
             }
 
@@ -63,8 +64,10 @@ namespace Shared.Client.Logic.Components.AutoUpdate
             {
                 OnDownloadComplete(fullFilePath);
             }
-            catch (Exception)
+            catch (Exception e)
             {
+                Log.Error($"Downloaded installer '{fullFilePath}' could not be prepared: {e.Message}");
+                UpdateStateChanged?.Invoke(new UpdateClientResult(UpdateClientState.Error));
                 return;
             }
 

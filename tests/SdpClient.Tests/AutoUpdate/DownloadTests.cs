@@ -74,6 +74,29 @@ public sealed class DownloadTests : IDisposable
         Assert.Equal("#!/bin/sh\n", File.ReadAllText(Path.Combine(_folder, "downloads", "installer.sh")));
     }
 
+    private sealed class UnusableInstallerLogic(bool verified, string folder) : InstallerVersionUpdateLogic(new InMemorySettingsManager(), folder)
+    {
+        protected override bool VerifyInstaller(string filePath) => verified;
+
+        protected override void OnDownloadComplete(string filePath) => throw new IOException("No space left on device");
+    }
+
+    [Theory]
+    [InlineData(false)]
+    [InlineData(true)]
+    public void InstallerFailingVerificationOrPreparationEndsTheDownloadWithAnError(bool verified)
+    {
+        var logic = new UnusableInstallerLogic(verified, Path.Combine(_folder, "downloads"));
+        var states = new BlockingCollection<UpdateClientState>();
+        logic.UpdateStateChanged += result => states.Add(result.State);
+
+        logic.TriggerVersionUpdate(_url, false);
+
+        Assert.Equal(UpdateClientState.Downloading, states.Take());
+        Assert.True(states.TryTake(out var state, TimeSpan.FromSeconds(10)));
+        Assert.Equal(UpdateClientState.Error, state);
+    }
+
     public void Dispose()
     {
         _server.Stop();
