@@ -12,7 +12,7 @@ public sealed class DownloadTests : IDisposable
     private readonly HttpListener _server = new();
     private readonly string _folder = Path.Combine(Path.GetTempPath(), $"sdp-update-{Guid.NewGuid()}");
     private readonly BlockingCollection<UpdateClientState> _states = new();
-    private readonly InstallerVersionUpdateLogic _logic;
+    private readonly CheckedInstallerLogic _logic;
     private int _downloads;
     private string _etag = "\"v1\"";
     private readonly string _url;
@@ -24,8 +24,23 @@ public sealed class DownloadTests : IDisposable
         _server.Prefixes.Add($"http://127.0.0.1:{port}/");
         _server.Start();
         _ = Task.Run(Serve);
-        _logic = new InstallerVersionUpdateLogic(new InMemorySettingsManager(), Path.Combine(_folder, "downloads"));
+        _logic = new CheckedInstallerLogic(Path.Combine(_folder, "downloads"));
         _logic.UpdateStateChanged += result => { if (result.State != UpdateClientState.Downloading) _states.Add(result.State); };
+    }
+
+    // FileDownloader sets up its one HttpClient in its constructor, so a test process makes one update logic only.
+    private sealed class CheckedInstallerLogic(string folder) : InstallerVersionUpdateLogic(new InMemorySettingsManager(), folder)
+    {
+        public bool Verified = true;
+        public bool Prepares = true;
+
+        protected override bool VerifyInstaller(string filePath) => Verified;
+
+        protected override void OnDownloadComplete(string filePath)
+        {
+            if (!Prepares) throw new IOException("No space left on device");
+            base.OnDownloadComplete(filePath);
+        }
     }
 
     private async Task Serve()
@@ -62,7 +77,7 @@ public sealed class DownloadTests : IDisposable
     }
 
     [Fact]
-    public void UnchangedETagSkipsTheDownloadAndAFailedDownloadKeepsThePreviousInstaller()
+    public void UnchangedETagSkipsTheDownloadAFailedDownloadKeepsThePreviousInstallerAndAnUnusableOneIsAnError()
     {
         Assert.Equal(UpdateClientState.Complete, Update());
         Assert.Equal(UpdateClientState.Complete, Update());
@@ -72,29 +87,13 @@ public sealed class DownloadTests : IDisposable
         Assert.Equal(UpdateClientState.Error, Update());
         Assert.Equal(2, _downloads);
         Assert.Equal("#!/bin/sh\n", File.ReadAllText(Path.Combine(_folder, "downloads", "installer.sh")));
-    }
 
-    private sealed class UnusableInstallerLogic(bool verified, string folder) : InstallerVersionUpdateLogic(new InMemorySettingsManager(), folder)
-    {
-        protected override bool VerifyInstaller(string filePath) => verified;
-
-        protected override void OnDownloadComplete(string filePath) => throw new IOException("No space left on device");
-    }
-
-    [Theory]
-    [InlineData(false)]
-    [InlineData(true)]
-    public void InstallerFailingVerificationOrPreparationEndsTheDownloadWithAnError(bool verified)
-    {
-        var logic = new UnusableInstallerLogic(verified, Path.Combine(_folder, "downloads"));
-        var states = new BlockingCollection<UpdateClientState>();
-        logic.UpdateStateChanged += result => states.Add(result.State);
-
-        logic.TriggerVersionUpdate(_url, false);
-
-        Assert.Equal(UpdateClientState.Downloading, states.Take());
-        Assert.True(states.TryTake(out var state, TimeSpan.FromSeconds(10)));
-        Assert.Equal(UpdateClientState.Error, state);
+        _etag = "\"v1\"";
+        _logic.Prepares = false;
+        Assert.Equal(UpdateClientState.Error, Update());
+        _logic.Verified = false;
+        Assert.Equal(UpdateClientState.Error, Update());
+        Assert.Equal(2, _downloads);
     }
 
     public void Dispose()
