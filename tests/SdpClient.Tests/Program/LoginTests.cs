@@ -8,6 +8,8 @@ using Shared.Communication.Rpc.Factory;
 using Shared.Websocket;
 using StreamJsonRpc;
 using Shared.Client.Resources;
+using Shared.Client.Logic.Components.UserAction.Types.Otp;
+using Shared.FIDO2;
 using Stubs.Controller;
 
 namespace SdpClient.Tests.Program;
@@ -233,6 +235,34 @@ public class LoginTests : IClassFixture<StandIns>
         client.WaitFor(model => Shows(model, "mfaFido2"));
         client.Call("loginMfaFido2", new { });
         client.WaitFor(model => Shows(model, DisplayMessages.FIDO2InternalError));
+    }
+
+    private sealed class UntouchedSecurityKey : IFido2Communication
+    {
+        public Task<Fido2Result> RegisterAsync(string request, CancellationToken token) => AuthenticateAsync(request, token);
+
+        public async Task<Fido2Result> AuthenticateAsync(string request, CancellationToken token)
+        {
+            await Task.Delay(Timeout.Infinite, token);
+            return null;
+        }
+
+        public bool IsNull() => false;
+    }
+
+    [Fact]
+    public void CancelledFido2OperationBecomesInactive()
+    {
+        var handler = new Fido2Handler(new UntouchedSecurityKey());
+        handler.Initiate(new FIDO2Otp("challenge", isRegistrationFlow: false));
+        using var changed = new ManualResetEventSlim();
+        handler.OnStateChange += changed.Set;
+
+        handler.Cancel();
+
+        Assert.True(changed.Wait(TimeSpan.FromSeconds(10)));
+        Assert.Equal(Fido2Status.Inactive, handler.Status);
+        Assert.False(handler.IsActive());
     }
 
     [Fact]

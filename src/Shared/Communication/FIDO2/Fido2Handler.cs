@@ -118,7 +118,7 @@ namespace Shared.FIDO2
             }
 
             SetStatus(Fido2Status.WaitingForAuthenticator);
-            Task.Run(() => RunAsync(request, pin, token), token);
+            Task.Run(() => RunAsync(request, pin, token));
         }
 
         private async Task RunAsync(FIDO2Otp request, string pin, CancellationToken token)
@@ -143,6 +143,11 @@ namespace Shared.FIDO2
 
             if (token.IsCancellationRequested)
             {
+                if (IsCanceled())
+                {
+                    HandleResult(new Fido2Result(Fido2ErrorCode.UserCancelled, null));
+                }
+
                 return;
             }
 
