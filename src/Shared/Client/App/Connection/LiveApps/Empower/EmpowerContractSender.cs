@@ -29,7 +29,7 @@ public class EmpowerContractSender(StreamJsonRpc.JsonRpc jsonRpc) {
         try {
             using var timeout = CommunicationHelper.GetTimeoutTokenSource();
             jsonRpc.NotifyWithParameterObjectAsync(method, contract)
-                .WithCancellation(timeout.Token);
+                .WithCancellation(timeout.Token).Wait();
         }
         catch (Exception e) when (e is IOException or TaskCanceledException or AggregateException) {
             Log.Error($"Sending empower contract failed: {e.Message}");
