@@ -1,4 +1,9 @@
+using System.Collections.Concurrent;
 using Shared.Base.Stream;
+using Shared.Debug;
+using Shared.Debug.Interfaces;
+using Shared.Client.App.Connection.LiveApps.Empower;
+using Shared.Client.App.Connection.LiveApps.Empower.Outgoing.Contracts;
 using Shared.Communication.Rpc.Factory;
 using Shared.Ssl.Server;
 using StreamJsonRpc;
@@ -55,5 +60,25 @@ public class JsonRpcTests
 
         Assert.Equal(text, System.Text.Json.JsonDocument.Parse(client.ReadMessage()!).RootElement.GetProperty("result").GetString());
         Assert.Equal(3, System.Text.Json.JsonDocument.Parse(client.ReadMessage()!).RootElement.GetProperty("result").GetInt32());
+    }
+
+    private sealed class CollectingLogTarget : ILogTarget
+    {
+        public readonly ConcurrentQueue<string> Lines = new();
+
+        public void Log(DateTime time, LogLevel level, string output) => Lines.Enqueue(output);
+    }
+
+    [Fact]
+    public void FailedUiNotificationIsLogged()
+    {
+        var log = new CollectingLogTarget();
+        Shared.Debug.Log.AddTarget(log);
+        var rpc = new JsonRpc(new NewLineDelimitedMessageHandler(new MemoryStream(), new MemoryStream(), new SystemTextJsonFormatter()));
+        rpc.Dispose();
+
+        new EmpowerContractSender(rpc).SendSetModel(new SetModelContract { View = "login" });
+
+        Assert.Contains(log.Lines, line => line.StartsWith("Sending empower contract failed"));
     }
 }
