@@ -129,7 +129,7 @@ namespace Shared.Client.Logic.Components.Ui
                 ActionCenter.OnSendCurrentState -= SendCurrentState;
             }
             if (SessionDetailsHandler != null) {
-                SessionDetailsHandler.OnWebStatusUpdated -= OnWebStatusUpdated;
+                SessionDetailsHandler.OnWebStatusUpdated -= NotifyOnWebStatusUpdated;
             }
             if (sessionLogic == null)
             {
@@ -137,7 +137,7 @@ namespace Shared.Client.Logic.Components.Ui
                 return;
             }
             
-            sessionLogic.SessionDetailsHandler.OnWebStatusUpdated += OnWebStatusUpdated;
+            sessionLogic.SessionDetailsHandler.OnWebStatusUpdated += NotifyOnWebStatusUpdated;
             OnWebStatusUpdated?.Invoke();
         
             Log.Debug("Session has been updated");
@@ -380,6 +380,11 @@ namespace Shared.Client.Logic.Components.Ui
                 OnSendSamlLink?.GetInvocationList().FirstOrDefault()?.DynamicInvoke(url, null);
             }
             else OnSendSamlLink?.Invoke(url, instance);
+        }
+
+        private void NotifyOnWebStatusUpdated()
+        {
+            OnWebStatusUpdated?.Invoke();
         }
 
         private void NotifyOnSendWeblink(string url)
