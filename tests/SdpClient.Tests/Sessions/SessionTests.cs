@@ -1,4 +1,5 @@
 using SdpClient.Tests.Program;
+using Shared.Client.Logic.Components.ClientIdle;
 
 namespace SdpClient.Tests.Sessions;
 
@@ -54,5 +55,15 @@ public class SessionTests : IClassFixture<StandIns>
 
         ui.WaitForModel(model => UiClient.View(model) == "login", 120);
         Assert.Contains("after network traffic (to collective) being inactive", ui.Log());
+    }
+
+    [Fact]
+    public void IdleTimeStartsAgainAfterAnInteraction()
+    {
+        var idle = new IdleTimeAggregator();
+        idle.GetSecondsIdle(5);
+        Thread.Sleep(1100);
+
+        Assert.Equal(0, idle.GetSecondsIdle(0));
     }
 }

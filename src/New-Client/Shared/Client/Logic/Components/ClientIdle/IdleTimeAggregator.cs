@@ -16,7 +16,6 @@ public class IdleTimeAggregator
 	public uint GetSecondsIdle(uint systemSecondsIdle)
 	{
 		var now = DateTimeOffset.UtcNow;
-		var secondsIdle = (now - _lastInteraction).TotalSeconds;
 
 		if (systemSecondsIdle <= _lastSystemSecondsIdle)
 		{
@@ -24,6 +23,7 @@ public class IdleTimeAggregator
 		}
 
 		_lastSystemSecondsIdle = systemSecondsIdle;
+		var secondsIdle = (now - _lastInteraction).TotalSeconds;
 
 		return secondsIdle >= uint.MaxValue ? uint.MaxValue : (uint)secondsIdle;
 	}
