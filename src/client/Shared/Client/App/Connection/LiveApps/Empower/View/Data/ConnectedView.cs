@@ -69,7 +69,7 @@ public class ConnectedView
         {
             if (DateTime.TryParse(expiration.ExpirationTimestamp, null, DateTimeStyles.RoundtripKind, out var expirationDate))
             {
-                var expirationDays = Math.Ceiling((expirationDate - DateTime.Now).TotalDays);
+                var expirationDays = Math.Ceiling((expirationDate.ToUniversalTime() - DateTime.UtcNow).TotalDays);
                 contract.ExpirationDays = Math.Max(expirationDays, 0).ToString(CultureInfo.InvariantCulture);
             }
             else
