@@ -159,7 +159,7 @@ public class ConnectedView
         // prefer the single one that is not connecting
         return GetIfSingle(appShortcuts.Select(x => x))
                ?? GetIfSingle(appShortcuts.Where(x => !x.IsConnecting))
-               ?? GetIfSingle(appShortcuts.Where(x => x.SiteName == x.PrimarySiteName))
+               ?? GetIfSingle(appShortcuts.Where(x => x.PrimarySiteName == null))
                ?? appShortcuts.First();
     }
 
