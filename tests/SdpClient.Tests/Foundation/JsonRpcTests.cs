@@ -1,6 +1,11 @@
+using System.Collections.Concurrent;
 using System.Text;
 using Shared.Base.Stream;
 using Shared.Base.Stream.Interfaces;
+using Shared.Debug;
+using Shared.Debug.Interfaces;
+using Shared.Client.App.Connection.LiveApps.Empower;
+using Shared.Client.App.Connection.LiveApps.Empower.Outgoing.Contracts;
 using Shared.Communication.Rpc.Factory;
 using Shared.Ssl.Server;
 using StreamJsonRpc;
@@ -97,5 +102,25 @@ public class JsonRpcTests
         var line = Encoding.UTF8.GetBytes("grüße\n");
         Assert.Equal("grüße", new TextLineStreamToMessageCommunication(new Chunks(line[..3], line[3..])).ReadMessage());
         Assert.Equal("grüße", new TextLineStreamToMessageCommunication(new Chunks(line[..3], line[3..])).ReadMessageAsync().Result);
+    }
+
+    private sealed class CollectingLogTarget : ILogTarget
+    {
+        public readonly ConcurrentQueue<string> Lines = new();
+
+        public void Log(DateTime time, LogLevel level, string output) => Lines.Enqueue(output);
+    }
+
+    [Fact]
+    public void FailedUiNotificationIsLogged()
+    {
+        var log = new CollectingLogTarget();
+        Shared.Debug.Log.AddTarget(log);
+        var rpc = new JsonRpc(new NewLineDelimitedMessageHandler(new MemoryStream(), new MemoryStream(), new SystemTextJsonFormatter()));
+        rpc.Dispose();
+
+        new EmpowerContractSender(rpc).SendSetModel(new SetModelContract { View = "login" });
+
+        Assert.Contains(log.Lines, line => line.StartsWith("Sending empower contract failed"));
     }
 }
