@@ -2,6 +2,7 @@ using Nerdbank.Streams;
 using Shared.Base.Exceptions;
 using Shared.Client.Logic.Components.ControlChannel;
 using Shared.Client.Logic.Components.ControlChannel.Types;
+using Shared.Client.Logic.Components.ControlChannel.Interfaces;
 using StreamJsonRpc;
 
 namespace SdpClient.Tests.Sessions;
@@ -12,6 +13,28 @@ public class ControlChannelClientTests
     {
         [JsonRpcMethod("update-tokens", UseSingleObjectParameterDeserialization = true)]
         public bool UpdateTokens(object contract) => throw new LocalRpcException($"error {code}") { ErrorCode = code };
+    }
+
+    private class SilentGateway
+    {
+        [JsonRpcMethod("update-tokens", UseSingleObjectParameterDeserialization = true)]
+        public Task<bool> UpdateTokens(object contract) => new TaskCompletionSource<bool>().Task;
+    }
+
+    private static Exception ResultOf(Func<ControlChannelClient, IControlChannelRequestHandler> begin, object gatewayTarget, int seconds)
+    {
+        var (clientStream, gatewayStream) = FullDuplexStream.CreatePair();
+        using var gateway = JsonRpc.Attach(gatewayStream, gatewayTarget);
+        var rpc = new JsonRpc(clientStream);
+        using var client = new ControlChannelClient(rpc, 1, "test");
+        rpc.StartListening();
+
+        var request = begin(client);
+        var deadline = DateTime.UtcNow.AddSeconds(seconds);
+        while (!request.ResultCollected() && DateTime.UtcNow < deadline) Thread.Sleep(20);
+
+        Assert.True(request.ResultCollected());
+        return Record.Exception(() => request.GetResult());
     }
 
     [Theory]
@@ -27,16 +50,12 @@ public class ControlChannelClientTests
     [InlineData(9, typeof(InvalidDeviceClaimsException))]
     public void GatewayErrorCodesBecomeTheExceptionsGatewayLogicHandles(int code, Type expected)
     {
-        var (clientStream, gatewayStream) = FullDuplexStream.CreatePair();
-        using var gateway = JsonRpc.Attach(gatewayStream, new Gateway(code));
-        var rpc = new JsonRpc(clientStream);
-        using var client = new ControlChannelClient(rpc, 1, "test");
-        rpc.StartListening();
+        Assert.IsType(expected, ResultOf(client => client.BeginUpdateTokens(null, null, null), new Gateway(code), 10));
+    }
 
-        var request = client.BeginUpdateTokens(null, null, null);
-        var deadline = DateTime.UtcNow.AddSeconds(10);
-        while (!request.ResultCollected() && DateTime.UtcNow < deadline) Thread.Sleep(20);
-
-        Assert.IsType(expected, Record.Exception(() => request.GetResult()));
+    [Fact]
+    public void UnansweredRequestFailsAfterTheTimeout()
+    {
+        Assert.IsType<IOException>(ResultOf(client => client.BeginUpdateTokens(null, null, null), new SilentGateway(), 40));
     }
 }

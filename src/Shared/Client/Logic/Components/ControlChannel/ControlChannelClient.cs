@@ -1,5 +1,6 @@
 namespace Shared.Client.Logic.Components.ControlChannel;
 
+using Microsoft.VisualStudio.Threading;
 using Shared.Base.Exceptions;
 using Shared.Client.Logic.Components.ControlChannel.Contracts;
 using Shared.Client.Logic.Components.ControlChannel.Interfaces;
@@ -121,8 +122,10 @@ public class ControlChannelClient : IControlChannelClient, IDisposable
         data.Version = _apiVersion;
         try
         {
-            using var cts = CommunicationHelper.GetTimeoutTokenSource();
-            return _rpc.InvokeWithParameterObjectAsync<T>(method, data, cts.Token);
+            var cts = CommunicationHelper.GetTimeoutTokenSource();
+            var task = _rpc.InvokeWithParameterObjectAsync<T>(method, data, cts.Token).WithCancellation(cts.Token);
+            task.ContinueWith(_ => cts.Dispose(), TaskScheduler.Default);
+            return task;
         }
         catch (Communication.Rpc.RpcException e)
         {
