@@ -19,6 +19,9 @@ public class ControlChannelClientTests
     {
         [JsonRpcMethod("update-tokens", UseSingleObjectParameterDeserialization = true)]
         public Task<bool> UpdateTokens(object contract) => new TaskCompletionSource<bool>().Task;
+
+        [JsonRpcMethod("unreachable-sites", UseSingleObjectParameterDeserialization = true)]
+        public string UnreachableSites(object contract) => "yes";
     }
 
     private static Exception ResultOf(Func<ControlChannelClient, IControlChannelRequestHandler> begin, object gatewayTarget, int seconds)
@@ -51,6 +54,12 @@ public class ControlChannelClientTests
     public void GatewayErrorCodesBecomeTheExceptionsGatewayLogicHandles(int code, Type expected)
     {
         Assert.IsType(expected, ResultOf(client => client.BeginUpdateTokens(null, null, null), new Gateway(code), 10));
+    }
+
+    [Fact]
+    public void UnreadableAnswerFailsTheRequest()
+    {
+        Assert.IsType<IOException>(ResultOf(client => client.SendUnreachableSites(["Site A"]), new SilentGateway(), 10));
     }
 
     [Fact]

@@ -155,7 +155,7 @@ public class ControlChannelClient : IControlChannelClient, IDisposable
             return new IOException();
         }
 
-        return null;
+        return new IOException(e.Message);
     }
 
     private Exception ConvertFromErrorCode(ControlChannelErrorCodes code, Exception e)
