@@ -1,3 +1,4 @@
+using System.Reflection;
 using Shared.Client.App.Configuration;
 using Shared.Client.DeviceClaims;
 using Shared.Client.DeviceClaims.Implementations;
@@ -11,6 +12,7 @@ using Shared.Client.Logic.Provider;
 using Shared.Client.Resources;
 using Shared.Client.Tokens;
 using Shared.Client.Url;
+using Shared.Communication.Rpc.Fetcher.Factory;
 using SdpClient.Tests.Domain;
 using CertificateProvider = Shared.Client.Logic.Provider.CertificateProvider;
 
@@ -64,6 +66,20 @@ public class ControllerLoginTests : IClassFixture<ControllerStandIn>
             _loginApi.Login(Initialize("alice", "wrong"), new AuthenticationDisplayMessages()));
         Assert.Equal(new AuthenticationDisplayMessages().AuthenticationFailed, error.Message);
         Assert.Null(_tokenProvider.ClaimsToken);
+    }
+
+    [Fact]
+    public void ClaimsRequestRetriedWithTheNextCaFailsWithTheAuthenticationMessage()
+    {
+        var loginData = Initialize("alice", "wrong");
+        _storage.StoreNextCaCertificate(loginData.ControllerUrl.Url.Host, _certificateProvider.CaCertificate);
+        var coreApi = (ControllerCoreApi)typeof(ControllerApi).GetField("_coreApi", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(_controllerApi)!;
+        coreApi.CleanUp();
+        typeof(ControllerCoreApi).GetField("_fetcher", BindingFlags.NonPublic | BindingFlags.Instance)!.SetValue(coreApi, new RestFetcher(loginData.ControllerUrl.Url,
+            TestCertificates.CreateCa("Previous CA").ExportCertificatePem(), loginData.ControllerUrl.Spa, ControllerCoreApi.ApiVersion, null, 10));
+
+        var error = Assert.Throws<ErrorMessageException>(() => _loginApi.Login(loginData, new AuthenticationDisplayMessages()));
+        Assert.Equal(new AuthenticationDisplayMessages().AuthenticationFailed, error.Message);
     }
 
     [Fact]

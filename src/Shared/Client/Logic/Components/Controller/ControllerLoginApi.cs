@@ -331,8 +331,7 @@ namespace Shared.Client.Logic.Components.Controller
                 }
                 // If the connection is successful using next certificate, we use it for the rest of the current
                 // session but don't update yet.
-                var accessDetails = _controllerApi.UpdateClaimsToken(loginData.IdentityProvider);
-                AddPasswordWarningUserActionIfNeeded(loginData, accessDetails.PasswordWarning);
+                LoginController(loginData, authenticationDisplayMessage);
             }
             catch (HttpSeeOtherException)
             {
