@@ -9,6 +9,7 @@ using Shared.Client.Logic.Provider;
 using Shared.Client.Spa;
 using Shared.Client.Tokens;
 using Shared.Client.Url;
+using Shared.Extensions;
 using Shared.Utility.Json;
 using Shared.Vpn;
 using Setup = Shared.Client.Logic.Components.Setup.Setup;
@@ -60,6 +61,15 @@ public class DomainTests
         Assert.Equal("local", stored.IdentityProvider.Name);
         Assert.Equal(profile.ExtractedId, settings.Profile);
         Assert.Equal("CA-PEM", storage.FetchCaCertificate("ctrl.example.com", false));
+    }
+
+    [Fact]
+    public void ProfileConfigurationSelectionsHandleUserProfilesAndProfilesWithoutSpa()
+    {
+        var link = Link("ctrl.example.com", new { profileName = "Work", spaName = "spa1", spaKey = "key1", caFingerprint = Fingerprint, identityProviderName = "local" });
+        var configured = new[] { new ProfileContract { Url = link } }.ToProfileConfigurations();
+        var withoutSpa = new Profile("Work", new ControllerUrl(configured[0].ControllerUrl.Url), Fingerprint, new IdentityProvider { Name = "local" }, 1, Fingerprint, null, null);
+        Assert.Equal([withoutSpa], configured.SelectProfilesToBeUpdated([withoutSpa], Fingerprint));
     }
 
     [Fact]
