@@ -55,14 +55,14 @@ public static class ProfileExtensions
 
     public static IEnumerable<Profile> SelectRemovedProfiles(this IEnumerable<Profile> currentProfiles, List<ProfileConfiguration> configuredProfiles, string configuringCollectiveCaFingerprint)
     {
+        if (string.IsNullOrEmpty(configuringCollectiveCaFingerprint))
+            throw new ArgumentNullException(nameof(configuringCollectiveCaFingerprint), "No configuring collective identifier. Please contact support.");
+
         if (configuredProfiles == null)
             return currentProfiles
                 .Where(currentProfile => string.Equals(currentProfile.ConfiguringCollective, configuringCollectiveCaFingerprint, StringComparison.InvariantCultureIgnoreCase));
 
         configuredProfiles.EnsureValid();
-
-        if (string.IsNullOrEmpty(configuringCollectiveCaFingerprint))
-            throw new ArgumentNullException(nameof(configuringCollectiveCaFingerprint), "No configuring collective identifier. Please contact support.");
 
         return currentProfiles
             .Where(currentProfile => string.Equals(currentProfile.ConfiguringCollective, configuringCollectiveCaFingerprint, StringComparison.InvariantCultureIgnoreCase))

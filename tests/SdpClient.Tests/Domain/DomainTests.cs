@@ -70,6 +70,9 @@ public class DomainTests
         var configured = new[] { new ProfileContract { Url = link } }.ToProfileConfigurations();
         var withoutSpa = new Profile("Work", new ControllerUrl(configured[0].ControllerUrl.Url), Fingerprint, new IdentityProvider { Name = "local" }, 1, Fingerprint, null, null);
         Assert.Equal([withoutSpa], configured.SelectProfilesToBeUpdated([withoutSpa], Fingerprint));
+
+        var addedByUser = new Profile("Mine", new ControllerUrl(new Uri("https://other.example.com/")), Fingerprint, new IdentityProvider { Name = "local" }, 0, null, null, null);
+        Assert.Throws<ArgumentNullException>(() => new[] { addedByUser }.SelectRemovedProfiles(null, null));
     }
 
     [Fact]
