@@ -445,7 +445,7 @@ public class SessionLogic : IStateLogic, ISessionLogic
 	{
 		if (!succeeded)
 		{
-			_userActionLifeCycleLogic.Consume(new UnsupportedShortcutConsumable(source));
+			_userActionLifeCycleLogic?.Consume(new UnsupportedShortcutConsumable(source));
 		}
 	}
 
