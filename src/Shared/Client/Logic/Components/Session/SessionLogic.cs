@@ -240,7 +240,9 @@ public class SessionLogic : IStateLogic, ISessionLogic
 		_logoutErrorMessage = null;
 		_controllerLogic?.Dispose();
 		_loginLogic?.Dispose();
+		_userActionLifeCycleLogic?.Dispose();
 		_sitesLogic?.Dispose();
+		_clientAppLogic?.Dispose();
 		_siteStatusProvider?.Dispose();
 		_vpnDriverLogic?.Dispose();
 
