@@ -189,7 +189,7 @@ public static class ProfileExtensions
         var sameCaFingerprint = string.Equals(currentProfile.CaFingerprint, configuredProfile.CaFingerprint, StringComparison.InvariantCultureIgnoreCase);
         var sameConfiguredPriority = currentProfile.Priority == configuredProfile.Priority;
         var sameConfiguredName = currentProfile.Name == configuredProfile.Name
-                                 || System.Text.RegularExpressions.Regex.IsMatch(currentProfile.Name, System.Text.RegularExpressions.Regex.Escape(configuredProfile.Name) + "-[0-9]+");
+                                 || System.Text.RegularExpressions.Regex.IsMatch(currentProfile.Name, "^" + System.Text.RegularExpressions.Regex.Escape(configuredProfile.Name) + "-[0-9]+$");
         var sameSpa = currentProfile.ControllerUrl.Spa?.Equals(configuredProfile.ControllerUrl.Spa) == true;
         var sameGrouping = currentProfile.Grouping == configuredProfile.Grouping;
 
