@@ -108,7 +108,7 @@ public static class ProfileExtensions
 
         if (newProfile.Grouping != null)
         {
-            var existingGroup = existingProfiles.FirstOrDefault(x => x.Grouping?.GroupId == newProfile.Grouping.GroupId);
+            var existingGroup = existingProfiles.FirstOrDefault(x => !x.Equals(newProfile) && x.Grouping?.GroupId == newProfile.Grouping.GroupId);
             if (existingGroup != null)
             {
                 newProfile.Grouping.GroupName = existingGroup.Grouping.GroupName;
