@@ -426,11 +426,14 @@ namespace Shared.Client.Logic.Components.Controller
                 string onBoardingKey = ControllerOnBoarding.DistinguishedOnBoardingCookieKey(_certificateProvider.CaCertificate,
                     identityProvider, _systemInformationProvider.DeviceInfo);
 
-                if (isCanceled.Invoke() && onBoardingKey != null)
+                if (isCanceled.Invoke())
                 {
-                    Log.Info("On-boarding with OTP succeeded but the user had canceled the OTP. Discarding the " +
-                             "authentication response but storing the on-boarding cookie.");
-                    _secureStorage.StoreOnBoardingCookie(onBoardingKey, authenticationData.OnBoardingCookie);
+                    if (onBoardingKey != null)
+                    {
+                        Log.Info("On-boarding with OTP succeeded but the user had canceled the OTP. Discarding the " +
+                                 "authentication response but storing the on-boarding cookie.");
+                        _secureStorage.StoreOnBoardingCookie(onBoardingKey, authenticationData.OnBoardingCookie);
+                    }
                     return null;
                 }
 
