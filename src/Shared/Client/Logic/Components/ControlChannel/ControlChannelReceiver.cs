@@ -89,10 +89,10 @@ public class ControlChannelReceiver : IControlChannelRemedyEvents
     public void HandleSendLogs(string id, string hostname)
     {
         Log.Info($"Sends logs received by '{ _debugName }'.");
-        _ = Task.Run(() =>
+        Task.Run(() =>
         {
             var logsPath = _logPackageHandler.SaveLogs();
             _tokenProvider.SendLogs = (_debugName, id, hostname, logsPath);
-        });
+        }).GetAwaiter().GetResult();
     }
 }
