@@ -150,7 +150,7 @@ public class DeviceScriptHandler : IDeviceScriptHandler
 
     private bool TryGetScriptPath(string filename, out string scriptPath)
     {
-        scriptPath = Path.Combine(_settingsManager.ScriptsPath, filename);
+        scriptPath = Path.Combine(_settingsManager.ScriptsPath ?? "", filename);
         var basePath = Path.GetFullPath(string.IsNullOrEmpty(_settingsManager.ScriptsPath) ? "." : _settingsManager.ScriptsPath);
         var relativePath = Path.GetRelativePath(basePath, Path.GetFullPath(scriptPath));
         return relativePath != "." &&
