@@ -32,7 +32,14 @@ namespace Shared.Client.Logic
         
         public void AbortProfileSelection()
         {
-            _profileSelectionCts?.Cancel();
+            try
+            {
+                _profileSelectionCts?.Cancel();
+            }
+            catch (ObjectDisposedException)
+            {
+                // The selection has just finished.
+            }
         }
 
         public bool ProfileSelectionOngoing =>
