@@ -265,9 +265,12 @@ namespace Shared.Client.DeviceClaims
                 {
                     Log.Info($"Loading managed controller url: {controllerUrl}");
                     Uri uri = new Uri(controllerUrl);
-                    if (uri.IsWellFormedOriginalString() && settingsManager.ControllerUrl != uri)
+                    if (uri.IsWellFormedOriginalString())
                     {
-                        settingsManager.ControllerUrl = uri;
+                        if (settingsManager.ControllerUrl != uri)
+                        {
+                            settingsManager.ControllerUrl = uri;
+                        }
                     }
                     else
                     {
