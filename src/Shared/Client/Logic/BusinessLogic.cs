@@ -46,6 +46,7 @@ public class BusinessLogic : IStateLogic, IDisposable
         _statusProvider.OnReady -= HandleOnReady;
         _statusProvider.OnCleanUpState -= HandleOnCleanUpState;
         _statusProvider.OnShutdown -= HandleOnShutdown;
+        _setupLogic.OnSetupWillBeUpdated -= HandleOnSetupWillBeUpdated;
         Log.Debug("Dispose completed");
     }
 
