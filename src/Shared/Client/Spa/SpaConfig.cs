@@ -19,7 +19,7 @@ public class SpaConfig
 
     public override bool Equals(object? obj)
     {
-        return obj is SpaConfig other && Name == other.Name && Key == other.Key;
+        return obj is SpaConfig other && other.GetType() == GetType() && Name == other.Name && Key == other.Key;
     }
 
     public override int GetHashCode()
