@@ -6,7 +6,7 @@ using Shared.Extensions;
 
 namespace Shared.Client.Logic.Components.Controller.Types;
 
-public class ControllerUrl
+public class ControllerUrl : IEquatable<ControllerUrl>
 {
     [JsonInclude]
     public readonly Uri Url;
@@ -31,6 +31,11 @@ public class ControllerUrl
             var hash = (Url is not null ? Url.ToString().GetStableHashCode() : 0);
             return hash;
         }
+    }
+
+    public override bool Equals(object? obj)
+    {
+        return Equals(obj as ControllerUrl);
     }
 
     public bool Equals(ControllerUrl? other)
