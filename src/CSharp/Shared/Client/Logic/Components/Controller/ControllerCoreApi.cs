@@ -53,7 +53,15 @@ namespace Shared.Client.Logic.Components.Controller
         {
             CleanUp();
             var fetcher = CreateFetcher(controllerUrl, caCertificate, apiVersion);
-            fetcher.Connect();
+            try
+            {
+                fetcher.Connect();
+            }
+            catch
+            {
+                fetcher.Dispose();
+                throw;
+            }
             ControllerUrl = controllerUrl;
             _fetcher = fetcher;
         }
