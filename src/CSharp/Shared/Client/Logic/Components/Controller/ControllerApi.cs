@@ -364,7 +364,7 @@ namespace Shared.Client.Logic.Components.Controller
             {
                 if (e.CA && MigrateNextCaCertificate())
                 {
-                    return _coreApi.InitializeOnBoardingOtpSeed(provider, _systemInformationProvider.DeviceInfo);
+                    return InitializeOnBoardingOtpSeed(provider);
                 }
 
                 throw;
