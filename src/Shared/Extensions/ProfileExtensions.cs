@@ -55,14 +55,14 @@ public static class ProfileExtensions
 
     public static IEnumerable<Profile> SelectRemovedProfiles(this IEnumerable<Profile> currentProfiles, List<ProfileConfiguration> configuredProfiles, string configuringCollectiveCaFingerprint)
     {
+        if (string.IsNullOrEmpty(configuringCollectiveCaFingerprint))
+            throw new ArgumentNullException(nameof(configuringCollectiveCaFingerprint), "No configuring collective identifier. Please contact support.");
+
         if (configuredProfiles == null)
             return currentProfiles
                 .Where(currentProfile => string.Equals(currentProfile.ConfiguringCollective, configuringCollectiveCaFingerprint, StringComparison.InvariantCultureIgnoreCase));
 
         configuredProfiles.EnsureValid();
-
-        if (string.IsNullOrEmpty(configuringCollectiveCaFingerprint))
-            throw new ArgumentNullException(nameof(configuringCollectiveCaFingerprint), "No configuring collective identifier. Please contact support.");
 
         return currentProfiles
             .Where(currentProfile => string.Equals(currentProfile.ConfiguringCollective, configuringCollectiveCaFingerprint, StringComparison.InvariantCultureIgnoreCase))
@@ -108,7 +108,7 @@ public static class ProfileExtensions
 
         if (newProfile.Grouping != null)
         {
-            var existingGroup = existingProfiles.FirstOrDefault(x => x.Grouping?.GroupId == newProfile.Grouping.GroupId);
+            var existingGroup = existingProfiles.FirstOrDefault(x => !x.Equals(newProfile) && x.Grouping?.GroupId == newProfile.Grouping.GroupId);
             if (existingGroup != null)
             {
                 newProfile.Grouping.GroupName = existingGroup.Grouping.GroupName;
@@ -189,8 +189,8 @@ public static class ProfileExtensions
         var sameCaFingerprint = string.Equals(currentProfile.CaFingerprint, configuredProfile.CaFingerprint, StringComparison.InvariantCultureIgnoreCase);
         var sameConfiguredPriority = currentProfile.Priority == configuredProfile.Priority;
         var sameConfiguredName = currentProfile.Name == configuredProfile.Name
-                                 || System.Text.RegularExpressions.Regex.IsMatch(currentProfile.Name, System.Text.RegularExpressions.Regex.Escape(configuredProfile.Name) + "-[0-9]+");
-        var sameSpa = currentProfile.ControllerUrl.Spa!.Equals(configuredProfile.ControllerUrl.Spa);
+                                 || System.Text.RegularExpressions.Regex.IsMatch(currentProfile.Name, "^" + System.Text.RegularExpressions.Regex.Escape(configuredProfile.Name) + "-[0-9]+$");
+        var sameSpa = currentProfile.ControllerUrl.Spa?.Equals(configuredProfile.ControllerUrl.Spa) == true;
         var sameGrouping = currentProfile.Grouping == configuredProfile.Grouping;
 
         bool isReloadNeeded = !(sameConfiguringCollective && sameCaFingerprint && sameConfiguredPriority && sameConfiguredName && sameSpa && sameGrouping);

@@ -9,6 +9,7 @@ using Shared.Client.Logic.Provider;
 using Shared.Client.Spa;
 using Shared.Client.Tokens;
 using Shared.Client.Url;
+using Shared.Extensions;
 using Shared.Utility.Json;
 using Shared.Vpn;
 using Setup = Shared.Client.Logic.Components.Setup.Setup;
@@ -60,6 +61,18 @@ public class DomainTests
         Assert.Equal("local", stored.IdentityProvider.Name);
         Assert.Equal(profile.ExtractedId, settings.Profile);
         Assert.Equal("CA-PEM", storage.FetchCaCertificate("ctrl.example.com", false));
+    }
+
+    [Fact]
+    public void ProfileConfigurationSelectionsHandleUserProfilesAndProfilesWithoutSpa()
+    {
+        var link = Link("ctrl.example.com", new { profileName = "Work", spaName = "spa1", spaKey = "key1", caFingerprint = Fingerprint, identityProviderName = "local" });
+        var configured = new[] { new ProfileContract { Url = link } }.ToProfileConfigurations();
+        var withoutSpa = new Profile("Work", new ControllerUrl(configured[0].ControllerUrl.Url), Fingerprint, new IdentityProvider { Name = "local" }, 1, Fingerprint, null, null);
+        Assert.Equal([withoutSpa], configured.SelectProfilesToBeUpdated([withoutSpa], Fingerprint));
+
+        var addedByUser = new Profile("Mine", new ControllerUrl(new Uri("https://other.example.com/")), Fingerprint, new IdentityProvider { Name = "local" }, 0, null, null, null);
+        Assert.Throws<ArgumentNullException>(() => new[] { addedByUser }.SelectRemovedProfiles(null, null));
     }
 
     [Fact]
