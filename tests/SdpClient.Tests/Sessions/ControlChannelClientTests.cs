@@ -1,7 +1,14 @@
 using Nerdbank.Streams;
 using Shared.Base.Exceptions;
+using Shared.Base.Types;
 using Shared.Client.Logic.Components.ControlChannel;
+using Shared.Client.Logic.Components.ControlChannel.Factory.Interfaces;
+using Shared.Client.Logic.Components.ControlChannel.Interfaces;
 using Shared.Client.Logic.Components.ControlChannel.Types;
+using Shared.Client.Logic.Components.Gateway;
+using Shared.Client.Logic.Components.Gateway.Interfaces;
+using Shared.Client.Logic.Provider.Interfaces;
+using Shared.Client.Tokens;
 using StreamJsonRpc;
 
 namespace SdpClient.Tests.Sessions;
@@ -38,5 +45,86 @@ public class ControlChannelClientTests
         while (!request.ResultCollected() && DateTime.UtcNow < deadline) Thread.Sleep(20);
 
         Assert.IsType(expected, Record.Exception(() => request.GetResult()));
+    }
+
+    private class Tokens : ITokenProvider, IDeviceClaimsTokenConsumer
+    {
+        public int Refreshes;
+        public event ClaimsTokenUpdated OnClaimsTokenUpdated;
+        public event EntitlementTokensUpdated OnEntitlementTokensUpdated;
+        public event Action OnClaimsTokenExpired;
+        public event DeviceClaimsUpdated DeviceClaimsUpdated;
+        public AuthenticationData AuthenticationData { get; set; }
+        public ClaimsToken ClaimsToken { get; set; }
+        public AuthorizationData AuthorizationData { get; set; }
+        public TokenValidity EntitlementTokensValidity { get; set; } = TokenValidity.Valid;
+        public TokenValidity ClaimsTokenValidity { get; set; } = TokenValidity.Valid;
+        public DeviceClaimsToken DeviceClaimsToken => null;
+        public (string, string, string, string)? SendLogs { get; set; }
+        public EntitlementToken GetEntitlementToken(string site) => null;
+        public bool RefreshClaimsToken(string tokenId) => ++Refreshes > 0;
+        public bool UpdateTokenId(string tokenId, int timeLeft = 0) => true;
+        public void CleanUp() { }
+
+        public void Supply(string tokenId)
+        {
+            ClaimsToken = new ClaimsToken(tokenId, new ClaimsTokenInfo(tokenId, "", "alice", DateTime.Now.AddHours(1)));
+            OnClaimsTokenUpdated?.Invoke(new AuthenticationData { ClaimsToken = ClaimsToken });
+        }
+    }
+
+    private class Channel(Func<bool> result) : IControlChannelFactory, IControlChannelClient, IControlChannelRequestHandler
+    {
+        public int Logins;
+        public Connection Connection => Connection.Connected;
+        public IControlChannelClient CreateControlChannelClient(IGatewayLogic gatewayLogic) => this;
+        public void CleanUp() { }
+        public void Dispose() { }
+        public IControlChannelRequestHandler BeginLogin(ClaimsToken claimsToken, DeviceClaimsToken deviceClaimsToken, EntitlementToken entitlementToken)
+        {
+            Logins++;
+            return this;
+        }
+        public IControlChannelRequestHandler BeginUpdateTokens(ClaimsToken claimsToken, DeviceClaimsToken deviceClaimsToken, EntitlementToken entitlementToken) => this;
+        public IControlChannelRequestHandler SendUnreachableSites(IEnumerable<string> siteNames) => this;
+        public bool GetResult() => result();
+        public bool ResultCollected() => true;
+    }
+
+    [Fact]
+    public void GatewayLogsInOnlyOnceAClaimsTokenIsThere()
+    {
+        var tokens = new Tokens();
+        var channel = new Channel(() => true);
+        var gateway = new GatewayLogic("site-a", "gateway-a1", "test", channel, tokens, tokens, new RetryTimer(0.0));
+
+        gateway.Process(1.0);
+        Assert.False(gateway.IsConnected);
+        Assert.Equal(0, channel.Logins);
+
+        tokens.Supply("first");
+        gateway.Process(2.0);
+        Assert.True(gateway.IsConnected);
+        Assert.Equal(1, channel.Logins);
+    }
+
+    [Fact]
+    public void GatewayRefreshesAnInvalidClaimsTokenOnceAndIsNotConnectedMeanwhile()
+    {
+        var tokens = new Tokens();
+        var channel = new Channel(() => throw new ClaimsTokenInvalidException("invalid", null, tokens.ClaimsToken.Info.TokenId));
+        var gateway = new GatewayLogic("site-a", "gateway-a1", "test", channel, tokens, tokens, new RetryTimer(0.0));
+        tokens.Supply("first");
+
+        gateway.Process(1.0);
+        gateway.Process(2.0);
+        Assert.False(gateway.IsConnected);
+        tokens.Supply("second");
+        gateway.Process(3.0);
+        gateway.Process(4.0);
+
+        Assert.Equal(2, channel.Logins);
+        Assert.Equal(1, tokens.Refreshes);
+        Assert.False(gateway.IsConnected);
     }
 }

@@ -169,13 +169,16 @@ public class GatewayLogic : IGatewayLogic
         {
             _reconnectRetryTimer.RestartTimer(currentTime, RetryTimer.Behavior.Normal);
             ProcessResult processResult = ProcessInternal();
-            _invalidClaimsTokenDetected = false;
+            if (processResult == ProcessResult.Success && _tokenAction != TokenActions.Login)
+            {
+                _invalidClaimsTokenDetected = false;
+            }
 
             if (processResult != ProcessResult.Failed)
             {
                 _reconnectRetryTimer.Reset();
 
-                if (processResult == ProcessResult.Success && _controlChannelClient?.Connection == Connection.Connected)
+                if (processResult == ProcessResult.Success && _controlChannelClient?.Connection == Connection.Connected && _tokenAction != TokenActions.Login)
                 {
                     IsConnected = true;
                 }
@@ -350,7 +353,7 @@ public class GatewayLogic : IGatewayLogic
         {
             if (!CreateLoginRequest(controlChannelClient, out _loginRequestHandler))
             {
-                return ProcessResult.Success;
+                return ProcessResult.Continue;
             }
         }
 
