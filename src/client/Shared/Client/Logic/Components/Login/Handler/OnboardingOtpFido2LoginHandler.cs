@@ -63,6 +63,7 @@ namespace Shared.Client.Logic.Components.Login.Handler
             {
                 _action = action;
                 _fido2Handler.Initiate(otpType);
+                _fido2Handler.OnStateChange -= HandleFido2StateChange;
                 _fido2Handler.OnStateChange += HandleFido2StateChange;
             }
         }
