@@ -1,5 +1,7 @@
 using System.IO.Compression;
 using System.Text;
+using Shared.Client.Logic.Components.ClientApps;
+using Shared.Client.Logic.Components.ClientApps.Types;
 using Shared.Client.Logic.Components.Controller.Contracts;
 using Shared.Client.Logic.Components.Controller.Types;
 using Shared.Client.Logic.Components.Profiles;
@@ -106,5 +108,21 @@ public class DomainTests
     {
         Assert.Throws<FormatException>(() => TokenParser.ParseClaimsToken("only.two"));
         Assert.Throws<FormatException>(() => TokenParser.ParseClaimsToken("!!.@@.##"));
+    }
+
+    [Fact]
+    public void ClientAppSourceChangeHandlerConsumesTheNewApps()
+    {
+        var source = new ClientAppSource("site-a");
+        List<ClientApp> consumed = null;
+        source.OnSourceChanged += _ =>
+        {
+            if (source.SourceChanged) consumed = source.ConsumeClientApps();
+        };
+        var apps = new List<ClientApp>();
+
+        source.ClientApps = apps;
+
+        Assert.Same(apps, consumed);
     }
 }

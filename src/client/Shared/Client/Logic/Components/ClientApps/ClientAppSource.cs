@@ -39,8 +39,8 @@ namespace Shared.Client.Logic.Components.ClientApps
             {
                 lock (_sourceChangeLock)
                 {
-                    SourceChanged = true;
                     _clientApps = value;
+                    SourceChanged = true;
                 }
             }
         }
