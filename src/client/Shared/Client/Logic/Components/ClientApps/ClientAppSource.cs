@@ -26,10 +26,9 @@ namespace Shared.Client.Logic.Components.ClientApps
             {
                 if (_isOnline != value)
                 {
+                    _isOnline = value;
                     SourceChanged = true;
                 }
-
-                _isOnline = value;
             }
         }
 
