@@ -47,7 +47,7 @@ public class ControlChannelClientTests
         Assert.IsType(expected, Record.Exception(() => request.GetResult()));
     }
 
-    private class Tokens : ITokenProvider, IDeviceClaimsTokenConsumer
+    internal class Tokens : ITokenProvider, IDeviceClaimsTokenConsumer
     {
         public int Refreshes;
         public event ClaimsTokenUpdated OnClaimsTokenUpdated;

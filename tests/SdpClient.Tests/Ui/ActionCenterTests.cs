@@ -6,7 +6,7 @@ namespace SdpClient.Tests.Ui;
 
 public class ActionCenterTests
 {
-    private class NoShortcuts : IShortcutHandler
+    internal class NoShortcuts : IShortcutHandler
     {
         public bool HandleUrl(string url) => false;
 

@@ -1,5 +1,10 @@
 using System.Text.Json;
 using SdpClient.Tests.Program;
+using SdpClient.Tests.Sessions;
+using SdpClient.Tests.Ui;
+using Shared.Client.Logic.Components.Ui;
+using Shared.Client.Logic.Components.Ui.ProviderActions;
+using Shared.Client.Logic.Components.UserAction;
 using Stubs.Controller;
 
 namespace SdpClient.Tests.UserActions;
@@ -169,4 +174,37 @@ public class UserActionTests : IClassFixture<StandIns>
     }
 
     private static string Selected(JsonElement model) => model.GetProperty("appSettings").GetProperty("selectedProfile").GetString();
+
+    [Fact]
+    public void ProfileConfigurationPushedWhileTheLastIsAppliedIsOfferedAgainAndApplied()
+    {
+        var center = new ActionCenter(new ActionCenterTests.NoShortcuts());
+        var logic = new UserActionLifeCycleLogic(null, center, null, null, null, null, new ControlChannelClientTests.Tokens());
+        var firstStarted = new TaskCompletionSource();
+        var firstApplying = new TaskCompletionSource();
+        var applied = new List<string>();
+        logic.Consume(new ProfileConfigurationUpdateConsumable(async () => { firstStarted.SetResult(); await firstApplying.Task; applied.Add("first"); }));
+        var action = (ProfileConfigurationUpdateAction)Assert.Single(center.GetPendingConsumerActions());
+        void ProcessUntil(Func<bool> done)
+        {
+            var deadline = DateTime.UtcNow.AddSeconds(10);
+            while (!done() && DateTime.UtcNow < deadline)
+            {
+                logic.Process();
+                Thread.Sleep(10);
+            }
+        }
+
+        action.Submit();
+        logic.Process();
+        Assert.True(firstStarted.Task.Wait(TimeSpan.FromSeconds(10)));
+        logic.Consume(new ProfileConfigurationUpdateConsumable(() => { applied.Add("second"); return Task.CompletedTask; }));
+        firstApplying.SetResult();
+        ProcessUntil(() => !action.Processing || center.GetPendingConsumerActions().Count == 0);
+        Assert.Contains(action, center.GetPendingConsumerActions());
+
+        action.Submit();
+        ProcessUntil(() => center.GetPendingConsumerActions().Count == 0);
+        Assert.Equal(["first", "second"], applied);
+    }
 }

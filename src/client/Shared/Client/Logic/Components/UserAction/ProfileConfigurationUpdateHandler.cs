@@ -14,6 +14,7 @@ namespace Shared.Client.Logic.Components.UserAction;
 public class ProfileConfigurationUpdateHandler : UserActionLifeCycleHandler
 {
     private ProfileConfigurationUpdateConsumable? _profileConfigurationUpdate;
+    private ProfileConfigurationUpdateConsumable? _appliedConfigurationUpdate;
     private Task? _applyConfigurationTask;
 
     public ProfileConfigurationUpdateHandler(UserActionLifeCycleLogic logic) : base(logic)
@@ -55,15 +56,22 @@ public class ProfileConfigurationUpdateHandler : UserActionLifeCycleHandler
         _applyConfigurationTask ??= Task.Run(async () =>
         {
             Log.Info("Trigger profile configuration update");
-            await _profileConfigurationUpdate.ApplyProfileConfigurationAsync();
+            _appliedConfigurationUpdate = _profileConfigurationUpdate;
+            await _appliedConfigurationUpdate.ApplyProfileConfigurationAsync();
             updateAction.ErrorMessage = null;
         });
 
         if (_applyConfigurationTask.IsCompletedSuccessfully)
         {
             Log.Info("Profile configuration update successfully applied");
-            _profileConfigurationUpdate = null;
             _applyConfigurationTask = null;
+            if (_appliedConfigurationUpdate != _profileConfigurationUpdate)
+            {
+                // A newer update arrived while applying; the request stays for it
+                Logic.RequestNewInput(updateAction);
+                return;
+            }
+            _profileConfigurationUpdate = null;
             Logic.RemoveRequest(updateAction);
         }
         else if (_applyConfigurationTask.IsFaulted || _applyConfigurationTask.IsCanceled)
