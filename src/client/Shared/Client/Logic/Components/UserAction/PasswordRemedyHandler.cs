@@ -59,7 +59,7 @@ public class PasswordRemedyHandler : UserActionLifeCycleHandler
             {
                 var samlProvider = _providerHandler?.Provider as SamlProvider;
                 var oidcProvider = _providerHandler?.Provider as OidcProvider;
-                if (samlProvider?.Token == null && oidcProvider?.HasTokens == false)
+                if (samlProvider != null ? samlProvider.Token == null : oidcProvider?.HasTokens == false)
                 {
                     CleanUpProviderHandler();
                     action.ErrorMessage = new ErrorMessage(DisplayMessages.InternalError);
