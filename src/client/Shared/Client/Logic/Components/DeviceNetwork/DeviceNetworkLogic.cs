@@ -101,7 +101,7 @@ public class DeviceNetworkLogic : IDeviceNetworkLogic
                         if (addressBytes.All(x => x == 0) ||
                             address == "::1" ||
                             (addressBytes[0] == 0xfe && (addressBytes[1] & 0b11000000) == 0b10000000) ||
-                            address.StartsWith("2001::")
+                            (addressBytes[0] == 0x20 && addressBytes[1] == 0x01 && addressBytes[2] == 0 && addressBytes[3] == 0)
                            )
                             continue;
                     }
