@@ -109,6 +109,7 @@ public class ConnectSamlLoginHandler : ConnectLoginHandler<ExternalLoginAction>
             action.ErrorMessage = new ErrorMessage(DisplayMessages.ControllerConnectionError);
             if (AutoLoginOngoing)
             {
+                HandleExceptionsThatCanBeRetried(action);
                 throw new IOErrorMessageException(action.ErrorMessage.Message);
             }
         }
