@@ -62,11 +62,11 @@ public class ConnectOidcLoginHandler : ConnectLoginHandler<ExternalLoginAction>
 
     protected override void DefaultActionData(ExternalLoginAction action)
     {
+        action.Provider = _provider.Name;
         try
         {
             var tokenInfo = OidcRefreshToken.CreateFromJson(_secureStorage.FetchOidcRefreshToken(_provider.Name));
             action.Username = tokenInfo?.Username;
-            action.Provider = _provider.Name;
             _provider.RefreshToken = tokenInfo?.RefreshToken;
         }
         catch (FormatException)
