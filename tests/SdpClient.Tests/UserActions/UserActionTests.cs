@@ -1,10 +1,12 @@
 using System.Text.Json;
+using System.Text.RegularExpressions;
 using SdpClient.Tests.Program;
 using SdpClient.Tests.Sessions;
 using SdpClient.Tests.Ui;
 using Shared.Client.Logic.Components.Ui;
 using Shared.Client.Logic.Components.Ui.ProviderActions;
 using Shared.Client.Logic.Components.UserAction;
+using Shared.Client.Resources;
 using Stubs.Controller;
 
 namespace SdpClient.Tests.UserActions;
@@ -12,6 +14,7 @@ namespace SdpClient.Tests.UserActions;
 public class UserActionTests : IClassFixture<StandIns>
 {
     private const string LocalProvider = "6b1a4c1e-1d3f-4a55-9c2e-0a7d5e3f1b01";
+    private const string SamlProvider = "6b1a4c1e-1d3f-4a55-9c2e-0a7d5e3f1b03";
     private readonly StandIns _standIns;
 
     public UserActionTests(StandIns standIns)
@@ -43,6 +46,24 @@ public class UserActionTests : IClassFixture<StandIns>
         ui.Call("respondReason", new { id = Id(reason), reason = "release notes" });
 
         _standIns.Vpnd.WaitForOutput(mark, "[Site A] tokens updated", "\"reason\":{\"access-wiki\":\"release notes\"}");
+    }
+
+    [Fact]
+    public void SamlPasswordRemedyThatEndsWithoutATokenIsReportedAsAnError()
+    {
+        using var ui = LoggedIn();
+        _standIns.Vpnd.Send($"password-authentication site-a {SamlProvider} remedy Sign in with SAML again");
+        var remedy = ui.WaitForUserAction("enterPasswordExternal");
+        ui.Call("respondEnterPasswordExternal", new { id = Id(remedy) });
+        var deadline = DateTime.UtcNow.AddSeconds(30);
+        Match relay;
+        while (!(relay = Regex.Match(ui.Log(), @"relayPort=(\d+)")).Success && DateTime.UtcNow < deadline) Thread.Sleep(200);
+
+        using var http = new System.Net.Http.HttpClient();
+        http.GetAsync($"http://127.0.0.1:{relay.Groups[1].Value}/saml").Wait();
+
+        ui.WaitForUserAction("enterPasswordExternal", action => action.TryGetProperty("errorMessage", out var error) &&
+                                                               error.ValueKind == JsonValueKind.String && error.GetString() == DisplayMessages.InternalError);
     }
 
     [Fact]
