@@ -8,6 +8,16 @@ using Shared.Communication.Rpc.Factory;
 using Shared.Websocket;
 using StreamJsonRpc;
 using Shared.Client.Resources;
+using SdpClient.Tests.Ui;
+using Shared.Client.Logic.Components.Controller.Contracts;
+using Shared.Client.Logic.Components.Controller.Interfaces;
+using Shared.Client.Logic.Components.Controller.Types;
+using Shared.Client.Logic.Components.Login;
+using Shared.Client.Logic.Components.Login.Handler;
+using Shared.Client.Logic.Components.Ui;
+using Shared.Client.Logic.Components.UserAction.Types.Otp;
+using Shared.Client.Logic.IdentityProviders;
+using Shared.FIDO2;
 using Stubs.Controller;
 
 namespace SdpClient.Tests.Program;
@@ -233,6 +243,54 @@ public class LoginTests : IClassFixture<StandIns>
         client.WaitFor(model => Shows(model, "mfaFido2"));
         client.Call("loginMfaFido2", new { });
         client.WaitFor(model => Shows(model, DisplayMessages.FIDO2InternalError));
+    }
+
+    private class Fido2Key(params Fido2Result[] answers) : IFido2Communication
+    {
+        private readonly Queue<Fido2Result> _answers = new(answers);
+
+        public async Task<Fido2Result> RegisterAsync(string request, CancellationToken token)
+        {
+            await Task.Delay(200);
+            return _answers.Dequeue();
+        }
+
+        public Task<Fido2Result> AuthenticateAsync(string request, CancellationToken token) => RegisterAsync(request, token);
+        public bool IsNull() => false;
+    }
+
+    private class OnBoardingApi : IControllerLoginApi
+    {
+        public int OtpLogins;
+        public void LoginWithOnBoardingOtp(LoginData loginData, string otp, Func<bool> isCanceled) => OtpLogins++;
+        public bool IsControllerInitialized() => true;
+        public void InitializeController(ControllerUrl controllerUrl, string caFingerprint, string identityProviderName, string nextCaFingerprint,
+            out IdentityProvider identityProvider, out string newCertificate, out string newCertificateFingerprint) => throw new NotSupportedException();
+        public void Login(LoginData loginData, AuthenticationDisplayMessages displayMessages) => throw new NotSupportedException();
+        public IOtpSeed InitializeOnBoardingOtpSeed() => throw new NotSupportedException();
+        public void CleanUp() { }
+        public ProviderNameObject GetProviderDetails(string certificateProviderName) => throw new NotSupportedException();
+        public void ResetConnection() { }
+        public void Dispose() { }
+    }
+
+    [Fact]
+    public void Fido2OnBoardingRetriedAfterACancelledKeyLogsInOnce()
+    {
+        var api = new OnBoardingApi();
+        var fido2 = new Fido2Handler(new Fido2Key(new Fido2Result(Fido2ErrorCode.UserCancelled, null), new Fido2Result(Fido2ErrorCode.NoError, "signed")));
+        var handler = new OnboardingOtpFido2LoginHandler(new ActionCenter(new ActionCenterTests.NoShortcuts()), null, api, fido2,
+            new LoginData { OnBoardingOtpSeed = new FIDO2Otp("challenge", true) });
+        handler.StartAsync();
+
+        handler.ProcessAsync();
+        var deadline = DateTime.UtcNow.AddSeconds(10);
+        while (!fido2.IsCanceled() && DateTime.UtcNow < deadline) Thread.Sleep(20);
+        var loggedIn = handler.ProcessAsync();
+
+        Assert.True(loggedIn.Wait(TimeSpan.FromSeconds(10)));
+        Thread.Sleep(500);
+        Assert.Equal(1, api.OtpLogins);
     }
 
     [Fact]
