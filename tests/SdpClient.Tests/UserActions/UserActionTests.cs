@@ -1,5 +1,12 @@
 using System.Text.Json;
+using System.Text.RegularExpressions;
 using SdpClient.Tests.Program;
+using SdpClient.Tests.Sessions;
+using SdpClient.Tests.Ui;
+using Shared.Client.Logic.Components.Ui;
+using Shared.Client.Logic.Components.Ui.ProviderActions;
+using Shared.Client.Logic.Components.UserAction;
+using Shared.Client.Resources;
 using Stubs.Controller;
 
 namespace SdpClient.Tests.UserActions;
@@ -7,6 +14,7 @@ namespace SdpClient.Tests.UserActions;
 public class UserActionTests : IClassFixture<StandIns>
 {
     private const string LocalProvider = "6b1a4c1e-1d3f-4a55-9c2e-0a7d5e3f1b01";
+    private const string SamlProvider = "6b1a4c1e-1d3f-4a55-9c2e-0a7d5e3f1b03";
     private readonly StandIns _standIns;
 
     public UserActionTests(StandIns standIns)
@@ -38,6 +46,24 @@ public class UserActionTests : IClassFixture<StandIns>
         ui.Call("respondReason", new { id = Id(reason), reason = "release notes" });
 
         _standIns.Vpnd.WaitForOutput(mark, "[Site A] tokens updated", "\"reason\":{\"access-wiki\":\"release notes\"}");
+    }
+
+    [Fact]
+    public void SamlPasswordRemedyThatEndsWithoutATokenIsReportedAsAnError()
+    {
+        using var ui = LoggedIn();
+        _standIns.Vpnd.Send($"password-authentication site-a {SamlProvider} remedy Sign in with SAML again");
+        var remedy = ui.WaitForUserAction("enterPasswordExternal");
+        ui.Call("respondEnterPasswordExternal", new { id = Id(remedy) });
+        var deadline = DateTime.UtcNow.AddSeconds(30);
+        Match relay;
+        while (!(relay = Regex.Match(ui.Log(), @"relayPort=(\d+)")).Success && DateTime.UtcNow < deadline) Thread.Sleep(200);
+
+        using var http = new System.Net.Http.HttpClient();
+        http.GetAsync($"http://127.0.0.1:{relay.Groups[1].Value}/saml").Wait();
+
+        ui.WaitForUserAction("enterPasswordExternal", action => action.TryGetProperty("errorMessage", out var error) &&
+                                                               error.ValueKind == JsonValueKind.String && error.GetString() == DisplayMessages.InternalError);
     }
 
     [Fact]
@@ -169,4 +195,37 @@ public class UserActionTests : IClassFixture<StandIns>
     }
 
     private static string Selected(JsonElement model) => model.GetProperty("appSettings").GetProperty("selectedProfile").GetString();
+
+    [Fact]
+    public void ProfileConfigurationPushedWhileTheLastIsAppliedIsOfferedAgainAndApplied()
+    {
+        var center = new ActionCenter(new ActionCenterTests.NoShortcuts());
+        var logic = new UserActionLifeCycleLogic(null, center, null, null, null, null, new ControlChannelClientTests.Tokens());
+        var firstStarted = new TaskCompletionSource();
+        var firstApplying = new TaskCompletionSource();
+        var applied = new List<string>();
+        logic.Consume(new ProfileConfigurationUpdateConsumable(async () => { firstStarted.SetResult(); await firstApplying.Task; applied.Add("first"); }));
+        var action = (ProfileConfigurationUpdateAction)Assert.Single(center.GetPendingConsumerActions());
+        void ProcessUntil(Func<bool> done)
+        {
+            var deadline = DateTime.UtcNow.AddSeconds(10);
+            while (!done() && DateTime.UtcNow < deadline)
+            {
+                logic.Process();
+                Thread.Sleep(10);
+            }
+        }
+
+        action.Submit();
+        logic.Process();
+        Assert.True(firstStarted.Task.Wait(TimeSpan.FromSeconds(10)));
+        logic.Consume(new ProfileConfigurationUpdateConsumable(() => { applied.Add("second"); return Task.CompletedTask; }));
+        firstApplying.SetResult();
+        ProcessUntil(() => !action.Processing || center.GetPendingConsumerActions().Count == 0);
+        Assert.Contains(action, center.GetPendingConsumerActions());
+
+        action.Submit();
+        ProcessUntil(() => center.GetPendingConsumerActions().Count == 0);
+        Assert.Equal(["first", "second"], applied);
+    }
 }

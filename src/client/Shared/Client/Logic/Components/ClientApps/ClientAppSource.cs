@@ -26,10 +26,9 @@ namespace Shared.Client.Logic.Components.ClientApps
             {
                 if (_isOnline != value)
                 {
+                    _isOnline = value;
                     SourceChanged = true;
                 }
-
-                _isOnline = value;
             }
         }
 
@@ -39,8 +38,8 @@ namespace Shared.Client.Logic.Components.ClientApps
             {
                 lock (_sourceChangeLock)
                 {
-                    SourceChanged = true;
                     _clientApps = value;
+                    SourceChanged = true;
                 }
             }
         }
