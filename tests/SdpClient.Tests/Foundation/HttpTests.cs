@@ -51,25 +51,11 @@ public class HttpTests
     [InlineData("content-length: 12\r\n\r\nHello, world")]
     public void ChunkedOrSizedResponseBodyIsReadWhateverItsHeaderCase(string headersAndBody)
     {
-        var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
-        var serve = Task.Run(() =>
-        {
-            using var client = listener.AcceptTcpClient();
-            var stream = client.GetStream();
-            var buffer = new byte[4096];
-            var request = "";
-            while (!request.Contains("\r\n\r\n")) request += Encoding.ASCII.GetString(buffer, 0, stream.Read(buffer));
-            var response = "HTTP/1.1 200 OK\r\n" + headersAndBody;
-            stream.Write(Encoding.ASCII.GetBytes(response));
-            Thread.Sleep(200);
-        });
+        var serve = TestPorts.ServeOnce(out var port, Encoding.ASCII.GetBytes("HTTP/1.1 200 OK\r\n" + headersAndBody));
 
         using var connection = new HttpConnection(TestPorts.Connect(port, "chunked-test"), new HttpHostname("localhost"));
         Assert.Equal("Hello, world", Post(connection, "/", "").Body);
         serve.Wait();
-        listener.Stop();
     }
 
     [Theory]

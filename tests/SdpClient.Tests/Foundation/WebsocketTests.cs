@@ -37,27 +37,13 @@ public class WebsocketTests
     [Fact]
     public void HandshakeReplyInPiecesAndFrameInItsLastReadAreBothRead()
     {
-        var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
-        var serve = Task.Run(() =>
-        {
-            using var client = listener.AcceptTcpClient();
-            var stream = client.GetStream();
-            var buffer = new byte[4096];
-            var request = "";
-            while (!request.Contains("\r\n\r\n")) request += Encoding.ASCII.GetString(buffer, 0, stream.Read(buffer));
-            stream.Write("HTTP/1.1 101 Switching Protocols\r\nUpgrade: websocket"u8);
-            Thread.Sleep(200);
-            stream.Write([.. "\r\nConnection: Upgrade\r\nSec-WebSocket-Accept: s3pPLMBiTxaQ9kYGzzhZRbK+xOo=\r\n\r\n"u8, 0x81, 5, .. "hello"u8]);
-            Thread.Sleep(200);
-        });
+        var serve = TestPorts.ServeOnce(out var port, "HTTP/1.1 101 Switching Protocols\r\nUpgrade: websocket"u8.ToArray(),
+            [.. "\r\nConnection: Upgrade\r\nSec-WebSocket-Accept: s3pPLMBiTxaQ9kYGzzhZRbK+xOo=\r\n\r\n"u8, 0x81, 5, .. "hello"u8]);
 
         using var websocket = new WebsocketClientConnection(TestPorts.Connect(port, "ws-split"), "ws");
         websocket.ConnectWebsocket(new Uri($"ws://127.0.0.1:{port}/"));
         Assert.Equal("hello", websocket.ReadMessage());
         serve.Wait();
-        listener.Stop();
     }
 
     [Fact]
