@@ -1,6 +1,3 @@
-using System.Net;
-using System.Net.Sockets;
-using System.Text;
 using Shared.Ssl.Server;
 using Shared.Base.Stream.Interfaces;
 using Shared.Websocket;
