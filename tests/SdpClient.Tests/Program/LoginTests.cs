@@ -245,23 +245,10 @@ public class LoginTests : IClassFixture<StandIns>
         client.WaitFor(model => Shows(model, DisplayMessages.FIDO2InternalError));
     }
 
-    private sealed class UntouchedSecurityKey : IFido2Communication
-    {
-        public Task<Fido2Result> RegisterAsync(string request, CancellationToken token) => AuthenticateAsync(request, token);
-
-        public async Task<Fido2Result> AuthenticateAsync(string request, CancellationToken token)
-        {
-            await Task.Delay(Timeout.Infinite, token);
-            return null;
-        }
-
-        public bool IsNull() => false;
-    }
-
     [Fact]
     public void CancelledFido2OperationBecomesInactive()
     {
-        var handler = new Fido2Handler(new UntouchedSecurityKey());
+        var handler = new Fido2Handler(new Fido2Key(new Fido2Result(Fido2ErrorCode.NoError, "signed")));
         handler.Initiate(new FIDO2Otp("challenge", isRegistrationFlow: false));
         using var changed = new ManualResetEventSlim();
         handler.OnStateChange += changed.Set;
