@@ -12,7 +12,7 @@ public class ComparableDictionary : Dictionary<string, object> {
     return (obj is ComparableDictionary other) && Equals(other);
   }
 
-  protected bool Equals(ComparableDictionary other) => ((IDictionary<string, object>)other).ContentEquals(this);
+  protected bool Equals(ComparableDictionary other) => other.ContentEquals(this);
 
   public override int GetHashCode() {
     return Count;

@@ -15,7 +15,7 @@ public class ComparableList : List<string> {
     return (obj is ComparableList other) && Equals(other);
   }
 
-  protected bool Equals(ComparableList other) => ((IEnumerable<string>)other).ContentEquals(this);
+  protected bool Equals(ComparableList other) => other.ContentEquals(this);
 
   public override int GetHashCode() {
     return Count;
