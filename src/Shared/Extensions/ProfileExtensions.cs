@@ -175,10 +175,9 @@ public static class ProfileExtensions
 
     private static List<Profile> GetValidCurrentProfiles(IEnumerable<Profile> currentProfiles)
     {
-        var cleanedCurrentProfiles = currentProfiles
+        return currentProfiles
             .Where(currentProfile => currentProfile.IdentityProvider?.Name != null && currentProfile.ControllerUrl != null)
             .ToList();
-        return cleanedCurrentProfiles;
     }
 
     private static bool SessionNeedsReload(this Profile currentProfile, ProfileConfiguration configuredProfile, string configuringCollectiveCaFingerprint)
@@ -193,8 +192,7 @@ public static class ProfileExtensions
         var sameSpa = currentProfile.ControllerUrl.Spa?.Equals(configuredProfile.ControllerUrl.Spa) == true;
         var sameGrouping = currentProfile.Grouping == configuredProfile.Grouping;
 
-        bool isReloadNeeded = !(sameConfiguringCollective && sameCaFingerprint && sameConfiguredPriority && sameConfiguredName && sameSpa && sameGrouping);
-        return isReloadNeeded;
+        return !(sameConfiguringCollective && sameCaFingerprint && sameConfiguredPriority && sameConfiguredName && sameSpa && sameGrouping);
     }
 
     private static bool OwnedByCurrentCollective(this Profile currentProfile, string configuringCollectiveCaFingerprint)

@@ -241,8 +241,7 @@ public static class Filesystem
         DirectoryInfo? maxDir = null;
         foreach (var d in directories)
         {
-            var dirname = d.Name;
-            if (System.Version.TryParse(dirname, out var version) && version > maxVersion)
+            if (System.Version.TryParse(d.Name, out var version) && version > maxVersion)
             {
                 maxVersion = version;
                 maxDir = d;
@@ -255,8 +254,7 @@ public static class Filesystem
     public static string CreateTempDirectory()
     {
         var tempPath = Path.GetTempPath() + $"evsatix_{Guid.NewGuid()}";
-        var tempDir = Directory.CreateDirectory(tempPath);
-        return tempDir.FullName;
+        return Directory.CreateDirectory(tempPath).FullName;
     }
 
     public static string CreateTempZipFromPaths(IEnumerable<(string path, string archivedPath)> paths)

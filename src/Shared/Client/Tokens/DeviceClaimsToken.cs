@@ -34,9 +34,7 @@ namespace Shared.Client.Tokens
         {
             foreach (var entry in dict)
             {
-                var value = entry.Value;
-                var claim = entry.Key;
-                AddClaim(claim, value);
+                AddClaim(entry.Key, entry.Value);
             }
         }
 

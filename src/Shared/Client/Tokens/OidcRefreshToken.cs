@@ -25,8 +25,7 @@ namespace Shared.Client.Tokens
 
         public string ToJsonString()
         {
-            var json = Serializer.ToJson(this);
-            return json;
+            return Serializer.ToJson(this);
         }
     }
 }

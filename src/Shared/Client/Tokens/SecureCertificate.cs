@@ -75,8 +75,7 @@ namespace Shared.Client.Tokens
 
         public static byte[] GetUtcTime()
         {
-            var utcTime = DateTime.UtcNow;
-            return Encoding.UTF8.GetBytes(utcTime.ToString("o"));
+            return Encoding.UTF8.GetBytes(DateTime.UtcNow.ToString("o"));
         }
 
         public override string ToString()

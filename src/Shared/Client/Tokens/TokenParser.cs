@@ -78,8 +78,7 @@ namespace Shared.Client.Tokens
             else if (data.Length % 4 > 0)
                 data += new String('=', 2);
 
-            var data64 = Convert.FromBase64String(data); 
-            return data64;
+            return Convert.FromBase64String(data);
         }
 
         private static ConnectionHandshake CreateConnectionHandshake(string value)
@@ -131,7 +130,7 @@ namespace Shared.Client.Tokens
             var claimsToken = authorizationResponse.ClaimsToken != null ? ParseClaimsToken(authorizationResponse.ClaimsToken) : null;
             var clientSettings = ParseClientSettings(authorizationResponse.ClientSettings);
 
-            var authorizationData = new AuthorizationData(
+            return new AuthorizationData(
                 entitlementTokens,
                 entitlementTokens.Select(token => token.SiteEntitlements).ToList(),
                 ringfenceRules,
@@ -142,14 +141,11 @@ namespace Shared.Client.Tokens
                 authorizationResponse.ProxyAutoConfig?.Persist ?? false,
                 authorizationResponse.TrustedNetworkCheck?.DnsSuffix, authorizationResponse.MessageOfTheDay,
                 claimsToken, clientSettings, authorizationResponse.HelpUrl, authorizationResponse.ProfileSettings, authorizationResponse.DnsSettings ?? new List<DnsSettingsContract>());
-
-            return authorizationData;
         }
         public static CrowdStrikeContract ParseCrowdStrikeToken(string data)
         {
             var claims = System.Text.Encoding.UTF8.GetString(ParseJwtToBytes(data));
-            var contract = Shared.Utility.Json.Serializer.ToObject<CrowdStrikeContract>(claims);
-            return contract;
+            return Shared.Utility.Json.Serializer.ToObject<CrowdStrikeContract>(claims);
         }
         
         private static readonly JsonSerializerOptions _stringEnumOptions = new()
@@ -164,7 +160,6 @@ namespace Shared.Client.Tokens
 
             var siteEntitlements = ParseSiteEntitlements(siteInfoContract.SiteName, siteInfoContract.ShortName, tokenContract);
 
-            var rawToken = siteInfoContract.EntitlementToken;
             var siteInfo = new SiteInfo
             (
                 siteInfoContract.SiteName,
@@ -188,7 +183,7 @@ namespace Shared.Client.Tokens
                 siteInfoContract.Routing.EntitlementBasedRouting
             );
             
-            return new EntitlementToken(rawToken, tokenInfo, siteInfo, siteEntitlements);
+            return new EntitlementToken(siteInfoContract.EntitlementToken, tokenInfo, siteInfo, siteEntitlements);
         }
 
         private static List<AppShortcutContract> ParseAppShortCuts(EntitlementContract contract)
