@@ -19,15 +19,15 @@ public static class SecureStringExtensions
 
 		encoding ??= Encoding.UTF8;
 
-		var p = IntPtr.Zero;
+		var unicodePtr = IntPtr.Zero;
 		try
 		{
-			p = Marshal.SecureStringToGlobalAllocUnicode(secureString);
-			return encoding.GetBytes(Marshal.PtrToStringUni(p) ?? "");
+			unicodePtr = Marshal.SecureStringToGlobalAllocUnicode(secureString);
+			return encoding.GetBytes(Marshal.PtrToStringUni(unicodePtr) ?? "");
 		}
 		finally
 		{
-			if (p != IntPtr.Zero) Marshal.ZeroFreeGlobalAllocUnicode(p);
+			if (unicodePtr != IntPtr.Zero) Marshal.ZeroFreeGlobalAllocUnicode(unicodePtr);
 		}
 	}
 
@@ -39,13 +39,13 @@ public static class SecureStringExtensions
 	public static SecureString ToSecureString(this string plainString)
 	{
 		if (plainString == null) return null;
-		var ss = new SecureString();
+		var secureString = new SecureString();
 		foreach (var c in plainString.ToCharArray())
 		{
-			ss.AppendChar(c);
+			secureString.AppendChar(c);
 		}
 
-		return ss;
+		return secureString;
 	}
 
     public static string ToSystemString(this SecureString value)

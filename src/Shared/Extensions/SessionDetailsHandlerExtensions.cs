@@ -16,7 +16,7 @@ public static class SessionDetailsHandlerExtensions
         siteEntitlements = siteEntitlements.ToList();
         siteEntitlements.Sort();
 
-        foreach (var siteEntitlement in siteEntitlements.Where(siteEntitlements => sessionDetailsHandler.Sites.Find(site => site.Name == siteEntitlements.Name)?.Connected ?? false))
+        foreach (var siteEntitlement in siteEntitlements.Where(entitlementsOfSite => sessionDetailsHandler.Sites.Find(site => site.Name == entitlementsOfSite.Name)?.Connected ?? false))
         {
             siteEntitlement.Entitlements.Sort();
             

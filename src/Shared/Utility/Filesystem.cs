@@ -171,20 +171,20 @@ public static class Filesystem
     public static bool RemoveFolder(string folderName, bool logFileErrors = false)
     {
         var dirInfo = new DirectoryInfo(folderName);
-        var error = RemoveFilesInFolder(dirInfo, logFileErrors);
+        var success = RemoveFilesInFolder(dirInfo, logFileErrors);
         try
         {
             dirInfo.Delete(true);
         }
         catch (Exception exc)
         {
-            error = false;
+            success = false;
             if (logFileErrors)
                 Log.Debug(
                     $"Could not remove target directory '{dirInfo.Name}' with reason: '{exc.Message}'");
         }
 
-        return error;
+        return success;
     }
 
     // return True if there is not error in the process, otherwise false;
@@ -201,7 +201,7 @@ public static class Filesystem
             return true;
         }
 
-        var error = true;
+        var success = true;
 
         foreach (var file in dirInfo.GetFiles())
             try
@@ -210,7 +210,7 @@ public static class Filesystem
             }
             catch (Exception exc)
             {
-                error = false;
+                success = false;
                 if (logFileErrors)
                     Log.Debug("Could not remove file " + file.Name + " with reason " + exc.Message);
             }
@@ -218,33 +218,33 @@ public static class Filesystem
 
         foreach (var subDirInfo in dirInfo.GetDirectories())
         {
-            error = RemoveFilesInFolder(subDirInfo, false) && error; // Remove files and subdirectories first
+            success = RemoveFilesInFolder(subDirInfo, false) && success; // Remove files and subdirectories first
             try
             {
                 subDirInfo.Delete(); // Just delete the folder itself
             }
             catch (Exception exc)
             {
-                error = false;
+                success = false;
                 if (logFileErrors)
                     Log.Debug(
                         "Could not remove directory " + subDirInfo.Name + " with reason " + exc.Message);
             }
         }
 
-        return error;
+        return success;
     }
 
     public static DirectoryInfo? GetMaxVersionInDirs(IEnumerable<DirectoryInfo> directories)
     {
         System.Version? maxVersion = null;
         DirectoryInfo? maxDir = null;
-        foreach (var d in directories)
+        foreach (var directory in directories)
         {
-            if (System.Version.TryParse(d.Name, out var version) && version > maxVersion)
+            if (System.Version.TryParse(directory.Name, out var version) && version > maxVersion)
             {
                 maxVersion = version;
-                maxDir = d;
+                maxDir = directory;
             }
         }
 

@@ -119,9 +119,9 @@ namespace Shared.Client.Tokens
         {
             var entitlementTokens = new List<EntitlementToken>();
 
-            foreach (var s in authorizationResponse.Sites ?? new List<SiteInfoContract>())
+            foreach (var site in authorizationResponse.Sites ?? new List<SiteInfoContract>())
             {
-                var entitlementToken = ParseEntitlementToken(s);
+                var entitlementToken = ParseEntitlementToken(site);
                 if (entitlementToken != null) entitlementTokens.Add(entitlementToken);
             }
 

@@ -26,9 +26,9 @@ public static class UrlLookup
             }
 
 
-            var absurl = new UriBuilder(url);
-            absurl.Host = hostname;
-            return absurl.Uri;
+            var uriBuilder = new UriBuilder(url);
+            uriBuilder.Host = hostname;
+            return uriBuilder.Uri;
         }
         catch (AggregateException e)
         {

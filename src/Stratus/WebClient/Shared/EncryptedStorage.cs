@@ -18,13 +18,13 @@ public class EncryptedStorage
     public static EncryptedStorage CreateEncryptedStorage(List<string> encryptionKeys, string blob)
     {
         var key = Crypto.Generate256BitsOfRandomEntropy();
-        var iV = Crypto.Generate256BitsOfRandomEntropy();
-        var encryptedBlob = Crypto.Encrypt(Encoding.UTF8.GetBytes(blob), iV, key);
+        var iv = Crypto.Generate256BitsOfRandomEntropy();
+        var encryptedBlob = Crypto.Encrypt(Encoding.UTF8.GetBytes(blob), iv, key);
 
         var keys = new List<byte[]>();
         foreach (var encryptionKey in encryptionKeys)
         {
-            var encryptedKey = Crypto.Encrypt(key, iV, encryptionKey);
+            var encryptedKey = Crypto.Encrypt(key, iv, encryptionKey);
             keys.Add(encryptedKey);
         }
 
