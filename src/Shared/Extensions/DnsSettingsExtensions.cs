@@ -4,7 +4,7 @@ namespace Shared.Extensions;
 
 public static class DnsSettingsExtensions
 {
-    public static (List<string>, List<string>) ToDomainsExt(this List<DnsSettingsContract>? dnsSettings)
+    public static (List<string>, List<string>) ToServersAndSearchDomains(this List<DnsSettingsContract>? dnsSettings)
     {
         var settings = dnsSettings ?? new List<DnsSettingsContract>();
         var servers = settings.SelectMany(setting => setting.Servers ?? new List<string>()).Distinct().ToList();

@@ -62,7 +62,7 @@ public class SessionDetailsHandler
         OnSessionDetailsUpdated?.Invoke();
         TriggerOnUnreachableSitesUpdated();
 
-        (var dnsServers, var dnsSearchDomains) = authorizationData.DnsSettings.ToDomainsExt();
+        (var dnsServers, var dnsSearchDomains) = authorizationData.DnsSettings.ToServersAndSearchDomains();
         WebStatus.DnsServers = dnsServers.Count > 0 ? dnsServers : WebStatus.IdpDnsServers;
         WebStatus.DnsSearchDomains = dnsSearchDomains.Count > 0 ? dnsSearchDomains : WebStatus.IdpDnsSearchDomains;
         OnWebStatusUpdated?.Invoke();
