@@ -30,9 +30,9 @@ namespace Shared.Client.Tokens
             Plain[claim] = value;
         }
 
-        public void AddClaims(Dictionary<string, object> dict)
+        public void AddClaims(Dictionary<string, object> claims)
         {
-            foreach (var entry in dict)
+            foreach (var entry in claims)
             {
                 AddClaim(entry.Key, entry.Value);
             }

@@ -7,12 +7,12 @@ namespace Shared.Client.Tokens
 {
     public static class SecureCertificatePriorityExtensions
     {
-        public static List<SecureCertificate> SortCertificates(this List<SecureCertificate> certificates, List<CertificatePrioritiesContract> certificateTemplates)
+        public static List<SecureCertificate> SortCertificates(this List<SecureCertificate> certificates, List<CertificatePrioritiesContract> certificatePriorities)
         {
             var priorityList = new List<SecureCertificate>();
             var sortedList = new List<SecureCertificate>();
 
-            certificateTemplates.ForEach(certificatePriority =>
+            certificatePriorities.ForEach(certificatePriority =>
             {
                 priorityList.AddRange(
                     certificates.FindAll(certificate => certificate.IsPrioritized(certificatePriority))
