@@ -144,8 +144,8 @@ namespace Shared.Client.Tokens
         }
         public static CrowdStrikeContract ParseCrowdStrikeToken(string data)
         {
-            var claims = System.Text.Encoding.UTF8.GetString(ParseJwtToBytes(data));
-            return Shared.Utility.Json.Serializer.ToObject<CrowdStrikeContract>(claims);
+            var claims = Encoding.UTF8.GetString(ParseJwtToBytes(data));
+            return Serializer.ToObject<CrowdStrikeContract>(claims);
         }
         
         private static readonly JsonSerializerOptions _stringEnumOptions = new()
