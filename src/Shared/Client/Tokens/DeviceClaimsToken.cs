@@ -30,13 +30,11 @@ namespace Shared.Client.Tokens
             Plain[claim] = value;
         }
 
-        public void AddClaims(Dictionary<string, object> dict)
+        public void AddClaims(Dictionary<string, object> claims)
         {
-            foreach (var entry in dict)
+            foreach (var entry in claims)
             {
-                var value = entry.Value;
-                var claim = entry.Key;
-                AddClaim(claim, value);
+                AddClaim(entry.Key, entry.Value);
             }
         }
 
