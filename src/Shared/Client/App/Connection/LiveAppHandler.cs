@@ -56,8 +56,8 @@ public class LiveAppHandler(EmpowerLiveAppFactory empowerLiveAppFactory, bool qu
         liveApp.Start();
         liveApp.OnDisconnect += () =>
         {
-            var friendlyMethodName = liveApp.IsMainConnection ? "main connection" : "connection";
-            Log.Info($"UI {friendlyMethodName} has disconnected.");
+            var connectionName = liveApp.IsMainConnection ? "main connection" : "connection";
+            Log.Info($"UI {connectionName} has disconnected.");
             TearDownLiveApp(liveApp);
         };
     }

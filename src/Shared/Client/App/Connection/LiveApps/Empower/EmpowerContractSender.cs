@@ -17,12 +17,12 @@ public class EmpowerContractSender(StreamJsonRpc.JsonRpc jsonRpc) {
         SendContract("storedSettings", storedSettingsContract);
     }
 
-    public void SendWeblink(WeblinkContract clientActionDataContract) {
-        SendContract("webLink", clientActionDataContract);
+    public void SendWeblink(WeblinkContract weblinkContract) {
+        SendContract("webLink", weblinkContract);
     }
 
-    public void SendSamlLink(WeblinkContract clientActionDataContract) {
-        SendContract("samlLink", clientActionDataContract);
+    public void SendSamlLink(WeblinkContract weblinkContract) {
+        SendContract("samlLink", weblinkContract);
     }
 
     private void SendContract(string method, object contract) {

@@ -62,12 +62,12 @@ public class EmpowerOutgoingContractLogic : IDisposable
 
     private void HandleWeblink(string url)
     {
-        var samlRequest = new WeblinkContract
+        var weblinkContract = new WeblinkContract
         {
             Url = url
         };
 
-        _contractSender.SendWeblink(samlRequest);
+        _contractSender.SendWeblink(weblinkContract);
     }
 
     // If instance is present and mismatched the SAML was initiated from another tab
