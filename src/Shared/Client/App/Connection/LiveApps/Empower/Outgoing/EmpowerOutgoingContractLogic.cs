@@ -159,7 +159,7 @@ public class EmpowerOutgoingContractLogic : IDisposable
 
         var controllerConfig = UiControllerSettingsContract.FromControllerSettings(model.ClientSettings);
 
-        var getSetModelContract = new SetModelContract
+        return new SetModelContract
         {
             View = Enum.GetName(typeof(ModelViewType), model.View)?.ToLower(),
             AppSettings = appSettings,
@@ -180,8 +180,6 @@ public class EmpowerOutgoingContractLogic : IDisposable
             },
             ViewData = _viewContractParser.GetViewData(loginAction, model)
         };
-
-        return getSetModelContract;
     }
 
     public static SetupContract CreateSetupContract(Setup setup, ModelData modelData) => new()
