@@ -62,12 +62,12 @@ public class EmpowerOutgoingContractLogic : IDisposable
 
     private void HandleWeblink(string url)
     {
-        var samlRequest = new WeblinkContract
+        var weblinkContract = new WeblinkContract
         {
             Url = url
         };
 
-        _contractSender.SendWeblink(samlRequest);
+        _contractSender.SendWeblink(weblinkContract);
     }
 
     // If instance is present and mismatched the SAML was initiated from another tab
@@ -159,7 +159,7 @@ public class EmpowerOutgoingContractLogic : IDisposable
 
         var controllerConfig = UiControllerSettingsContract.FromControllerSettings(model.ClientSettings);
 
-        var getSetModelContract = new SetModelContract
+        return new SetModelContract
         {
             View = Enum.GetName(typeof(ModelViewType), model.View)?.ToLower(),
             AppSettings = appSettings,
@@ -180,8 +180,6 @@ public class EmpowerOutgoingContractLogic : IDisposable
             },
             ViewData = _viewContractParser.GetViewData(loginAction, model)
         };
-
-        return getSetModelContract;
     }
 
     public static SetupContract CreateSetupContract(Setup setup, ModelData modelData) => new()
