@@ -7,7 +7,7 @@ namespace Shared.Client.Logic.Components.ClientIdle;
 public class ClientIdleLogic : IClientIdleLogic
 { 
 	private readonly ISystemInformationProvider _systemInformationProvider;
-	private readonly RetryTimer _idleRetryTimer = new ((TimePassed)5d, RetryTimer.Behavior.Normal);
+	private readonly RetryTimer _idleRetryTimer = new (5d, RetryTimer.Behavior.Normal);
 
 	public ClientIdleLogic(ISystemInformationProvider systemInformationProvider)
 	{

@@ -62,7 +62,7 @@ namespace Shared.Client.Logic.Components.Ui
         private readonly SessionDetailsHandler _sessionDetailsHandlerDefault = new SessionDetailsHandler();
         public SessionDetailsHandler SessionDetailsHandler => CurrentSessionLogic?.SessionDetailsHandler ?? _sessionDetailsHandlerDefault;
 
-        public ConnectionStatus ConnectionStatus => (ConnectionStatus) (CurrentSessionLogic?.ConnectionStatus ?? 0);
+        public ConnectionStatus ConnectionStatus => CurrentSessionLogic?.ConnectionStatus ?? ConnectionStatus.Idle;
 
         public bool Suspended => CurrentSessionLogic?.IsSuspended ?? false;
 
