@@ -22,11 +22,11 @@ public class ClientIdleLogic : IClientIdleLogic
 			return;
 		}
 
-		var lastInteraction = _systemInformationProvider.SystemIdleTime;
+		var userSecondsIdle = _systemInformationProvider.SystemIdleTime;
 
 		foreach (var sessionLogic in sessionLogics) 
 		{
-			sessionLogic.EvaluateIdleTimeout(lastInteraction, currentTime);
+			sessionLogic.EvaluateIdleTimeout(userSecondsIdle, currentTime);
 		}
 	}
 }
