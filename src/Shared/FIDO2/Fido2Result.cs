@@ -47,10 +47,7 @@ namespace Shared.FIDO2
         Error = 3,
         Success = 4
     };
-}
 
-namespace Shared.FIDO2
-{
     public class Fido2Result
     {
         public Fido2ErrorCode ErrorCode { get; }
