@@ -7,7 +7,7 @@ namespace Shared.Client.Logic.Components.ClientIdle;
 public class ClientIdleLogic : IClientIdleLogic
 { 
 	private readonly ISystemInformationProvider _systemInformationProvider;
-	private readonly RetryTimer _idleRetryTimer = new ((TimePassed)5d, RetryTimer.Behavior.Normal);
+	private readonly RetryTimer _idleRetryTimer = new (5d, RetryTimer.Behavior.Normal);
 
 	public ClientIdleLogic(ISystemInformationProvider systemInformationProvider)
 	{
@@ -22,11 +22,11 @@ public class ClientIdleLogic : IClientIdleLogic
 			return;
 		}
 
-		var lastInteraction = _systemInformationProvider.SystemIdleTime;
+		var userSecondsIdle = _systemInformationProvider.SystemIdleTime;
 
 		foreach (var sessionLogic in sessionLogics) 
 		{
-			sessionLogic.EvaluateIdleTimeout(lastInteraction, currentTime);
+			sessionLogic.EvaluateIdleTimeout(userSecondsIdle, currentTime);
 		}
 	}
 }
