@@ -84,12 +84,12 @@ namespace Shared.Client.Logic.Components.Controller
 
         public ProviderNameObject FetchIdentityProviderByName(string name)
         {
-            return _coreApi.GetIdentityProviderByName(name);
+            return _coreApi.GetProviderByName(name);
         }
 
         public ProviderNameObject FetchIdentityProviderById(Guid id)
         {
-            return _coreApi.GetIdentityProviderById(id);
+            return _coreApi.GetProviderById(id);
         }
 
         private void RunDeviceClaimsUpdate(List<OnDemandClaimContract> onDemandClaims,

@@ -115,14 +115,10 @@ namespace Shared.Client.Logic.Components.Controller
             }
         }
 
-        public ProviderNameObject GetIdentityProviderByName(string name) => GetProviderByName(name);
-
         public ProviderNameObject GetProviderById(Guid id)
         {
             return _fetcher.Fetch<ProviderNameObject, object>(IdentityProviderByIdPath + id, null, null);
         }
-
-        public ProviderNameObject GetIdentityProviderById(Guid id) => GetProviderById(id);
 
         public AuthenticationData GetClaimsToken(IdentityProvider provider, DeviceInfo deviceInfo, ClaimsToken claimsToken,
             string onBoardingCookie)
