@@ -284,7 +284,7 @@ public class LoginTests : IClassFixture<StandIns>
         public void Login(LoginData loginData, AuthenticationDisplayMessages displayMessages) => throw new NotSupportedException();
         public IOtpSeed InitializeOnBoardingOtpSeed() => throw new NotSupportedException();
         public void CleanUp() { }
-        public ProviderNameObject GetProviderDetails(string certificateProviderName) => throw new NotSupportedException();
+        public ProviderNameObject GetProviderDetails(string providerName) => throw new NotSupportedException();
         public void ResetConnection() { }
         public void Dispose() { }
     }

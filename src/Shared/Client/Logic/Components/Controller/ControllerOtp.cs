@@ -4,10 +4,10 @@ namespace Shared.Client.Logic.Components.Controller
 {
     public static class ControllerOtp
     {
-        public static string GetOtpErrorMessage(bool isPush, bool isFIDO2, bool isGlobal)
+        public static string GetOtpErrorMessage(bool isPush, bool isFIDO2, bool isInvalidInput)
         {
             var failMessage = DisplayMessages.InvalidOtp;
-            if (!isGlobal)
+            if (!isInvalidInput)
             {
                 failMessage = DisplayMessages.InternalError;
             } else if (isPush || isFIDO2)

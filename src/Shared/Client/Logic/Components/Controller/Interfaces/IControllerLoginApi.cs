@@ -28,7 +28,7 @@ namespace Shared.Client.Logic.Components.Controller.Interfaces
 
         void CleanUp();
 
-        ProviderNameObject GetProviderDetails(String certificateProviderName);
+        ProviderNameObject GetProviderDetails(String providerName);
 
         void ResetConnection();
     }
