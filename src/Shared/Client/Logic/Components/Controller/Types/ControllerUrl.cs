@@ -28,8 +28,7 @@ public class ControllerUrl : IEquatable<ControllerUrl>
     {
         unchecked
         {
-            var hash = (Url is not null ? Url.ToString().GetStableHashCode() : 0);
-            return hash;
+            return Url is not null ? Url.ToString().GetStableHashCode() : 0;
         }
     }
 
