@@ -30,7 +30,7 @@ public class SetupLogic
 
     private readonly ConcurrentQueue<Task> _taskProcessingQueue = new ConcurrentQueue<Task>();
 
-    private readonly RetryTimer _headlessRetryRetryTimer;
+    private readonly RetryTimer _headlessRetryTimer;
 
     public event SetupWillBeUpdated? OnSetupWillBeUpdated;
 
@@ -48,7 +48,7 @@ public class SetupLogic
         _currentSetup = setup;
         _settingsManager = settingsManager;
         _controllerLoginApiFactory = controllerLoginApiFactory;
-        _headlessRetryRetryTimer = new RetryTimerIncreasing((TimePassed)1.0, (TimePassed)30.0, RetryTimer.Behavior.Inactive);
+        _headlessRetryTimer = new RetryTimerIncreasing((TimePassed)1.0, (TimePassed)30.0, RetryTimer.Behavior.Inactive);
         RetrieveSetupAsync();
     }
 
@@ -58,26 +58,25 @@ public class SetupLogic
         {
             if (_settingsManager.IsService || _settingsManager.IsWeb)
             {
-                _headlessRetryRetryTimer.RestartTimer(Time.GetTimeInSecondsSinceStart(), RetryTimer.Behavior.Normal);
+                _headlessRetryTimer.RestartTimer(Time.GetTimeInSecondsSinceStart(), RetryTimer.Behavior.Normal);
             }
             ApplyProfileConfigurationsFromDisk();
             _currentSetup.Preload();
-            List<string> list = (from p in _currentSetup.Profiles
+            List<string> profileIds = (from p in _currentSetup.Profiles
                 select p.ExtractedId).ToList();
-            string text = _settingsManager.Profile;
-            if (list.Count == 0)
+            string selectedProfileId = _settingsManager.Profile;
+            if (profileIds.Count == 0)
             {
                 Log.Info("No profiles found. Checking stored setup.");
                 InitializeSetup();
                 return;
             }
-            if (!list.Contains(text))
+            if (!profileIds.Contains(selectedProfileId))
             {
-                string text2 = list.First();
-                _settingsManager.Profile = text2;
-                text = text2;
+                selectedProfileId = profileIds.First();
+                _settingsManager.Profile = selectedProfileId;
             }
-            _currentSetup.SetProfile(text);
+            _currentSetup.SetProfile(selectedProfileId);
         }));
         this.OnSetupWillBeUpdated?.Invoke(autoLogin: false);
     }
@@ -85,13 +84,13 @@ public class SetupLogic
     private void InitializeSetup()
     {
         _currentSetup.ErrorMessage = null;
-        List<string> list = _settingsManager.DefaultProfiles ?? new List<string>();
-        string text = _settingsManager.ControllerUrl?.ToString();
-        List<string> list2 = list.Append(text).Where((string x) => !string.IsNullOrEmpty(x) && CheckProfile(x)).ToList();
-        if (!list2.Any())
+        List<string> defaultProfiles = _settingsManager.DefaultProfiles ?? new List<string>();
+        string controllerUrl = _settingsManager.ControllerUrl?.ToString();
+        List<string> profileUrls = defaultProfiles.Append(controllerUrl).Where((string x) => !string.IsNullOrEmpty(x) && CheckProfile(x)).ToList();
+        if (!profileUrls.Any())
         {
             Log.Info("No setup is stored.");
-            if (list.Any() || !string.IsNullOrEmpty(text))
+            if (defaultProfiles.Any() || !string.IsNullOrEmpty(controllerUrl))
             {
                 _currentSetup.ErrorMessage ??= Resources.DisplayMessages.InvalidControllerUrl;
                 this.OnInitializeSetupResult?.Invoke(_currentSetup.ErrorMessage);
@@ -104,23 +103,22 @@ public class SetupLogic
         }
         Log.Info("Found stored default profile(s).");
         WillMigrate = true;
-        List<Profile> list3 = new List<Profile>();
-        foreach (string item in list2)
+        List<Profile> profiles = new List<Profile>();
+        foreach (string url in profileUrls)
         {
             try
             {
-                Profile item2 = CreateProfile(item);
-                list3.Add(item2);
+                profiles.Add(CreateProfile(url));
             }
             catch (ErrorMessageException ex)
             {
                 _currentSetup.ErrorMessage = ex.ErrorMessage.Message;
             }
         }
-        if (list3.Count > 0)
+        if (profiles.Count > 0)
         {
             _currentSetup.Preload();
-            Profile profile = list3.Find((Profile profile) => profile.ExtractedId == _settingsManager.Profile) ?? list3.Last();
+            Profile profile = profiles.Find((Profile profile) => profile.ExtractedId == _settingsManager.Profile) ?? profiles.Last();
             _currentSetup.SetProfile(profile);
         }
         this.OnInitializeSetupResult?.Invoke(_currentSetup.ErrorMessage);
@@ -192,15 +190,15 @@ public class SetupLogic
                 .Where((string x) => !string.IsNullOrEmpty(x))
                 .Distinct()
                 .ToList();
-            Uri arg = UrlFormatter.ValidateControllerUrl(url, configuringCollectiveIds, out var configuringCollective);
-            ControllerUrl controllerUrl = new ControllerUrl(arg, configuringCollective.Spa);
+            Uri validatedUrl = UrlFormatter.ValidateControllerUrl(url, configuringCollectiveIds, out var urlConfig);
+            ControllerUrl controllerUrl = new ControllerUrl(validatedUrl, urlConfig.Spa);
             using IControllerLoginApi controllerLoginApi = _controllerLoginApiFactory();
-            controllerLoginApi.InitializeController(controllerUrl, configuringCollective.CaFingerprint, configuringCollective.IdentityProviderName, configuringCollective.NextCaFingerprint, out var identityProvider, out var displayBanner, out var nextCaFingerprint);
-            string text = configuringCollective.ProfileName ?? arg.Host + "-" + identityProvider.Name;
+            controllerLoginApi.InitializeController(controllerUrl, urlConfig.CaFingerprint, urlConfig.IdentityProviderName, urlConfig.NextCaFingerprint, out var identityProvider, out var newCaCertificate, out var nextCaFingerprint);
+            string profileName = urlConfig.ProfileName ?? validatedUrl.Host + "-" + identityProvider.Name;
             ProfileGrouping? grouping = null;
-            Profile profile = new Profile(text, controllerUrl, nextCaFingerprint ?? configuringCollective.CaFingerprint, identityProvider, 0, null, null, grouping);
-            _currentSetup.StoreProfile(profile, displayBanner);
-            _headlessRetryRetryTimer.Reset();
+            Profile profile = new Profile(profileName, controllerUrl, nextCaFingerprint ?? urlConfig.CaFingerprint, identityProvider, 0, null, null, grouping);
+            _currentSetup.StoreProfile(profile, newCaCertificate);
+            _headlessRetryTimer.Reset();
             return profile;
         }
         catch (UrlException ex)
@@ -208,9 +206,9 @@ public class SetupLogic
             Log.Info(ex.Message);
             throw new ErrorMessageException(ex.UserFriendlyError);
         }
-        catch (Exception ex2)
+        catch (Exception ex)
         {
-            Log.Warn("Failed to create profile: " + ex2.Message);
+            Log.Warn("Failed to create profile: " + ex.Message);
             throw;
         }
     }
@@ -225,13 +223,13 @@ public class SetupLogic
 
     private void ApplyProfileConfigurationsFromDisk()
     {
-        foreach (var item in _currentSetup.GetAndDeleteProfileConfigurations())
+        foreach (var configuration in _currentSetup.GetAndDeleteProfileConfigurations())
         {
-            ConfiguringCollectiveIdentifier item2 = item.Item1;
-            List<Controller.Contracts.ProfileContract> item3 = item.Item2;
+            ConfiguringCollectiveIdentifier configuringCollectiveIdentifier = configuration.Item1;
+            List<Controller.Contracts.ProfileContract> profiles = configuration.Item2;
             try
             {
-                ApplyProfileConfiguration(item3.ToProfileConfigurations(), item2);
+                ApplyProfileConfiguration(profiles.ToProfileConfigurations(), configuringCollectiveIdentifier);
             }
             catch (Exception ex)
             {
@@ -295,56 +293,56 @@ public class SetupLogic
         Log.Info("Applying profile configuration from collective");
         _settingsManager.ProfilesControlledByAdminCollectives = _settingsManager.ProfilesControlledByAdminCollectives.AddIfNotPresent(configuringCollectiveIdentifier.CaFingerprint);
         List<Profile> oldProfiles = _currentSetup.FetchAllProfiles().ToList();
-        List<Profile> list = new List<Profile>();
-        List<ProfileConfiguration> list2 = new List<ProfileConfiguration>();
-        IEnumerable<ProfileConfiguration> enumerable = configuredProfiles.SelectNewProfiles(oldProfiles);
-        IEnumerable<Profile> enumerable2 = configuredProfiles.SelectProfilesToBeUpdated(oldProfiles, configuringCollectiveIdentifier.CaFingerprint);
-        IEnumerable<Profile> enumerable3 = oldProfiles.SelectProfilesAddedByUser(configuringCollectiveIdentifier);
-        List<Profile> list3 = oldProfiles.SelectRemovedProfiles(configuredProfiles, configuringCollectiveIdentifier.CaFingerprint).ToList();
-        list2.AddRange(enumerable);
-        list.AddRange(enumerable2);
-        foreach (Profile item in enumerable3)
+        List<Profile> profilesToUpdate = new List<Profile>();
+        List<ProfileConfiguration> profilesToInitialize = new List<ProfileConfiguration>();
+        IEnumerable<ProfileConfiguration> newProfiles = configuredProfiles.SelectNewProfiles(oldProfiles);
+        IEnumerable<Profile> changedProfiles = configuredProfiles.SelectProfilesToBeUpdated(oldProfiles, configuringCollectiveIdentifier.CaFingerprint);
+        IEnumerable<Profile> profilesAddedByUser = oldProfiles.SelectProfilesAddedByUser(configuringCollectiveIdentifier);
+        List<Profile> profilesToRemove = oldProfiles.SelectRemovedProfiles(configuredProfiles, configuringCollectiveIdentifier.CaFingerprint).ToList();
+        profilesToInitialize.AddRange(newProfiles);
+        profilesToUpdate.AddRange(changedProfiles);
+        foreach (Profile userProfile in profilesAddedByUser)
         {
-            ProfileConfiguration profileConfiguration = configuredProfiles.FirstOrDefault((ProfileConfiguration configuredProfile) => configuredProfile.IsSameProfileAs(item));
+            ProfileConfiguration profileConfiguration = configuredProfiles.FirstOrDefault((ProfileConfiguration configuredProfile) => configuredProfile.IsSameProfileAs(userProfile));
             if (profileConfiguration == null)
             {
-                list3.Add(item);
+                profilesToRemove.Add(userProfile);
                 continue;
             }
-            if (item.IdentityProvider.Name.Equals(profileConfiguration.IdentityProviderName, StringComparison.InvariantCultureIgnoreCase))
+            if (userProfile.IdentityProvider.Name.Equals(profileConfiguration.IdentityProviderName, StringComparison.InvariantCultureIgnoreCase))
             {
-                list.Add(new Profile(profileConfiguration, item.IdentityProvider, configuringCollectiveIdentifier.CaFingerprint));
+                profilesToUpdate.Add(new Profile(profileConfiguration, userProfile.IdentityProvider, configuringCollectiveIdentifier.CaFingerprint));
             }
             else
             {
-                list2.Add(profileConfiguration);
+                profilesToInitialize.Add(profileConfiguration);
             }
         }
-        foreach (ProfileConfiguration profile in list2)
+        foreach (ProfileConfiguration profile in profilesToInitialize)
         {
             Log.Info("Initializing new " + profile.ToLogString() + ".");
             InitializeAndStoreProfile(profile, configuringCollectiveIdentifier.CaFingerprint);
         }
-        foreach (Profile profile2 in list3)
+        foreach (Profile profile in profilesToRemove)
         {
-            Log.Info("Removing " + profile2.ToLogString() + ".");
-            RemoveProfileAsync(profile2);
+            Log.Info("Removing " + profile.ToLogString() + ".");
+            RemoveProfileAsync(profile);
         }
-        foreach (Profile profile3 in list)
+        foreach (Profile profile in profilesToUpdate)
         {
-            Log.Info("Updating " + profile3.ToLogString() + ".");
-            _currentSetup.StoreProfile(profile3, null);
+            Log.Info("Updating " + profile.ToLogString() + ".");
+            _currentSetup.StoreProfile(profile, null);
         }
         _currentSetup.Preload();
         _currentSetup.GetAndDeleteProfileConfigurations();
     }
 
-    private void InitializeAndStoreProfile(ProfileConfiguration profile, string configuringCollectiveIdentifier)
+    private void InitializeAndStoreProfile(ProfileConfiguration profile, string configuringCollective)
     {
         string previousCaFingerprint = null;
         using IControllerLoginApi controllerLoginApi = _controllerLoginApiFactory();
-        controllerLoginApi.InitializeController(profile.ControllerUrl, profile.CaFingerprint, profile.IdentityProviderName, previousCaFingerprint, out var identityProvider, out var displayBanner, out var _);
-        _currentSetup.StoreProfile(new Profile(profile, identityProvider, configuringCollectiveIdentifier), displayBanner);
+        controllerLoginApi.InitializeController(profile.ControllerUrl, profile.CaFingerprint, profile.IdentityProviderName, previousCaFingerprint, out var identityProvider, out var newCaCertificate, out var _);
+        _currentSetup.StoreProfile(new Profile(profile, identityProvider, configuringCollective), newCaCertificate);
     }
 
     public void SetProfileAsync(string profileId)
@@ -392,15 +390,15 @@ public class SetupLogic
     {
         if (!_taskProcessingQueue.IsEmpty)
         {
-            while (_taskProcessingQueue.TryDequeue(out var result))
+            while (_taskProcessingQueue.TryDequeue(out var task))
             {
-                result.RunSynchronously();
+                task.RunSynchronously();
                 this.OnSetupUpdated?.Invoke();
             }
         }
         else if (_settingsManager.IsService || _settingsManager.IsWeb)
         {
-            if (!_headlessRetryRetryTimer.HasTimedOut(currentTime))
+            if (!_headlessRetryTimer.HasTimedOut(currentTime))
             {
                 return false;
             }
