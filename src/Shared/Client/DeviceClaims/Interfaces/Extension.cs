@@ -19,7 +19,7 @@ namespace Shared.Client.DeviceClaims.Interfaces
                 ClientVersion = provider.GetClientVersion(),
                 Locale = provider.GetLocale(),
                 IsMultiUser = provider.IsMultiUser(),
-                CustomClaims = (JsonNode)provider.GetCustomClaims().ToJson(),
+                CustomClaims = provider.GetCustomClaims().ToJson(),
                 IsFirewallEnabled = provider.IsFirewallEnabled(),
             };
         }

@@ -48,7 +48,7 @@ public class SetupLogic
         _currentSetup = setup;
         _settingsManager = settingsManager;
         _controllerLoginApiFactory = controllerLoginApiFactory;
-        _headlessRetryTimer = new RetryTimerIncreasing((TimePassed)1.0, (TimePassed)30.0, RetryTimer.Behavior.Inactive);
+        _headlessRetryTimer = new RetryTimerIncreasing(1, 30, RetryTimer.Behavior.Inactive);
         RetrieveSetupAsync();
     }
 
@@ -86,7 +86,7 @@ public class SetupLogic
         _currentSetup.ErrorMessage = null;
         List<string> defaultProfiles = _settingsManager.DefaultProfiles ?? new List<string>();
         string controllerUrl = _settingsManager.ControllerUrl?.ToString();
-        List<string> profileUrls = defaultProfiles.Append(controllerUrl).Where((string x) => !string.IsNullOrEmpty(x) && CheckProfile(x)).ToList();
+        List<string> profileUrls = defaultProfiles.Append(controllerUrl).Where(x => !string.IsNullOrEmpty(x) && CheckProfile(x)).ToList();
         if (!profileUrls.Any())
         {
             Log.Info("No setup is stored.");
@@ -118,7 +118,7 @@ public class SetupLogic
         if (profiles.Count > 0)
         {
             _currentSetup.Preload();
-            Profile profile = profiles.Find((Profile profile) => profile.ExtractedId == _settingsManager.Profile) ?? profiles.Last();
+            Profile profile = profiles.Find(profile => profile.ExtractedId == _settingsManager.Profile) ?? profiles.Last();
             _currentSetup.SetProfile(profile);
         }
         this.OnInitializeSetupResult?.Invoke(_currentSetup.ErrorMessage);
@@ -186,8 +186,8 @@ public class SetupLogic
         try
         {
             List<string> configuringCollectiveIds = _currentSetup.FetchAllProfiles()
-                .Select((Profile x) => x.ConfiguringCollective)
-                .Where((string x) => !string.IsNullOrEmpty(x))
+                .Select(x => x.ConfiguringCollective)
+                .Where(x => !string.IsNullOrEmpty(x))
                 .Distinct()
                 .ToList();
             Uri validatedUrl = UrlFormatter.ValidateControllerUrl(url, configuringCollectiveIds, out var urlConfig);
@@ -303,7 +303,7 @@ public class SetupLogic
         profilesToUpdate.AddRange(changedProfiles);
         foreach (Profile userProfile in profilesAddedByUser)
         {
-            ProfileConfiguration profileConfiguration = configuredProfiles.FirstOrDefault((ProfileConfiguration configuredProfile) => configuredProfile.IsSameProfileAs(userProfile));
+            ProfileConfiguration profileConfiguration = configuredProfiles.FirstOrDefault(configuredProfile => configuredProfile.IsSameProfileAs(userProfile));
             if (profileConfiguration == null)
             {
                 profilesToRemove.Add(userProfile);
