@@ -237,19 +237,19 @@ namespace Shared.Client.Logic
         
         private static bool TryDequeueProfile(ConcurrentDictionary<string, (Profile, DateTimeOffset)> collection, out Profile? profile)
         {
-            var queuedSessionSelection =
+            var oldestQueuedEntry =
                 collection
                     .ToList()
                     .OrderBy(x => x.Value.Item2)
                     .FirstOrDefault();
-            if (queuedSessionSelection.Equals(default(KeyValuePair<string, (Profile, DateTimeOffset)>)))
+            if (oldestQueuedEntry.Equals(default(KeyValuePair<string, (Profile, DateTimeOffset)>)))
             {
                 profile = null;
             }
             else
             {
-                profile = queuedSessionSelection.Value.Item1;
-                collection.TryRemove(queuedSessionSelection);
+                profile = oldestQueuedEntry.Value.Item1;
+                collection.TryRemove(oldestQueuedEntry);
             }
 
             return profile is not null;

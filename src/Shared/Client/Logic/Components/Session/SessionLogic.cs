@@ -427,19 +427,19 @@ public class SessionLogic : IStateLogic, ISessionLogic
 	private void HandleUpdateStateChanged(UpdateClientResult updateResult)
 	{
 		_loginData.Consumables.RemoveAll(consumable => consumable is UpdateClientConsumable);
-		UpdateClientConsumable message = new(updateResult);
-		AddConsumable(message);
+		UpdateClientConsumable consumable = new(updateResult);
+		AddConsumable(consumable);
 	}
 
-	private void AddConsumable(IConsumable updateConsumable)
+	private void AddConsumable(IConsumable consumable)
 	{
 		if (_userActionLifeCycleLogic == null)
 		{
-			_loginData.Consumables.Add(updateConsumable);
+			_loginData.Consumables.Add(consumable);
 		}
 		else
 		{
-			_userActionLifeCycleLogic.Consume(updateConsumable);
+			_userActionLifeCycleLogic.Consume(consumable);
 		}
 	}
 
