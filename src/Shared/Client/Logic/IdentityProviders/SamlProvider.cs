@@ -14,9 +14,6 @@ namespace Shared.Client.Logic.IdentityProviders
         [JsonIgnore]
         public string SamlToken { get; set; }
 
-        [JsonIgnore]
-        public string Token => SamlToken;
-
         public string RedirectUrl { get; set; }
 
         public string Username { get; set; }

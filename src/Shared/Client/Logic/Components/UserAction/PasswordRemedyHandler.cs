@@ -59,7 +59,7 @@ public class PasswordRemedyHandler : UserActionLifeCycleHandler
             {
                 var samlProvider = _providerHandler?.Provider as SamlProvider;
                 var oidcProvider = _providerHandler?.Provider as OidcProvider;
-                if (samlProvider != null ? samlProvider.Token == null : oidcProvider?.HasTokens == false)
+                if (samlProvider != null ? samlProvider.SamlToken == null : oidcProvider?.HasTokens == false)
                 {
                     CleanUpProviderHandler();
                     action.ErrorMessage = new ErrorMessage(DisplayMessages.InternalError);
@@ -71,7 +71,7 @@ public class PasswordRemedyHandler : UserActionLifeCycleHandler
                     if (samlProvider != null)
                     {
                         enterPasswordInfo =
-                            EnterPasswordInfo.Saml(action.RemedyProperties, samlProvider.Token);
+                            EnterPasswordInfo.Saml(action.RemedyProperties, samlProvider.SamlToken);
                     }
                     else if (oidcProvider != null)
                     {

@@ -81,7 +81,7 @@ public class ConnectSamlLoginHandler : ConnectLoginHandler<ExternalLoginAction>
         // from the provider details.
         try
         {
-            if (string.IsNullOrEmpty(_provider.Token))
+            if (string.IsNullOrEmpty(_provider.SamlToken))
             {
                 var providerDetails = FetchProviderDetails();
                 _provider.RedirectUrl = providerDetails.RedirectUrl;
