@@ -32,7 +32,7 @@ namespace Shared.Client.DeviceClaims.Interfaces
         {
         }
 
-        IEnumerable<(string logPath, string driverLogPath)> GetCustomSystemInformation(
+        IEnumerable<(string path, string archivedPath)> GetCustomSystemInformation(
             IEnumerable<Uri> dnsAddressesToResolve)
         {
             return new List<(string, string)>();
