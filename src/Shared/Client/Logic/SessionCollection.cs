@@ -40,11 +40,7 @@ namespace Shared.Client.Logic
         private IEnumerable<ISessionLogic> PrioritizedSessionLogics =>
             SessionLogics
                 .GroupBy(x => x.Profile.Grouping?.GroupName ?? x.Profile.Name)
-                .Select(x =>
-                {
-                    var profileLogic = x.FirstOrDefault(y => y == CurrentSessionLogic) ?? x.FirstOrDefault(y => GetSessionState(y) == SessionState.Suspended) ?? x.First();
-                    return profileLogic;
-                })
+                .Select(x => x.FirstOrDefault(y => y == CurrentSessionLogic) ?? x.FirstOrDefault(y => GetSessionState(y) == SessionState.Suspended) ?? x.First())
                 .OrderByDescending(profileLogic => profileLogic.Profile.ConfiguringCollective ?? string.Empty, StringComparer.InvariantCultureIgnoreCase)
                 .ThenBy(profileLogic => profileLogic.Profile.Priority)
                 .ThenBy(profileLogic => profileLogic.Profile.Name, StringComparer.InvariantCultureIgnoreCase);

@@ -14,8 +14,7 @@ namespace Shared.Client.DeviceClaims.Implementations
     {
         private static string ResolveEnvironmentVariable(Match match)
         {
-            var expanded = Environment.ExpandEnvironmentVariables(match.Value);
-            return expanded;
+            return Environment.ExpandEnvironmentVariables(match.Value);
         }
 
         private string ResolvePath(string path)

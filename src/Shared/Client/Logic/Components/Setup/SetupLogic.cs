@@ -248,7 +248,6 @@ public class SetupLogic
         }
         List<ProfileConfiguration> configuredProfiles = profileSettings.Profiles.ToProfileConfigurations();
         List<Profile> oldProfiles = _currentSetup.Profiles;
-        bool result;
         try
         {
             if (configuredProfiles.SelectNewProfiles(oldProfiles).Any() || configuredProfiles.SelectProfilesToBeUpdated(oldProfiles, configuringCollectiveIdentifier.CaFingerprint).Any() || oldProfiles.SelectProfilesAddedByUser(configuringCollectiveIdentifier).Any() || oldProfiles.SelectRemovedProfiles(configuredProfiles, configuringCollectiveIdentifier.CaFingerprint).Any())
@@ -272,9 +271,8 @@ public class SetupLogic
         catch (ArgumentException ex)
         {
             Log.Error("Failed to receive profile configuration: " + ex.Message);
-            result = false;
+            return false;
         }
-        return result;
     }
 
     private Task ApplyProfileConfigurationAsync(List<ProfileConfiguration> configuredProfiles, ConfiguringCollectiveIdentifier configuringCollectiveIdentifier)
