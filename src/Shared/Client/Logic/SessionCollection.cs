@@ -40,11 +40,7 @@ namespace Shared.Client.Logic
         private IEnumerable<ISessionLogic> PrioritizedSessionLogics =>
             SessionLogics
                 .GroupBy(x => x.Profile.Grouping?.GroupName ?? x.Profile.Name)
-                .Select(x =>
-                {
-                    var profileLogic = x.FirstOrDefault(y => y == CurrentSessionLogic) ?? x.FirstOrDefault(y => GetSessionState(y) == SessionState.Suspended) ?? x.First();
-                    return profileLogic;
-                })
+                .Select(x => x.FirstOrDefault(y => y == CurrentSessionLogic) ?? x.FirstOrDefault(y => GetSessionState(y) == SessionState.Suspended) ?? x.First())
                 .OrderByDescending(profileLogic => profileLogic.Profile.ConfiguringCollective ?? string.Empty, StringComparer.InvariantCultureIgnoreCase)
                 .ThenBy(profileLogic => profileLogic.Profile.Priority)
                 .ThenBy(profileLogic => profileLogic.Profile.Name, StringComparer.InvariantCultureIgnoreCase);
@@ -237,19 +233,19 @@ namespace Shared.Client.Logic
         
         private static bool TryDequeueProfile(ConcurrentDictionary<string, (Profile, DateTimeOffset)> collection, out Profile? profile)
         {
-            var queuedSessionSelection =
+            var oldestQueuedEntry =
                 collection
                     .ToList()
                     .OrderBy(x => x.Value.Item2)
                     .FirstOrDefault();
-            if (queuedSessionSelection.Equals(default(KeyValuePair<string, (Profile, DateTimeOffset)>)))
+            if (oldestQueuedEntry.Equals(default(KeyValuePair<string, (Profile, DateTimeOffset)>)))
             {
                 profile = null;
             }
             else
             {
-                profile = queuedSessionSelection.Value.Item1;
-                collection.TryRemove(queuedSessionSelection);
+                profile = oldestQueuedEntry.Value.Item1;
+                collection.TryRemove(oldestQueuedEntry);
             }
 
             return profile is not null;
