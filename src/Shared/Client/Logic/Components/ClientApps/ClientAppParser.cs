@@ -42,10 +42,10 @@ namespace Shared.Client.Logic.Components.ClientApps
 
                     appDataContracts.ForEach(appDataContract =>
                     {
-                        var clientApp = ParseAppId(appDataContract.Name, entitlementId);
+                        var clientAppId = ParseAppId(appDataContract.Name, entitlementId);
                         var clientAppName = ParseAppName(appDataContract.Name, contract.DisplayName);
 
-                        siteApps.Add(new ClientApp(clientApp, entitlementId, siteName, siteShortName,
+                        siteApps.Add(new ClientApp(clientAppId, entitlementId, siteName, siteShortName,
                             clientAppName, status, ParseAppDataContract(appDataContract), remedies));
                     });
 

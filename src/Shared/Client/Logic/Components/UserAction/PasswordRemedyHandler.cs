@@ -179,9 +179,9 @@ public class PasswordRemedyHandler : UserActionLifeCycleHandler
             HandleEnterPasswordCertificateResult(certificationAction);
         }
 
-        if (action is EnterPasswordCertificatePinAction configurationAction)
+        if (action is EnterPasswordCertificatePinAction certificatePinAction)
         {
-            HandleEnterPasswordCertificatePinResult(configurationAction);
+            HandleEnterPasswordCertificatePinResult(certificatePinAction);
         }
     }
 }

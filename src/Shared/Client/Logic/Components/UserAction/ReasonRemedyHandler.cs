@@ -17,36 +17,36 @@ public class ReasonRemedyHandler : UserActionLifeCycleHandler
 
     public override void Consume(IConsumable action, ConsumableProperties props)
     {
-        if (action is not RemedyReason rem)
+        if (action is not RemedyReason remedyReason)
         {
             return;
         }
 
-        var remedyProperties = rem.RemedyProperties;
+        var remedyProperties = remedyReason.RemedyProperties;
         var userAction = new ReasonAction(
-            rem.ActionIdentifier,
+            remedyReason.ActionIdentifier,
             remedyProperties.ClaimSuffix,
-            rem.Message,
+            remedyReason.Message,
             remedyProperties.DisplayName,
-            rem.GroupId);
+            remedyReason.GroupId);
 
         RequestAction(userAction, props);
     }
 
     public override void Process(IUserAction action)
     {
-        if (action is not ReasonAction a)
+        if (action is not ReasonAction reasonAction)
         {
             return;
         }
 
-        if (string.IsNullOrEmpty(a.Reason))
+        if (string.IsNullOrEmpty(reasonAction.Reason))
         {
-            Logic.RequestNewInput(a);
+            Logic.RequestNewInput(reasonAction);
             return;
         }
 
-        _claimsHandler.AddReasonClaim(a.ClaimsSuffix, a.Reason);
+        _claimsHandler.AddReasonClaim(reasonAction.ClaimsSuffix, reasonAction.Reason);
         ShowSuccessfulFeedback(action);
     }
 }

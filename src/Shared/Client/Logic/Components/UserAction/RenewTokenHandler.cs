@@ -62,10 +62,10 @@ public class RenewTokenHandler : UserActionLifeCycleHandler
 
                 break;
             }
-            case RenewCertificatePinAction configurationAction:
+            case RenewCertificatePinAction certificatePinAction:
             {
                 if(_providerHandler?.Provider is CertificateProvider certificateProvider)
-                    certificateProvider.RenewalPin = configurationAction.Pin.ToSecureString();
+                    certificateProvider.RenewalPin = certificatePinAction.Pin.ToSecureString();
 
                 break;
             }

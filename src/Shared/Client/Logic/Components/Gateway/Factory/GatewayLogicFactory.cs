@@ -46,15 +46,15 @@ public class GatewayLogicFactory : IGatewayLogicFactory
         ControlChannelFactory controlChannelFactory = new ControlChannelFactory(entitlementToken!.SiteInfo.ApiVersion, siteId, gatewayName, debugName,
                                                                    _vpnCommunicationFactory, _remedyConsumer, _siteStatusProvider, _tokenProvider, clientAppSource,
                                                                    _logPackageHandler);
-        var desiredRetryTimer = new RetryTimerIncreasing(1, 30, RetryTimer.Behavior.Inactive);
+        var increasingRetryTimer = new RetryTimerIncreasing(1, 30, RetryTimer.Behavior.Inactive);
         Log.Info(debugName.CreateCallerLog($"Connected to '{gatewayName}'"));
 
-        return new GatewayLogic(siteId, gatewayName, debugName, controlChannelFactory, _tokenProvider, _deviceTokenConsumer, desiredRetryTimer);
+        return new GatewayLogic(siteId, gatewayName, debugName, controlChannelFactory, _tokenProvider, _deviceTokenConsumer, increasingRetryTimer);
     }
 
     public int GetNumberOfGateways(string siteId)
     {
-        var gateways = _tokenProvider.AuthorizationData?.Tokens.Find(token => token.SiteInfo.Name == siteId)?.SiteInfo.Gateways.Count;
-        return gateways ?? 0;
+        var gatewayCount = _tokenProvider.AuthorizationData?.Tokens.Find(token => token.SiteInfo.Name == siteId)?.SiteInfo.Gateways.Count;
+        return gatewayCount ?? 0;
     }
 }

@@ -72,8 +72,8 @@ public abstract class LoginHandler<T>: ILoginHandler, IDisposable where T : clas
     public Task<LoginHandlerResult> StartAsync()
     {
         DefaultActionData(_consumerLoginAction);
-        _consumerLoginAction.OnUserInput += HandleInputLoginLoginAction;
-        _consumerLoginAction.OnCancel += HandleCancelLoginLoginAction;
+        _consumerLoginAction.OnUserInput += HandleInputLoginAction;
+        _consumerLoginAction.OnCancel += HandleCancelLoginAction;
         RequestNewInput(_consumerLoginAction);
         _consumerLoginAction.LogoutErrorMessage = null;
         return _taskSource.Task;
@@ -95,7 +95,7 @@ public abstract class LoginHandler<T>: ILoginHandler, IDisposable where T : clas
         return _taskSource.Task;
     }
 
-    private void HandleInputLoginLoginAction()
+    private void HandleInputLoginAction()
     {
         if (_consumerLoginAction.GoToLogin)
         {
@@ -113,7 +113,7 @@ public abstract class LoginHandler<T>: ILoginHandler, IDisposable where T : clas
         _taskSource.TrySetResult(new LoginHandlerResult(LoginState.NeedsProcessing));
     }
 
-    private void HandleCancelLoginLoginAction()
+    private void HandleCancelLoginAction()
     {
         Log.Debug("Process cancel for action");
         RequestNewInput(_consumerLoginAction, true);
@@ -131,8 +131,8 @@ public abstract class LoginHandler<T>: ILoginHandler, IDisposable where T : clas
     protected void Finish(LoginHandlerResult result)
     {
         Log.Debug($"Finish handler with new state '{result.LoginState}'");
-        _consumerLoginAction.OnUserInput -= HandleInputLoginLoginAction;
-        _consumerLoginAction.OnCancel -= HandleCancelLoginLoginAction;
+        _consumerLoginAction.OnUserInput -= HandleInputLoginAction;
+        _consumerLoginAction.OnCancel -= HandleCancelLoginAction;
         CleanUp(_consumerLoginAction);
         ActionCenter.RemoveRequest(_consumerLoginAction);
         _taskSource.TrySetResult(result);

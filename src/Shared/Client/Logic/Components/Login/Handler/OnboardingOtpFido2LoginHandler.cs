@@ -57,12 +57,12 @@ namespace Shared.Client.Logic.Components.Login.Handler
 
         private void StartOtpTask(OnBoardingOtpAction action)
         {
-            var otpType = LoginData.OnBoardingOtpSeed as FIDO2Otp;
+            var fido2Otp = LoginData.OnBoardingOtpSeed as FIDO2Otp;
 
-            if (otpType is not null)
+            if (fido2Otp is not null)
             {
                 _action = action;
-                _fido2Handler.Initiate(otpType);
+                _fido2Handler.Initiate(fido2Otp);
                 _fido2Handler.OnStateChange -= HandleFido2StateChange;
                 _fido2Handler.OnStateChange += HandleFido2StateChange;
             }
