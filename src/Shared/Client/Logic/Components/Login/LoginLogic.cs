@@ -18,7 +18,7 @@ namespace Shared.Client.Logic.Components.Login
         private readonly IActionCenter _actionCenter;
         private readonly IPlatformTools _platformTools;
         private readonly bool _keepActionData;
-        private readonly RetryTimer _autoLoginRetryTimer = new RetryTimerIncreasing((TimePassed)1.0, (TimePassed)30.0);
+        private readonly RetryTimer _autoLoginRetryTimer = new RetryTimerIncreasing(1, 30);
         private readonly bool _autoLogin;
         private bool _started;
         private bool _retryAutoLogin;
