@@ -61,7 +61,7 @@ namespace Shared.Client.Logic.Components.Login.Handler
 
         protected override void DefaultActionData(OnBoardingOtpAction action)
         {
-            action.Message = LoginData.OnBoardingOtpMessage?.Replace("%RADIUS_MESSAGE%", string.Empty) ?? DisplayMessages.DefaultOnBoardingOtpPushMessage;
+            action.Message = LoginData.OnBoardingOtpMessage?.Replace(RadiusChallenge.RadiusMessagePlaceholder, string.Empty) ?? DisplayMessages.DefaultOnBoardingOtpPushMessage;
             action.Push = true;
             action.WaitingPush = true;
             StartOtpTask();
