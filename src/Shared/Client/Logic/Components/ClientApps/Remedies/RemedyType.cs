@@ -13,8 +13,8 @@ namespace Shared.Client.Logic.Components.ClientApps.Remedies
         private string Value { get; }
         public static RemedyType DisplayMessage { get => new("DisplayMessage"); }
         public static RemedyType Otp { get => new("OtpAuthentication"); }
-        public static RemedyType Password { get => new("Reason"); }
-        public static RemedyType Reason { get => new("PasswordAuthentication"); }
+        public static RemedyType Password { get => new("PasswordAuthentication"); }
+        public static RemedyType Reason { get => new("Reason"); }
         private static RemedyType Unknown { get => new("Unknown"); }
 
         public bool IsDisplayMessage()
