@@ -61,9 +61,7 @@ namespace Shared.Client.Logic.Components.ClientApps
             }
 
             // Return a new list without duplicates
-            var clientApps = new List<ClientApp>(siteApps);
-            
-            return clientApps;
+            return new List<ClientApp>(siteApps);
         }
 
         public static AppShortcutStore ParseEntitlementApps(IEnumerable<SiteEntitlements> siteEntitlements)
@@ -129,9 +127,7 @@ namespace Shared.Client.Logic.Components.ClientApps
         private static ClientAppRemedyParams ParseRemedyParamsContract(AppRemedyParamsContract contract)
         {
             RemedyProperties remedyProps = new RemedyProperties(contract.ClaimsSuffix, contract.ProviderId, null);
-            var clientAppRemedyParams =
-                new ClientAppRemedyParams(contract.ActionIdentifier, contract.Message, remedyProps);
-            return clientAppRemedyParams;
+            return new ClientAppRemedyParams(contract.ActionIdentifier, contract.Message, remedyProps);
         }
     }
 }

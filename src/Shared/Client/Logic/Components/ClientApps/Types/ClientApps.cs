@@ -23,9 +23,7 @@ namespace Shared.Client.Logic.Components.ClientApps.Types
                 allShortcuts.AddRange(appShortcuts);
             }
 
-            var shortcuts = allShortcuts.OrderBy(shortcut => shortcut.Name);
-
-            return shortcuts;
+            return allShortcuts.OrderBy(shortcut => shortcut.Name);
         }
 
         public void Add(string id, List<AppShortcut> shortcuts)
