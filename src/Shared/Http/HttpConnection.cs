@@ -31,16 +31,16 @@ public class HttpConnection : IDisposable
 				Log.Debug($"[Request: method {method}, uri {uri}, mimeType {mimeType}]");
 			}
 
-			var d = GetHeaderData(method, uri, mimeType, data, dictionary);
+			var headerData = GetHeaderData(method, uri, mimeType, data, dictionary);
 
 			try {
-				WriteBinary(data, d);
+				WriteBinary(data, headerData);
 				return ReadResponse(extraTimeout);
 			} catch (SslConnectException) {
-				Log.Info($"Request failed. Header was {d.Length / 1000} kB, payload was {data.Length / 1000} kB.");
+				Log.Info($"Request failed. Header was {headerData.Length / 1000} kB, payload was {data.Length / 1000} kB.");
 				throw;
 			} catch (HttpException e) when (e.StatusCode == 400) {
-				Log.Info($"Request rejected. Header was {d.Length / 1000} kB.");
+				Log.Info($"Request rejected. Header was {headerData.Length / 1000} kB.");
 				throw;
 			}
 		}
@@ -80,14 +80,14 @@ public class HttpConnection : IDisposable
 	private HttpResponse ReadResponse(int extraTimeout = 0)
 	{
 		_responseReader.CleanUp();
-		var isDone = true;
+		var waitingForResponse = true;
 		HttpResponse response = null;
-		while (isDone) {
+		while (waitingForResponse) {
 			var data = _stream.Read(extraTimeout);
 			response = _responseReader.FeedData(data);
 			Array.Clear(data);
 			if (response != null) {
-				isDone = false;
+				waitingForResponse = false;
 			}
 		}
 

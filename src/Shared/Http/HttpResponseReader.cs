@@ -175,14 +175,14 @@ public class HttpResponseReader
 		var lines = headers.Split('\n');
 		var result = new HttpHeaderDictionary();
 		foreach (var line in lines) {
-			var trimmmed = line.Trim();
-			if (trimmmed.Length == 0) {
+			var trimmed = line.Trim();
+			if (trimmed.Length == 0) {
 				continue;
 			}
 
-			var indexOf = trimmmed.IndexOf(':');
-			var key = trimmmed[..indexOf].Trim();
-			var value = trimmmed[(indexOf + 1)..].Trim();
+			var indexOf = trimmed.IndexOf(':');
+			var key = trimmed[..indexOf].Trim();
+			var value = trimmed[(indexOf + 1)..].Trim();
 			result.Add(key, value);
 		}
 

@@ -624,12 +624,12 @@ public class ProxyVpnDevice : IVpnDevice
                 IsAutoConfigUrlEnabled = true,
                 AutoConfigUrl = _vpnDeployment.ProxyAutoConfigUrl
             };
-            var p = patched.GetProxyAutoConfigScript();
-            Log.Debug("Pac File Content " + p);
-            if (_enforcePacScript != p)
+            var pacScript = patched.GetProxyAutoConfigScript();
+            Log.Debug("Pac File Content " + pacScript);
+            if (_enforcePacScript != pacScript)
             {
-                SdpProxyWrapper.sdp_proxy_update_current_pac_script(_proxyPtr, p);
-                _enforcePacScript = p;
+                SdpProxyWrapper.sdp_proxy_update_current_pac_script(_proxyPtr, pacScript);
+                _enforcePacScript = pacScript;
             }
         }
         else

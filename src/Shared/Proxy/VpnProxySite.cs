@@ -450,12 +450,12 @@ public class VpnProxySite
                 }
 
                 var routes = new List<string>();
-                var d = len2 + start;
-                while (start < d)
+                var routesEnd = len2 + start;
+                while (start < routesEnd)
                 {
-                    if ((start + 2) > d)
+                    if ((start + 2) > routesEnd)
                     {
-                        Log.Debug(_debugName.CreateCallerLog($"Short route data in ROUTES message, {start}/{d}"));
+                        Log.Debug(_debugName.CreateCallerLog($"Short route data in ROUTES message, {start}/{routesEnd}"));
                         break;
                     }
 
@@ -466,9 +466,9 @@ public class VpnProxySite
                     string newroute = null;
                     if (af == 4 && subnet < 33)
                     {
-                        if ((start + 4) > d)
+                        if ((start + 4) > routesEnd)
                         {
-                            Log.Debug(_debugName.CreateCallerLog($"Short IPv4 route data in ROUTES message, {start}/{d}"));
+                            Log.Debug(_debugName.CreateCallerLog($"Short IPv4 route data in ROUTES message, {start}/{routesEnd}"));
                             break;
                         }
 
@@ -484,9 +484,9 @@ public class VpnProxySite
                     }
                     else if (af == 6 && subnet < 129)
                     {
-                        if ((start + 16) > d)
+                        if ((start + 16) > routesEnd)
                         {
-                            Log.Debug(_debugName.CreateCallerLog($"Short IPv6 route data in ROUTES message, {start}/{d}"));
+                            Log.Debug(_debugName.CreateCallerLog($"Short IPv6 route data in ROUTES message, {start}/{routesEnd}"));
                             break;
                         }
 

@@ -22,8 +22,8 @@ public class WebsocketConnection : ITextMessageCommunication, IDisposable
     private const float WebsocketReceiveTimeout = 15.0f;
 
 
-    private DateTime _timeSinceLastPacketReceive = DateTime.UtcNow;
-    private double TimeSinceLastPacketReceive => (DateTime.UtcNow - _timeSinceLastPacketReceive).TotalSeconds;
+    private DateTime _lastPacketReceiveTime = DateTime.UtcNow;
+    private double TimeSinceLastPacketReceive => (DateTime.UtcNow - _lastPacketReceiveTime).TotalSeconds;
 
 
     protected WebsocketStatus Status { get; set; }
@@ -129,7 +129,7 @@ public class WebsocketConnection : ITextMessageCommunication, IDisposable
         {
             if (!IsCompleteFrameAndPayloadReceived(out var frame)) return null;
 
-            _timeSinceLastPacketReceive = DateTime.UtcNow;
+            _lastPacketReceiveTime = DateTime.UtcNow;
 
             var payload = ReadPayload(frame);
             frame.Payload = new WebsocketPayload(payload);
@@ -261,7 +261,7 @@ public class WebsocketConnection : ITextMessageCommunication, IDisposable
 
     protected void StartLogic()
     {
-        _timeSinceLastPacketReceive = DateTime.UtcNow;
+        _lastPacketReceiveTime = DateTime.UtcNow;
         Status = WebsocketStatus.Open;
         var logic = new WebsocketConnectionLogic(Stream, _useMasking);
         _updater = new WebsocketConnectionLogicUpdater(logic);

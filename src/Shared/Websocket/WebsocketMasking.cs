@@ -7,17 +7,17 @@ public static class WebsocketMasking
     public static void MaskPayload(
         IList<byte> input, int inputOffset, int inputLength,
         IList<byte> output, int outputOffset,
-        byte[] MaskingKey)
+        byte[] maskingKey)
     {
         for (var i = 0; i < inputLength; i++)
-            output[i + outputOffset] = (byte)(input[i + inputOffset] ^ MaskingKey[i % MaskingKey.Length]);
+            output[i + outputOffset] = (byte)(input[i + inputOffset] ^ maskingKey[i % maskingKey.Length]);
     }
 
     public static void UnmaskPayload(
         IList<byte> input, int inputOffset, int inputLength,
         IList<byte> output, int outputOffset,
-        byte[] MaskingKey)
+        byte[] maskingKey)
     {
-        MaskPayload(input, inputOffset, inputLength, output, outputOffset, MaskingKey);
+        MaskPayload(input, inputOffset, inputLength, output, outputOffset, maskingKey);
     }
 }

@@ -45,15 +45,15 @@ public class HttpRequestReader
 			return null;
 		}
 
-		var payloadString = new byte[_payloadLengthToWaitFor];
-		Array.Copy(_buffer, payloadString, _payloadLengthToWaitFor);
-		var r = new HttpRequest(_lastRequest.Method, _lastRequest.Headers, _lastRequest.Path,
-			Encoding.UTF8.GetString(payloadString));
-		Log.Trace(r.ToString());
+		var payloadData = new byte[_payloadLengthToWaitFor];
+		Array.Copy(_buffer, payloadData, _payloadLengthToWaitFor);
+		var request = new HttpRequest(_lastRequest.Method, _lastRequest.Headers, _lastRequest.Path,
+			Encoding.UTF8.GetString(payloadData));
+		Log.Trace(request.ToString());
 		SkipBuffer(_payloadLengthToWaitFor);
 		_state = HttpRequestReaderState.WaitingForHeader;
 
-		return r;
+		return request;
 	}
 
 	public static HttpMethod MethodFromString(string method)

@@ -19,14 +19,14 @@ public class HttpServer : IDisposable
 	private void Server_OnConnectionOpen(ICommunication connection)
 	{
 		Task.Run(() => {
-			using var connection2 = new HttpServerConnection(connection, _executor);
+			using var serverConnection = new HttpServerConnection(connection, _executor);
 			Log.Info("A new HTTP connection has been made to the client.");
 			lock (_connections) {
-				_connections.Add(connection2);
+				_connections.Add(serverConnection);
 			}
-			connection2.Process();
+			serverConnection.Process();
 			lock (_connections) {
-				_connections.Remove(connection2);
+				_connections.Remove(serverConnection);
 			}
 		});
 	}

@@ -30,20 +30,20 @@ public class HttpServerConnection : IDisposable
 					continue;
 				}
 
-				HttpResponse r;
+				HttpResponse response;
 
 				try {
-					r = _executor.Execute(request);
+					response = _executor.Execute(request);
 				}
 				catch (Exception e) {
 					Log.Error("Error occurred on SAML authentication: " + e);
 					var dictionary = new HttpHeaderDictionary();
 					dictionary.Add("Content-Type", "text");
-					r = new HttpResponse(dictionary, new HttpResponseCode(500), "Error", "An error occurred. Please try again.",
+					response = new HttpResponse(dictionary, new HttpResponseCode(500), "Error", "An error occurred. Please try again.",
 						"");
 				}
 
-				HttpResponseWriter.WriteResponse(_stream, r);
+				HttpResponseWriter.WriteResponse(_stream, response);
 			}
 		}
 		catch (Exception e) {

@@ -49,9 +49,9 @@ public class WebsocketServerConnection : WebsocketConnection
         headers.Add("Upgrade", "websocket");
         headers.Add("Sec-WebSocket-Accept", acceptSha1Base64Hash);
 
-        var responseForMcstreaming = new HttpResponse(headers, new HttpResponseCode(101),
+        var handshakeResponse = new HttpResponse(headers, new HttpResponseCode(101),
             "Switching Protocols\r", "", "HTTP/1.1");
 
-        HttpResponseWriter.WriteResponse(Stream, responseForMcstreaming);
+        HttpResponseWriter.WriteResponse(Stream, handshakeResponse);
     }
 }
