@@ -53,8 +53,7 @@ public class HttpConnection : IDisposable
 		headerDictionary.Add("Content-Length", data.Length);
 		headerDictionary.Add("Content-Type", mimeType.Mime);
 		headerDictionary.Add("Connection", "keep-alive");
-		var octets = HeaderToOctets(method, uri, headerDictionary);
-		return octets;
+		return HeaderToOctets(method, uri, headerDictionary);
 	}
 
 	private byte[] HeaderToOctets(HttpMethod method, HttpUri uri, HttpHeaderDictionary dictionary)
@@ -62,9 +61,7 @@ public class HttpConnection : IDisposable
 		var dataDictionary = new HttpHeaderDictionary(dictionary);
 		dataDictionary.Add("Host", Hostname.HostName);
 		var header = HttpRequestHeader.Write(method, uri, dataDictionary);
-		var result = Encoding.UTF8.GetBytes(header);
-
-		return result;
+		return Encoding.UTF8.GetBytes(header);
 	}
 
 	private void WriteBinary(byte[] payloadData, byte[] headerData)

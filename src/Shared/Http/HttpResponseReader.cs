@@ -161,13 +161,11 @@ public class HttpResponseReader
 			throw new IOException($"Could not parse response code '{rawCode}' from string '{firstLine}'");
 		}
 
-		var result = new FirstLineInfo() {
+		return new FirstLineInfo() {
 			Version = version,
 			Code = new HttpResponseCode(code),
 			ResponseText = responseText
 		};
-
-		return result;
 	}
 
 	private static HttpHeaderDictionary ParseDictionary(string headers)
@@ -201,9 +199,7 @@ public class HttpResponseReader
 
 		var dictionary = ParseDictionary(remainingString);
 		var firstLineInfo = ParseFirstLine(firstLine);
-		var h = new HttpResponse(dictionary, firstLineInfo.Code, firstLineInfo.ResponseText, null, firstLineInfo.Version);
-
-		return h;
+		return new HttpResponse(dictionary, firstLineInfo.Code, firstLineInfo.ResponseText, null, firstLineInfo.Version);
 	}
 
 	private void SkipBuffer(int octetLength)
@@ -246,8 +242,7 @@ public class HttpResponseReader
 			_chunkCount = 0;
 		}
 		else {
-			var exists = _lastResponse.Headers.Exists("Content-Length");
-			if (exists) {
+			if (_lastResponse.Headers.Exists("Content-Length")) {
 				var success = _lastResponse.Headers.GetInt("Content-Length", out _payloadLengthToWaitFor);
 				if (!success) {
 					throw new IOException("Invalid content length.");

@@ -309,8 +309,7 @@ public class VpnProxySite
         }
         int i;
         // Check unspecified address (:: is unroutable)
-        var n0Len = addr.Length;
-        for (i = 0; i < n0Len; i++)
+        for (i = 0; i < addr.Length; i++)
         {
             if (addr[i] != 0)
             {
@@ -635,9 +634,8 @@ public class VpnProxySite
 
     private uint GetUInt32(byte[] x, int pos)
     {
-        var len = (uint)(x[pos] << 24 | x[pos + 1] << 16 |
+        return (uint)(x[pos] << 24 | x[pos + 1] << 16 |
                    x[pos + 2] << 8 | x[pos + 3]);
-        return len;
     }
 
     private void UpdateDynamicRoutes(List<string> routes, bool excluded)

@@ -179,8 +179,7 @@ namespace Shared.Ssl
                     throw ConnectionLost($"octetsRead '{octetsRead}' is 0.");
                 }
 
-                var data = bufferSegment.Slice(0, octetsRead);
-                return data.ToArray();
+                return bufferSegment.Slice(0, octetsRead).ToArray();
             }
             catch (SocketException e)
             {

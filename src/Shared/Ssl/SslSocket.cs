@@ -138,8 +138,7 @@ namespace Shared.Ssl
             {
                 return responseAsString;
             }
-            var base64 = Convert.ToBase64String(receivedBuffer);
-            return base64;
+            return Convert.ToBase64String(receivedBuffer);
         }
     
         public byte[] Read(int extraTimeout = 0)

@@ -5,7 +5,7 @@ public static class WebsocketFrameConstructor
     public static WebsocketFrame ConstructFrame(WebsocketOpcode opcode, byte[] octets, bool isFinalSegment,
         bool masked)
     {
-        var frame = new WebsocketFrame
+        return new WebsocketFrame
         {
             Opcode = opcode,
             IsFin = isFinalSegment,
@@ -13,7 +13,5 @@ public static class WebsocketFrameConstructor
             IsMasked = masked,
             MaskingKey = WebsocketHelper.CreateMaskingKey()
         };
-
-        return frame;
     }
 }

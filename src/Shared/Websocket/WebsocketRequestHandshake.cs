@@ -20,7 +20,6 @@ public static class WebsocketRequestHandshake
         if (acceptHeader != null) headers.Add("Accept", acceptHeader);
 
         var path = new HttpUri(url.PathAndQuery);
-        var request = HttpRequestHeader.Write(Shared.Http.Header.HttpMethod.Get, path, headers);
-        return request;
+        return HttpRequestHeader.Write(Shared.Http.Header.HttpMethod.Get, path, headers);
     }
 }

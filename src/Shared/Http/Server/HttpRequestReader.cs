@@ -85,13 +85,11 @@ public class HttpRequestReader
 		var path = values[1];
 		var method = MethodFromString(values[0]);
 
-		var result = new FirstLineInfo() {
+		return new FirstLineInfo() {
 			Version = version,
 			Path = path,
 			Method = method
 		};
-
-		return result;
 	}
 
 	private static HttpHeaderDictionary ParseDictionary(string headers)
@@ -121,9 +119,7 @@ public class HttpRequestReader
 		var dictionary = ParseDictionary(remainingString);
 		var firstLineInfo = ParseFirstLine(firstLine);
 		var path = new HttpUri(firstLineInfo.Path);
-		var httpResponse = new HttpRequest(firstLineInfo.Method, dictionary, path, null);
-
-		return httpResponse;
+		return new HttpRequest(firstLineInfo.Method, dictionary, path, null);
 	}
 
 	private void SkipBuffer(int octetLength)
@@ -149,8 +145,7 @@ public class HttpRequestReader
 
 		_lastRequest = VerifyHeader(headerString);
 
-		var exists = _lastRequest.Headers.Exists("Content-Length");
-		if (exists) {
+		if (_lastRequest.Headers.Exists("Content-Length")) {
 			_lastRequest.Headers.GetInt("Content-Length", out _payloadLengthToWaitFor);
 		}
 		else {

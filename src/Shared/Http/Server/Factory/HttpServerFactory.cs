@@ -9,8 +9,6 @@ public static class HttpServerFactory
 	public static HttpServer CreateServer(int port, IHttpExecutor executor, string name = "HttpServer")
 	{
 		var server = new TcpSocketListener(port, name, false);
-		var httpServer = new HttpServer(server, executor);
-
-		return httpServer;
+		return new HttpServer(server, executor);
 	}
 }

@@ -46,9 +46,8 @@ namespace Shared.Client.Logic.Components.VpnDriver
 
         public VpnDriver(ITextCommunicationFactory communicationFactory, IPlatformTools platformTools)
         {
-            var vpnDriverCommunication = new VpnDriverCommunication(communicationFactory);
             _debugName = DriverName;
-            _communication = vpnDriverCommunication;
+            _communication = new VpnDriverCommunication(communicationFactory);
             _platformTools = platformTools;
 
             _communication.OnError += NotifyOnCommunicationError();

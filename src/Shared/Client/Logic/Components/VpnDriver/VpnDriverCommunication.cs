@@ -39,8 +39,7 @@ namespace Shared.Client.Logic.Components.VpnDriver
 
         public VpnDriverCommunication(ITextCommunicationFactory vpnDriverCommunicationFactory)
         {
-            var rpcExternalService = new VpnDriverRpcService(this);
-            _rpc = new VpnRpc(rpcExternalService, vpnDriverCommunicationFactory);
+            _rpc = new VpnRpc(new VpnDriverRpcService(this), vpnDriverCommunicationFactory);
             _rpc.OnDisconnected += HandleDisconnect;
 
             var multi = SslWrapper.shim_mum_enable();

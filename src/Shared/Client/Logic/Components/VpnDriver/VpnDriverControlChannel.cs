@@ -71,8 +71,7 @@ namespace Shared.Client.Logic.Components.VpnDriver
         {
             try
             {
-                ValueTask<string> t = _incomingMessages.Reader.ReadAsync(_cancellationTokenSource.Token);
-                return t.AsTask().GetAwaiter().GetResult();
+                return _incomingMessages.Reader.ReadAsync(_cancellationTokenSource.Token).AsTask().GetAwaiter().GetResult();
             }
             catch (OperationCanceledException)
             {
