@@ -418,7 +418,7 @@ public class VpnProxySite
                     break;
                 }
 
-                var compressionRoutes = plen > 0 ? packet[4] : Uncompressed;
+                var compressionRoutes = plen > 0 ? packet[CTRL_MSG_HDR_SIZE] : Uncompressed;
                 Log.Debug(_debugName.CreateCallerLog($"Compression '{compressionRoutes}'"));
 
                 var msgRoutes = packet;
@@ -463,7 +463,7 @@ public class VpnProxySite
                     start += 2;
 
                     string newroute = null;
-                    if (af == 4 && subnet < 33)
+                    if (af == IpRouteInet4 && subnet < 33)
                     {
                         if ((start + 4) > routesEnd)
                         {
@@ -481,7 +481,7 @@ public class VpnProxySite
 
                         start += 4;
                     }
-                    else if (af == 6 && subnet < 129)
+                    else if (af == IpRouteInet6 && subnet < 129)
                     {
                         if ((start + 16) > routesEnd)
                         {
@@ -688,7 +688,7 @@ public class VpnProxySite
         var buf = new byte[CTRL_MSG_HDR_SIZE + CTRL_COMPRESSION_HDR_SIZE + jsonLen];
         buf[0] = VpnTypeCtrl;
         buf[1] = VpnSubTypeJsonRpc;
-        buf[4] = 0x00;
+        buf[4] = Uncompressed;
         Buffer.BlockCopy(utf8Json, 0, buf, 5, jsonLen);
 
         // Compress a bit if possible
@@ -708,14 +708,14 @@ public class VpnProxySite
         jsonLen++;
 
         var ret = false;
-        if ((jsonLen + 4) > TLS_RECORD_SIZE &&
+        if ((jsonLen + CTRL_MSG_HDR_SIZE) > TLS_RECORD_SIZE &&
             _currentVpnGateway.Protocol.Equals("dtls"))
         {
-            Log.Debug(_debugName.CreateCallerLog($"Packet size too large for DTLS: {jsonLen + 4}"));
+            Log.Debug(_debugName.CreateCallerLog($"Packet size too large for DTLS: {jsonLen + CTRL_MSG_HDR_SIZE}"));
             return false;
         }
 
-        if (jsonLen > (65535))
+        if (jsonLen > ushort.MaxValue)
         {
             ret = true;
             var pos = 0;
@@ -730,8 +730,8 @@ public class VpnProxySite
                 {
                     plen = MAX_FRAGMENT_DATA_LEN;
                 }
-                buf2[2] = (byte)((plen + 6) / 256);
-                buf2[3] = (byte)((plen + 6) % 256);
+                buf2[2] = (byte)((plen + CTRL_FRAGMENT_HDR_SIZE) / 256);
+                buf2[3] = (byte)((plen + CTRL_FRAGMENT_HDR_SIZE) % 256);
                 buf2[4] = VpnSubTypeJsonRpc;
                 buf2[5] = buf[4];
 
