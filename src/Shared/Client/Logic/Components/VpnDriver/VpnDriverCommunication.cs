@@ -34,7 +34,6 @@ namespace Shared.Client.Logic.Components.VpnDriver
         public event ControlChannelMessageReceivedDelegate OnSendToMessageReceived;
         public event ControlChannelErrorReceivedDelegate OnSendToErrorReceived;
         public event PauseOrResumeDelegate OnPauseOrResumeReceived;
-        public delegate void NetworkIdleStatusDelegate(uint secondsIdle);
         public event NetworkIdleStatusDelegate OnNetworkIdleStatusReceived;
 
         public VpnDriverCommunication(ITextCommunicationFactory vpnDriverCommunicationFactory)

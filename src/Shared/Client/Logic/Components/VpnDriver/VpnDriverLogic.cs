@@ -17,8 +17,6 @@ namespace Shared.Client.Logic.Components.VpnDriver
     {
         public delegate void VpnDriverSettingsChangedDelegate(bool connected, string ipV4, string ipV6);
 
-        public delegate void NetworkIdleStatusDelegate(UInt32 secondsIdle);
-
         public event VpnDriverSettingsChangedDelegate OnVpnStatusUpdated;
         public event NetworkIdleStatusDelegate OnNetworkIdleStatus;
         public LogicStatus Status { get; private set; }
