@@ -41,15 +41,15 @@ namespace Shared.Client.Logic.Components.VpnDriver
             _rpc = new VpnRpc(new VpnDriverRpcService(this), vpnDriverCommunicationFactory);
             _rpc.OnDisconnected += HandleDisconnect;
 
-            var multi = SslWrapper.shim_mum_enable();
-            if (multi == SslWrapper.ShimMumResult.OK)
+            var mumResult = SslWrapper.shim_mum_enable();
+            if (mumResult == SslWrapper.ShimMumResult.OK)
             {
                 _isMultiClient = true;
                 Log.Info("Multi-user mode enabled");
             }
-            else if (multi != SslWrapper.ShimMumResult.NO_DLL)
+            else if (mumResult != SslWrapper.ShimMumResult.NO_DLL)
             {
-                Log.Warn($"Multi-user install found, but filter failed to load, error={multi}");
+                Log.Warn($"Multi-user install found, but filter failed to load, error={mumResult}");
             }
         }
 
