@@ -309,8 +309,7 @@ public class VpnProxySite
         }
         int i;
         // Check unspecified address (:: is unroutable)
-        var n0Len = addr.Length;
-        for (i = 0; i < n0Len; i++)
+        for (i = 0; i < addr.Length; i++)
         {
             if (addr[i] != 0)
             {
@@ -419,7 +418,7 @@ public class VpnProxySite
                     break;
                 }
 
-                var compressionRoutes = plen > 0 ? packet[4] : Uncompressed;
+                var compressionRoutes = plen > 0 ? packet[CTRL_MSG_HDR_SIZE] : Uncompressed;
                 Log.Debug(_debugName.CreateCallerLog($"Compression '{compressionRoutes}'"));
 
                 var msgRoutes = packet;
@@ -450,12 +449,12 @@ public class VpnProxySite
                 }
 
                 var routes = new List<string>();
-                var d = len2 + start;
-                while (start < d)
+                var routesEnd = len2 + start;
+                while (start < routesEnd)
                 {
-                    if ((start + 2) > d)
+                    if ((start + 2) > routesEnd)
                     {
-                        Log.Debug(_debugName.CreateCallerLog($"Short route data in ROUTES message, {start}/{d}"));
+                        Log.Debug(_debugName.CreateCallerLog($"Short route data in ROUTES message, {start}/{routesEnd}"));
                         break;
                     }
 
@@ -464,11 +463,11 @@ public class VpnProxySite
                     start += 2;
 
                     string newroute = null;
-                    if (af == 4 && subnet < 33)
+                    if (af == IpRouteInet4 && subnet < 33)
                     {
-                        if ((start + 4) > d)
+                        if ((start + 4) > routesEnd)
                         {
-                            Log.Debug(_debugName.CreateCallerLog($"Short IPv4 route data in ROUTES message, {start}/{d}"));
+                            Log.Debug(_debugName.CreateCallerLog($"Short IPv4 route data in ROUTES message, {start}/{routesEnd}"));
                             break;
                         }
 
@@ -482,11 +481,11 @@ public class VpnProxySite
 
                         start += 4;
                     }
-                    else if (af == 6 && subnet < 129)
+                    else if (af == IpRouteInet6 && subnet < 129)
                     {
-                        if ((start + 16) > d)
+                        if ((start + 16) > routesEnd)
                         {
-                            Log.Debug(_debugName.CreateCallerLog($"Short IPv6 route data in ROUTES message, {start}/{d}"));
+                            Log.Debug(_debugName.CreateCallerLog($"Short IPv6 route data in ROUTES message, {start}/{routesEnd}"));
                             break;
                         }
 
@@ -635,9 +634,8 @@ public class VpnProxySite
 
     private uint GetUInt32(byte[] x, int pos)
     {
-        var len = (uint)(x[pos] << 24 | x[pos + 1] << 16 |
+        return (uint)(x[pos] << 24 | x[pos + 1] << 16 |
                    x[pos + 2] << 8 | x[pos + 3]);
-        return len;
     }
 
     private void UpdateDynamicRoutes(List<string> routes, bool excluded)
@@ -690,7 +688,7 @@ public class VpnProxySite
         var buf = new byte[CTRL_MSG_HDR_SIZE + CTRL_COMPRESSION_HDR_SIZE + jsonLen];
         buf[0] = VpnTypeCtrl;
         buf[1] = VpnSubTypeJsonRpc;
-        buf[4] = 0x00;
+        buf[4] = Uncompressed;
         Buffer.BlockCopy(utf8Json, 0, buf, 5, jsonLen);
 
         // Compress a bit if possible
@@ -710,14 +708,14 @@ public class VpnProxySite
         jsonLen++;
 
         var ret = false;
-        if ((jsonLen + 4) > TLS_RECORD_SIZE &&
+        if ((jsonLen + CTRL_MSG_HDR_SIZE) > TLS_RECORD_SIZE &&
             _currentVpnGateway.Protocol.Equals("dtls"))
         {
-            Log.Debug(_debugName.CreateCallerLog($"Packet size too large for DTLS: {jsonLen + 4}"));
+            Log.Debug(_debugName.CreateCallerLog($"Packet size too large for DTLS: {jsonLen + CTRL_MSG_HDR_SIZE}"));
             return false;
         }
 
-        if (jsonLen > (65535))
+        if (jsonLen > ushort.MaxValue)
         {
             ret = true;
             var pos = 0;
@@ -732,8 +730,8 @@ public class VpnProxySite
                 {
                     plen = MAX_FRAGMENT_DATA_LEN;
                 }
-                buf2[2] = (byte)((plen + 6) / 256);
-                buf2[3] = (byte)((plen + 6) % 256);
+                buf2[2] = (byte)((plen + CTRL_FRAGMENT_HDR_SIZE) / 256);
+                buf2[3] = (byte)((plen + CTRL_FRAGMENT_HDR_SIZE) % 256);
                 buf2[4] = VpnSubTypeJsonRpc;
                 buf2[5] = buf[4];
 

@@ -45,15 +45,15 @@ public class HttpRequestReader
 			return null;
 		}
 
-		var payloadString = new byte[_payloadLengthToWaitFor];
-		Array.Copy(_buffer, payloadString, _payloadLengthToWaitFor);
-		var r = new HttpRequest(_lastRequest.Method, _lastRequest.Headers, _lastRequest.Path,
-			Encoding.UTF8.GetString(payloadString));
-		Log.Trace(r.ToString());
+		var payloadData = new byte[_payloadLengthToWaitFor];
+		Array.Copy(_buffer, payloadData, _payloadLengthToWaitFor);
+		var request = new HttpRequest(_lastRequest.Method, _lastRequest.Headers, _lastRequest.Path,
+			Encoding.UTF8.GetString(payloadData));
+		Log.Trace(request.ToString());
 		SkipBuffer(_payloadLengthToWaitFor);
 		_state = HttpRequestReaderState.WaitingForHeader;
 
-		return r;
+		return request;
 	}
 
 	public static HttpMethod MethodFromString(string method)
@@ -85,13 +85,11 @@ public class HttpRequestReader
 		var path = values[1];
 		var method = MethodFromString(values[0]);
 
-		var result = new FirstLineInfo() {
+		return new FirstLineInfo() {
 			Version = version,
 			Path = path,
 			Method = method
 		};
-
-		return result;
 	}
 
 	private static HttpHeaderDictionary ParseDictionary(string headers)
@@ -121,9 +119,7 @@ public class HttpRequestReader
 		var dictionary = ParseDictionary(remainingString);
 		var firstLineInfo = ParseFirstLine(firstLine);
 		var path = new HttpUri(firstLineInfo.Path);
-		var httpResponse = new HttpRequest(firstLineInfo.Method, dictionary, path, null);
-
-		return httpResponse;
+		return new HttpRequest(firstLineInfo.Method, dictionary, path, null);
 	}
 
 	private void SkipBuffer(int octetLength)
@@ -149,8 +145,7 @@ public class HttpRequestReader
 
 		_lastRequest = VerifyHeader(headerString);
 
-		var exists = _lastRequest.Headers.Exists("Content-Length");
-		if (exists) {
+		if (_lastRequest.Headers.Exists("Content-Length")) {
 			_lastRequest.Headers.GetInt("Content-Length", out _payloadLengthToWaitFor);
 		}
 		else {
